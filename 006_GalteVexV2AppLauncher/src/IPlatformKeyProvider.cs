@@ -1,0 +1,10 @@
+namespace GalteVex.V2.AppLauncher
+{
+    /// <summary>
+    /// Supplies a key naming the current platform.
+    /// </summary>
+    public interface IPlatformKeyProvider
+    {
+        string Current { get; }
+    }
+}

@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using GalteVex.V2.VoiceGeneration.Core;
+
+namespace GalteVex.V2.Audio.Playback;
+
+public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
+{
+    private readonly OsDefaultAudioPlaybackSink _fallback = new();
+    private readonly object _gate = new();
+    private uint _device;
+    private bool _audioInited;
+
+    public async Task PlayAsync(IAsyncEnumerable<byte[]> wavStream, CancellationToken ct = default)
+    {
+        // Any earlier device is closed first, so only one stream plays at a time.
+        Stop();
+
+        if (!SdlNative.TryLoad())
+        {
+            await _fallback.PlayAsync(wavStream, ct).ConfigureAwait(false);
+            return;
+        }
+
+        var buffered = new List<byte>(64);
+        WavFormatInfo info = default;
+        bool haveInfo = false;
+        int bytesPerSecond = 0;
+
+        await foreach (var chunk in wavStream.WithCancellation(ct).ConfigureAwait(false))
+        {
+            if (chunk == null || chunk.Length == 0)
+                continue;
+
+            if (!haveInfo)
+            {
+                buffered.AddRange(chunk);
+                // The whole buffer is reparsed on every chunk until the header is complete, since
+                // a header may span chunks.
+                if (WavStreamParser.TryParseHeader(buffered.ToArray(), ref info))
+                {
+                    if (!TryOpenDevice(info, out bytesPerSecond))
+                    {
+                        // The enumerator is resumed from where this loop stopped, so the fallback
+                        // receives only the chunks after the header; the bytes already read are
+                        // not passed on.
+                        await _fallback.PlayAsync(wavStream, ct).ConfigureAwait(false);
+                        return;
+                    }
+                    haveInfo = true;
+                    // Whatever followed the header in the buffered bytes is the first PCM; the
+                    // header itself is never queued.
+                    var firstPcm = buffered.GetRange(info.DataOffset, buffered.Count - info.DataOffset).ToArray();
+                    await QueueAsync(firstPcm, bytesPerSecond, ct).ConfigureAwait(false);
+                    buffered.Clear();
+                    buffered.TrimExcess();
+                }
+                continue;
+            }
+
+            await QueueAsync(chunk, bytesPerSecond, ct).ConfigureAwait(false);
+        }
+    }
+
+    public void Stop()
+    {
+        lock (_gate)
+        {
+            if (_device != 0)
+            {
+                try { SdlNative.SDL_ClearQueuedAudio(_device); } catch { }
+                try { SdlNative.SDL_CloseAudioDevice(_device); } catch { }
+                _device = 0;
+            }
+        }
+        _fallback.Stop();
+    }
+
+    public void Dispose() => Stop();
+
+    private bool TryOpenDevice(WavFormatInfo info, out int bytesPerSecond)
+    {
+        // SDL_AUDIO_S16 = 0x8010 (bit 15 SIGNED | 16 bits/sample), little-endian native.
+        byte channels = (byte)(info.Channels > 0 ? info.Channels : 1);
+        int freq = info.SampleRate > 0 ? info.SampleRate : 22050;
+        // The device is always opened as 16-bit signed samples, so each sample frame takes two
+        // bytes per channel.
+        bytesPerSecond = freq * channels * 2;
+
+        var desired = new SdlNative.SDL_AudioSpec
+        {
+            freq = freq,
+            format = 0x8010,
+            channels = channels,
+            samples = 2048,
+        };
+        lock (_gate)
+        {
+            try
+            {
+                if (!_audioInited)
+                {
+                    // The audio subsystem is initialised once per instance and never shut down
+                    // here, even by Stop.
+                    if (SdlNative.SDL_InitSubSystem(0x00000010) != 0) // SDL_INIT_AUDIO
+                        return false;
+                    _audioInited = true;
+                }
+                uint dev = SdlNative.SDL_OpenAudioDevice(null, 0, ref desired, out _, 0);
+                if (dev == 0)
+                    return false;
+                _device = dev;
+                SdlNative.SDL_PauseAudioDevice(dev, 0);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+
+    private async Task QueueAsync(byte[] pcm, int bytesPerSecond, CancellationToken ct)
+    {
+        // Limit queued audio to ~2 s so generation backpressure still works.
+        uint cap = (uint)Math.Max(bytesPerSecond * 2, 65536);
+
+        while (true)
+        {
+            ct.ThrowIfCancellationRequested();
+            uint dev;
+            lock (_gate)
+            {
+                dev = _device;
+            }
+            // A Stop from another thread zeroes the device, and the pending chunk is then dropped
+            // without error.
+            if (dev == 0)
+                return;
+
+            // The check comes before queuing, so the queue can exceed the cap by up to one chunk.
+            if (SdlNative.SDL_GetQueuedAudioSize(dev) <= cap)
+            {
+                SdlNative.SDL_QueueAudio(dev, pcm, (uint)pcm.Length);
+                return;
+            }
+            await Task.Delay(40, ct).ConfigureAwait(false);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace GalteVex.V2.Library;
+
+/// <summary>
+/// <c>ICrossAppQueryService</c> (V2 bucket 7): one call resolves filtered item hits for a
+/// cross-app query.
+/// </summary>
+public interface ICrossAppQueryService
+{
+    /// <summary>
+    /// Returns the filtered hits for one query as a single list.
+    /// </summary>
+    Task<IReadOnlyList<CrossAppQueryHit>> QueryAsync(CrossAppQuery query, CancellationToken ct = default);
+}

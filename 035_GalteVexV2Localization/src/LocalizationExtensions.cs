@@ -1,0 +1,33 @@
+namespace GalteVex.V2.Localization;
+
+/// <summary>
+/// Convenience extensions for subscribing to culture changes in ViewModels and
+/// widgets. Per N8: every widget with formatted text subscribes via this
+/// extension; culture change triggers OnPropertyChanged for derived values.
+/// </summary>
+public static class LocalizationExtensions
+{
+    /// <summary>
+    /// Invoke <paramref name="raise"/> whenever the current culture changes.
+    /// Caller is responsible for any thread marshalling needed by the UI
+    /// toolkit (Avalonia: <c>Dispatcher.UIThread.Post(raise)</c>).
+    /// </summary>
+    public static void NotifyOnCultureChange(this object _, Action raise)
+    {
+        // The check runs before reading Tr.Current, so a null callback fails even while no service
+        // is wired.
+        if (raise is null)
+        {
+            throw new ArgumentNullException(nameof(raise));
+        }
+
+        // If the service isn't initialized yet, nothing is subscribed and no later retry happens,
+        // so call this only after Tr.Initialize. The handler is never removed, so the service
+        // keeps the subscriber alive.
+        var svc = Tr.Current;
+        if (svc is not null)
+        {
+            svc.CurrentCultureChanged += (_, __) => raise();
+        }
+    }
+}

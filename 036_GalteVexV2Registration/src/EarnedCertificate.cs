@@ -1,0 +1,8 @@
+namespace GalteVex.V2.Registration;
+
+// Self-service recovery - one earned group certificate, as listed by re-verification.
+public sealed record EarnedCertificate(
+    string GroupId,
+    string GroupTitle,
+    string CertificateId,
+    DateTimeOffset IssuedUtc);

@@ -1,0 +1,4 @@
+using System.Text.Json;
+using CalriLio.Abstractions;
+
+namespace CalriLio.Mcp;

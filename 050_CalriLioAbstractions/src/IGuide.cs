@@ -1,0 +1,3 @@
+using System.Text.Json;
+
+namespace CalriLio.Abstractions;
