@@ -20,5 +20,5 @@ public static class AIAcademyLabsRelease
             "0.1.0-labs.5",
             new DateTimeOffset(2026, 8, 16, 0, 0, 0, TimeSpan.Zero),
             new DateTimeOffset(2026, 11, 16, 0, 0, 0, TimeSpan.Zero),
-            new Uri("https://labs-host.example/api/labs/time")) { TermsVersion = TermsVersion, VerificationTimeout = TimeSpan.FromSeconds(8) };
+            new Uri("https://labs-time.example/api/labs/time")) { TermsVersion = TermsVersion, VerificationTimeout = TimeSpan.FromSeconds(8) };
 }

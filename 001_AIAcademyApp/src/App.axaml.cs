@@ -110,7 +110,7 @@ public class AIAcademyApp : Application
         // localization or background work starts. Nothing below this block runs unless the build
         // is allowed.
         var labsStatus = labsGate.VerifyStartupAsync().GetAwaiter().GetResult();
-        if (labsStatus.Verdict != LabsReleaseVerdict.Allowed)
+        if (labsStatus.Verdict != LabsReleaseVerdict.Ok)
         {
             // The blocked path still calls the base method and returns early. ServiceLocator,
             // localization and the shell are never initialized, but the provider is disposed on

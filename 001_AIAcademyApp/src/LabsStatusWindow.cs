@@ -47,11 +47,11 @@ internal sealed class LabsStatusWindow : Window
         retryButton.Click += async (_, _) =>
         {
             // Disabled while the check runs so repeated clicks cannot start overlapping
-            // verifications. It is re-enabled only when the result is not Verified.
+            // verifications. It is re-enabled only when the result is not Ok.
             retryButton.IsEnabled = false;
             _status.Text = "Verifying trusted time…";
             var result = await retry();
-            if (result.Verdict == LabsReleaseVerdict.Verified)
+            if (result.Verdict == LabsReleaseVerdict.Ok)
             {
                 _status.Text = "Verified. Restarting AI Academy Labs…";
                 // A new process of the same executable is launched before this window closes, so

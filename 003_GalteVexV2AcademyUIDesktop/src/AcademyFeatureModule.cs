@@ -26,11 +26,11 @@ public sealed class AcademyFeatureModule : IFeatureModule
     [
         new FeaturePageDescriptor(
             Id: "academy",
-            MenuTitle: "Academy",
-            MenuTitleResourceKey: "Menu.Academy",
-            MenuIconKey: "SchoolOutline",
-            Order: 1,
-            EmbedInSettings: false,
+            DisplayName: "Academy",
+            LocalizationKey: "Menu.Academy",
+            IconKind: "SchoolOutline",
+            Index: 1,
+            HideFromMenu: false,
             ViewFactory: sp =>
             {
                 // A fresh view is resolved per call (transient), while the view model is a
@@ -39,9 +39,7 @@ public sealed class AcademyFeatureModule : IFeatureModule
                 view.DataContext = sp.GetRequiredService<AcademyViewModel>();
                 return view;
             },
-            TitleResourceKey: "Academy.AppSubtitle",
-            ShowPageTitle: false,
-            HasPrimaryViewButton: false),
+            SubtitleLocalizationKey: "Academy.AppSubtitle"),
     ];
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GalteVex.V2.Core.Engine;
-using static GalteVex.V2.Core.Resources.ResourceKeys;
 
 namespace GalteVex.V2.Features;
 

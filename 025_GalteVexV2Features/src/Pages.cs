@@ -1,22 +1,11 @@
 using System;
 using System.Collections.Generic;
-using GalteVex.V2.Core.Commands;
 using GalteVex.V2.Core.Diagnostics;
-using GalteVex.V2.Core.Evidence;
-using GalteVex.V2.Core.Execution;
-using GalteVex.V2.Core.Inference;
 using GalteVex.V2.Core.Policy;
-using GalteVex.V2.Core.Roles;
 using GalteVex.V2.Core.Speech;
 using GalteVex.V2.Core.Telemetry;
-using GalteVex.V2.Core.ViewModels;
-using GalteVex.V2.Core.Cost;
 using GalteVex.V2.Core.Engine;
-using GalteVex.V2.Core.Localization;
-using GalteVex.V2.Core.Resources;
-using GalteVex.V2.Core.Results;
 using GalteVex.V2.Core.Settings;
-using static GalteVex.V2.Core.Resources.ResourceKeys;
 
 namespace GalteVex.V2.Features;
 

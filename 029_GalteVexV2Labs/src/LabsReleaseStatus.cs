@@ -1,9 +1,9 @@
 namespace GalteVex.V2.Labs;
 
-public sealed record LabsReleaseStatus(LabsReleaseVerdict Verdict, DateTimeOffset? TrustedUtc, DateTimeOffset ExpiresUtc, string Reason)
+public sealed record LabsReleaseStatus(LabsReleaseVerdict Verdict, DateTimeOffset? TrustedUtc, DateTimeOffset ExpiresUtc, string Reason = "")
 {
     /// <summary>
-    /// Only Active permits running; every other verdict blocks, whatever TrustedUtc holds.
+    /// Only Ok permits running; every other verdict blocks, whatever TrustedUtc holds.
     /// </summary>
-    public bool MayRun => Verdict == LabsReleaseVerdict.Active;
+    public bool MayRun => Verdict == LabsReleaseVerdict.Ok;
 }

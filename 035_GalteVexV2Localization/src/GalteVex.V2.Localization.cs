@@ -1,6 +1,5 @@
 namespace GalteVex.V2.Localization
 {
-    public sealed record SupportedLocale(string CultureName, string NativeDisplayName, bool IsMachineTranslated);
     public sealed class LocalizedString : global::System.ComponentModel.INotifyPropertyChanged
     {
         private static readonly global::System.Collections.Concurrent.ConcurrentDictionary<string, LocalizedString> s_cache =

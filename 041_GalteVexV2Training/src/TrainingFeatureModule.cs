@@ -20,8 +20,8 @@ public sealed class TrainingFeatureModule : IFeatureModule
     public IReadOnlyList<FeaturePageDescriptor> Pages { get; } =
     [
         new FeaturePageDescriptor("help", "Help", "Menu.Help", "School",
-            Order: 1, ExpandsContent: true,
-            Factory: sp =>
+            Index: 1, HideFromMenu: false,
+            ViewFactory: sp =>
             {
                 // The view and view model come from the container separately, and the view model
                 // is set as DataContext before the view is handed back.

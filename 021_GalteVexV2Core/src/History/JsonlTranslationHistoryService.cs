@@ -224,6 +224,6 @@ public sealed class JsonlTranslationHistoryService : ITranslationHistoryService
     /// </summary>
     private ValueTask RecordProvenanceAsync(string verb, CancellationToken ct) =>
         _provenance is null ? default : _provenance.RecordAsync(
-            new FileProvenanceEvent($"{_appId}/history", "History", verb, ProvenanceFileKind.History, null, "history", null, EventKey: $"{_appId}-history", AppId: _appId),
+            new FileProvenanceEvent($"{_appId}/history", "History", verb, ProvenanceFileKind.History, null, "history", null, ItemId: $"{_appId}-history", AppIdOverride: _appId),
             ct);
 }

@@ -1,18 +1,15 @@
-using GalteVex.V2.Core.Configuration;
-
 namespace GalteVex.V2.Core.Licensing;
 
 /// <summary>Tier della licenza Elite (DESIGN.md §C.5.2 / §A.12).</summary>
 public enum GatewayTier
 {
     /// <summary>
-    /// Solo is first, so it is value 0 and the Tier of any plan that sets none; reordering changes
+    /// Free is first, so it is value 0 and the Tier of any plan that sets none; reordering changes
     /// that default.
     /// </summary>
-    Solo,
-    Trial,
-    Pro,
-    Team,
+    Free,
+    Personal,
+    Commercial,
     Enterprise,
 }
 

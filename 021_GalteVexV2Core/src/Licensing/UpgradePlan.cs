@@ -24,4 +24,7 @@ public sealed record UpgradePlan(
     /// Typed as LicenseTier, not GatewayTier; null unless an initializer sets it.
     /// </summary>
     public LicenseTier? Tier { get; init; }
+
+    /// <summary>Optional note shown under the plan; nothing sets it yet, so the line stays hidden.</summary>
+    public string? DisclaimerNote { get; init; }
 }

@@ -17,7 +17,7 @@ namespace GalteVex.V2.Core.Notifications
         /// <summary>
         /// A null body is recorded as null, replacing any earlier body.
         /// </summary>
-        public void Notify(string title, string? body = null, NotificationSeverity severity = NotificationSeverity.Information)
+        public void Notify(string title, string? body = null, NotificationSeverity severity = NotificationSeverity.Info)
         {
             LastTitle = title;
             LastBody = body;

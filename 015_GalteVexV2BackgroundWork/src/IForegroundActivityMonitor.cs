@@ -1,0 +1,6 @@
+namespace GalteVex.V2.BackgroundWork;
+
+public interface IForegroundActivityMonitor
+{
+    bool IsUserActive { get; }
+}

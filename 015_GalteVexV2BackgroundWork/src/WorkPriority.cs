@@ -1,0 +1,8 @@
+namespace GalteVex.V2.BackgroundWork;
+
+public enum WorkPriority
+{
+    Low,
+    Normal,
+    High
+}

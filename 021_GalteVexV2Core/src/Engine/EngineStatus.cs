@@ -1,0 +1,14 @@
+namespace GalteVex.V2.Core.Engine;
+
+public enum EngineStatus
+{
+    NotInstalled,
+    Starting,
+    Ready,
+    Running,
+    PullingModel,
+    Updating,
+    Stopped,
+    Unavailable,
+    Failed,
+}

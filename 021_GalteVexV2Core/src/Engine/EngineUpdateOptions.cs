@@ -1,0 +1,8 @@
+namespace GalteVex.V2.Core.Engine;
+
+/// <summary>
+/// Bound from the "EngineUpdate" configuration section.
+/// </summary>
+public sealed class EngineUpdateOptions
+{
+}

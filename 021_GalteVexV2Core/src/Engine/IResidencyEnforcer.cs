@@ -1,0 +1,8 @@
+namespace GalteVex.V2.Core.Engine;
+
+/// <summary>
+/// Data-residency gate for where inference may run.
+/// </summary>
+public interface IResidencyEnforcer
+{
+}

@@ -1,0 +1,6 @@
+namespace GalteVex.V2.Core.Engine;
+
+public sealed class ModelUsageChangedEventArgs(ModelKey key) : EventArgs
+{
+    public ModelKey Key { get; } = key;
+}

@@ -1,0 +1,8 @@
+namespace GalteVex.V2.Core.Engine;
+
+/// <summary>
+/// No residency rule: inference may run anywhere.
+/// </summary>
+public sealed class PermissiveResidencyEnforcer : IResidencyEnforcer
+{
+}

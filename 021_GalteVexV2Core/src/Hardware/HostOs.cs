@@ -1,0 +1,9 @@
+namespace GalteVex.V2.Core.Hardware;
+
+public enum HostOs
+{
+    Windows,
+    Mac,
+    Linux,
+    Unknown,
+}

@@ -1,0 +1,7 @@
+namespace GalteVex.V2.Core.Platform;
+
+public enum SystemWakeReason
+{
+    Resumed,
+    NetworkChanged,
+}

@@ -1,0 +1,7 @@
+namespace GalteVex.V2.Core.Storage;
+
+public enum ProvenanceFileKind
+{
+    UserFile,
+    History,
+}

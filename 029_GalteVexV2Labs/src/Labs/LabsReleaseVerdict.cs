@@ -1,0 +1,8 @@
+namespace GalteVex.V2.Labs;
+
+public enum LabsReleaseVerdict
+{
+    Ok,
+    Expired,
+    VerificationRequired
+}
