@@ -246,8 +246,8 @@ public static class CapabilityParameters
             .ToList());
 
     /// <summary>
-    /// Option values are runtime/family/variant keys. Local models default to the Engine tier
-    /// unless given one. Cloud entries are always Engine, and their detail is the size alone, with
+    /// Option values are runtime/family/variant keys. Local models default to the ProMonthly tier
+    /// unless given one. Cloud entries are always ProMonthly, and their detail is the size alone, with
     /// no download note.
     /// </summary>
     private static readonly IReadOnlyList<CapabilityParameterOption> ImageModels = new[]
@@ -272,11 +272,11 @@ public static class CapabilityParameters
         Cloud("comfyui/local/default", "ComfyUI — local server", "512×512 · 20 steps"),
     };
 
-    private static CapabilityParameterOption Local(string key, string label, string size, LT tier = LT.Engine) =>
+    private static CapabilityParameterOption Local(string key, string label, string size, LT tier = LT.ProMonthly) =>
         new(key, label, Detail(size, "downloads on first use"), tier);
 
     private static CapabilityParameterOption Cloud(string key, string label, string size) =>
-        new(key, label, size, LT.Engine);
+        new(key, label, size, LT.ProMonthly);
 
     /// <summary>
     /// Only ObjectDetection entries from the vision catalogue are offered as detectors.

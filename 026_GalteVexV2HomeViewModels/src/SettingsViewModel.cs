@@ -121,7 +121,7 @@ public partial class SettingsViewModel : ObservableObject
         HasOrgPolicySummary = bits.Count > 0;
     }
 
-    [RelayCommand] private Task SignInMicrosoftAsync() => SignInAsync(OidcProviderKind.Microsoft);
+    [RelayCommand] private Task SignInMicrosoftAsync() => SignInAsync(OidcProviderKind.Entra);
     [RelayCommand] private Task SignInGoogleAsync() => SignInAsync(OidcProviderKind.Google);
 
     private async Task SignInAsync(OidcProviderKind provider)
@@ -468,11 +468,11 @@ public partial class SettingsViewModel : ObservableObject
             FreeProEligibilityHint =
                 $"{elig.EmailDomain} is a public webmail address — you can enter the Free Pro lottery below. The qualified categories (students, educators, non-profit, government, …) need a school / work / non-profit / government email.";
         }
-        else if (elig is { QualifiedDomain: true, WouldAutoApprove: true })
+        else if (elig is { WouldAutofill: true, WouldAutoApprove: true })
         {
             FreeProEligibilityHint = $"Your domain ({elig.EmailDomain}) qualifies for instant approval.";
         }
-        else if (elig.QualifiedDomain)
+        else if (elig.WouldAutofill)
         {
             FreeProEligibilityHint = $"Your domain ({elig.EmailDomain}) is on our review list — apply below.";
         }
@@ -488,7 +488,7 @@ public partial class SettingsViewModel : ObservableObject
             FreeProCategories.Clear();
             foreach (var c in elig.AvailableCategories) FreeProCategories.Add(c);
             // Default the picker to the server's suggestion, else the first option.
-            FreeProSelectedCategory = elig.QualifiedDomainCategory is { } qid
+            FreeProSelectedCategory = elig.QualifiedCategory is { } qid
                 ? FreeProCategories.FirstOrDefault(c => c.Id == qid) ?? FreeProCategories.FirstOrDefault()
                 : FreeProCategories.FirstOrDefault();
         }
@@ -522,10 +522,10 @@ public partial class SettingsViewModel : ObservableObject
                 FreeProStatePending                  => "Your free Pro request is in review. We respond within a few business days.",
                 FreeProStateApproved or "auto-approved"
                     when status.LicenseExpiresUtc is { } exp && isLottery
-                    => $"Free Pro (lottery) active until {exp:yyyy-MM-dd}. License: {status.LicenseKey?[..8]}…",
+                    => $"Free Pro (lottery) active until {exp:yyyy-MM-dd}. License: {status.LicenseKey?[..Math.Min(8, status.LicenseKey.Length)]}…",
                 FreeProStateApproved or "auto-approved"
                     when status.LicenseExpiresUtc is { } exp2
-                    => $"Free Pro active until {exp2:yyyy-MM-dd}. License: {status.LicenseKey?[..8]}…",
+                    => $"Free Pro active until {exp2:yyyy-MM-dd}. License: {status.LicenseKey?[..Math.Min(8, status.LicenseKey.Length)]}…",
                 FreeProStateDenied
                     => $"Request declined: {status.DecisionNote ?? "no reason supplied"}",
                 FreeProStateExpired  => "Your free Pro license has expired. You can re-apply below.",
@@ -734,7 +734,7 @@ public partial class SettingsViewModel : ObservableObject
             await TrackAsync("free_pro.check_eligibility_result",
                 new Dictionary<string, object>
                 {
-                    ["qualified_domain"] = elig?.QualifiedDomain ?? false,
+                    ["qualified_domain"] = elig?.WouldAutofill ?? false,
                     ["would_auto_approve"] = elig?.WouldAutoApprove ?? false,
                     ["public_email"] = elig?.IsPublicEmailDomain ?? false,
                 });

@@ -470,7 +470,7 @@ public sealed partial class TrainingViewModel : ObservableObject
         try
         {
             await _registration.BootstrapIfNeededAsync();
-            var url = await _registration.BuildRegisterUrlAsync(Core.Licensing.LicenseTier.Personal);
+            var url = await _registration.BuildRegisterUrlAsync(Core.Licensing.LicenseTier.Free);
             _openUrl(url);
             Status = "Opened registration in your browser. Confirm your email there, then return and try again.";
         }

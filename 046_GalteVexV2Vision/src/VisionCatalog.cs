@@ -19,7 +19,7 @@ public static class VisionCatalog
         new VisionModelCatalogEntry(new ModelKey(PythonVisionRuntime, "yolo11n", "default"),
             "YOLO11n — local, fast", PythonVisionRuntime, LicenseTier.Free, VisionTask.Detect, true, 6_000_000),
         new VisionModelCatalogEntry(new ModelKey(PythonVisionRuntime, "yolo11l", "default"),
-            "YOLO11l — local, accurate", PythonVisionRuntime, LicenseTier.Pro, VisionTask.Detect, true, 50_000_000),
+            "YOLO11l — local, accurate", PythonVisionRuntime, LicenseTier.ProMonthly, VisionTask.Detect, true, 50_000_000),
         new VisionModelCatalogEntry(new ModelKey(PythonFaceRuntime, "buffalo_l", "default"),
             "InsightFace buffalo_l — local faces", PythonFaceRuntime, LicenseTier.Free, VisionTask.Face, true, 330_000_000),
         new VisionModelCatalogEntry(new ModelKey(PythonBgRemoveRuntime, "birefnet", "default"),

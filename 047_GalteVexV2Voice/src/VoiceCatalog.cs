@@ -64,35 +64,35 @@ public static class VoiceCatalog
     /// <summary>The local Piper catalog from the curated PiperVoiceCatalog list — the Free English default (ljspeech) first, then the rest as Pro.</summary>
     private static IEnumerable<VoiceCatalogEntry> PiperVoices() => PiperVoiceCatalog.All.Select(v =>
         new VoiceCatalogEntry(new ModelKey(PiperRuntime, v.Code, v.Name), v.Name, v.DisplayName, v.Locale, v.Gender, PiperRuntime,
-            PiperVoiceCatalog.IsFree(v.Code, v.Name) ? LicenseTier.Free : LicenseTier.Pro, !PiperVoiceCatalog.IsFree(v.Code, v.Name), 63000000L));
+            PiperVoiceCatalog.IsFree(v.Code, v.Name) ? LicenseTier.Free : LicenseTier.ProMonthly, !PiperVoiceCatalog.IsFree(v.Code, v.Name), 63000000L));
 
     /// <summary>
     /// All Orpheus voices share one ModelKey and one download of about 8 GB; the voice string tells
     /// them apart.
     /// </summary>
     private static VoiceCatalogEntry OrpheusVoice(string voice, string display, string gender) =>
-        new(new ModelKey(PythonTtsRuntime, "orpheus", "default"), voice, display, "en-US", gender, PythonTtsRuntime, LicenseTier.Pro, true, 8000000000L);
+        new(new ModelKey(PythonTtsRuntime, "orpheus", "default"), voice, display, "en-US", gender, PythonTtsRuntime, LicenseTier.ProMonthly, true, 8000000000L);
 
     /// <summary>
     /// Parler voices likewise share one model of about 900 MB, differing only by the voice
     /// description.
     /// </summary>
     private static VoiceCatalogEntry ParlerVoice(string voice, string display, string gender) =>
-        new(new ModelKey(PythonTtsRuntime, "parler", "default"), voice, display, "en-US", gender, PythonTtsRuntime, LicenseTier.Pro, true, 900000000L);
+        new(new ModelKey(PythonTtsRuntime, "parler", "default"), voice, display, "en-US", gender, PythonTtsRuntime, LicenseTier.ProMonthly, true, 900000000L);
 
     /// <summary>
     /// Cloud voices need no download, so the size is null; the key's model is the OpenAI model id
     /// such as "tts-1".
     /// </summary>
     private static VoiceCatalogEntry CloudVoice(string model, string voice, string display, string gender) =>
-        new(new ModelKey(CloudOpenAiRuntime, model, "default"), voice, display, "en-US", gender, CloudOpenAiRuntime, LicenseTier.Pro, false, null);
+        new(new ModelKey(CloudOpenAiRuntime, model, "default"), voice, display, "en-US", gender, CloudOpenAiRuntime, LicenseTier.ProMonthly, false, null);
 
     /// All Pro: Kokoro presets, Parler (3 descriptions), Orpheus (GPU) and the OpenAI cloud voices.
     private static readonly VoiceCatalogEntry[] DesktopSeed =
     {
-        new(new ModelKey(PythonTtsRuntime, "kokoro", "default"), "af_heart", "Heart — Kokoro (English, US), local", "en-US", "female", PythonTtsRuntime, LicenseTier.Pro, true, 330000000L),
-        new(new ModelKey(PythonTtsRuntime, "kokoro", "default"), "am_michael", "Michael — Kokoro (English, US), local", "en-US", "male", PythonTtsRuntime, LicenseTier.Pro, true, 330000000L),
-        new(new ModelKey(PythonTtsRuntime, "kokoro", "default"), "bf_emma", "Emma — Kokoro (English, UK), local", "en-GB", "female", PythonTtsRuntime, LicenseTier.Pro, true, 330000000L),
+        new(new ModelKey(PythonTtsRuntime, "kokoro", "default"), "af_heart", "Heart — Kokoro (English, US), local", "en-US", "female", PythonTtsRuntime, LicenseTier.ProMonthly, true, 330000000L),
+        new(new ModelKey(PythonTtsRuntime, "kokoro", "default"), "am_michael", "Michael — Kokoro (English, US), local", "en-US", "male", PythonTtsRuntime, LicenseTier.ProMonthly, true, 330000000L),
+        new(new ModelKey(PythonTtsRuntime, "kokoro", "default"), "bf_emma", "Emma — Kokoro (English, UK), local", "en-GB", "female", PythonTtsRuntime, LicenseTier.ProMonthly, true, 330000000L),
         ParlerVoice("female-warm", "Warm female — Parler-TTS, local", "female"),
         ParlerVoice("male-calm", "Calm male — Parler-TTS, local", "male"),
         ParlerVoice("female-news", "Newsreader female — Parler-TTS, local", "female"),
@@ -125,6 +125,6 @@ public static class VoiceCatalog
         // download size becomes null.
         var eng = VoiceCloneEngines.Find(clone.Engine);
         return new VoiceCatalogEntry(new ModelKey(VoiceCloneRuntime, clone.Engine, clone.Id), clone.Id,
-            clone.Name + " — cloned (" + (eng?.DisplayName ?? clone.Engine) + ")", clone.Locale, "", VoiceCloneRuntime, LicenseTier.Pro, true, eng?.ApproxBytes);
+            clone.Name + " — cloned (" + (eng?.DisplayName ?? clone.Engine) + ")", clone.Locale, "", VoiceCloneRuntime, LicenseTier.ProMonthly, true, eng?.ApproxBytes);
     }
 }

@@ -14,6 +14,7 @@ public static class StandInServers
         var builder = WebApplication.CreateSlimBuilder(args);
         var app = builder.Build();
         // One line per stood-in server.
+        LicenseServerRoutes.Map(app);
         return app;
     }
 

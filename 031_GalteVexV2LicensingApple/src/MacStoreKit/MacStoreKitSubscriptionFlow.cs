@@ -37,9 +37,9 @@ public sealed class MacStoreKitSubscriptionFlow : ISubscriptionFlow
 
     public IReadOnlyList<UpgradePlan> AvailablePlans => _plans;
     /// <summary>
-    /// A custom key counts as present whenever the lease service reports any tier above Starter.
+    /// A custom key counts as present whenever the lease service reports any tier above Free.
     /// </summary>
-    public bool HasCustomKey => _customKey.Tier != SkuTier.Starter;
+    public bool HasCustomKey => _customKey.Tier != LicenseTier.Free;
     public string? LastPurchaseStatus => _store.LastPurchaseStatus;
 
     public Task<bool> PurchaseAsync(string planStoreId, CancellationToken ct = default)

@@ -158,7 +158,7 @@ public partial class UpgradeDialog : Window
         // everyone else to the registration section.
         var registration = ServiceLocator.Resolve<GalteVex.V2.Registration.IRegistrationService>();
         // A missing registration service counts as not registered.
-        bool registered  = registration?.State == GalteVex.V2.Registration.BootstrapState.Registered;
+        bool registered  = registration?.State == GalteVex.V2.Registration.BootstrapState.Ready;
         shell.NavigateTo("settings");
         // The second argument is the card to highlight inside the section. It is null for
         // registration.

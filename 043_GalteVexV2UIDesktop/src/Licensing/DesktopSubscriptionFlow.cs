@@ -175,12 +175,12 @@ public sealed class SimulatingSubscriptionFlow : ISubscriptionFlow
         {
             // Store IDs match case-insensitively.
             if (!string.Equals(plan.StoreId, planStoreId, StringComparison.OrdinalIgnoreCase)) continue;
-            if (string.Equals(plan.Period, "Annual", StringComparison.OrdinalIgnoreCase)) return LicenseTier.Extended;
-            if (string.Equals(plan.Period, "Lifetime", StringComparison.OrdinalIgnoreCase)) return LicenseTier.AllAccess;
-            // Any other period, including an unknown one, grants Small.
-            return LicenseTier.Small; // Monthly
+            if (string.Equals(plan.Period, "Annual", StringComparison.OrdinalIgnoreCase)) return LicenseTier.ProAnnual;
+            if (string.Equals(plan.Period, "Lifetime", StringComparison.OrdinalIgnoreCase)) return LicenseTier.ProAnnual;
+            // Any other period, including an unknown one, grants ProMonthly.
+            return LicenseTier.ProMonthly; // Monthly
         }
-        // An unknown store ID still grants Small, so a simulated purchase always succeeds.
-        return LicenseTier.Small;
+        // An unknown store ID still grants ProMonthly, so a simulated purchase always succeeds.
+        return LicenseTier.ProMonthly;
     }
 }

@@ -1,6 +1,7 @@
 using System.Net;
 using AIAcademy.App;
 using GalteVex.V2.Labs;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AIAcademy.Tests.Base;
 
@@ -19,7 +20,10 @@ public class LabsGateTests
     [Fact]
     public async Task Real_current_time_is_past_expiry()
     {
-        var gate = Gate(_ => Task.FromResult(Reply($$"""{"server_utc":"{{DateTimeOffset.UtcNow:O}}","nonce":"{{Guid.NewGuid():N}}"}""")));
+        var services = new ServiceCollection().AddGalteVexLabs(AIAcademyLabsRelease.Options);
+        services.AddHttpClient("LabsReleaseGate").ConfigurePrimaryHttpMessageHandler(() => new Handler(_ =>
+            Task.FromResult(Reply($$"""{"server_utc":"{{DateTimeOffset.UtcNow:O}}","nonce":"{{Guid.NewGuid():N}}"}"""))));
+        var gate = services.BuildServiceProvider().GetRequiredService<ILabsReleaseGate>();
 
         var status = await gate.VerifyStartupAsync();
 
