@@ -159,7 +159,7 @@ public sealed class DesktopAcademyAppAccess : IAcademyAppAccess
         // An entry without launch platforms cannot be launched or probed.
         return entry?.LaunchPlatforms is null
             ? null
-            : new AppLaunchDescriptor(catalogAppId, entry.LaunchPlatforms, deepLink: null);
+            : new AppLaunchDescriptor(catalogAppId, entry.LaunchPlatforms, deepLinkPath: null);
     }
 
     private async Task<bool?> ProbeAsync(string catalogAppId, AppCatalogEntry entry, CancellationToken ct)

@@ -167,7 +167,7 @@ public static class V2AppHostExtensions
                 // The suite-shared app-settings store, resolved via the concrete type first because
                 // IAppSettingsStore is bound later with TryAddSingleton so a host can swap the implementation.
                 settings: sp.GetService<JsonAppSettingsStore>() ?? sp.GetRequiredService<IAppSettingsStore>(),
-                developerModeDetector: sp.GetRequiredService<IDeveloperModeDetector>()));
+                dev: sp.GetRequiredService<IDeveloperModeDetector>()));
 
         // ─── 4. Free-tier policy ──────────────────────────────────────────────────────────
         // Only replace the free-model / free-language policies when the host supplies one.
@@ -350,8 +350,8 @@ public static class V2AppHostExtensions
                     sp.GetRequiredService<ISharedStorage>(),
                     sp.GetRequiredService<IAppServerUserTokenProvider>(),
                     ResolveTelemetryBaseUrl(configuration),
-                    httpClient: null,
-                    logger: sp.GetService<ILogger<OrgPolicyClientService>>());
+                    http: null,
+                    log: sp.GetService<ILogger<OrgPolicyClientService>>());
                 // Start runs inside the factory, so the policy client only begins work the first
                 // time something resolves IOrgPolicyClient, not when the container is built.
                 client.Start();
@@ -399,7 +399,7 @@ public static class V2AppHostExtensions
             Os = DetectOs(),
             OsVersion = Environment.OSVersion.VersionString,
             Arch = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),
-            Ui = "avalonia/11",
+            Ui = "avalonia/12",
         };
     }
 }

@@ -15,8 +15,8 @@ public interface IAppServerSession
     bool IsSignedIn { get; }
 
     /// <summary>
-    /// Convenience: HasServer &amp;&amp; IsSignedIn. Most sync callers
-    /// should check this rather than the two halves separately.
+    /// HasServer and, when a licence service is wired, a paid tier.
+    /// Sync callers check this together with IsSignedIn.
     /// </summary>
     bool IsActive { get; }
 

@@ -17,12 +17,11 @@ public interface IAppServerUserTokenProvider
 {
     /// <summary>
     /// Returns a non-expired Firebase ID token, refreshing it silently
-    /// if the cached one is within a few minutes of expiry. Throws if
-    /// there is no signed-in user — push layers must skip the call
-    /// rather than drop their work, since the next sign-in event will
-    /// trigger a reconciliation pass.
+    /// if the cached one is within a few minutes of expiry. Null when
+    /// there is no signed-in user (the request then goes anonymously);
+    /// the next sign-in event triggers a reconciliation pass.
     /// </summary>
-    Task<string> GetIdTokenAsync(CancellationToken ct = default);
+    Task<string?> GetIdTokenAsync(CancellationToken ct = default);
 
     /// <summary>True if a Firebase user is currently signed in.</summary>
     bool IsSignedIn { get; }

@@ -56,7 +56,7 @@ public static class GalteVexAppUseHostExtensions
         services.AddSingleton<AppUseAutomationScope>();
         services.AddSingleton<IAppUseHostRunner, AppUseHostRunner>();
         // Capability invocation table — its changes are forwarded as notifications to embedded MCP sessions.
-        services.TryAddSingleton<GalteVex.V2.Capabilities.CapabilityInvocationTable>();
+        services.TryAddSingleton<CapabilityInvocationTable>();
         return services;
     }
 
@@ -171,7 +171,7 @@ public static class GalteVexAppUseHostExtensions
                 // Capability invocation chunks & completion:
                 // notifications/app.capability.chunk carries {invocationId, seq, chunk};
                 // notifications/app.capability.done carries {invocationId}.
-                if (_sp.GetService<GalteVex.V2.Capabilities.CapabilityInvocationTable>() is { } table)
+                if (_sp.GetService<CapabilityInvocationTable>() is { } table)
                 {
                     // Each chunk is forwarded with its invocation id and sequence number, so a
                     // session can put chunks in order and tell invocations apart.

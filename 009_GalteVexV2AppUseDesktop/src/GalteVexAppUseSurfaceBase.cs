@@ -263,7 +263,25 @@ public abstract class GalteVexAppUseSurfaceBase : IAppUseSurface, IElementSource
 
     /// <inheritdoc />
     public virtual Task<AppUseResult> PressKeyAsync(string key, string modifiers, CancellationToken ct = default) =>
-        Task.FromResult(AppUseResult.Success($"pressed {key} (modifiers={modifiers ?? "none"})"));
+        AvaloniaDispatcher.OnUiThreadAsync(() =>
+        {
+            using var _ = AppUseActuationScope.Begin();
+            if (!Enum.TryParse<Key>(key, true, out var k))
+                return AppUseResult.Fail("invalid_value", $"unknown key '{key}'");
+            var mods = KeyModifiers.None;
+            // Modifiers come as e.g. "Ctrl+Shift" or "Control,Alt".
+            foreach (var m in (modifiers ?? string.Empty).Split(new[] { '+', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (!Enum.TryParse<KeyModifiers>(m.Equals("ctrl", StringComparison.OrdinalIgnoreCase) ? "Control" : m, true, out var km))
+                    return AppUseResult.Fail("invalid_value", $"unknown modifier '{m}'");
+                mods |= km;
+            }
+            if ((RootVisual() is { } root ? TopLevel.GetTopLevel(root)?.FocusManager?.GetFocusedElement() : null) is not Avalonia.Interactivity.Interactive target)
+                return AppUseResult.Fail("not_visible", "no element has keyboard focus");
+            target.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = k, KeyModifiers = mods });
+            target.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = k, KeyModifiers = mods });
+            return AppUseResult.Success($"pressed {key} (modifiers={modifiers ?? "none"})");
+        });
 
     /// <inheritdoc />
     public virtual Task<AppUseResult> ClickLinkAsync(string controlKey, CancellationToken ct = default) =>

@@ -1,5 +1,3 @@
-using GalteVex.V2.Abstractions;
-
 namespace GalteVex.V2.Capabilities;
 
 /// <summary>

@@ -9,6 +9,11 @@ public sealed record CapabilityParameter(
     string Key,
     string Label,
     CapabilityParameterKind Kind,
-    string? Default = null,
-    IReadOnlyList<CapabilityParameterOption>? Options = null,
-    string? Hint = null);
+    string? defaultValue = null,
+    IReadOnlyList<CapabilityParameterOption>? options = null,
+    string? help = null)
+{
+    public string? Default { get; init; } = defaultValue;
+    public IReadOnlyList<CapabilityParameterOption>? Options { get; init; } = options;
+    public string? Hint { get; init; } = help;
+}

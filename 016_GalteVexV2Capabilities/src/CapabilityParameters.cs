@@ -279,11 +279,11 @@ public static class CapabilityParameters
         new(key, label, size, LT.ProMonthly);
 
     /// <summary>
-    /// Only ObjectDetection entries from the vision catalogue are offered as detectors.
+    /// Only Detect entries from the vision catalogue are offered as detectors.
     /// </summary>
     private static readonly Lazy<IReadOnlyList<CapabilityParameterOption>> DetectionModelsLazy = new(() =>
         GalteVex.V2.Vision.VisionCatalog.Seed
-            .Where(m => m.Task == GalteVex.V2.Vision.VisionTask.ObjectDetection)
+            .Where(m => m.Task == GalteVex.V2.Vision.VisionTask.Detect)
             .Select(m => new CapabilityParameterOption(m.Key.ToString(), m.DisplayName,
                 m.RequiresDownload ? "downloads on first use" : null, m.RequiredTier))
             .ToList());

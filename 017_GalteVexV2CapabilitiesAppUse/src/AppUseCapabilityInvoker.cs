@@ -401,7 +401,7 @@ public sealed class AppUseCapabilityInvoker : ISiblingCapabilityInvoker
             {
                 capabilityId = request.CapabilityId,
                 args,
-                data,
+                dataBase64 = data,
                 dataFormat = request.DataFormat,
                 sampleRate = request.SampleRate,
                 channels = request.Channels,

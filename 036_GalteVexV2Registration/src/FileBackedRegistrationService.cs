@@ -688,8 +688,8 @@ public sealed class FileBackedRegistrationService : IRegistrationService
                 LicenseExpiresUtc: receipt.LicenseExpiresUtc is null
                     ? (DateTimeOffset?)null
                     : new DateTimeOffset(receipt.LicenseExpiresUtc.Value, TimeSpan.Zero),
-                Note:             receipt.DecisionNote,
-                Error:            null);
+                DecisionNote:     receipt.DecisionNote,
+                ErrorCode:        null);
             // Fold the new row into our local cache so the portal page can render
             // "pending review" the instant the user submits.
             await RefreshFreeProStatusAsync(ct).ConfigureAwait(false);

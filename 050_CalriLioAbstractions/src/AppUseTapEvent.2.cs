@@ -18,7 +18,11 @@ public enum ConsentDecision
     /// <summary>Allow the request and remember for the session.</summary>
     AllowForSession,
     /// <summary>Block the request.</summary>
-    Block
+    Block,
+    /// <summary>No one could be asked (no prompt is wired).</summary>
+    Rejected,
+    /// <summary>No answer came in time.</summary>
+    Timeout
 }
 /// <summary>Kind of action a guide step performs.</summary>
 public enum GuideActionKind
@@ -34,7 +38,25 @@ public enum GuideActionKind
     /// <summary>Invoke a command or other action.</summary>
     Invoke,
     /// <summary>Open a guide without changing other UI.</summary>
-    OpenGuide
+    OpenGuide,
+    /// <summary>Highlight a control.</summary>
+    HighlightControl,
+    /// <summary>Narrate and highlight a control.</summary>
+    NarrateAndHighlight,
+    /// <summary>Demonstrate a click on a control.</summary>
+    DemoClick,
+    /// <summary>Demonstrate filling a control.</summary>
+    DemoFill,
+    /// <summary>Switch to a surface.</summary>
+    NavigateSurface,
+    /// <summary>Start another guide.</summary>
+    StartOtherGuide,
+    /// <summary>Focus a filter element.</summary>
+    FocusFilterElement,
+    /// <summary>Fill a filter element with an example.</summary>
+    FillFilterExample,
+    /// <summary>Click an element.</summary>
+    ClickElement
 }
 /// <summary>Kind of condition a guide evaluates.</summary>
 public enum GuideConditionKind

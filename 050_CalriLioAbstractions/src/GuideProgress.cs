@@ -8,6 +8,7 @@ namespace CalriLio.Abstractions;
 [JsonDerivedType(typeof(GuideStepEntered), "guide-step-entered")]
 [JsonDerivedType(typeof(GuideActionRan), "guide-action-ran")]
 [JsonDerivedType(typeof(GuideFinished), "guide-finished")]
+[JsonDerivedType(typeof(GuideFailed), "guide-failed")]
 public abstract record GuideUpdate(string GuideId);
 
 /// <summary>The guide started playing.</summary>

@@ -14,6 +14,11 @@ public static class StandInServers
         var builder = WebApplication.CreateSlimBuilder(args);
         var app = builder.Build();
         // One line per stood-in server.
+        ModelServerRoutes.Map(app);
+        TelemetryRoutes.Map(app);
+        RegistrationRoutes.Map(app);
+        AppServerRoutes.Map(app);
+        SignInRoutes.Map(app);
         LicenseServerRoutes.Map(app);
         return app;
     }

@@ -5,4 +5,6 @@ namespace GalteVex.V2.Core.Engine;
 /// </summary>
 public interface IResidencyEnforcer
 {
+    /// <summary>Throws when <paramref name="key"/> may not run in <paramref name="region"/> (null: unknown, "local": this machine).</summary>
+    void Ensure(ModelKey key, string? region);
 }

@@ -5,4 +5,7 @@ namespace GalteVex.V2.Core.Engine;
 /// </summary>
 public sealed class PermissiveResidencyEnforcer : IResidencyEnforcer
 {
+    public void Ensure(ModelKey key, string? region)
+    {
+    }
 }

@@ -1,3 +1,5 @@
+using GalteVex.V2.Core.Engine;
+
 namespace GalteVex.V2.Core.Hardware;
 
 /// <summary>
@@ -5,4 +7,6 @@ namespace GalteVex.V2.Core.Hardware;
 /// </summary>
 public interface IModelResourcePreflight
 {
+    /// <summary>Why the model would not fit now, or null when it fits or its size is unknown.</summary>
+    string? Check(ModelDescriptor model);
 }

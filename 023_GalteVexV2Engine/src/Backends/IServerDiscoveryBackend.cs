@@ -1,8 +1,6 @@
-using GalteVex.V2.Core.Embedding;
 using GalteVex.V2.Core.Engine;
 using GalteVex.V2.Core.History;
 using GalteVex.V2.Core.ImageGeneration;
-using GalteVex.V2.Core.ImageUnderstanding;
 using GalteVex.V2.Core.Server;
 using GalteVex.V2.Core.Speech;
 using GalteVex.V2.Core.Voice;

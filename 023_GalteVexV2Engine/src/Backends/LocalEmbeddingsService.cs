@@ -1,4 +1,3 @@
-using GalteVex.V2.Core.Embedding;
 using GalteVex.V2.Core.Engine;
 
 namespace GalteVex.V2.Engine.Backends;

@@ -362,7 +362,7 @@ public static class EngineServiceCollectionExtensions
             sp.GetRequiredService<IPythonScriptRunner>(),
             sp.GetRequiredService<ISharedStorage>(),
             sp.GetRequiredService<ILogger<PythonHfBackend>>(),
-            workerHost: sp.GetService<IPythonWorkerHost>(),
+            worker: sp.GetService<IPythonWorkerHost>(),
             hardware: sp.GetService<IHardwareProfileProvider>()));
         return services;
     }

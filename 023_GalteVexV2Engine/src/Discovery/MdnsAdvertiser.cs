@@ -51,7 +51,7 @@ public sealed class MdnsAdvertiser : IDisposable
             _sd.Advertise(_profile);
             // Sends the announcement twice up front so browsers already listening pick it up
             // without querying.
-            _sd.Announce(_profile, 2);
+            _sd.Announce(_profile);
             _log.LogInformation("mDNS advertising '{Instance}.{Service}' on port {Port}",
                 _profile.InstanceName, ServiceType, port);
         }

@@ -110,8 +110,8 @@ public sealed class MdnsBrowser : IDisposable
                 Name: !string.IsNullOrEmpty(nameValue) ? nameValue! : ExtractInstanceLabel(instance),
                 Host: host,
                 Port: port,
-                Mode: modeValue ?? "",
-                FingerprintHex: fpValue ?? "",
+                GovernanceMode: modeValue ?? "",
+                Fingerprint: fpValue ?? "",
                 Version: versionValue ?? "",
                 LastSeenUtc: DateTime.UtcNow);
             // Each re-announcement refreshes LastSeenUtc, which keeps the entry out of the sweep.

@@ -134,6 +134,9 @@ public sealed class DownloadManager
             });
         }
 
+        // The part file is closed (and flushed) before it is hashed and moved.
+        await fs.DisposeAsync();
+
         // Verify before finalizing so a corrupt file is never "activated later".
         if (!string.IsNullOrEmpty(sha256Hex))
         {

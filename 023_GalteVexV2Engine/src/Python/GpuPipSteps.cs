@@ -18,7 +18,7 @@ public static class GpuPipSteps
     // capability gate
 
     private static bool IsNvidia(IHardwareProfileProvider? hardware)
-        => hardware?.Profile.Gpu == GpuKind.Nvidia;
+        => hardware?.Profile.Gpu == GpuVendor.Nvidia;
 
     // step builders
 

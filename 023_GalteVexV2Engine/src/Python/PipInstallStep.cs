@@ -8,4 +8,5 @@ namespace GalteVex.V2.Engine.Python;
 public sealed record PipInstallStep(
     IReadOnlyList<string> Packages,
     string? IndexUrl = null,
-    bool BuildIsolation = false);
+    bool BuildIsolation = false,
+    bool IncludeDeps = true);

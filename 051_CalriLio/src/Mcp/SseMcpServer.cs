@@ -197,6 +197,9 @@ public sealed class SseMcpProtocol
                         },
                     };
                     break;
+                case "ping":
+                    result = new System.Text.Json.Nodes.JsonObject();
+                    break;
                 case "tools/list":
                     var tools = await _server.ListToolsAsync(ct).ConfigureAwait(false);
                     var arr = new System.Text.Json.Nodes.JsonArray();

@@ -63,6 +63,9 @@ namespace CalriLio.Mcp
                         case "initialize":
                             result = BuildInitializeResult();
                             break;
+                        case "ping":
+                            result = new JsonObject();
+                            break;
                         case "tools/list":
                             result = await BuildToolsListAsync(ct).ConfigureAwait(false);
                             break;

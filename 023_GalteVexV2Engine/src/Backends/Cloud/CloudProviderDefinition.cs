@@ -1,4 +1,3 @@
-using GalteVex.V2.Core.Protocol;
 
 namespace GalteVex.V2.Engine.Backends.Cloud;
 

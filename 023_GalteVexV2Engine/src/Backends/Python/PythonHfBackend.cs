@@ -120,7 +120,7 @@ public sealed class PythonHfBackend : IEngineBackend
         Directory.CreateDirectory(cacheDir);
 
         var invocation = new PythonScriptInvocation(
-            EnvironmentName: envName,
+            EnvName: envName,
             ScriptPath: _scriptPath,
             Arguments: new[]
             {
@@ -135,7 +135,7 @@ public sealed class PythonHfBackend : IEngineBackend
         // level, and no line is parsed.
         await foreach (var line in _runner.RunStreamingAsync(invocation, ct).ConfigureAwait(false))
         {
-            if (line.Stream == PythonOutputStream.StandardOutput)
+            if (line.Stream == PythonOutputStream.Stdout)
                 _log.LogDebug("[py-hf:{repo}] {line}", repo, line.Text);
         }
         Set(EngineStatus.Running);
@@ -316,7 +316,7 @@ public sealed class PythonHfBackend : IEngineBackend
         {
             // Stderr is dropped here, so only stdout lines with a known prefix reach the caller;
             // unprefixed stdout lines are also ignored.
-            if (line.Stream != PythonOutputStream.StandardOutput) { continue; }
+            if (line.Stream != PythonOutputStream.Stdout) { continue; }
             var text = line.Text;
             if (text.StartsWith("TOKEN ", StringComparison.Ordinal))
             {
@@ -381,9 +381,9 @@ public sealed class PythonHfBackend : IEngineBackend
                 pins = pins.Where(x => !x.Equals("torch", StringComparison.OrdinalIgnoreCase)).ToArray();
             }
             _envs.Register(new PythonEnvironmentSpec(
-                Name: envName,
-                PythonRange: PythonVersionRange.Parse(">=3.11"),
-                PipPackages: pins,
+                EnvName: envName,
+                PythonVersion: PythonVersionRange.Parse(">=3.11"),
+                PipRequirements: pins,
                 PreInstall: preInstall));
         }
         return envName;

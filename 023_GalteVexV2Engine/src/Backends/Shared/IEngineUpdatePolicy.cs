@@ -2,7 +2,7 @@ namespace GalteVex.V2.Engine.Backends.Shared;
 
 /// <summary>
 /// Controls whether and how a provider's engine runtime updates itself.
-/// GalteVex.V2.Engine ships a default implementation that reads from the standard .ai/config.json.
+/// GalteVex.V2.Engine ships a default implementation that reads the app settings and the EngineUpdate options.
 /// Third-party providers can implement this to apply ecosystem-specific policy
 /// (e.g., per-provider config keys) without coupling to GalteVex.V2.Engine's config schema.
 /// </summary>

@@ -18,16 +18,6 @@ public sealed record AuditReadResult(
     bool ChainOk,
     int? BrokenAt);
 
-public enum AuditDiffKind
-{
-    Same,
-    ModifiedArguments,
-    ModifiedTag,
-    ModifiedResult,
-    AddedLeft,
-    AddedRight,
-}
-
 /// <summary>
 /// Left and Right are nullable so a row can hold an entry found in only one trail.
 /// </summary>

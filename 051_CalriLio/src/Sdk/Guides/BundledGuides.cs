@@ -22,19 +22,19 @@ public static class BundledGuides
         [
             new GuideStep(
                 "spec", "guide.console.tour.step.spec.title", "guide.console.tour.step.spec.body",
-                [new GuideAction(GuideActionKind.NavigateSurface, Surface: "spec", LabelKey: "guide.console.tour.step.spec.action")]),
+                [new GuideAction(GuideActionKind.NavigateSurface, TargetScreen: "spec", LabelKey: "guide.console.tour.step.spec.action")]),
             new GuideStep(
                 "live", "guide.console.tour.step.live.title", "guide.console.tour.step.live.body",
-                [new GuideAction(GuideActionKind.NavigateSurface, Surface: "live", LabelKey: "guide.console.tour.step.live.action")]),
+                [new GuideAction(GuideActionKind.NavigateSurface, TargetScreen: "live", LabelKey: "guide.console.tour.step.live.action")]),
             new GuideStep(
                 "drive", "guide.console.tour.step.drive.title", "guide.console.tour.step.drive.body",
-                [new GuideAction(GuideActionKind.NavigateSurface, Surface: "drive", LabelKey: "guide.console.tour.step.drive.action")]),
+                [new GuideAction(GuideActionKind.NavigateSurface, TargetScreen: "drive", LabelKey: "guide.console.tour.step.drive.action")]),
             new GuideStep(
                 "audit", "guide.console.tour.step.audit.title", "guide.console.tour.step.audit.body",
-                [new GuideAction(GuideActionKind.NavigateSurface, Surface: "audit", LabelKey: "guide.console.tour.step.audit.action"),
+                [new GuideAction(GuideActionKind.NavigateSurface, TargetScreen: "audit", LabelKey: "guide.console.tour.step.audit.action"),
                  new GuideAction(GuideActionKind.StartOtherGuide, null, "console.audit-replay", null, "guide.console.tour.step.audit.next")]),
         ],
-        FinishGuideId: "console.audit-replay");
+        RelatedGuideId: "console.audit-replay");
 
     /// <summary>Open the audit log, filter, diff, verify the chain.</summary>
     public static Guide ConsoleAuditReplay { get; } = new(
@@ -46,7 +46,7 @@ public static class BundledGuides
         [
             new GuideStep(
                 "open", "guide.console.audit-replay.step.open.title", "guide.console.audit-replay.step.open.body",
-                [new GuideAction(GuideActionKind.NavigateSurface, Surface: "audit", LabelKey: "guide.console.audit-replay.step.open.action")]),
+                [new GuideAction(GuideActionKind.NavigateSurface, TargetScreen: "audit", LabelKey: "guide.console.audit-replay.step.open.action")]),
             new GuideStep(
                 "filter", "guide.console.audit-replay.step.filter.title", "guide.console.audit-replay.step.filter.body",
                 [new GuideAction(GuideActionKind.FocusFilterElement, null, "audit.filter-element", null, "guide.console.audit-replay.step.filter.action"),
@@ -58,7 +58,7 @@ public static class BundledGuides
                 "verify", "guide.console.audit-replay.step.verify.title", "guide.console.audit-replay.step.verify.body",
                 [new GuideAction(GuideActionKind.ClickElement, null, "audit.verify-chain", null, "guide.console.audit-replay.step.verify.action")]),
         ],
-        FinishGuideId: "console.recording");
+        RelatedGuideId: "console.recording");
 
     /// <summary>Record a session, stop it and replay it.</summary>
     public static Guide ConsoleRecording { get; } = new(
@@ -70,7 +70,7 @@ public static class BundledGuides
         [
             new GuideStep(
                 "start", "guide.console.recording.step.start.title", "guide.console.recording.step.start.body",
-                [new GuideAction(GuideActionKind.NavigateSurface, Surface: "capture", LabelKey: "guide.console.recording.step.start.action.navigate"),
+                [new GuideAction(GuideActionKind.NavigateSurface, TargetScreen: "capture", LabelKey: "guide.console.recording.step.start.action.navigate"),
                  new GuideAction(GuideActionKind.ClickElement, null, "capture.start-recording", null, "guide.console.recording.step.start.action.start")]),
             new GuideStep(
                 "drive", "guide.console.recording.step.drive.title", "guide.console.recording.step.drive.body",
@@ -86,7 +86,7 @@ public static class BundledGuides
                 [new GuideAction(GuideActionKind.ClickElement, null, "capture.replay-last", null, "guide.console.recording.step.replay.action"),
                  new GuideAction(GuideActionKind.StartOtherGuide, null, "console.audit-replay", null, "guide.console.recording.step.replay.diff-it")]),
         ],
-        FinishGuideId: "console.audit-replay");
+        RelatedGuideId: "console.audit-replay");
 
     /// <summary>Roll the hub out (install/cert/port/smoke
     /// checklist).</summary>
@@ -110,7 +110,7 @@ public static class BundledGuides
                 "next", "guide.operator.hub-deployment.step.next.title", "guide.operator.hub-deployment.step.next.body",
                 [new GuideAction(GuideActionKind.StartOtherGuide, null, "operator.entra-sign-in", null, "guide.operator.hub-deployment.step.next.action")]),
         ],
-        FinishGuideId: "operator.entra-sign-in");
+        RelatedGuideId: "operator.entra-sign-in");
 
     /// <summary>Register the app/public-client and sign in on the
     /// first instance.</summary>
@@ -130,7 +130,7 @@ public static class BundledGuides
                 ]),
             new GuideStep(
                 "connect", "guide.operator.entra-sign-in.step.connect.title", "guide.operator.entra-sign-in.step.connect.body",
-                [new GuideAction(GuideActionKind.NavigateSurface, Surface: "remote", LabelKey: "guide.operator.entra-sign-in.step.connect.action.navigate"),
+                [new GuideAction(GuideActionKind.NavigateSurface, TargetScreen: "remote", LabelKey: "guide.operator.entra-sign-in.step.connect.action.navigate"),
                  new GuideAction(GuideActionKind.FillFilterExample, null, "remote.hub-url", "https://hub.example.com:7443", "guide.operator.entra-sign-in.step.connect.action.url"),
                  new GuideAction(GuideActionKind.ClickElement, null, "remote.sign-in", null, "guide.operator.entra-sign-in.step.connect.action.sign-in")]),
             new GuideStep(
@@ -140,7 +140,7 @@ public static class BundledGuides
                     new GuideTask("instances-visible", "guide.operator.entra-sign-in.task.instances-visible", GuideCondition.ManualOnly, [], true),
                 ]),
         ],
-        FinishGuideId: "operator.hub-deployment");
+        RelatedGuideId: "operator.hub-deployment");
 
     /// <summary>Scaffold → host → drive, as a "5-minute app"
     /// checklist.</summary>
@@ -173,7 +173,7 @@ public static class BundledGuides
                     new GuideTask("agent-drives", "guide.integrator.5-minute-app.task.agent-drives", GuideCondition.ManualOnly, [], true),
                 ]),
         ],
-        FinishGuideId: "console.tour");
+        RelatedGuideId: "console.tour");
 
     /// <summary>Wire an Entra workload identity end to end (the
     /// hub's identity contract — <c>AppCredential</c> and
@@ -214,7 +214,7 @@ public static class BundledGuides
                     new GuideTask("instance-appclientid-stamped", "guide.integrator.app-identity.task.instance-appclientid-stamped", GuideCondition.ManualOnly, [], true),
                 ]),
         ],
-        FinishGuideId: "integrator.5-minute-app");
+        RelatedGuideId: "integrator.5-minute-app");
 
     /// <summary>Every bundled guide, in shipping order.</summary>
     public static IReadOnlyList<Guide> All { get; } =

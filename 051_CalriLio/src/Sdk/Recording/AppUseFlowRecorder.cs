@@ -189,7 +189,7 @@ public sealed class AppUseFlowRecorder : IAsyncDisposable
                     At: e.At,
                     ToolName: e.ToolName,
                     ArgumentsJson: e.Arguments ?? "{}",
-                    ElementKeyHint: null));
+                    ResultPreview: string.Empty));
             }
         }
     }

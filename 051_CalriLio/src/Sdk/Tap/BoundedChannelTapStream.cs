@@ -81,9 +81,12 @@ public sealed class BoundedChannelTapStream : IAppUseTapStream
             snapshot.Insert(0, new AppUseTapEvent(
                 Sequence: syntheticSeq,
                 At: DateTimeOffset.UtcNow,
-                Kind: "drop",
-                Name: "tap-dropped",
-                PayloadJson: $"{{\"dropped\":{droppedCount}}}"));
+                Direction: "drop",
+                ToolName: "tap-dropped",
+                Arguments: $"{{\"dropped\":{droppedCount}}}",
+                Result: string.Empty,
+                CallerScope: AppUseTokenScope.ReadOnly,
+                CallerLabel: string.Empty));
         }
 
         return Task.FromResult<IReadOnlyList<AppUseTapEvent>>(snapshot);

@@ -1,0 +1,7 @@
+namespace GalteVex.V2.AppCatalog;
+
+public sealed record AppCatalogGroup
+{
+    public string? Title { get; init; }
+    public IReadOnlyList<AppCatalogEntry> Items { get; init; } = [];
+}

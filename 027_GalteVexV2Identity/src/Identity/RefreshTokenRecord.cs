@@ -1,0 +1,3 @@
+namespace GalteVex.V2.Identity;
+
+public sealed record RefreshTokenRecord(string RefreshToken, DateTimeOffset SavedUtc);

@@ -1,0 +1,3 @@
+namespace GalteVex.V2.Registration;
+
+public sealed record FreeProCategory(string Id, string Description);

@@ -1,0 +1,53 @@
+using GalteVex.V2.AppCatalog;
+using Microsoft.Extensions.DependencyInjection;
+using StandIn.Servers;
+
+namespace AIAcademy.Tests.AppServices;
+
+public class CatalogTests
+{
+    [Fact]
+    public async Task Refresh_brings_the_published_catalog_into_the_app()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        var sp = AppCore.Services(AppCore.Configuration(standIns), AppCore.TempRoot()).BuildServiceProvider();
+        var refresher = sp.GetRequiredService<ICatalogRefresher>();
+
+        // Nothing published for the app and no Labs catalog configured: the refresh reports Skipped.
+        Assert.Equal(CatalogRefreshOutcome.Skipped, (await refresher.RefreshAsync()).Outcome);
+        Assert.Empty((await sp.GetRequiredService<IAppCatalogService>().LoadAsync()).Groups);
+
+        var published = await new HttpClient().PutAsync(new Uri(standIns, $"telemetry/v1/catalog/{AppCore.AppId}"), new StringContent("""
+            {"groups":[{"title":"Writing","items":[{"id":"ai-notepad","appId":"9NOTEPAD",
+              "launchPlatforms":{"windows":{"protocol":"ai-notepad","packageFamilyName":"Vendor.AINotepad_abc"}},
+              "linkUrls":{"windows":"https://apps.example/notepad","default":"https://example.org/notepad"}}]}]}
+            """));
+        published.EnsureSuccessStatusCode();
+        Assert.Equal(CatalogRefreshOutcome.Updated, (await refresher.RefreshAsync()).Outcome);
+
+        var entry = Assert.Single(Assert.Single((await sp.GetRequiredService<IAppCatalogService>().LoadAsync()).Groups).Items);
+        Assert.Equal("9NOTEPAD", entry.AppId);
+        Assert.Equal("Vendor.AINotepad_abc", entry.LaunchPlatforms!.Windows!.PackageFamilyName);
+        Assert.Equal("https://example.org/notepad", entry.LinkUrls!["default"]);
+    }
+
+    [Fact]
+    public async Task The_app_overlay_wins_over_the_Labs_catalog_and_a_broken_file_is_skipped()
+    {
+        var root = AppCore.TempRoot();
+        var registry = Directory.CreateDirectory(Path.Combine(root, "registry")).FullName;
+        var catalog = new AppCatalogService(new GalteVex.V2.Core.Storage.SharedStorage(root, root), AppCore.AppId);
+        await File.WriteAllTextAsync(Path.Combine(registry, AppCatalogService.GetOverlayFileName(AppCore.AppId)),
+            """{"groups":[{"items":[{"id":"ai-notepad","linkUrl":"https://example.org/app"},{"id":""}]}]}""");
+        await File.WriteAllTextAsync(Path.Combine(registry, "app-catalog.labs.json"),
+            """{"groups":[{"items":[{"id":"AI-NOTEPAD","linkUrl":"https://example.org/labs"},{"id":"ai-sketch"}]}]}""");
+
+        var merged = (await catalog.LoadAsync()).Groups.SelectMany(g => g.Items).ToList();
+        await File.WriteAllTextAsync(Path.Combine(registry, "app-catalog.labs.json"), "{not json");
+
+        Assert.Equal(["ai-notepad", "ai-sketch"], merged.Select(e => e.Id));
+        Assert.Equal("https://example.org/app", merged[0].LinkUrl);
+        Assert.Equal(["ai-notepad"], (await catalog.LoadAsync()).Groups.SelectMany(g => g.Items).Select(e => e.Id));
+    }
+}

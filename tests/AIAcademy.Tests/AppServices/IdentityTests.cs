@@ -1,0 +1,38 @@
+using GalteVex.V2.Identity;
+using Microsoft.Extensions.DependencyInjection;
+using StandIn.Servers;
+
+namespace AIAcademy.Tests.AppServices;
+
+public class IdentityTests
+{
+    [Fact]
+    public async Task A_refused_sign_in_leaves_the_app_signed_out()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        var services = AppCore.Services(AppCore.Configuration(standIns), AppCore.TempRoot());
+        // The browser: follows the provider's redirect back to the app's loopback listener.
+        var browser = new HttpClient();
+        services.AddSingleton<IOidcRedirectStrategy>(new LoopbackOidcRedirectStrategy(uri => browser.GetAsync(uri)));
+        services.AddIdentity(entraClientId: "ai-academy-client", googleClientId: null);
+        services.Configure<OidcProviderOptions>(nameof(OidcProviderKind.Entra), o =>
+        {
+            o.AuthorizeEndpoint = new Uri(standIns, "signin/authorize").AbsoluteUri;
+            o.TokenEndpoint = new Uri(standIns, "signin/token").AbsoluteUri;
+        });
+        var identity = services.BuildServiceProvider().GetRequiredService<IIdentityService>();
+        var changes = 0;
+        identity.UserChanged += (_, _) => changes++;
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => identity.SignInAsync(OidcProviderKind.Auto));
+        var google = await Assert.ThrowsAsync<InvalidOperationException>(() => identity.SignInAsync(OidcProviderKind.Google));
+
+        Assert.Contains("access_denied", refused.Message);
+        Assert.Contains("not configured", google.Message);
+        Assert.False(identity.IsSignedIn);
+        Assert.Null(identity.CurrentUser);
+        Assert.Null(await identity.EnsureFreshIdTokenAsync());
+        Assert.Equal(0, changes);
+    }
+}
