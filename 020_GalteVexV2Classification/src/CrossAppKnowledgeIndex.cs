@@ -61,9 +61,9 @@ public sealed class CrossAppKnowledgeIndex : ICrossAppKnowledgeIndex
                 var dc = await FileClassificationStore.ReadAsync(file, ct).ConfigureAwait(false);
                 if (dc is null) continue;
                 var exposure = Exposure(app, dc);
-                // Private items are never returned; other exposures decide how Project shapes the
+                // Items not shared (None) are never returned; other exposures decide how Project shapes the
                 // item.
-                if (exposure != CrossAppExposure.Private)
+                if (exposure != CrossAppExposure.None)
                     items.Add(CrossAppKnowledgeItem.Project(app, dc, exposure));
             }
         }
@@ -90,7 +90,7 @@ public sealed class CrossAppKnowledgeIndex : ICrossAppKnowledgeIndex
             if (dc is not null && string.Equals(dc.DocumentId, documentId, StringComparison.OrdinalIgnoreCase))
             {
                 var exposure = Exposure(app, dc);
-                if (exposure != CrossAppExposure.Private)
+                if (exposure != CrossAppExposure.None)
                     return CrossAppKnowledgeItem.Project(app, dc, exposure);
             }
         }

@@ -1,5 +1,4 @@
 using GalteVex.V2.Classification;
-using GalteVex.V2.Core.Contracts;
 
 namespace GalteVex.V2.Classification;
 
@@ -24,7 +23,7 @@ public sealed record CrossAppKnowledgeItem(
     /// </summary>
     public static CrossAppKnowledgeItem Project(string sourceApp, DocumentClassification dc, CrossAppExposure exposure)
     {
-        // For LabelsOnly, only aspects whose id is a Label or Labels kind in the catalogues are
+        // For LabelsOnly, only aspects whose id is a single- or multi-select kind in the catalogues are
         // kept, compared ignoring case; any aspect with an unknown id is dropped. Every other
         // exposure value carries all aspects. Either way a new list is built rather than reusing
         // dc.Aspects.
@@ -50,14 +49,14 @@ public sealed record CrossAppKnowledgeItem(
         Aspects.FirstOrDefault(a => string.Equals(a.AspectId, aspectId, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// Aspect-catalogue ids whose value is a neutral <see cref="AspectKind.Label"/> (category/tag) — the only
+    /// Aspect-catalogue ids whose value is a neutral label (category/tag) picked from a closed list — the only
     /// thing eligible for <see cref="CrossAppExposure.LabelsOnly"/> sharing.
     /// </summary>
     private static readonly HashSet<string> SelectAspectIds =
         DefaultAspectCatalog.Aspects
             .Concat(StandardAspects.Core)
             .Concat(StandardAspects.Images)
-            .Where(a => a.Kind is AspectKind.Label or AspectKind.Labels)
+            .Where(a => a.Kind is AspectKind.SingleSelect or AspectKind.MultiSelect)
             .Select(a => a.Id)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 }

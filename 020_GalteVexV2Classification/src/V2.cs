@@ -23,13 +23,15 @@ public enum AspectKind
 public enum AspectValueSource
 {
     /// <summary>
-    /// Every value not produced by the model is one of the User* members; only AiSuggested marks
-    /// model output.
+    /// Every value not produced by the model is one of the User* members or DetectedPii; only
+    /// AiSuggested marks model output.
     /// </summary>
     AiSuggested = 0,
     UserConfirmed = 1,
     UserEdited = 2,
-    UserAdded = 3
+    UserAdded = 3,
+    /// <summary>Produced by the local PII detector.</summary>
+    DetectedPii = 4
 }
 
 /// <summary>

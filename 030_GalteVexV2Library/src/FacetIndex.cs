@@ -99,7 +99,7 @@ namespace GalteVex.V2.Library
             foreach (var doc in await classifications.ListAsync(ct).ConfigureAwait(false))
             {
                 // Only confirmed or user-added aspects count as facts; a document with none is
-                // skipped and keeps ConfirmedFacts at 0.
+                // skipped and keeps ConfirmedAspectCount at 0.
                 var facts = doc.Aspects.Count(a => a.Confirmed || a.UserAdded);
                 if (facts == 0) continue;
                 CarryFacts(doc.DocumentId, confirmed, aliasesOf, facts);
@@ -115,8 +115,8 @@ namespace GalteVex.V2.Library
             foreach (var key in keys)
                 byId[key] = new RankingSignals(
                     Pinned: pinned.TryGetValue(key, out var p) && p,
-                    InFolder: inFolder.Contains(key),
-                    ConfirmedFacts: confirmed.TryGetValue(key, out var f) ? f : 0,
+                    InUserFolder: inFolder.Contains(key),
+                    ConfirmedAspectCount: confirmed.TryGetValue(key, out var f) ? f : 0,
                     AgeDays: ageDays.TryGetValue(key, out var d) ? d : (double?)null);
 
             return new FacetIndex(byId);

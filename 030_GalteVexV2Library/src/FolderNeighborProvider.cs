@@ -76,7 +76,7 @@ namespace GalteVex.V2.Library
             // One vote per aspect and value pair; order follows dictionary enumeration and is not
             // ranked.
             return tally.SelectMany(a => a.Value.Select(kv =>
-                    new NeighborVote(a.Key, kv.Key, kv.Value, SuggestionSource.Folder))).ToList();
+                    new NeighborVote(a.Key, kv.Key, kv.Value, SuggestionSource.FolderNeighbors))).ToList();
         }
     }
 }

@@ -44,7 +44,7 @@ public sealed class RegistryPinStore : ILibraryPinStore
         {
             // Ensures an entry exists for each id before pinning, so unknown ids gain a registry
             // entry.
-            var entry = await _registry.EnsureAsync(orderedIds[i], _kind, sizeBytes: null, ct).ConfigureAwait(false);
+            var entry = await _registry.EnsureAsync(orderedIds[i], _kind, durableIdHint: null, ct).ConfigureAwait(false);
             keep.Add(entry.DurableId);
             await _registry.SetPinAsync(entry.DurableId, _appId, true, i, ct).ConfigureAwait(false);
         }

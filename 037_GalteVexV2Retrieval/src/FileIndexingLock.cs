@@ -4,7 +4,6 @@
 // A handle on <backgroundworkRoot>/indexing-locks/<hash>.lock. Concurrent callers for the
 // same key block up to MaxWait and then proceed. If the folder can't be created, the guard
 // is a no-op.
-using GalteVex.V2.Core.Background;
 using GalteVex.V2.Core.Storage;
 
 namespace GalteVex.V2.Retrieval;

@@ -1,5 +1,3 @@
-using System.Numerics.Tensors;
-
 using GalteVex.V2.Core;
 
 namespace GalteVex.V2.Retrieval.Fusion;
