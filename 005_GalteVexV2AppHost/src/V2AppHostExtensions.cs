@@ -286,8 +286,9 @@ public static class V2AppHostExtensions
         services.TryAddSingleton<INotificationService, NullNotificationService>();
 
         // ─── 10. HomeViewModel ────────────────────────────────────────────────────────
-        // Transient; promo dismissals, settings, localization and logger are optional.
-        services.AddTransient<HomeViewModel>(sp => new HomeViewModel(
+        // Singleton, so the instance the host configures is the one the shell and Settings show;
+        // promo dismissals, settings, localization and logger are optional.
+        services.AddSingleton<HomeViewModel>(sp => new HomeViewModel(
             sp.GetRequiredService<IAppCatalogService>(),
             sp.GetRequiredService<IInstallIdProvider>(),
             promoDismissals: sp.GetService<IPromoDismissalStore>(),

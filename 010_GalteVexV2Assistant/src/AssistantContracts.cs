@@ -14,7 +14,14 @@ public enum AssistantGesture
     Think,
     Wave,
     GoodBye,
-    Dance
+    Dance,
+    Smile,
+    Thumbsup,
+    Point,
+    Turn,
+    Pulse,
+    None,
+    Attend
 }
 
 /// <summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using AppUseEndpointDescriptor = GalteVex.V2.Capabilities.AppUse.CapabilityEndpointDescriptor;
 
 namespace GalteVex.V2.Assistant.Companion.AppUse;
 

@@ -1,5 +1,6 @@
 using System.Net.Http;
 using CalriLio.Mcp;
+using AppUseEndpointDescriptor = GalteVex.V2.Capabilities.AppUse.CapabilityEndpointDescriptor;
 
 namespace GalteVex.V2.Assistant.Companion.AppUse;
 

@@ -60,6 +60,64 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     private bool _suppress;
 
+    public SettingsViewModel(
+        IThemeService theme,
+        ITelemetryConsentService? consent = null,
+        IInstallIdProvider? installId = null,
+        IMachineIdProvider? machineId = null,
+        INotificationService? notify = null,
+        ILicenseService? license = null,
+        ISubscriptionFlow? subscription = null,
+        IRankingService? ranking = null,
+        IAppSettingsStore? appSettings = null,
+        HomeViewModel? home = null,
+        IDeveloperModeDetector? devDetector = null,
+        SimulatedStoreLicenseService? simulatedStore = null,
+        IRegistrationService? registration = null,
+        ITelemetryClient? telemetry = null,
+        IAIEngineService? engine = null,
+        IAppServerConnection? appServer = null,
+        IAppServerSyncStatus? appServerSync = null,
+        IIdentityService? identity = null,
+        IOrgPolicyClient? orgPolicy = null)
+    {
+        _theme = theme;
+        _consent = consent;
+        _installId = installId;
+        _machineId = machineId;
+        _notify = notify;
+        _license = license;
+        _subscription = subscription;
+        _ranking = ranking;
+        _appSettings = appSettings;
+        _home = home;
+        _devDetector = devDetector;
+        _simulatedStore = simulatedStore;
+        _registration = registration;
+        _telemetry = telemetry;
+        _engine = engine;
+        _appServer = appServer;
+        _appServerSync = appServerSync;
+        _identity = identity;
+        _orgPolicy = orgPolicy;
+        IsDeveloperMode = _devDetector?.IsDeveloperMode ?? false;
+
+        _theme.ThemeChanged += OnThemeChanged;
+        if (_consent is not null) _consent.Changed += OnExternalConsentChanged;
+        if (_license is not null) _license.Changed += OnLicenseChanged;
+        if (_registration is not null)
+        {
+            _registration.StateChanged += OnRegistrationChanged;
+            _registration.Changed += OnFreeProStatusChanged;
+        }
+        if (_identity is not null) _identity.UserChanged += OnIdentityChanged;
+        if (_appServer is not null) _appServer.Changed += OnAppServerChanged;
+        if (_orgPolicy is not null) _orgPolicy.Changed += OnOrgPolicyChanged;
+
+        _ = LoadPlanPricesAsync();
+        Hydrate();
+    }
+
     [ObservableProperty] private int _engineUpdateIntervalHours;
     [ObservableProperty] private bool _isCheckingEngineUpdates;
     [ObservableProperty] private string _appServerUrl = string.Empty;
@@ -330,7 +388,9 @@ public partial class SettingsViewModel : ObservableObject
         var token = _registration.CurrentToken;
 
         IsRegistrationReady = state == BootstrapState.Ready;
-        IsReclaimSuggested = state == BootstrapState.ReclaimSuggested;
+        // Bootstrap ends in Failed when the server already binds this install id (reclaim needed)
+        // or cannot be reached.
+        IsReclaimSuggested = state == BootstrapState.Failed;
         // A token alone is not enough to count as registered; it must carry an email.
         IsRegistered = token is not null && token.EmailRegistered is not null;
         EmailConfirmed = token?.EmailConfirmed ?? false;
@@ -358,9 +418,9 @@ public partial class SettingsViewModel : ObservableObject
         {
             RegistrationStatusLabel = state switch
             {
-                BootstrapState.Unknown           => Tr.Get("Settings.Registration.StatusPreparing"),
-                BootstrapState.ReclaimSuggested  => Tr.Get("Settings.Registration.StatusUnavailable"),
-                BootstrapState.NotBootstrapped   => Tr.Get("Settings.Registration.StatusNotStarted"),
+                BootstrapState.InProgress        => Tr.Get("Settings.Registration.StatusPreparing"),
+                BootstrapState.Failed            => Tr.Get("Settings.Registration.StatusUnavailable"),
+                BootstrapState.NotStarted        => Tr.Get("Settings.Registration.StatusNotStarted"),
                 _                                => Tr.Get("Settings.Registration.StatusNotRegistered"),
             };
         }

@@ -1,6 +1,6 @@
 // Stand-in for the outside HTTP servers the program calls (model server, telemetry, registration, App Server,
-// sign-in, licence server). One small web app on loopback; each route file maps one server's routes, computes
-// its answers from the request and keeps its state in memory.
+// sign-in, licence server, chat, the App Server's voice node, the clippy.js download). One small web app on loopback; each route file maps one
+// server's routes, computes its answers from the request and keeps its state in memory.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -20,6 +20,7 @@ public static class StandInServers
         AppServerRoutes.Map(app);
         SignInRoutes.Map(app);
         LicenseServerRoutes.Map(app);
+        ClippyJsRoutes.Map(app);
         return app;
     }
 

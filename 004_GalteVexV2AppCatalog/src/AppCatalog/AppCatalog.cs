@@ -4,6 +4,8 @@ namespace GalteVex.V2.AppCatalog;
 public sealed record AppCatalog
 {
     public IReadOnlyList<AppCatalogGroup> Groups { get; init; } = [];
+    /// <summary>Banners for the Home page's promo band.</summary>
+    public IReadOnlyList<AppCatalogPromotion> Promotions { get; init; } = [];
     /// <summary>The host's Home preamble, when it gave one.</summary>
     public string? Preamble { get; init; }
 }

@@ -9,4 +9,11 @@ public sealed record AppCatalogEntry
     /// <summary>Store / download links keyed by platform key, with "default" as the fallback.</summary>
     public IReadOnlyDictionary<string, string>? LinkUrls { get; init; }
     public string? LinkUrl { get; init; }
+    /// <summary>Home tile text and Material icon name.</summary>
+    public string? Title { get; init; }
+    public string? Subtitle { get; init; }
+    public string? Glyph { get; init; }
+    public BadgeKind Badge { get; init; }
+    /// <summary>Also shown in the Home page's featured rail.</summary>
+    public bool Featured { get; init; }
 }

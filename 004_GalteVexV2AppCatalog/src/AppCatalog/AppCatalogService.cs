@@ -33,7 +33,9 @@ public sealed class AppCatalogService : IAppCatalogService
     public async Task<AppCatalog> LoadAsync(CancellationToken ct = default)
     {
         var groups = new List<AppCatalogGroup>();
+        var promotions = new List<AppCatalogPromotion>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenPromos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var name in new[] { GetOverlayFileName(_appId), LabsFileName })
         {
             var path = Path.Combine(_storage.Registry, name);
@@ -54,7 +56,8 @@ public sealed class AppCatalogService : IAppCatalogService
                 var items = (group.Items ?? []).Where(e => !string.IsNullOrWhiteSpace(e.Id) && seen.Add(e.Id)).ToList();
                 if (items.Count > 0) groups.Add(group with { Items = items });
             }
+            promotions.AddRange((file?.Promotions ?? []).Where(p => !string.IsNullOrWhiteSpace(p.Id) && seenPromos.Add(p.Id)));
         }
-        return new AppCatalog { Groups = groups, Preamble = _homePreamble };
+        return new AppCatalog { Groups = groups, Promotions = promotions, Preamble = _homePreamble };
     }
 }

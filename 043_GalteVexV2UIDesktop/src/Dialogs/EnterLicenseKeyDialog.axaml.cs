@@ -50,7 +50,7 @@ public partial class EnterLicenseKeyDialog : Window
         if (host is not null) return ShowOverlayAsync(host);
 
         // Fall back to the window path if no overlay host was found.
-        if (anchor.GetVisualRoot() is Window owner) return ShowAsync(owner);
+        if (TopLevel.GetTopLevel(anchor) is Window owner) return ShowAsync(owner);
         // With neither an overlay host nor a Window root, nothing is shown and the result is the
         // same as a cancel.
         return Task.FromResult<string?>(null);

@@ -14,7 +14,7 @@ namespace GalteVex.V2.UI.Desktop.Dialogs;
 /// On close of the dialog (only via the Exit button), the app shuts down so the user
 /// can install the update on next launch.
 /// </summary>
-public class MandatoryUpdateDialog : Window
+public partial class MandatoryUpdateDialog : Window
 {
     private readonly IAppUpdateService? _service;
     private bool _allowClose;

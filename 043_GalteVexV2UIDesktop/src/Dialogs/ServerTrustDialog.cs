@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -20,7 +21,7 @@ namespace GalteVex.V2.UI.Desktop.Dialogs;
 /// Displays the server's fingerprint, mode, and name in plain text. If the admin published
 /// an API key requirement, asks for the key upfront.
 /// </summary>
-public class ServerTrustDialog : Window
+public partial class ServerTrustDialog : Window
 {
     private bool _accepted;
     private string? _apiKey;
@@ -91,7 +92,7 @@ public class ServerTrustDialog : Window
 
         // Fallback: pre-overlay path, useful when the host page isn't wired
         // yet or ShowAsync is called with an owner instead of an anchor.
-        if (anchor?.GetVisualRoot() is Window owner)
+        if (TopLevel.GetTopLevel(anchor) is Window owner)
             return ShowAsync(owner, url, policy, requiresApiKey);
 
         // Neither an overlay host nor an owning window was found, so nothing is shown. The caller

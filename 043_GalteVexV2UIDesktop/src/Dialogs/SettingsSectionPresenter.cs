@@ -86,7 +86,7 @@ public static class SettingsSectionPresenter
         }
 
         // Icon and theme are copied from the owner so the dialog matches the window it opens over.
-        if (anchor?.GetVisualRoot() is Window owner)
+        if (TopLevel.GetTopLevel(anchor) is Window owner)
         {
             if (owner.Icon is not null)
             {

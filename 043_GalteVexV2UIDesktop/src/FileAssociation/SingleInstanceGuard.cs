@@ -240,11 +240,11 @@ public sealed class SingleInstanceGuard : IDisposable
     }
 
     /// <summary>
-    /// Liest <c>notepad.window.singleInstance</c> aus dem App-Settings-JSON.
+    /// Liest <c>shell.window.singleInstance</c> aus dem App-Settings-JSON.
     /// Rückgabe bei jedem Fehler: <paramref name="defaultValue"/> (Standard: true) —
     /// besser Eine-Instanz als Explorer-Zombie-Flut.
     /// </summary>
-    public static bool ReadSingleInstanceSetting(string appId, string key = "notepad.window.singleInstance", bool defaultValue = true)
+    public static bool ReadSingleInstanceSetting(string appId, string key = "shell.window.singleInstance", bool defaultValue = true)
     {
         try
         {

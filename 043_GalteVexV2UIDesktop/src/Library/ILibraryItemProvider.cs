@@ -1,5 +1,3 @@
-using GalteVex.V2.UI.Models.Library;
-
 namespace GalteVex.V2.UI.Desktop.Library;
 
 /// <summary>

@@ -1,4 +1,5 @@
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -92,7 +93,7 @@ public partial class LibraryView : UserControl
             if (ctr is null || ctr.Bounds.Width <= 0) return null;
             return ctr.TranslatePoint(new Avalonia.Point(ctr.Bounds.Width / 2, ctr.Bounds.Height / 2), _dragHost);
         }
-        double Dist(System.Nullable<Avalonia.Point> c) { if (c is not { } pp) return double.MaxValue; return (p - pp).SquaredLength; }
+        double Dist(System.Nullable<Avalonia.Point> c) { if (c is not { } pp) return double.MaxValue; return ((Avalonia.Vector)(p - pp)).SquaredLength; }
 
         double here = Dist(Centre(drag));
         double right = Dist(Centre(drag + 1));

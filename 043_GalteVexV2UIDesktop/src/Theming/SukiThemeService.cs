@@ -162,11 +162,10 @@ public sealed class SukiThemeService : IThemeService
 
     internal static SukiBackgroundStyle MapBackground(BackgroundStyle style) => style switch
     {
-        BackgroundStyle.Blobs => SukiBackgroundStyle.Flat,
-        BackgroundStyle.Aurora => SukiBackgroundStyle.Bubble,
-        BackgroundStyle.Particles => SukiBackgroundStyle.GradientDarker,
-        BackgroundStyle.Grid => SukiBackgroundStyle.GradientSoft,
-        BackgroundStyle.Animated => SukiBackgroundStyle.GradientSoft,
+        BackgroundStyle.Flat or BackgroundStyle.None => SukiBackgroundStyle.Flat,
+        BackgroundStyle.Bubble => SukiBackgroundStyle.Bubble,
+        BackgroundStyle.GradientDarker => SukiBackgroundStyle.GradientDarker,
+        BackgroundStyle.GradientSoft => SukiBackgroundStyle.GradientSoft,
         _ => SukiBackgroundStyle.Gradient,
     };
 
@@ -201,9 +200,9 @@ public sealed class SukiThemeService : IThemeService
     /// omitted because it's handled with a runtime SukiColorTheme.</summary>
     private static readonly Dictionary<AccentPreset, SukiColor> s_presetMap = new()
     {
-        [AccentPreset.Brand] = SukiColor.Orange,
-        [AccentPreset.Mint] = SukiColor.Red,
-        [AccentPreset.Amber] = SukiColor.Green,
-        [AccentPreset.Magenta] = SukiColor.Blue,
+        [AccentPreset.Orange] = SukiColor.Orange,
+        [AccentPreset.Red] = SukiColor.Red,
+        [AccentPreset.Green] = SukiColor.Green,
+        [AccentPreset.Blue] = SukiColor.Blue,
     };
 }

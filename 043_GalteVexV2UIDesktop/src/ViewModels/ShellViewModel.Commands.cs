@@ -1,72 +1,24 @@
-using GalteVex.V2.Identity;
-using CommunityToolkit.Mvvm.Input;
-using SukiUI.Dialogs;
-using SukiUI.Enums;
-
 namespace GalteVex.V2.UI.Desktop.ViewModels;
 
 public sealed partial class ShellViewModel
 {
-    /// <summary>資料ライブラリを前面に出す（設計書 F3）。</summary>
-    [RelayCommand]
-    private void OpenLibrary() => Activate("NavLibrary", (page, _) => page.OpenLibrary());
+    /// <summary>Title, body and context fields that the next issue report opens with.</summary>
+    public sealed record IssueReportPrefill(string Title, string Body, Dictionary<string, string> Context);
 
-    /// <summary>AI API を前面に出す。</summary>
-    [RelayCommand]
-    private void OpenRegistration() => Activate("NavRegistration", (page, _) => page.OpenRegistration());
+    private IssueReportPrefill? _pendingIssueReport;
 
-    /// <summary>AI API 使用を前面に出す。</summary>
-    [RelayCommand]
-    private void OpenAppUse() => Activate("NavAppUse", (page, help) => page.OpenAppUse(help));
+    /// <summary>Opens the issue report dialog; set by the issue-report host, null while none is wired.</summary>
+    public Func<Task>? OpenIssueReportAsync { get; set; }
 
-    /// <summary>作業画面を隠し、メニューと本体部だけの表示へ戻す。</summary>
-    [RelayCommand]
-    private void CloseWorkArea()
-    {
-        // Dropping the model makes the next Activate build a fresh one and configure it from
-        // scratch.
-        _appUse = null;
-        _extensions = null;
-        _pendingRoute = null;
-        _appLocation = null;
-        _helpText = null;
-        AppLocation = null;
-        // ShowWorkArea is computed, so it needs an explicit notification after the fields are
-        // cleared.
-        OnPropertyChanged(nameof(ShowWorkArea));
-    }
+    /// <summary>Raised when a page asks the Settings page to bring a section (and an item in it) into view.</summary>
+    public event EventHandler<HighlightSettingsSectionEventArgs>? HighlightSettingsSection;
 
-    /// <summary>右下の利用者種別表示から、アプリ管理者側のサイン操作へ誘導するための自由記述層の入口。</summary>
-    [RelayCommand]
-    private void OpenSignFromExecutionUser() => OpenChat();
+    /// <summary>Stores the prefill; the next issue report that opens takes it (<see cref="TakeIssueReportPrefill"/>).</summary>
+    public void PrefillNextIssueReport(IssueReportPrefill prefill) => _pendingIssueReport = prefill;
 
-    /// <summary>資料ライブラリへ戻る。</summary>
-    [RelayCommand]
-    private void ResetToolHistory()
-    {
-        // The existing model resets its own history before the reference is dropped. After the
-        // clear there would be nothing to call.
-        _appUse?.ResetHistory();
-        _appUse = null;
-        _extensions = null;
-        _pendingRoute = null;
-        _appLocation = null;
-        _helpText = null;
-        AppLocation = null;
-        // The outer reset callback runs only after the local state is cleared, so it sees no
-        // active work area.
-        _resetHistory?.Invoke();
-        OnPropertyChanged(nameof(ShowWorkArea));
-    }
-}
+    /// <summary>Hands out the stored prefill once and clears it.</summary>
+    public IssueReportPrefill? TakeIssueReportPrefill() => Interlocked.Exchange(ref _pendingIssueReport, null);
 
-internal sealed class RegistrationPageSecurityOptions
-{
-    public bool? Unlocked { get; init; }
-    public bool CanEditAppName { get; init; } = true;
-    public bool CanManagePath { get; init; } = true;
-    /// <summary>登録フォームとOCIの編集を、利用管理者の上書きパスコード解除方法で記録できるようにする。</summary>
-    public bool CanEditRegistrationForms { get; init; }
-    /// <summary>利用機能の詳細設定だけは、解除済みの利用管理者でも引き続き制限する。</summary>
-    public bool CanEditApplicationOperation { get; init; }
+    public void RaiseHighlightSettingsSection(string section, string? extra) =>
+        HighlightSettingsSection?.Invoke(this, new HighlightSettingsSectionEventArgs(section, extra));
 }

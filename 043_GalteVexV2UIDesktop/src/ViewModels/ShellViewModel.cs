@@ -1,34 +1,29 @@
 using System;
 using System.Collections.ObjectModel;
-using GalteVex.V2.Core.Logging;
-using GalteVex.V2.Engine;
+using Avalonia.Media.Imaging;
+using GalteVex.V2.Core.Engine;
+using GalteVex.V2.Core.Licensing;
+using GalteVex.V2.Core.Telemetry;
+using GalteVex.V2.Labs;
+using GalteVex.V2.Registration;
+using GalteVex.V2.Theming;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Material.Icons;
 using SukiUI.Dialogs;
 using SukiUI.Enums;
 using SukiUI.Toasts;
 
 namespace GalteVex.V2.UI.Desktop.ViewModels;
 
-/// <summary>左メニューの1項目（設計書 8.3）。</summary>
-public sealed class ShellPage
-{
-    public string DisplayName { get; set; } = string.Empty;
-    public MaterialIconKind Icon { get; set; }
-}
-
 /// <summary>
 /// メインウィンドウ骨格（設計書 F1.3）。ドラッグ域とボタン管理は SukiWindow に委任する。
 /// </summary>
 public sealed partial class ShellViewModel : ObservableObject
 {
-    private Action? _showLibrary;
-    private Action? _showAppUse;
-    private Action? _showRegistration;
-    private Action? _resetHistory;
-    internal const string ToolsMenuPage = "Tools";
+    private readonly IFeatureUsageTelemetry? _usageTelemetry;
+    private bool _usageTelemetryStarted;
+    private ILicenseService? _license;
+    private ITelemetryClient? _telemetry;
 
     [ObservableProperty]
     private SukiBackgroundStyle _backgroundStyle;
@@ -58,136 +53,137 @@ public sealed partial class ShellViewModel : ObservableObject
     private int _unreadIssueCount;
 
     [ObservableProperty]
+    private string _baseAppTitle = string.Empty;
+
+    [ObservableProperty]
+    private string _releaseChannelBadge = string.Empty;
+
+    /// <summary>"PRO" while a paid tier is active (<see cref="ConfigureLicense"/>), else empty.</summary>
+    [ObservableProperty]
+    private string _licenseBadge = string.Empty;
+
+    [ObservableProperty]
+    private string _menuIconKind = "Apps";
+
+    [ObservableProperty]
+    private Bitmap? _menuLogoImage;
+
+    [ObservableProperty]
     private bool _isNotificationsAvailable;
 
     public ISukiToastManager ToastManager { get; } = new SukiToastManager();
 
     public ISukiDialogManager DialogManager { get; } = new SukiDialogManager();
 
-    public ObservableCollection<ShellPage> MenuPages { get; } = new();
+    public ObservableCollection<ShellPage> Pages { get; } = new();
+
+    /// <summary>The page <c>ComposeShellPages</c> opens first.</summary>
+    public string DefaultFunctionPageKey { get; set; } = "home";
+
+    public IRegistrationService? Registration { get; private set; }
+
+    public IAIEngineService? Engine { get; private set; }
 
     /// <summary>
-    /// A stored scale is kept within 0.8..1.4. A non-finite value resets to 1, so a corrupt setting
-    /// cannot make the shell unreadable.
+    /// A stored scale is kept within ThemeSettings' 0.5..2.5. A non-finite value resets to 1, so a
+    /// corrupt setting cannot make the shell unreadable.
     /// </summary>
     private static double BoundedUiScale(double scale) =>
-        double.IsFinite(scale) ? Math.Clamp(scale, 0.8, 1.4) : 1d;
+        double.IsFinite(scale) ? ThemeSettings.ClampUiScale(scale) : 1d;
 
     public ShellViewModel()
-        : this(null, null, new LocalLogWriter())
+        : this(null)
     {
     }
 
-    /// <summary>
-    /// 作業画面（資料ライブラリ・AI API 使用）と詳細階層の本体部（設計書 16.5, 19.4）。
-    /// <paramref name="showLibrary"/>・<paramref name="showAppUse"/> が null のときは静的な案内だけを表示する（テスト用）。
-    /// 本体は、生成元アプリ取得の前でもアプリパス登録を受け取れるよう遅延確保する。登録待ち要求は画面構築前の事象からも回収する。
-    /// </summary>
-    public ShellViewModel(Action? showLibrary, Action? showAppUse, Action? resetHistory = null)
-        : this(showLibrary, showAppUse, new LocalLogWriter(), null, resetHistory, null, null, _ => { }, null, null)
+    public ShellViewModel(IFeatureUsageTelemetry? usageTelemetry, double? initialUiScale = null)
     {
-    }
-
-    /// <summary>
-    /// 作業画面（資料ライブラリ・AI API 使用）と詳細階層の本体部（設計書 16.5, 19.4）。
-    /// <paramref name="showLibrary"/>・<paramref name="showAppUse"/> が null のときは静的な案内だけを表示する（テスト用）。
-    /// 本体は、生成元アプリ取得の前でもアプリパス登録を受け取れるよう遅延確保する。登録待ち要求は画面構築前の事象からも回収する。
-    /// </summary>
-    public ShellViewModel(
-        Action? showLibrary,
-        Action? showAppUse,
-        ILogWriter? log,
-        Action? showChat = null,
-        Action? resetHistory = null,
-        bool? chatAvailable = null,
-        bool? helpAvailable = null,
-        Action<string>? openHelp = null,
-        double? initialUiScale = null,
-        Action? openCredits = null)
-    {
-        _showLibrary = showLibrary;
-        _showAppUse = showAppUse;
-        _showChat = showChat;
-        _resetHistory = resetHistory;
-        // The log is required. The constructor fails early here, before any page state depends on
-        // it.
-        _log = log ?? throw new ArgumentNullException(nameof(log));
-        _openHelp = openHelp;
-        _openCredits = openCredits;
-        // The first shell page counts as activated from the start.
-        _activatedPages.Add(ShellPages[0]);
-        // CanResetHistory is computed from the history entries, so every collection change
-        // re-raises it.
-        _historyEntries.CollectionChanged += (_, _) => OnPropertyChanged(nameof(CanResetHistory));
+        _usageTelemetry = usageTelemetry;
         _uiScale = BoundedUiScale(initialUiScale ?? 1d);
-        // テスト各所はライブラリが無いまま構築するため、チャット導線もテストの手軽さのため既定で非表示にする。
-        // 実起動では主画面がライブラリを渡す直前にここで始動条件を明示する（後からのDI差し替えに依存しない）。
-        var chatEnabled = chatAvailable ?? _showLibrary is not null;
-        IsChatAvailable = chatEnabled;
-        // Help follows the chat decision unless it is given explicitly.
-        IsHelpAvailable = helpAvailable ?? chatEnabled;
-        // The session id is logged in "N" format, which is 32 hex digits without hyphens.
-        _log.Write(Strings.Format("LogHistoryStarted", _sessionId.ToString("N"), ProductKey.Current.Key));
-    }
-
-    private void Activate(string key, Action<AppUseViewModel, AppUseTextViewModel?> configure)
-    {
-        // The work-area model is created on first activation only. Later activations reuse it and
-        // just refresh it.
-        if (_appUse is null)
-        {
-            // 詳細階層の起動は従来どおり repository とネイティブアプリ検出器を使い、描画スレッドを止めない。
-            _appUse = CreateAppUse();
-            _appUse.ActivationKey = key;
-            // On first creation configure runs with no help text, before the view is shown. It
-            // runs again below with the help text, so configure is called twice on that path.
-            configure(_appUse, null);
-            _showAppUse?.Invoke();
-            _appUse.ActivateUsageAnalytics();
-        }
-        else
-        {
-            _appUse.RefreshAfterActivation();
-        }
-        // The location reads as product name, then " / ", then the localised label for the key.
-        AppLocation = $"{ProductKey.Current.DisplayName} / {Strings.Get(key)}";
-        // The key is assigned on every activation, including reuse, so the current page is always
-        // the one last requested.
-        _appUse.ActivationKey = key;
-        // 使い方パネルは左メニューの選択と同義に扱い、示している項目だけをこの作業画面へ統合する。
-        configure(_appUse, _helpText);
-    }
-
-    private void Activate(IExtensionPage page, Action<PageContext> configure)
-    {
-        // Extension keys are namespaced as "extensionId:pageKey", so they cannot collide with
-        // built-in navigation keys.
-        var activationKey = _extensions.Id + ":" + page.Key;
-        if (_appUse is null)
-        {
-            _appUse = CreateAppUse();
-            _appUse.ActivationKey = activationKey;
-            configure(_appUse.PageContext);
-            _showAppUse?.Invoke();
-            _appUse.ActivateUsageAnalytics();
-        }
-        else _appUse.RefreshAfterActivation();
-        // A blank page name drops the " / " suffix, leaving only the extension name.
-        AppLocation = _extensions.DisplayName + (string.IsNullOrWhiteSpace(page.DisplayName) ? string.Empty : " / " + page.DisplayName);
-        _appUse.ActivationKey = activationKey;
     }
 
     /// <summary>
-    /// 用途記録を含む詳細階層本体は初回アプリ起動時だけ生成する。
-    /// 遅延のテストから記録側が呼ばれない起動シェルを検証できるよう、テスト用の記録読み込み器だけは注入点を残す。
+    /// Opens the page with this id (case-insensitive), building its content first. An unknown id
+    /// (e.g. "credits" while no credits page exists) changes nothing.
     /// </summary>
-    private AppUseViewModel CreateAppUse()
+    public void NavigateTo(string id)
     {
-        // Every creation receives the same injected loaders, so a recreated model after closing
-        // behaves like the first one.
-        return new AppUseViewModel(_log, _loadApplicationDeveloper, log: _log, loadUsageAnalytics: _loadUsageAnalytics, loadAppHistory: _loadAppHistory, registrationPages: _registrationPages, findApplications: _findApplications, idleUsageTimeout: _idleUsageTimeout)
+        var page = Pages.FirstOrDefault(p => !p.IsHeader && string.Equals(p.Id, id, StringComparison.OrdinalIgnoreCase));
+        if (page is null)
+            return;
+        page.EnsureContentBuilt();
+        ActivePage = page;
+    }
+
+    partial void OnActivePageChanged(ShellPage? value)
+    {
+        UpdateAppTitle();
+        if (value is null)
+            return;
+        if (_usageTelemetryStarted)
+            _usageTelemetry?.NavigateTo(value.Id);
+        _ = TrackNavigationAsync(value.Id);
+    }
+
+    partial void OnBaseAppTitleChanged(string value) => UpdateAppTitle();
+
+    partial void OnUiScaleChanged(double value)
+    {
+        var bounded = BoundedUiScale(value);
+        if (bounded != value)
+            UiScale = bounded;
+    }
+
+    private void UpdateAppTitle() =>
+        AppTitle = ActivePage is { DisplayName.Length: > 0 } page && !string.IsNullOrEmpty(BaseAppTitle)
+            ? $"{page.DisplayName} — {BaseAppTitle}"
+            : BaseAppTitle;
+
+    /// <summary>
+    /// Called once the usage terms are accepted: from then on every page change is reported to the
+    /// feature usage telemetry (the current page is reported by the caller).
+    /// </summary>
+    public void StartLabsTelemetry() => _usageTelemetryStarted = true;
+
+    public void ConfigureLicense(ILicenseService? license)
+    {
+        if (_license is not null)
+            _license.Changed -= OnLicenseChanged;
+        _license = license;
+        if (license is not null)
+            license.Changed += OnLicenseChanged;
+        OnLicenseChanged(null, EventArgs.Empty);
+    }
+
+    private void OnLicenseChanged(object? sender, EventArgs e) => OnUiThread(() =>
+        LicenseBadge = _license is { Tier: not LicenseTier.Free } ? "PRO" : string.Empty);
+
+    public void ConfigureRegistration(IRegistrationService? registration) => Registration = registration;
+
+    public void ConfigureTelemetry(ITelemetryClient? telemetry) => _telemetry = telemetry;
+
+    /// <summary>Called from the thread pool at start; the engine is handed over on the UI thread.</summary>
+    public void ConfigureEngine(IAIEngineService? engine) => OnUiThread(() => Engine = engine);
+
+    private async Task TrackNavigationAsync(string pageId)
+    {
+        if (_telemetry is null)
+            return;
+        try
         {
-            ShowRegistration = _showRegistration,
-        };
+            await _telemetry.TrackAsync("shell.navigate", new Dictionary<string, object?> { ["page_id"] = pageId }).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Telemetry never interrupts navigation.
+        }
+    }
+
+    private static void OnUiThread(Action action)
+    {
+        if (Dispatcher.UIThread.CheckAccess())
+            action();
+        else
+            Dispatcher.UIThread.Post(action);
     }
 }

@@ -71,7 +71,7 @@ public partial class SettingsView : UserControl
             registry.Register("settings.app-server-apply", appServerApplyButton);
         // The view subscribes only when its root is a Window whose DataContext is a
         // ShellViewModel; otherwise _shellListener stays null and detaching does nothing.
-        if (((this.GetVisualRoot() as Window)?.DataContext as ShellViewModel) is not { } shell) return;
+        if (((TopLevel.GetTopLevel(this) as Window)?.DataContext as ShellViewModel) is not { } shell) return;
         // The shell instance is kept so detaching unsubscribes from the same object, and the
         // shell's handler list stops referencing this view.
         _shellListener = shell;

@@ -47,15 +47,15 @@ public partial class ConnectionPickerCard : UserControl
         // Without a policy there is nothing to confirm, so no connection is made.
         if (policy is null) return;
 
-        // Loopback hosts turn off Pro tagging in the trust dialog. This is a substring match on
-        // the whole URL.
+        // Loopback hosts are not asked for an API key in the trust dialog. This is a substring
+        // match on the whole URL.
         bool isLocal = row.BaseUrl.Contains("127.0.0.1")
             || row.BaseUrl.Contains("localhost", StringComparison.OrdinalIgnoreCase)
             || row.BaseUrl.Contains("[::1]");
 
-        var (accepted, displayName) = await ServerTrustDialog.ShowAsync(this, row.BaseUrl, policy, allowProTagging: !isLocal);
+        var (accepted, apiKey) = await ServerTrustDialog.ShowAsync(this, row.BaseUrl, policy, requiresApiKey: !isLocal);
         if (!accepted) return;
 
-        await _vm.ConfirmTrustAndConnectAsync(row, policy, displayName);
+        await _vm.ConfirmTrustAndConnectAsync(row, policy, apiKey);
     }
 }

@@ -8,7 +8,7 @@ namespace GalteVex.V2.UI.Desktop.Views.Settings;
 public partial class TimeZoneCard : UserControl
 {
     /// <summary>
-    /// Loads the XAML, whose compiled bindings expect a SettingsLocalizationViewModel data context.
+    /// Loads the XAML, whose compiled bindings expect a TimeZonePickerViewModel data context.
     /// </summary>
     public TimeZoneCard() => InitializeComponent();
 }

@@ -1,0 +1,3 @@
+namespace GalteVex.V2.Assistant;
+
+public sealed record AssistantImportResult(bool Ok, string Message, AssistantCharacter? Character = null);

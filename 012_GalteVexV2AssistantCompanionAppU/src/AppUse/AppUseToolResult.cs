@@ -1,0 +1,3 @@
+namespace GalteVex.V2.Assistant.Companion.AppUse;
+
+public sealed record AppUseToolResult(bool IsError, string Text);

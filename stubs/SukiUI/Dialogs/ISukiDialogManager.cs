@@ -1,0 +1,6 @@
+// Stand-in for SukiUI.Dialogs.ISukiDialogManager (the parts only construct it).
+namespace SukiUI.Dialogs;
+
+public interface ISukiDialogManager
+{
+}

@@ -1,0 +1,7 @@
+// Stand-in for SukiUI's CreateToast extension.
+namespace SukiUI.Toasts;
+
+public static class SukiToastManagerExtensions
+{
+    public static SukiToastBuilder CreateToast(this ISukiToastManager manager) => new(manager);
+}

@@ -1,0 +1,297 @@
+using System.Globalization;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using AIAcademy.Tests.AppServices;
+using GalteVex.V2.AppHost;
+using GalteVex.V2.Core.Licensing;
+using GalteVex.V2.Core.Notifications;
+using GalteVex.V2.Core.Providers;
+using GalteVex.V2.Core.Settings;
+using GalteVex.V2.Core.Storage;
+using GalteVex.V2.Core.Telemetry;
+using GalteVex.V2.Engine.Discovery;
+using GalteVex.V2.Home.Promotions;
+using GalteVex.V2.Home.ViewModels;
+using GalteVex.V2.Licensing.Lease;
+using GalteVex.V2.Localization;
+using GalteVex.V2.Localization.Resources;
+using GalteVex.V2.Theming;
+using GalteVex.V2.UI.Desktop.Composition;
+using GalteVex.V2.UI.Desktop.Library;
+using GalteVex.V2.UI.Desktop.ViewModels;
+using GalteVex.V2.UI.Desktop.Views;
+using GalteVex.V2.UI.Desktop.Views.Settings;
+using GalteVex.V2.UI.ViewModels;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
+using StandIn.Servers;
+using SukiUI.Toasts;
+
+namespace AIAcademy.Tests.Shell;
+
+/// <summary>
+/// Home and Settings through the services as AddV2AppCore (§1–§10, copied until 005 is in the build),
+/// the engine runtime and AddV2DesktopShell compose them, with the outside servers stood in.
+/// </summary>
+public sealed class HomeSettingsTests : IAsyncLifetime
+{
+    private const string Catalog = """
+        {"groups":[{"title":"Writing","subtitle":"Apps for text","items":[
+           {"id":"ai-notepad","title":"AI Notepad","subtitle":"Write with help","glyph":"NoteEditOutline","badge":"New","featured":true,
+            "linkUrls":{"default":"https://example.org/notepad"}},
+           {"id":"ai-sketch","title":"AI Sketch","badge":"ComingSoon"}]}],
+         "promotions":[{"id":"spring","title":"Spring courses","message":"New lessons"},
+                       {"id":"beta","title":"Beta","visibility":"Private"}]}
+        """;
+
+    private Microsoft.AspNetCore.Builder.WebApplication _server = null!;
+    private Uri _standIns = null!;
+    private string _root = null!;
+
+    public async ValueTask InitializeAsync()
+    {
+        (_server, _standIns) = await StandInServers.StartAsync();
+        _root = AppCore.TempRoot();
+    }
+
+    public async ValueTask DisposeAsync() => await _server.DisposeAsync();
+
+    private ServiceProvider Compose()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Telemetry:BaseUrl"] = new Uri(_standIns, "telemetry").AbsoluteUri,
+            ["Registration:BaseUrl"] = new Uri(_standIns, "registration").AbsoluteUri,
+            ["Licensing:CustomKey:LicenseServerBaseUrl"] = new Uri(_standIns, "v1/licenses/").AbsoluteUri,
+        }).Build();
+        var services = AppCore.Services(configuration, _root);
+        services.Configure<LicenseOptions>(configuration.GetSection("Licensing"));
+        services.Configure<LeaseOptions>(configuration.GetSection("Licensing:Lease"));
+        LeaseLicensingExtensions.AddV2LeaseLicensing(services, AppCore.AppId);
+        services.AddSingleton<IStoreEntitlementCatalog>(_ => EmptyStoreEntitlementCatalog.Instance);
+        services.AddSingleton<IDeveloperModeDetector, DeveloperModeDetector>();
+        services.AddSingleton(sp => new SimulatedStoreLicenseService(
+            settings: sp.GetRequiredService<IAppSettingsStore>(), dev: sp.GetRequiredService<IDeveloperModeDetector>()));
+        services.AddLocalization([SharedStrings.ResourceManager]);
+        services.AddSingleton<LanguagePickerViewModel>();
+        services.AddSingleton<IPromoDismissalStore>(sp => new JsonPromoDismissalStore(
+            sp.GetRequiredService<ISharedStorage>(), sp.GetService<ILogger<JsonPromoDismissalStore>>()));
+        services.TryAddSingleton<IThemeService>(sp => new NoOpThemeService(sp.GetRequiredService<IAppSettingsStore>()));
+        services.TryAddSingleton<INotificationService, NullNotificationService>();
+        services.AddSingleton(sp => new HomeViewModel(
+            sp.GetRequiredService<GalteVex.V2.AppCatalog.IAppCatalogService>(),
+            sp.GetRequiredService<IInstallIdProvider>(),
+            promoDismissals: sp.GetService<IPromoDismissalStore>(),
+            settingsStore: sp.GetService<IAppSettingsStore>(),
+            localization: sp.GetService<ILocalizationService>(),
+            logger: sp.GetService<ILogger<HomeViewModel>>())
+        {
+            MachineIdDisplay = sp.GetService<IMachineIdProvider>()?.MachineId,
+        });
+        services.AddV2EngineRuntime(new V2EngineRuntimeOptions { AppId = AppCore.AppId, Configuration = configuration });
+        services.AddV2DesktopShell(false);
+        var sp = services.BuildServiceProvider();
+        Tr.InitializeForTesting(sp.GetRequiredService<ILocalizationService>());
+        GalteVex.V2.UI.Controls.ServiceLocator.Initialize(sp);
+        return sp;
+    }
+
+    private async Task PublishCatalogAsync()
+    {
+        var registry = Directory.CreateDirectory(Path.Combine(_root, "registry")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(registry, GalteVex.V2.AppCatalog.AppCatalogService.GetOverlayFileName(AppCore.AppId)), Catalog);
+    }
+
+    private static IEnumerable<string> Toasts(ServiceProvider sp)
+        => ((SukiToastManager)sp.GetRequiredService<ShellViewModel>().ToastManager).Toasts.Select(t => t.Title);
+
+    [AvaloniaFact]
+    public async Task Home_loads_its_tiles_from_the_catalog_and_copies_the_install_id()
+    {
+        await PublishCatalogAsync();
+        using var sp = Compose();
+        var home = sp.GetRequiredService<HomeViewModel>();
+        await home.LoadAsync();
+
+        var section = Assert.Single(home.Sections);
+        Assert.Equal(("Writing", 2), (section.Title, section.Tiles.Count));
+        var featured = Assert.Single(home.FeaturedTiles);
+        Assert.Equal(("AI Notepad", "https://example.org/notepad", true), (featured.Title, featured.LinkUrl, featured.HasNewBadge));
+        Assert.True(section.Tiles[1].HasComingSoonBadge);
+        Assert.Equal(["spring"], home.Promotions.Select(p => p.Id));
+
+        var view = sp.GetRequiredService<HomeView>();
+        var window = new Window { Content = view, Width = 1000, Height = 800 };
+        window.Show();
+        view.FindControl<Button>("CopyInstallIdButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var installId = sp.GetRequiredService<IInstallIdProvider>().CombinedId;
+        Assert.True(await AppCore.EventuallyAsync(async () => await window.Clipboard!.TryGetTextAsync() == installId));
+        Assert.Contains("Copied", Toasts(sp));
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_applies_a_theme_and_a_language()
+    {
+        using var sp = Compose();
+        var settings = sp.GetRequiredService<SettingsViewModel>();
+        var language = sp.GetRequiredService<LanguagePickerViewModel>();
+        var (culture, uiCulture) = (CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture);
+        try
+        {
+            settings.BaseTheme = BaseTheme.Dark;
+            settings.UiScale = 1.2;
+            language.SelectedLanguage = language.Languages.Single(l => l.CultureName == "fr");
+            var theme = sp.GetRequiredService<IThemeService>();
+            Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(sp.GetRequiredService<ShellViewModel>().UiScale == 1.2
+                && sp.GetRequiredService<IAppSettingsStore>().Get<string>("ui.culture") == "fr")));
+            Assert.Equal((BaseTheme.Dark, 1.2), (theme.Current.BaseTheme, theme.Current.EffectiveUiScale));
+            Assert.Equal(1.2, sp.GetRequiredService<ShellViewModel>().UiScale);
+            Assert.Equal("fr", sp.GetRequiredService<ILocalizationService>().CurrentCulture.Name);
+            Assert.True(language.IsMachineTranslated);
+            Assert.Equal("fr", sp.GetRequiredService<IAppSettingsStore>().Get<string>("ui.culture"));
+        }
+        finally
+        {
+            (CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture) = (culture, uiCulture);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_refuses_a_licence_key_at_the_licence_server_and_the_tier_stays_Free()
+    {
+        using var sp = Compose();
+        var settings = sp.GetRequiredService<SettingsViewModel>();
+        settings.PromptForKeyAsync = () => Task.FromResult("AIA-1234-5678");
+
+        await settings.EnterLicenseKeyCommand.ExecuteAsync(null);
+
+        Assert.Equal(LicenseTier.Free, sp.GetRequiredService<ILicenseService>().Tier);
+        Assert.False(settings.IsProUser || settings.HasCustomKey);
+        var toast = ((SukiToastManager)sp.GetRequiredService<ShellViewModel>().ToastManager).Toasts.Single();
+        Assert.Equal("Invalid license key", toast.Title);
+        Assert.Contains("not recognised", toast.Content?.ToString());
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_stores_a_provider_key()
+    {
+        using var sp = Compose();
+        var providers = sp.GetRequiredService<ProvidersManagementViewModel>();
+        var window = new Window { Content = new ProvidersManagementCard { DataContext = providers } };
+        window.Show();
+        await providers.RefreshAsync();
+        Assert.Equal("Not configured", providers.Providers.Single(p => p.Id == "cloud-openai").StatusText);
+
+        providers.ConfigureCommand.Execute("cloud-openai");
+        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(window.OwnedWindows.Count == 1)));
+        var dialog = Assert.Single(window.OwnedWindows);
+        dialog.GetVisualDescendants().OfType<TextBox>().First().Text = "sk-test";
+        dialog.GetVisualDescendants().OfType<Button>().Single(b => "Save".Equals(b.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(
+            providers.Providers.Single(p => p.Id == "cloud-openai").StatusText == "Key stored")));
+
+        Assert.Empty(window.OwnedWindows);
+        Assert.Equal("sk-test", (await sp.GetRequiredService<IProviderCredentialStore>().GetAsync("cloud-openai"))!.ApiKey);
+    }
+
+    [AvaloniaFact]
+    public void Settings_lists_the_engine_updates()
+    {
+        using var sp = Compose();
+        var settings = sp.GetRequiredService<SettingsViewModel>();
+
+        Assert.True(settings.HasSelfUpdatingEngines);
+        Assert.Equal(sp.GetRequiredService<GalteVex.V2.Core.Engine.IAIEngineService>().GetEngineUpdateStatuses().Select(s => s.RuntimeId),
+            settings.Engines.Select(e => e.RuntimeId));
+        Assert.All(settings.Engines, e => Assert.Equal("Not installed", e.InstalledVersionLabel));
+    }
+
+    [AvaloniaFact]
+    public async Task Private_promos_show_only_to_previewers_and_a_dismissal_outlives_a_restart()
+    {
+        await PublishCatalogAsync();
+        using (var sp = Compose())
+        {
+            var home = sp.GetRequiredService<HomeViewModel>();
+            var settings = sp.GetRequiredService<SettingsViewModel>();
+            settings.PreviewPromoIds = "BETA";
+            Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(home.Promotions.Count == 2)));
+            Assert.Equal(["spring", "beta"], home.Promotions.Select(p => p.Id));
+
+            await home.DismissPromoCommand.ExecuteAsync(home.Promotions[0]);
+        }
+        using var restarted = Compose();
+        var again = restarted.GetRequiredService<HomeViewModel>();
+        await again.LoadAsync();
+        Assert.Equal(["beta"], again.Promotions.Select(p => p.Id));
+    }
+
+    [AvaloniaFact]
+    public async Task A_server_on_another_machine_needs_a_paid_tier_and_a_trusted_one_connects_without_asking_again()
+    {
+        using var sp = Compose();
+        var picker = sp.GetRequiredService<ConnectionPickerViewModel>();
+        var registry = sp.GetRequiredService<ConnectionRegistry>();
+        var upgrades = 0;
+        var trusts = new List<GalteVex.V2.Core.Server.ServerPolicy?>();
+        picker.UpgradeRequested += () => upgrades++;
+        picker.TrustRequested += (_, policy) => trusts.Add(policy);
+
+        picker.NewHost = "192.0.2.10:5000";
+        await picker.AddManualCommand.ExecuteAsync(null);
+        Assert.Equal((1, 0), (upgrades, trusts.Count));
+        Assert.Empty(await registry.ListAsync());
+
+        picker.NewHost = _standIns.GetLeftPart(UriPartial.Authority);
+        await picker.AddManualCommand.ExecuteAsync(null);
+        var policy = Assert.Single(trusts)!;
+        Assert.Equal("Stand-in AI Server", policy.ServerName);
+        Assert.Empty(await registry.ListAsync());
+
+        await picker.ConfirmTrustAndConnectAsync(new ConnectionRow(new ConnectionEntry { Host = "127.0.0.1", Port = _standIns.Port }, false, false, false), policy, null);
+        var saved = Assert.Single(await registry.ListAsync());
+        Assert.Equal((policy.Fingerprint, saved.Id), (saved.FingerprintPin, (await registry.GetActiveAsync())!.Id));
+
+        await picker.DisconnectRowCommand.ExecuteAsync(picker.Rows.Single());
+        Assert.Null(await registry.GetActiveAsync());
+        await picker.ActivateRowCommand.ExecuteAsync(picker.Rows.Single());
+        Assert.Single(trusts);
+        Assert.Equal(saved.Id, (await registry.GetActiveAsync())!.Id);
+    }
+
+    [Fact]
+    public async Task Library_pins_keep_their_order_across_a_restart_and_a_filter_can_match_nothing()
+    {
+        var settings = new JsonAppSettingsStore(new SharedStorage(_root, _root), AppCore.AppId);
+        var now = DateTimeOffset.UtcNow;
+        var items = new Items([new("a", "/d/a.txt", "Alpha", "txt", LastOpenedUtc: now), new("b", "/d/b.txt", "Beta", "txt", LastOpenedUtc: now.AddHours(-1)),
+            new("c", "/d/c.txt", "Gamma", "txt", LastOpenedUtc: now.AddHours(-2))]);
+        var library = new LibraryViewModel(items, settings);
+        await library.LoadAsync();
+        library.TogglePinCommand.Execute(library.RecentCards[1]);
+        library.TogglePinCommand.Execute(library.RecentCards[1]);
+        library.ReorderPinned(library.PinnedCards[1], 0);
+
+        var restarted = new LibraryViewModel(items, settings);
+        await restarted.LoadAsync();
+        Assert.Equal(["c", "b"], restarted.PinnedCards.Select(c => c.ContentHash));
+        Assert.Equal(["a"], restarted.RecentCards.Select(c => c.ContentHash));
+        restarted.FilterText = "delta";
+        Assert.True(restarted.ShowNoMatches);
+    }
+
+    private sealed class Items(IReadOnlyList<LibraryItemData> items) : ILibraryItemProvider
+    {
+        public event EventHandler? Changed { add { } remove { } }
+        public Task<IReadOnlyList<LibraryItemData>> ListAsync(CancellationToken ct = default) => Task.FromResult(items);
+        public Task OpenAsync(string contentHash, CancellationToken ct = default) => Task.CompletedTask;
+        public Task RemoveAsync(string contentHash, bool deleteData, CancellationToken ct = default) => Task.CompletedTask;
+    }
+}
