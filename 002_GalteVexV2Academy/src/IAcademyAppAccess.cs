@@ -14,9 +14,9 @@ public enum AcademyAppState
 public interface IAcademyAppAccess
 {
     /// <summary>
-    /// Returns availability for the app id; the open methods report success as a bool.
+    /// Returns availability for the app id (null for an id the directory does not know); the open methods report success as a bool.
     /// </summary>
-    Task<AcademyAppAvailability> GetAsync(string contentAppId, CancellationToken ct = default);
+    Task<AcademyAppAvailability?> GetAsync(string contentAppId, CancellationToken ct = default);
     Task<bool> TryOpenAsync(string contentAppId, CancellationToken ct = default);
     Task<bool> TryOpenStoreAsync(string contentAppId, CancellationToken ct = default);
 }

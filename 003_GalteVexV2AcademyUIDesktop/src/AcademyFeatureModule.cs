@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Resources;
 using GalteVex.V2.Academy.UI.Desktop.Resources;
 using GalteVex.V2.Academy.UI.Desktop.Views;
-using GalteVex.V2.Academy.ViewModels;
+using GalteVex.V2.Academy.UI.Desktop.ViewModels;
 using GalteVex.V2.Features;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,12 +1,12 @@
-using GalteVex.V2.Academy.Core;
 using GalteVex.V2.Academy.Demo;
 using GalteVex.V2.Academy.Teaching;
 using GalteVex.V2.Academy.UI.Desktop.Demo;
 using GalteVex.V2.Academy.UI.Desktop.Teaching;
 using GalteVex.V2.Academy.UI.Desktop.Views;
-using GalteVex.V2.Academy.ViewModels;
+using GalteVex.V2.Academy.UI.Desktop.ViewModels;
 using GalteVex.V2.AppCatalog;
 using GalteVex.V2.AppLauncher;
+using GalteVex.V2.Audio.Playback;
 using GalteVex.V2.Assistant;
 using GalteVex.V2.Capabilities;
 using GalteVex.V2.Features;
@@ -35,6 +35,13 @@ public static class AcademyFeatureServiceCollectionExtensions
             sp.GetService<ICapabilityClient>(),
             sp.GetService<IAudioPlaybackSink>(),
             sp.GetService<ILogger<AssistantAvatarTeacher>>()));
+
+        // The teacher speaks through the voice generation service (speech.synthesize) into the
+        // platform's playback sink.
+        services.AddVoiceGenerationCore();
+        services.AddAudioPlayback();
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<ICapabilityProvider, VoiceSpeechCapabilityProvider>(
+            sp => new VoiceSpeechCapabilityProvider(sp.GetRequiredService<IVoiceGenerationService>())));
 
         // The demo driver factory uses the host logger factory when it is available.
         services.TryAddSingleton<IDemoDriverFactory>(

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using GalteVex.V2.Academy.Catalog;
 using GalteVex.V2.AppCatalog;
 using GalteVex.V2.AppLauncher;
 using GalteVex.V2.UI.Desktop.Helpers;
@@ -54,13 +53,13 @@ public sealed class DesktopAcademyAppAccess : IAcademyAppAccess
         }
 
         var (catalogKnown, entry) = await FindEntryAsync(info.CatalogAppId, ct).ConfigureAwait(false);
-        // A reachable catalog without the app gives Unavailable; an unreachable catalog gives
+        // A reachable catalog without the app gives NotPublished; an unreachable catalog gives
         // Unknown, so a load failure is never reported as absent.
         if (catalogKnown && entry is null)
         {
             // The catalog is reachable but the app is not in it: nothing to install from.
             return new AcademyAppAvailability(info.ContentAppId, info.DisplayName,
-                AcademyAppState.Unavailable, StoreUrl: null);
+                AcademyAppState.NotPublished, StoreUrl: null);
         }
         if (!catalogKnown)
         {

@@ -1,4 +1,4 @@
-namespace GalteVex.V2.Audio.Playback;
+namespace GalteVex.V2.Audio;
 
 using System;
 using System.Runtime.InteropServices;
@@ -66,6 +66,7 @@ internal static class SdlNative
 
     // --- Constants ---
 
+    public const int SDL_TRUE = 1;
     public const uint SDL_INIT_AUDIO = 0x00000010;
     public const ushort AUDIO_S16LSB = 0x8010;
 
@@ -111,6 +112,21 @@ internal static class SdlNative
 
     [DllImport(Lib, EntryPoint = "SDL_GetQueuedAudioSize", CallingConvention = CallingConvention.Cdecl)]
     public static extern uint SDL_GetQueuedAudioSize(uint dev);
+
+    /// <summary>
+    /// Capture devices only: moves up to len captured bytes into data and returns how many.
+    /// </summary>
+    [DllImport(Lib, EntryPoint = "SDL_DequeueAudio", CallingConvention = CallingConvention.Cdecl)]
+    public static extern uint SDL_DequeueAudio(uint dev, byte[] data, uint len);
+
+    [DllImport(Lib, EntryPoint = "SDL_GetNumAudioDevices", CallingConvention = CallingConvention.Cdecl)]
+    public static extern int SDL_GetNumAudioDevices(int iscapture);
+
+    /// <summary>
+    /// A UTF-8 string owned by SDL, or zero.
+    /// </summary>
+    [DllImport(Lib, EntryPoint = "SDL_GetAudioDeviceName", CallingConvention = CallingConvention.Cdecl)]
+    public static extern nint SDL_GetAudioDeviceName(int index, int iscapture);
 
     [DllImport(Lib, EntryPoint = "SDL_ClearQueuedAudio", CallingConvention = CallingConvention.Cdecl)]
     public static extern void SDL_ClearQueuedAudio(uint dev);

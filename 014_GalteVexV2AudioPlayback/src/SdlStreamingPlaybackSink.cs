@@ -30,8 +30,10 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
         bool haveInfo = false;
         int bytesPerSecond = 0;
 
-        await foreach (var chunk in wavStream.WithCancellation(ct).ConfigureAwait(false))
+        await using var chunks = wavStream.GetAsyncEnumerator(ct);
+        while (await chunks.MoveNextAsync().ConfigureAwait(false))
         {
+            var chunk = chunks.Current;
             if (chunk == null || chunk.Length == 0)
                 continue;
 
@@ -40,14 +42,13 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
                 buffered.AddRange(chunk);
                 // The whole buffer is reparsed on every chunk until the header is complete, since
                 // a header may span chunks.
-                if (WavStreamParser.TryParseHeader(buffered.ToArray(), ref info))
+                if (WavStreamParser.TryParseHeader(buffered.ToArray(), out info))
                 {
                     if (!TryOpenDevice(info, out bytesPerSecond))
                     {
-                        // The enumerator is resumed from where this loop stopped, so the fallback
-                        // receives only the chunks after the header; the bytes already read are
-                        // not passed on.
-                        await _fallback.PlayAsync(wavStream, ct).ConfigureAwait(false);
+                        // The fallback gets the bytes read so far (the header with them), then the
+                        // rest of the same stream.
+                        await _fallback.PlayAsync(Rest(buffered.ToArray(), chunks), ct).ConfigureAwait(false);
                         return;
                     }
                     haveInfo = true;
@@ -63,6 +64,13 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
 
             await QueueAsync(chunk, bytesPerSecond, ct).ConfigureAwait(false);
         }
+    }
+
+    private static async IAsyncEnumerable<byte[]> Rest(byte[] head, IAsyncEnumerator<byte[]> chunks)
+    {
+        yield return head;
+        while (await chunks.MoveNextAsync().ConfigureAwait(false))
+            yield return chunks.Current;
     }
 
     public void Stop()

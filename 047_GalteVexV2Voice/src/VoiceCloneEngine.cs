@@ -94,6 +94,38 @@ public sealed record VoiceCloneEngine(
     /// </summary>
     bool EditableBuildIsolation = false)
 {
+    /// <summary>
+    /// The catalog's spelling (<see cref="VoiceCloneEngines"/>), mapped onto the record's names;
+    /// what the record has no place for is kept in the init properties below.
+    /// </summary>
+    public VoiceCloneEngine(string id, string displayName, string description, long sizeBytes,
+        IReadOnlyList<string> pipPackages, bool torchTextPinned, IReadOnlyList<string>? torchPinPackages = null,
+        string? torchIndexUrl = null, IReadOnlyList<string>? condaPackages = null,
+        IReadOnlyList<string>? pythonPostInstall = null, string? sourcePackage = null,
+        IReadOnlyList<TunableParameter>? parameters = null, int? vramMinGb = null,
+        IReadOnlyList<string>? unsupportedPackages = null, bool requiresCuda = false)
+        : this(id, displayName, description, sizeBytes, pipPackages, GpuTorch: torchPinPackages!,
+            GpuTorchIndexUrl: torchIndexUrl!, CondaPackages: condaPackages!, EditableGitInstall: sourcePackage!,
+            Parameters: parameters!, MinVramGb: vramMinGb)
+    {
+        TorchTextPinned = torchTextPinned;
+        PythonPostInstall = pythonPostInstall;
+        UnsupportedPackages = unsupportedPackages;
+        RequiresCuda = requiresCuda;
+    }
+
+    /// <summary>True when torch is pinned together with its text packages.</summary>
+    public bool TorchTextPinned { get; init; }
+
+    /// <summary>Python commands run in the engine's env after install (e.g. <c>-m unidic download</c>).</summary>
+    public IReadOnlyList<string>? PythonPostInstall { get; init; }
+
+    /// <summary>Packages known not to install with this engine.</summary>
+    public IReadOnlyList<string>? UnsupportedPackages { get; init; }
+
+    /// <summary>True when the engine runs only on a CUDA GPU.</summary>
+    public bool RequiresCuda { get; init; }
+
     /// <summary>Settings scope: <c>voiceclone/&lt;Id&gt;</c>.</summary>
     public string ParameterScope => "voiceclone/" + Id;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using GalteVex.V2.Audio.Abstractions;
 
 namespace GalteVex.V2.VoiceGeneration.Core;
 

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using GalteVex.V2.Audio.Abstractions;
 
 namespace GalteVex.V2.VoiceGeneration.Core;
 

@@ -5,6 +5,9 @@ namespace GalteVex.V2.VoiceGeneration.Core;
 
 using GalteVex.V2.AppServer.Client;
 using GalteVex.V2.Audio.Capture;
+using GalteVex.V2.Core.Licensing;
+using GalteVex.V2.Core.Voice;
+using GalteVex.V2.Voice;
 using Microsoft.Extensions.Logging;
 
 /// <summary>
@@ -13,8 +16,8 @@ using Microsoft.Extensions.Logging;
 public static class VoiceGenerationCoreServiceCollectionExtensions
 {
     /// <summary>
-    /// Registers the audio transcoder fallback, the voice generation
-    /// services and the voice-clone manager
+    /// Registers the audio transcoder fallback, the voice synthesis composite, the voice
+    /// generation services and the voice-clone manager
     /// (<see cref="VoiceCloneManager"/>). Idempotent via TryAdd.
     /// </summary>
     public static IServiceCollection AddVoiceGenerationCore(this IServiceCollection services)
@@ -23,14 +26,29 @@ public static class VoiceGenerationCoreServiceCollectionExtensions
         // platform-specific IAudioTranscoder implementation.
         services.TryAddSingleton<IAudioTranscoder, NullAudioTranscoder>();
 
-        // Concrete singleton for hosts that take a concrete dependency.
+        // Local synthesis: every registered provider behind the licence gate, whose free keys are
+        // the voice feature's own (the app-wide free-model policy may let every model through).
+        services.TryAddSingleton(_ => new VoiceGenerationFreeModelPolicy(VoiceGenerationFreeDefaults.FreeModels));
+        services.TryAddSingleton(sp => new CompositeVoiceSynthesisService(
+            sp.GetServices<IVoiceSynthesisProvider>(),
+            sp.GetService<ILicenseService>(),
+            sp.GetRequiredService<VoiceGenerationFreeModelPolicy>(),
+            sp.GetService<ILogger<CompositeVoiceSynthesisService>>()));
+        services.TryAddSingleton<IVoiceSynthesisService>(sp => sp.GetRequiredService<CompositeVoiceSynthesisService>());
+
+        // Concrete singletons for hosts that take a concrete dependency.
         services.TryAddSingleton<VoiceGenerationService>();
-        // The interface resolves to the remote service, not the concrete VoiceGenerationService;
-        // both need their dependencies registered by the host.
+        services.TryAddSingleton(sp => new RemoteVoiceGenerationService(
+            sp.GetRequiredService<AppServerHttp>(),
+            sp.GetRequiredService<ILogger<RemoteVoiceGenerationService>>()));
+        // Local until an App Server session is active, then the server's voice node; a host
+        // without the App Server client speaks locally only.
         services.TryAddSingleton<IVoiceGenerationService>(sp =>
-            new RemoteVoiceGenerationService(
-                sp.GetRequiredService<AppServerHttp>(),
-                sp.GetRequiredService<ILogger<RemoteVoiceGenerationService>>()));
+            sp.GetService<IAppServerSession>() is { } session
+                ? new RoutingVoiceGenerationService(new AppServerServiceSelector<IVoiceGenerationService>(session,
+                    () => sp.GetRequiredService<VoiceGenerationService>(),
+                    () => sp.GetRequiredService<RemoteVoiceGenerationService>()))
+                : sp.GetRequiredService<VoiceGenerationService>());
         // TryAdd keeps any implementation the host registered earlier, so calling this more than
         // once or after host registration changes nothing.
         services.TryAddSingleton<IVoiceCloneManager, VoiceCloneManager>();

@@ -20,6 +20,7 @@ public static class StandInServers
         AppServerRoutes.Map(app);
         SignInRoutes.Map(app);
         LicenseServerRoutes.Map(app);
+        VoiceServerRoutes.Map(app);
         ClippyJsRoutes.Map(app);
         return app;
     }

@@ -8,10 +8,10 @@ namespace GalteVex.V2.Academy.Content;
 public interface ILessonContentStore
 {
     /// <summary>
-    /// The lesson content for a qualified lesson id.
+    /// The lesson content for a qualified lesson id, or null when this store has none.
     /// </summary>
     /// <param name="qualifiedLessonId">Course-qualified lesson id (<see cref="Curriculum.AcademyCurriculum.QualifiedLessonId"/>).</param>
     /// <param name="bandId">Audience band the lesson is being served under.</param>
-    Task<LessonContent> GetLessonAsync(string qualifiedLessonId, string bandId,
+    Task<LessonContent?> GetLessonAsync(string qualifiedLessonId, string bandId,
         CancellationToken ct = default);
 }

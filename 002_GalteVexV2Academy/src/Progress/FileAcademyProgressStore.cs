@@ -108,7 +108,8 @@ public sealed class FileAcademyProgressStore : IAcademyProgressStore
             }
 
             var blob = File.ReadAllBytes(_path);
-            var plain = UserDataProtector.Unprotect(blob);
+            // Decrypted with this machine's id, so a file written by an earlier run reads back.
+            var plain = UserDataProtector.Unprotect(blob, _machineId.MachineId);
             var doc = JsonSerializer.Deserialize<List<LearnerProgress>>(Encoding.UTF8.GetString(plain), Json);
             // A JSON literal null yields an empty list.
             return doc ?? new List<LearnerProgress>();

@@ -10,8 +10,8 @@ public interface IAcademyProgressStore
     /// </summary>
     Task<IReadOnlyList<LearnerProgress>> GetAllAsync(CancellationToken ct = default);
 
-    /// <summary>The progress for <paramref name="profileId"/>.</summary>
-    Task<LearnerProgress> GetAsync(string profileId, CancellationToken ct = default);
+    /// <summary>The progress for <paramref name="profileId"/>, or null when there is none.</summary>
+    Task<LearnerProgress?> GetAsync(string profileId, CancellationToken ct = default);
 
     /// <summary>
     /// Saves the whole progress object, including mastery and failure counters.

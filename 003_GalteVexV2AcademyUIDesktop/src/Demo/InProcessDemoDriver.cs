@@ -27,8 +27,8 @@ public sealed class InProcessDemoDriver : IDemoDriver
     /// The UI lives in this process, so there is no connection that could fail and no launch step.
     /// </summary>
     public Task<DemoAvailability> CheckAsync(CancellationToken ct = default) =>
-        // The Academy UI is the host process, so it is always connected.
-        Task.FromResult(DemoAvailability.Connected);
+        // The Academy UI is the host process, so it is always ready.
+        Task.FromResult(DemoAvailability.Ready);
 
     /// <summary>
     /// Null means "not on screen yet"; callers treat it as a retry, not a failure.

@@ -32,21 +32,21 @@ public sealed class SiblingAppDemoDriver : IDemoDriver, IAsyncDisposable
     }
 
     /// <summary>
-    /// Connected only when the app's App-Use server is found <b>and</b> its
+    /// Ready only when the app's App-Use server is found <b>and</b> its
     /// tools respond.
     /// </summary>
     public async Task<DemoAvailability> CheckAsync(CancellationToken ct = default)
     {
         // Stale entries are included so a listed server is still probed; the probe decides
         // reachability.
-        var endpoint = _discovery.Discover(includeStale: true)
+        var endpoint = _discovery.Discover(onlyLive: false)
             .FirstOrDefault(d => string.Equals(d.AppId, _appUseId, StringComparison.OrdinalIgnoreCase));
         if (endpoint is null)
         {
             // Clearing the caller makes later Locate, Execute and Clear calls report not connected
             // instead of using an old endpoint.
             _caller = null;
-            return DemoAvailability.Launchable;
+            return DemoAvailability.NotRunning;
         }
 
         try
@@ -57,13 +57,13 @@ public sealed class SiblingAppDemoDriver : IDemoDriver, IAsyncDisposable
             var probe = await _caller.CallAsync("app.window.focus", "{}", ct).ConfigureAwait(false);
             // A tool error means the server answered but cannot serve the app, which differs from
             // it not being found at all.
-            return probe.IsError ? DemoAvailability.Unavailable : DemoAvailability.Connected;
+            return probe.IsError ? DemoAvailability.NotAvailable : DemoAvailability.Ready;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log?.LogDebug(ex, "App-Use probe of {App} failed", _appUseId);
             _caller = null;
-            return DemoAvailability.Unavailable;
+            return DemoAvailability.NotAvailable;
         }
     }
 

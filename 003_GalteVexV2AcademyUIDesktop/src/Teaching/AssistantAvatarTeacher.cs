@@ -209,9 +209,9 @@ public sealed class AssistantAvatarTeacher : IAvatarTeacher
         {
             "happy" or "celebrate" => AssistantGesture.Thumbsup,
             "point" => AssistantGesture.Point,
-            "think" or "curious" => AssistantGesture.Thinking,
+            "think" or "curious" => AssistantGesture.Think,
             "greet" or "wave" => AssistantGesture.Wave,
-            "goodbye" => AssistantGesture.Goodbye,
+            "goodbye" => AssistantGesture.GoodBye,
             _ => AssistantGesture.Smile,
         };
     }

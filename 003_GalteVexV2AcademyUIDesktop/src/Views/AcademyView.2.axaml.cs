@@ -102,12 +102,22 @@ public partial class AcademyView : UserControl
         return border;
     });
 
-    public AcademyView()
+    public AcademyView(IServiceProvider services)
     {
-        InitializeComponent();
+        PopulateLayout(services, this);
         // InvokeAsync queues this instead of running it inline, so it runs after the constructor
         // returns, once DataContext may be set. If it isn't an AcademyViewModel by then, no
         // refresh happens.
         _ = Dispatcher.UIThread.InvokeAsync(() => { if (DataContext is AcademyViewModel vm) vm.RefreshCommand.Execute(null); });
     }
+
+    // The builders PopulateLayout names, over the templates above and the course and unit pieces.
+    private static Control BuildProfileItem(IServiceProvider services) => ProfileItemTemplate.Build(null)!;
+    private static Control BuildBandItem(IServiceProvider services) => DisplayItemTemplate.Build(null)!;
+    private static Panel? BuildRecommendedItemsPanel(IServiceProvider services) => LessonsPanelTemplate.Build();
+    private static Control BuildRecommendedItem(IServiceProvider services) => LessonItemTemplate.Build(null)!;
+    private static Panel? BuildFocusAreaItemsPanel(IServiceProvider services) => TagsPanelTemplate.Build();
+    private static Control BuildFocusAreaItem(IServiceProvider services) => TagItemTemplate.Build(null)!;
+    private static Control BuildCourseItem(IServiceProvider services) => CreateModuleItem();
+    private static Control CreateUnitItem() => (Control)XamlClosure_1.Build_8(null!);
 }

@@ -17,8 +17,6 @@ using GalteVex.V2.Assistant;
 using GalteVex.V2.Assistant.Companion.AppUse;
 using GalteVex.V2.Capabilities;
 using GalteVex.V2.VoiceGeneration.Core;
-using GalteVex.V2.Academy.Companion.AppUse;
-using GalteVex.V2.Academy.Core;
 using GalteVex.V2.Localization;
 using GalteVex.V2.UI;
 using GalteVex.V2.UI.Desktop;
@@ -370,7 +368,7 @@ public partial class AcademyView : UserControl
         courseItems.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildCourseItem(services));
 
         // Lesson player
-        var player = new LessonPlayerView();
+        var player = new LessonPlayerView(services);
         root.Children.Add(player);
         // The player's DataContext is switched to Player. Its visibility binding therefore cannot
         // use a relative path, which would resolve against Player instead of the academy view

@@ -9,6 +9,9 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -24,6 +27,27 @@ public partial class LessonPlayerView : UserControl
     public LessonPlayerView()
     {
         InitializeComponent();
+    }
+
+    /// <summary>The player as the Academy page hosts it: each hands-on activity shows as a step card.</summary>
+    public LessonPlayerView(IServiceProvider services) : this()
+    {
+        ActivitiesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildStepCard(services));
+    }
+
+    /// <summary>Copies the prompt that generates the missing lesson content.</summary>
+    private async void OnCopyPromptClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is LessonPlayerViewModel vm && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+            await clipboard.SetTextAsync(vm.GenerationPrompt());
+    }
+
+    /// <summary>One storyboard panel, told in words.</summary>
+    private static Control BuildStoryboardItem(IServiceProvider serviceProvider)
+    {
+        var caption = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13 };
+        caption.Bind(TextBlock.TextProperty, new ReflectionBinding("Caption"));
+        return caption;
     }
 
     /// <summary>

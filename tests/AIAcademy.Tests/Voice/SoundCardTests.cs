@@ -1,0 +1,40 @@
+using GalteVex.V2.AppServer.Client;
+using GalteVex.V2.Audio.Playback;
+using GalteVex.V2.Voice;
+using GalteVex.V2.VoiceGeneration.Core;
+using Microsoft.Extensions.DependencyInjection;
+using StandIn.Servers;
+
+namespace AIAcademy.Tests.Voice;
+
+/// <summary>
+/// Every SDL device of the test run writes to the one disk-driver file, so the test that reads it
+/// runs alone, after the parallel tests.
+/// </summary>
+[CollectionDefinition(nameof(SoundCardTests), DisableParallelization = true)]
+public class SoundCardCollection;
+
+[Collection(nameof(SoundCardTests))]
+public class SoundCardTests
+{
+    [Fact]
+    public async Task Speech_from_the_voice_node_plays_through_this_platforms_sink()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        using var sp = VoiceHost.Build(standIns);
+        await sp.GetRequiredService<IAppServerConnection>().SetBaseUrlAsync(new Uri(standIns, "voicenode/").AbsoluteUri);
+        var node = sp.GetRequiredService<RemoteVoiceGenerationService>();
+        var sink = Assert.IsType<SdlStreamingPlaybackSink>(sp.GetRequiredService<IAudioPlaybackSink>());
+        const string line = "Welcome to your first lesson";
+
+        var wav = await node.SpeakToBytesAsync(line, VoiceCatalog.Default, 1.0);
+        await sink.PlayAsync(node.SpeakStreamAsync(line, VoiceCatalog.Default, 1.0));
+
+        Assert.True(WavStreamParser.TryParseHeader(wav, out var info));
+        Assert.Equal((22050, 1, 16), (info.SampleRate, info.Channels, info.BitsPerSample));
+        Assert.Equal((int)(22050 * 0.06 * line.Length) * 2, wav.Length - info.DataOffset);
+        Assert.True(await VoiceHost.ReachedSoundCardAsync(wav[info.DataOffset..]));
+        sink.Stop();
+    }
+}

@@ -1,0 +1,94 @@
+using System.Buffers.Binary;
+using GalteVex.V2.AppServer.Client;
+using GalteVex.V2.Audio.Capture;
+using GalteVex.V2.Core.Engine;
+using GalteVex.V2.Core.Licensing;
+using GalteVex.V2.Core.Vision;
+using GalteVex.V2.Voice;
+using GalteVex.V2.Vision;
+using GalteVex.V2.VoiceGeneration.Core;
+using Microsoft.Extensions.DependencyInjection;
+using StandIn.Servers;
+
+namespace AIAcademy.Tests.Voice;
+
+public class VoiceTests
+{
+    [Fact]
+    public async Task On_Free_the_free_Piper_voice_speaks_locally_and_a_paid_voice_is_refused()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        var piper = new TonePiperProvider();
+        using var sp = VoiceHost.Build(standIns, s => s.AddSingleton<IVoiceSynthesisProvider>(piper));
+        // A configured voice node is for paid tiers only: the App Server session stays inactive on Free.
+        await sp.GetRequiredService<IAppServerConnection>().SetBaseUrlAsync(new Uri(standIns, "voicenode/").AbsoluteUri);
+        var voice = sp.GetRequiredService<IVoiceGenerationService>();
+        var paid = VoiceCatalog.Seed.First(v => v.Key.RuntimeId == VoiceCatalog.PiperRuntime && v.RequiresPro);
+
+        var wav = await voice.SpeakToBytesAsync("Hello", VoiceCatalog.Default, 1.0);
+        await Assert.ThrowsAsync<LicenseRequiredException>(() => voice.SpeakToBytesAsync("Hello", paid, 1.0));
+
+        Assert.Equal(LicenseTier.Free, sp.GetRequiredService<ILicenseService>().Tier);
+        Assert.Equal(1, piper.Calls);
+        // The stream's header did not know its length; the service wrote the real sizes in.
+        Assert.Equal((uint)(wav.Length - 8), BinaryPrimitives.ReadUInt32LittleEndian(wav.AsSpan(4)));
+        Assert.Equal((uint)(22050 * 0.06 * 5) * 2, BinaryPrimitives.ReadUInt32LittleEndian(wav.AsSpan(40)));
+    }
+
+    [Fact]
+    public async Task On_Free_a_paid_vision_model_is_refused_and_the_free_detector_runs()
+    {
+        using var sp = VoiceHost.Build(new Uri("http://127.0.0.1:9/"));
+        var vision = new CompositeVisionService([new EmptyVisionProvider()], sp.GetRequiredService<ILicenseService>(),
+            new WhitelistFreeModelPolicy(VisionFreeDefaults.FreeModels));
+        var image = new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' };
+
+        var found = await vision.DetectObjectsAsync(new VisionDetectRequest(VisionCatalog.DefaultDetector.Key, image));
+        var paid = VisionCatalog.Seed.First(m => m.Task == VisionTask.Detect && m.RequiredTier.IsPaid()).Key;
+
+        Assert.Empty(found.Detections);
+        await Assert.ThrowsAsync<LicenseRequiredException>(() => vision.DetectObjectsAsync(new VisionDetectRequest(paid, image)));
+        await Assert.ThrowsAsync<NotImplementedException>(() => vision.DetectFacesAsync(new FaceDetectRequest(new ModelKey("cloud-vision", "faces", "default"), image)));
+    }
+
+    [Fact]
+    public void A_wav_header_is_found_past_other_chunks_and_a_truncated_or_foreign_one_fails()
+    {
+        var header = WavAudio.Header(16000, 1, 16, 320);
+        // An odd-sized LIST chunk (padded to even) between fmt and data.
+        byte[] list = [.. "LIST"u8, 3, 0, 0, 0, (byte)'a', (byte)'b', (byte)'c', 0];
+        byte[] wav = [.. header[..36], .. list, .. header[36..], .. new byte[320]];
+
+        Assert.True(WavStreamParser.TryParseHeader(wav, out var info));
+        Assert.Equal(new WavFormatInfo(16000, 1, 16, 56), info);
+        Assert.False(WavStreamParser.TryParseHeader(wav[..50], out _));
+        Assert.False(WavStreamParser.TryParseHeader([.. "ID3"u8, .. wav[3..]], out _));
+    }
+
+    [Fact]
+    public async Task Loopback_capture_of_a_48k_stereo_source_reads_as_mono_16k_pcm()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("voice-").FullName, "system-output.wav");
+        var frames = 4800;
+        var pcm = new byte[frames * 4];
+        for (var i = 0; i < frames; i++)
+        {
+            BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 4), (short)(i * 4));
+            BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 4 + 2), (short)(i * 4 + 2));
+        }
+        var header = WavAudio.Header(48000, 2, 16, pcm.Length);
+        await File.WriteAllBytesAsync(path, [.. header, .. pcm]);
+        using var sp = new ServiceCollection().AddAudioCapture(_ => new WavLoopbackFactory(path)).BuildServiceProvider();
+        var capture = sp.GetRequiredService<IAudioCaptureSourceFactory>();
+
+        await using var source = capture.Create(AudioInputKind.Loopback);
+        using var read = new MemoryStream();
+        await source.Start().CopyToAsync(read);
+        var mono = read.ToArray();
+
+        Assert.Equal(frames / 3 * 2, mono.Length);
+        for (var i = 0; i < frames / 3; i++)
+            Assert.InRange(BinaryPrimitives.ReadInt16LittleEndian(mono.AsSpan(i * 2)), i * 12, i * 12 + 1);
+    }
+}
