@@ -1,3 +1,4 @@
+using GalteVex.V2.Audio;
 using Microsoft.Extensions.Logging;
 using NAudio.Wave;
 using SIPSorceryMedia.Abstractions;
@@ -199,17 +200,17 @@ public sealed class SipsorceryAudioSink : IDisposable
 
         internal SdlAudioOutput(int sampleRate, int channelCount)
         {
-            if (!SdlNative.TryLoad() || SdlNative.SDL_InitSubSystem(SdlNative.InitAudio) != 0)
+            if (!SdlNative.TryLoad() || SdlNative.SDL_InitSubSystem(SdlNative.SDL_INIT_AUDIO) != 0)
             {
                 throw new InvalidOperationException("SDL2 audio is unavailable.");
             }
 
-            var desired = new SdlNative.AudioSpec
+            var desired = new SdlNative.SDL_AudioSpec
             {
-                Frequency = sampleRate,
-                Format = SdlNative.Signed16LittleEndian,
-                Channels = (byte)Math.Clamp(channelCount, 1, 255),
-                Samples = 1024,
+                freq = sampleRate,
+                format = SdlNative.AUDIO_S16LSB,
+                channels = (byte)Math.Clamp(channelCount, 1, 255),
+                samples = 1024,
             };
 
             // A null device name opens the default output; allowed changes of zero make SDL

@@ -17,9 +17,11 @@ public static class StandInServers
         ModelServerRoutes.Map(app);
         TelemetryRoutes.Map(app);
         RegistrationRoutes.Map(app);
+        IssueRoutes.Map(app);
         AppServerRoutes.Map(app);
         SignInRoutes.Map(app);
         LicenseServerRoutes.Map(app);
+        ChatRoutes.Map(app);
         VoiceServerRoutes.Map(app);
         ClippyJsRoutes.Map(app);
         return app;

@@ -3,11 +3,13 @@ using System.Net.WebSockets;
 using GalteVex.V2.Chat.Services;
 using GalteVex.V2.Chat.ViewModels;
 using GalteVex.V2.Core.Telemetry;
+using GalteVex.V2.Features;
 using GalteVex.V2.Registration;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace GalteVex.V2.Chat.DependencyInjection;
 
@@ -48,11 +50,11 @@ public static class ChatServiceCollectionExtensions
             services.Configure<ChatOptions>(configuration.GetSection("Chat"));
         }
 
-        // Built from defaults each time it is first resolved; AppId changes only for a non-empty
-        // appId, so null or empty keeps the default empty string.
+        // The bound options, taken when first resolved; AppId changes only for a non-empty appId, so
+        // null or empty keeps the configured or default value.
         services.AddSingleton<ChatOptions>(sp =>
         {
-            var options = new ChatOptions();
+            var options = sp.GetRequiredService<IOptions<ChatOptions>>().Value;
             if (!string.IsNullOrEmpty(appId)) options.AppId = appId;
             return options;
         });
@@ -84,6 +86,9 @@ public static class ChatServiceCollectionExtensions
         // it was built with.
         services.TryAddSingleton<ChatPageViewModel>();
         services.TryAddTransient<ChatConversationViewModel>();
+
+        // The chat page reaches the shell's menu as a feature module, present only with chat.
+        services.AddSingleton<IFeatureModule, ChatFeatureModule>();
 
         return services;
     }

@@ -79,7 +79,7 @@ public sealed partial class ChatClient : IChatClient
             ?? throw new AIChatException("AI Rapid returned no chat room.", null));
     }
 
-    /// <summary>A chat room's full message history by id. GET {base}/sessions/{id}.</summary>
+    /// <summary>A chat room's full message history by id. GET {base}/{id}.</summary>
     public async Task<ChatSessionDetail> GetSessionAsync(string installId, string sessionId, CancellationToken ct)
     {
         // Escaping keeps an id containing slashes or spaces as one path segment.
@@ -98,7 +98,7 @@ public sealed partial class ChatClient : IChatClient
             messages.Select(ToMessage).OrderBy(m => m.CreatedUtc).ToList());
     }
 
-    /// <summary>Appends a user message and returns it. POST {base}/sessions/{id}/messages.</summary>
+    /// <summary>Appends a user message and returns it. POST {base}/{id}/messages.</summary>
     public async Task<ChatMessage> SendMessageAsync(string installId, string sessionId, string body, CancellationToken ct)
     {
         var options = new JsonSerializerOptions { PropertyNamingPolicy = null };
@@ -115,7 +115,7 @@ public sealed partial class ChatClient : IChatClient
     /// <summary>
     /// Posts a file message carrying its bytes inline (base64). The file's
     /// category decides what the AI Rapid Server records. POST
-    /// {base}/sessions/{id}/messages/file.
+    /// {base}/{id}/messages/file.
     /// </summary>
     public async Task<ChatMessage> SendFileAsync(
         string installId, string sessionId, string fileName, byte[] data, string? mimeType, CancellationToken ct)
@@ -135,7 +135,7 @@ public sealed partial class ChatClient : IChatClient
             ?? throw new AIChatException("AI Rapid returned no chat message.", null));
     }
 
-    /// <summary>Typing ping, relayed ephemerally. POST {base}/sessions/{id}/typing.</summary>
+    /// <summary>Typing ping, relayed ephemerally. POST {base}/{id}/typing.</summary>
     public async Task SendTypingAsync(string installId, string sessionId, bool isTyping, CancellationToken ct)
     {
         var options = new JsonSerializerOptions { PropertyNamingPolicy = null };
@@ -150,7 +150,7 @@ public sealed partial class ChatClient : IChatClient
     /// Opens the room's state stream: a WebSocket carrying a snapshot frame
     /// followed by message/presence/typing/session frames (≥ 1 Hz
     /// keepalives). The returned socket is open and owned by the caller.
-    /// GET {ws}/sessions/{id}/stream.
+    /// GET {ws}/{id}/stream.
     /// </summary>
     public async Task<ClientWebSocket?> SubscribeStateAsync(string installId, string sessionId, CancellationToken ct)
     {

@@ -20,6 +20,12 @@ public sealed record ChatTyping(string Who, bool IsTyping);
 /// </summary>
 public interface IChatRoomConnection : IAsyncDisposable
 {
+    /// <summary>The room this connection streams.</summary>
+    string SessionId { get; }
+
+    /// <summary>A call signalling frame (<c>call-*</c>) arrived from another member of the room.</summary>
+    event EventHandler<CallSignalFrame>? CallSignalReceived;
+
     /// <summary>A persisted message arrived.</summary>
     event EventHandler<ChatMessage>? Message;
 
@@ -47,4 +53,11 @@ public interface IChatRoomConnection : IAsyncDisposable
 
     /// <summary>Sends a typing ping. Throws if the connection is not open.</summary>
     Task SetTypingAsync(bool isTyping, CancellationToken ct = default);
+
+    /// <summary>
+    /// Sends a call signalling frame to the room's other members over the stream, as
+    /// <c>{"type", "callId", …payload}</c>; the server relays it with <c>from</c> added.
+    /// Throws if the connection is not open.
+    /// </summary>
+    Task SendCallSignalAsync(string type, string callId, Dictionary<string, object?>? payload, CancellationToken ct = default);
 }

@@ -6,7 +6,7 @@ namespace GalteVex.V2.Chat.Services;
 
 /// <summary>
 /// Inbound wire envelope: type=message carries a message; type=session
-/// carries the room state snapshot; anything else is ignored
+/// carries the room state snapshot; call-* frames carry call signalling; anything else is ignored
 /// defensively (the stream may grow new frames).
 /// </summary>
 internal sealed class ChatStateFrame
@@ -41,4 +41,16 @@ internal sealed class ChatStateFrame
     /// </summary>
     [JsonPropertyName("isTyping")]
     public bool? IsTyping { get; set; }
+
+    /// <summary>The call a <c>call-*</c> frame refers to.</summary>
+    [JsonPropertyName("callId")]
+    public string? CallId { get; set; }
+
+    /// <summary>Who sent a relayed <c>call-*</c> frame ("user" or "operator").</summary>
+    [JsonPropertyName("from")]
+    public string? From { get; set; }
+
+    /// <summary>The fields specific to a frame type (sdp, candidate, reason…).</summary>
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? Payload { get; set; }
 }

@@ -39,7 +39,7 @@ public sealed class HttpChatService : IChatService
     {
         // Only the listing checks for a missing install id; the other calls pass it on with the
         // null-forgiving operator.
-        var installId = _installId.InstallId;
+        var installId = _installId.CombinedId;
         // With no install id this returns early without touching the unread count or raising
         // Changed.
         if (installId is null)
@@ -58,11 +58,11 @@ public sealed class HttpChatService : IChatService
     /// <inheritdoc />
     public async Task<ChatSessionSummary> GetOrCreateActiveSessionAsync(
         string? appId = null, CancellationToken ct = default) =>
-        await _client.GetOrCreateActiveSessionAsync(_installId.InstallId!, appId, ct);
+        await _client.GetOrCreateActiveSessionAsync(_installId.CombinedId!, appId ?? _options.AppId, ct);
 
     /// <inheritdoc />
     public Task<ChatSessionDetail> GetSessionAsync(string sessionId, CancellationToken ct = default) =>
-        _client.GetSessionAsync(_installId.InstallId!, sessionId, ct);
+        _client.GetSessionAsync(_installId.CombinedId!, sessionId, ct);
 
     /// <inheritdoc />
     public IChatRoomConnection Connect(string sessionId) => new HttpChatRoomConnection(this, sessionId);
@@ -83,6 +83,8 @@ public sealed class HttpChatService : IChatService
     {
         private readonly HttpChatService _service;
         private readonly StreamConnection<ChatStateFrame> _stream;
+        private EventHandler? _roomUpdated;
+        private volatile bool _roomKnown;
 
         public HttpChatRoomConnection(HttpChatService service, string sessionId)
         {
@@ -91,7 +93,7 @@ public sealed class HttpChatService : IChatService
             // connection is built.
             _stream = new StreamConnection<ChatStateFrame>(
                 sessionId,
-                subscribe: ct => service._client.SubscribeStateAsync(service._installId.InstallId!, sessionId, ct),
+                subscribe: ct => service._client.SubscribeStateAsync(service._installId.CombinedId!, sessionId, ct),
                 logLabel: "chat", nameof(HttpChatService),
                 logger: service._logger,
                 dispatch: frame =>
@@ -115,7 +117,12 @@ public sealed class HttpChatService : IChatService
                         // The frame's snapshot is not applied here; listeners only learn the room
                         // changed.
                         case "session":
-                            RoomUpdated?.Invoke(this, EventArgs.Empty);
+                            _roomKnown = true;
+                            _roomUpdated?.Invoke(this, EventArgs.Empty);
+                            break;
+                        case { } type when type.StartsWith("call-", StringComparison.Ordinal) && frame.CallId is not null:
+                            CallSignalReceived?.Invoke(this, new CallSignalFrame(
+                                type, frame.CallId, frame.From ?? string.Empty, JsonSerializer.SerializeToElement(frame)));
                             break;
                     }
                     // Handlers run synchronously inside the dispatch callback.
@@ -124,13 +131,29 @@ public sealed class HttpChatService : IChatService
                 closedLogMessage: "329284: The chat room stream closed — retiring this room connection so callers stop using it.");
         }
 
+        public string SessionId => _stream.SessionId;
+
+        public event EventHandler<CallSignalFrame>? CallSignalReceived;
+
         public event EventHandler<ChatMessage>? Message;
 
         public event EventHandler<ChatPresence>? Presence;
 
         public event EventHandler<ChatTyping>? Typing;
 
-        public event EventHandler? RoomUpdated;
+        /// <summary>
+        /// The stream starts as the connection is made, so a handler added after the room's first
+        /// state arrived is told at once rather than missing it.
+        /// </summary>
+        public event EventHandler? RoomUpdated
+        {
+            add
+            {
+                _roomUpdated += value;
+                if (_roomKnown) value?.Invoke(this, EventArgs.Empty);
+            }
+            remove => _roomUpdated -= value;
+        }
 
         /// <summary>
         /// Closed is delegated to the stream rather than raised here, so it fires when the stream
@@ -143,14 +166,20 @@ public sealed class HttpChatService : IChatService
         }
 
         public Task SendAsync(string body, CancellationToken ct = default) =>
-            _service._client.SendMessageAsync(_service._installId.InstallId!, _stream.SessionId, body, ct);
+            _service._client.SendMessageAsync(_service._installId.CombinedId!, _stream.SessionId, body, ct);
 
         public Task SendFileAsync(string fileName, byte[] data, string? mimeType = null, CancellationToken ct = default) =>
             _service._client.SendFileAsync(
-                _service._installId.InstallId!, _stream.SessionId, fileName, data, mimeType, ct);
+                _service._installId.CombinedId!, _stream.SessionId, fileName, data, mimeType, ct);
 
         public Task SetTypingAsync(bool isTyping, CancellationToken ct = default) =>
-            _service._client.SendTypingAsync(_service._installId.InstallId!, _stream.SessionId, isTyping, ct);
+            _service._client.SendTypingAsync(_service._installId.CombinedId!, _stream.SessionId, isTyping, ct);
+
+        public Task SendCallSignalAsync(string type, string callId, Dictionary<string, object?>? payload, CancellationToken ct = default)
+        {
+            var frame = new Dictionary<string, object?>(payload ?? []) { ["type"] = type, ["callId"] = callId };
+            return _stream.SendAsync(frame, ct);
+        }
 
         /// <summary>
         /// Disposes the stream; handlers attached to this connection's own events are not cleared.

@@ -16,14 +16,75 @@ public sealed class ChatPageViewModel(
     IChatService service,
     ChatRoomListViewModel room,
     ChatConversationViewModel conversation,
+    IEnumerable<IChatConversationConfigurator> configurators,
+    IChatPageOverlayProvider? overlayProvider = null,
     ILocalizationService? localization = null,
     Core.Ui.IStatusBarPresence? statusBar = null) : ViewModelBase(localization, statusBar)
 {
+    private bool _initialized;
+    private ChatConversationViewModel? _selectedConversation;
+    private object? _overlay;
+
     /// <summary>The conversation rooms list behind this page.</summary>
     public ChatRoomListViewModel Room => room;
 
     /// <summary>The message pane this page fronts.</summary>
     public ChatConversationViewModel Conversation => conversation;
+
+    /// <summary>The message pane once a room is open; null until then.</summary>
+    public ChatConversationViewModel? SelectedConversation
+    {
+        get => _selectedConversation;
+        private set => SetProperty(ref _selectedConversation, value);
+    }
+
+    /// <summary>A view laid over the whole page (the incoming-call prompt), when voice is registered.</summary>
+    public object? Overlay
+    {
+        get => _overlay;
+        private set => SetProperty(ref _overlay, value);
+    }
+
+    /// <summary>
+    /// Runs each time the page is shown. The first time it sets up the conversation's extensions and
+    /// the page overlay, then opens this install's active room; later it relists the rooms.
+    /// </summary>
+    public async Task InitializeAsync()
+    {
+        if (_initialized)
+        {
+            await room.LoadAsync();
+            return;
+        }
+        _initialized = true;
+        Overlay = overlayProvider?.CreatePageOverlay();
+        foreach (var configurator in configurators) await configurator.ConfigureAsync(conversation);
+        room.RoomSelected += async (_, session) => await OpenAsync(session);
+        try
+        {
+            var active = await service.GetOrCreateActiveSessionAsync();
+            await room.LoadAsync();
+            room.SelectedRoom = room.Rooms.FirstOrDefault(r => r.Id == active.Id) ?? active;
+        }
+        catch (Exception ex)
+        {
+            room.Error = ex.Message;
+        }
+    }
+
+    private async Task OpenAsync(ChatSessionSummary session)
+    {
+        if (conversation.Session?.Id == session.Id) return;
+        try
+        {
+            await conversation.OpenAsync(service, session);
+            SelectedConversation = conversation;
+        }
+        catch (Exception ex)
+        {
+            conversation.SetError(ex.Message);
+        }
+    }
 
     /// <summary>
     /// The page has no input, so it is always valid.

@@ -50,6 +50,7 @@ public sealed class VoiceCallService : IVoiceCallService, IAsyncDisposable
     private FFmpegMicrophoneSource? _micSource;
     private SipsorceryAudioSink? _speakerSink;
     private IChatRoomConnection? _signaling;
+    private IChatRoomConnection? _listening;
     private List<RTCIceServer> _turnServers = new();
     private DateTimeOffset _callStartedUtc;
     private bool _isInitiator;
@@ -103,6 +104,27 @@ public sealed class VoiceCallService : IVoiceCallService, IAsyncDisposable
 
     /// <inheritdoc />
     public event EventHandler<CallEndedInfo>? CallEnded;
+
+    /// <inheritdoc />
+    public void Listen(IChatRoomConnection connection)
+    {
+        if (_listening is not null) _listening.CallSignalReceived -= OnListenedSignal;
+        _listening = connection;
+        connection.CallSignalReceived += OnListenedSignal;
+    }
+
+    /// <summary>
+    /// An invitation heard while idle makes the listened room the call's signalling connection; every
+    /// other frame there is for a call already signalled on it.
+    /// </summary>
+    private void OnListenedSignal(object? sender, CallSignalFrame frame)
+    {
+        if (frame.Type != "call-invite" || State != VoiceCallState.Idle || sender is not IChatRoomConnection connection) return;
+        _signaling = connection;
+        _signaling.CallSignalReceived += OnRemoteCallSignal;
+        _isInitiator = false;
+        OnRemoteCallSignal(sender, frame);
+    }
 
     /// <inheritdoc />
     public async Task BeginCallAsync(string sessionId, IChatRoomConnection connection, CancellationToken ct = default)
@@ -192,7 +214,8 @@ public sealed class VoiceCallService : IVoiceCallService, IAsyncDisposable
     {
         var call = CurrentCall;
         var connection = _signaling;
-        if (call is null)
+        // An end already under way (e.g. the peer's call-end echoing this side's own) is not run twice.
+        if (call is null || State == VoiceCallState.Ending)
         {
             return;
         }
@@ -888,6 +911,7 @@ public sealed class VoiceCallService : IVoiceCallService, IAsyncDisposable
         // The handler is detached before cleanup, so chunks produced while transcription is
         // stopping do not reach a disposed instance.
         _stt.ChunkProduced -= OnLocalTranscriptChunk;
+        if (_listening is not null) _listening.CallSignalReceived -= OnListenedSignal;
         await CleanupAsync().ConfigureAwait(false);
         _recordingBuffer.Dispose();
         _localCaptureBuffer.Dispose();

@@ -41,6 +41,13 @@ internal sealed class VoiceConversationConfigurator : IChatConversationConfigura
         // per configured view model at a time.
         IChatRoomConnection? activeConnection = null;
 
+        // The room's own connection hears invitations, so an incoming call reaches IncomingCall.
+        if (vm.Connection is not null) _voice.Listen(vm.Connection);
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.Connection) && vm.Connection is not null) _voice.Listen(vm.Connection);
+        };
+
         // Hook StartCallAsync: show the call overlay, then begin the call.
         vm.StartCallAsync = async () =>
         {

@@ -36,12 +36,10 @@ public static class IssueTrackingServiceCollectionExtensions
             services.Configure<IssueTrackingOptions>(configuration.GetSection("IssueTracking"));
         }
 
-        // This singleton is created fresh and never reads IOptions<IssueTrackingOptions>, so
-        // values bound from the IssueTracking section do not reach consumers that resolve
-        // IssueTrackingOptions directly; only appId is applied here.
+        // The options bound from the IssueTracking section, with appId applied on top.
         services.AddSingleton<IssueTrackingOptions>(sp =>
         {
-            var opts = new IssueTrackingOptions();
+            var opts = sp.GetRequiredService<IOptions<IssueTrackingOptions>>().Value;
             // A null or empty appId leaves the default AppId untouched.
             if (!string.IsNullOrEmpty(appId)) opts.AppId = appId!;
             return opts;
@@ -53,11 +51,11 @@ public static class IssueTrackingServiceCollectionExtensions
         services.TryAddSingleton<IScreenCaptureService, AvaloniaScreenCaptureService>();
         // This replaces the typed-client registration of IIssueService above with a singleton
         // built by hand, so every consumer shares one instance; the named client
-        // "HttpIssueService" still carries any configuration made by AddHttpClient.
+        // "IIssueService" still carries any configuration made by AddHttpClient.
         services.Replace(ServiceDescriptor.Singleton<IIssueService>(sp =>
         {
             var http = sp.GetRequiredService<System.Net.Http.IHttpClientFactory>()
-                                 .CreateClient("HttpIssueService");
+                                 .CreateClient(nameof(IIssueService));
             var store = sp.GetRequiredService<FileBackedRegistrationStore>();
             var installId = sp.GetRequiredService<IInstallIdProvider>();
             // IMachineIdProvider is optional but IInstallIdProvider is required.

@@ -367,7 +367,7 @@ public sealed class HttpIssueService : IIssueService
             UpdatedUtc: ParseUtc(issue, "updated_utc"),
             AppVersion: issue.TryGetProperty("app_version", out var av) ? av.GetString() : null,
             Platform: issue.TryGetProperty("platform", out var pl) ? pl.GetString() : null,
-            ClientContext: issue.TryGetProperty("client_context", out var cx) ? cx.GetString() : null)
+            ClientContextJson: issue.TryGetProperty("client_context", out var cx) ? cx.GetString() : null)
         {
             AssigneeEmail = issue.TryGetProperty("assignee_email", out var ae) ? ae.GetString() : null,
             ExpectedStartUtc = ParseUtcOptional(issue, "expected_start_utc"),

@@ -1,0 +1,9 @@
+namespace GalteVex.V2.Chat.Models;
+
+public enum ChatInviteState
+{
+    None,
+    Pending,
+    Accepted,
+    Declined,
+}

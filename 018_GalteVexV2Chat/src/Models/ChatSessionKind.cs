@@ -1,0 +1,7 @@
+namespace GalteVex.V2.Chat.Models;
+
+public enum ChatSessionKind
+{
+    Direct,
+    Group,
+}

@@ -1,0 +1,8 @@
+namespace GalteVex.V2.Chat.ViewModels;
+
+public enum ChatConnectionState
+{
+    Connecting,
+    Connected,
+    Reconnecting,
+}

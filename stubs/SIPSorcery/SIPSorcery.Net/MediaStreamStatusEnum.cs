@@ -1,0 +1,7 @@
+// Stand-in for the SIPSorcery.Net MediaStreamStatusEnum enumeration.
+namespace SIPSorcery.Net;
+
+public enum MediaStreamStatusEnum
+{
+    SendRecv,
+}

@@ -1,0 +1,7 @@
+// Stand-in for the SIPSorcery.Net RTCIceCandidate class.
+namespace SIPSorcery.Net;
+
+public sealed class RTCIceCandidate(string candidate)
+{
+    public string toJSON() => candidate;
+}

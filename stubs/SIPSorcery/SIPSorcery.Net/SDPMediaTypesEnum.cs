@@ -1,0 +1,7 @@
+// Stand-in for the SIPSorcery.Net SDPMediaTypesEnum enumeration.
+namespace SIPSorcery.Net;
+
+public enum SDPMediaTypesEnum
+{
+    audio,
+}

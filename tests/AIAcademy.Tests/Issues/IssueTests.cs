@@ -1,0 +1,175 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using AIAcademy.Tests.AppServices;
+using Avalonia.Headless.XUnit;
+using GalteVex.V2.Core.Diagnostics;
+using GalteVex.V2.Core.Notifications;
+using GalteVex.V2.Core.Storage;
+using GalteVex.V2.Diagnostics.Logging;
+using GalteVex.V2.IssueTracking.DependencyInjection;
+using GalteVex.V2.IssueTracking.Services;
+using GalteVex.V2.IssueTracking.ViewModels;
+using GalteVex.V2.Localization;
+using GalteVex.V2.Localization.Resources;
+using GalteVex.V2.Registration;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using StandIn.Servers;
+
+namespace AIAcademy.Tests.Issues;
+
+public class IssueTests
+{
+    private sealed class Toasts : IDesktopToastNotifier
+    {
+        public readonly List<(string Title, string Body, string IssueId)> Shown = [];
+        public void Show(string title, string body, string navigationId) => Shown.Add((title, body, navigationId));
+        public event EventHandler<DesktopToastActivatedEventArgs>? Activated;
+    }
+
+    /// <summary>The app-service registrations plus 005's log provider and AddAIIssueTracking, all pointed at the stand-ins.</summary>
+    private static ServiceProvider Compose(Uri standIns, string root)
+    {
+        var configuration = new ConfigurationBuilder().AddConfiguration(AppCore.Configuration(standIns))
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["IssueTracking:BaseUrl"] = new Uri(standIns, "registration").AbsoluteUri })
+            .Build();
+        var services = AppCore.Services(configuration, root);
+        services.AddLocalization([SharedStrings.ResourceManager]);
+        services.AddSingleton<IDiagnosticLogProvider>(sp => new RecentLogProvider(sp.GetRequiredService<ISharedStorage>(), AppCore.AppId, 262144, 2000));
+        services.AddSingleton<INotificationService, NullNotificationService>();
+        services.AddSingleton<IDesktopToastNotifier, Toasts>();
+        services.AddAIIssueTracking(configuration, AppCore.AppId);
+        var sp = services.BuildServiceProvider();
+        Tr.InitializeForTesting(sp.GetRequiredService<ILocalizationService>());
+        return sp;
+    }
+
+    private static async Task<ServiceProvider> BootstrappedAsync(Uri standIns)
+    {
+        var sp = Compose(standIns, AppCore.TempRoot());
+        await sp.GetRequiredService<IRegistrationService>().BootstrapIfNeededAsync();
+        return sp;
+    }
+
+    private static Task StaffReplyAsync(Uri standIns, string issueId, string body, string? status = null)
+        => new HttpClient().PostAsJsonAsync(new Uri(standIns, $"registration/staff/issues/{issueId}/reply"), new { body, status });
+
+    [AvaloniaFact]
+    public async Task A_Labs_report_with_logs_reaches_the_inbox_and_a_staff_reply_notifies_and_shows_in_the_detail()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        var root = AppCore.TempRoot();
+        var sp = Compose(standIns, root);
+        await sp.GetRequiredService<IRegistrationService>().BootstrapIfNeededAsync();
+        var day = DateTime.Now.ToString("yyyyMMdd");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "logs", day)).FullName, $"ai-academy-{day}.log"), "Lesson player stopped at step 3\n");
+        var file = Path.Combine(root, "steps.txt");
+        File.WriteAllText(file, "1. open the lesson");
+
+        // What the shell does with 001's Labs prefill: a fresh report view model, filled once.
+        var report = sp.GetRequiredService<IssueReportViewModel>();
+        report.Title = "[Labs mission lesson-player] stops";
+        report.Description = "Mission: Lesson player\n\nWhat I observed:\nit stopped";
+        report.ClientContextJson = JsonSerializer.Serialize(new Dictionary<string, string> { ["release_channel"] = "labs", ["mission_id"] = "lesson-player" });
+        report.SelectedCategory = report.Categories.Single(c => c.Value == IssueCategory.Bug);
+        report.AddAttachmentFromFile(file);
+        report.AttachLogs = true;
+        IssueSubmissionResult? submitted = null;
+        report.Submitted += (_, r) => submitted = r;
+        await report.SubmitCommand.ExecuteAsync(null);
+        Assert.Null(report.ErrorKey);
+        Assert.Equal("open", submitted!.Status);
+
+        var inbox = sp.GetRequiredService<IssueInboxViewModel>();
+        await inbox.LoadAsync();
+        var row = Assert.Single(inbox.Items);
+        Assert.Equal((submitted.Id, "bug", 2), (row.Id, row.Category, row.AttachmentCount));
+        inbox.Selected = row;
+        var detail = inbox.DetailVm;
+        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(detail.HasIssue)));
+        Assert.Contains("\"mission_id\":\"lesson-player\"", detail.Header!.ClientContextJson);
+        string? opened = null;
+        detail.OpenFileAsync = path => { opened = File.ReadAllText(path); return Task.CompletedTask; };
+        await detail.OpenAttachmentCommand.ExecuteAsync(detail.Attachments.Single(a => a.Attachment.Filename == "ai-academy-logs.txt").Attachment);
+        Assert.Contains("Lesson player stopped at step 3", opened);
+        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(inbox.Items.Single().UnreadForUser == 0)));
+
+        // The shell starts the watcher and the poller; the poller's first refresh sees the reply.
+        var toasts = (Toasts)sp.GetRequiredService<IDesktopToastNotifier>();
+        sp.GetRequiredService<IssueDesktopNotificationWatcher>();
+        await StaffReplyAsync(standIns, row.Id, "Thanks, we can reproduce it.");
+        using var poller = sp.GetRequiredService<IssuePollingService>();
+        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(toasts.Shown.Count == 1 && inbox.Items.Single().UnreadForUser == 1)));
+        Assert.Equal(("Issue updated", row.Id), (toasts.Shown[0].Title, toasts.Shown[0].IssueId));
+        Assert.Equal(1, sp.GetRequiredService<IIssueService>().UnreadCount);
+        Assert.Equal("Issue updated", ((NullNotificationService)sp.GetRequiredService<INotificationService>()).LastTitle);
+
+        inbox.Selected = null;
+        inbox.Selected = inbox.Items.Single();
+        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(detail.Comments.Count == 1)));
+        Assert.Equal(("staff", "Thanks, we can reproduce it."), (detail.Comments[0].Comment.Author, detail.Comments[0].Comment.Body));
+        detail.ReplyBody = "It also happens on step 4.";
+        await detail.ReplyCommand.ExecuteAsync(null);
+        Assert.Equal(2, detail.Comments.Count);
+        Assert.Equal("", detail.ReplyBody);
+    }
+
+    [Fact]
+    public async Task Issue_calls_need_the_secret_the_registration_server_issued()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        var draft = new IssueDraft("", "Crash", "", IssueCategory.Bug, "1.0", "linux", "", []);
+
+        var never = Compose(standIns, AppCore.TempRoot()).GetRequiredService<IIssueService>();
+        var none = await Assert.ThrowsAsync<InvalidOperationException>(() => never.SubmitIssueAsync(draft));
+        Assert.Contains("bootstrap", none.Message);
+
+        var sp = await BootstrappedAsync(standIns);
+        await sp.GetRequiredService<FileBackedRegistrationStore>().WriteSecretAsync(new byte[32]);
+        var wrong = await Assert.ThrowsAsync<IssueServiceException>(() => sp.GetRequiredService<IIssueService>().SubmitIssueAsync(draft));
+        Assert.Equal((401, "invalid_secret"), (wrong.StatusCode, wrong.ErrorCode));
+    }
+
+    [Fact]
+    public async Task Only_a_resolved_issue_can_be_reopened_and_the_history_records_it()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        var sp = await BootstrappedAsync(standIns);
+        var issues = sp.GetRequiredService<IIssueService>();
+        var id = (await issues.SubmitIssueAsync(new IssueDraft("", "Quiz score wrong", "", IssueCategory.Bug, "1.0", "linux", "", []))).Id;
+
+        var open = await Assert.ThrowsAsync<IssueServiceException>(() => issues.ReopenIssueAsync(id));
+        Assert.Equal((409, "not_reopenable"), (open.StatusCode, open.ErrorCode));
+
+        await StaffReplyAsync(standIns, id, "Fixed in the next build.", "resolved");
+        var detail = sp.GetRequiredService<IssueDetailViewModel>();
+        await detail.LoadAsync(id);
+        Assert.True(detail.CanReopen);
+        await detail.ReopenCommand.ExecuteAsync(null);
+        Assert.Equal("open", detail.Header!.Status);
+        Assert.False(detail.CanReopen);
+        Assert.Contains(detail.Audit, a => (a.Action, a.BeforeValue, a.AfterValue) == ("reopen", "resolved", "open"));
+    }
+
+    [Fact]
+    public async Task A_report_needs_a_title_and_keeps_its_text_when_the_server_is_down()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        var sp = await BootstrappedAsync(standIns);
+        await server.DisposeAsync();
+        var report = sp.GetRequiredService<IssueReportViewModel>();
+        Assert.False(report.SubmitCommand.CanExecute(null));
+        report.Title = "Voice stops";
+        Assert.True(report.SubmitCommand.CanExecute(null));
+        var submitted = false;
+        report.Submitted += (_, _) => submitted = true;
+
+        await report.SubmitCommand.ExecuteAsync(null);
+
+        Assert.False(submitted);
+        Assert.Equal(("Issues.Report.Error.Network", "Voice stops", false), (report.ErrorKey, report.Title, report.IsSubmitting));
+    }
+}
