@@ -104,6 +104,7 @@ public class AIAcademyApp : Application
             null);
 
         Services = services.BuildServiceProvider();
+        _ = Services.GetRequiredService<GalteVex.V2.Core.Security.IUserDataCipher>(); // knows this machine's id, so user data from an earlier run decrypts
 
         var labsGate = Services.GetRequiredService<ILabsReleaseGate>();
         // The startup check is awaited synchronously so that the verdict is known before any UI,
@@ -325,37 +326,12 @@ public class AIAcademyApp : Application
             // proceeds in the background while the terms dialog is shown.
             window.Opened += async (_, __) =>
             {
-                var settings = Services is null ? null : Services.GetService<IAppSettingsStore>();
-                // The acceptance flag is read and written only under this exact key, so changing
-                // the string makes every user accept the terms again.
-                const string consentKey = "Labs.TermsAccepted.2026-08-16-usage-v1";
-                // A missing settings store also fails this test, so without a store the dialog
-                // appears at every start.
-                if (settings?.Get<bool>(consentKey, false) != true)
+                // Declining shuts the app down before telemetry or the expiry monitor start, and
+                // nothing is stored.
+                if (!await AcceptLabsTermsAsync(window, Services, labsGate))
                 {
-                    // Declining shuts the app down before telemetry or the expiry monitor start,
-                    // and nothing is stored.
-                    if (!await new LabsWelcomeDialog().ShowDialog<bool>(window))
-                    {
-                        desktop.Shutdown(0);
-                        return;
-                    }
-
-                    if (settings is not null)
-                    {
-                        await settings.SetAsync(consentKey, true);
-                        await settings.SetAsync(consentKey + ".TrustedUtc", labsGate.TrustedUtcNow);
-                        await settings.SetAsync(consentKey + ".UsageStatisticsConsent", true);
-                    }
-
-                    ITelemetryConsentService? consent = Services is null
-                        ? null : Services.GetService<ITelemetryConsentService>();
-                    if (consent is not null)
-                    {
-                        // Usage consent is switched on to match the accepted terms, while the
-                        // existing error-reporting choice is passed back unchanged.
-                        await consent.SetConsentAsync(true, consent.ErrorReportingEnabled);
-                    }
+                    desktop.Shutdown(0);
+                    return;
                 }
 
                 shellVm.StartLabsTelemetry();
@@ -386,6 +362,37 @@ public class AIAcademyApp : Application
         }
 
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>Shows the Labs terms unless this terms version was accepted; false when declined.</summary>
+    internal static async Task<bool> AcceptLabsTermsAsync(Window owner, IServiceProvider? services, ILabsReleaseGate labsGate)
+    {
+        var settings = services?.GetService<IAppSettingsStore>();
+        // The acceptance flag is read and written only under this exact key, so changing the
+        // string makes every user accept the terms again.
+        const string consentKey = "Labs.TermsAccepted.2026-08-16-usage-v1";
+        // A missing settings store also fails this test, so without a store the dialog appears at
+        // every start.
+        if (settings?.Get<bool>(consentKey, false) == true)
+            return true;
+        if (!await new LabsWelcomeDialog().ShowDialog<bool>(owner))
+            return false;
+
+        if (settings is not null)
+        {
+            await settings.SetAsync(consentKey, true);
+            await settings.SetAsync(consentKey + ".TrustedUtc", labsGate.TrustedUtcNow);
+            await settings.SetAsync(consentKey + ".UsageStatisticsConsent", true);
+        }
+
+        var consent = services?.GetService<ITelemetryConsentService>();
+        if (consent is not null)
+        {
+            // Usage consent is switched on to match the accepted terms, while the existing
+            // error-reporting choice is passed back unchanged.
+            await consent.SetConsentAsync(true, consent.ErrorReportingEnabled);
+        }
+        return true;
     }
 
     private void ConfigureBlockedLifetime(LabsReleaseStatus status, ILabsReleaseGate gate)

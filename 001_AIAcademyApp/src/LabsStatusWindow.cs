@@ -41,7 +41,7 @@ internal sealed class LabsStatusWindow : Window
         };
 
         var openLabs = new Button { Content = "Open AI Academy Labs page" };
-        openLabs.Click += static (_, _) => OpenUrl("https://vendor.example/labs/ai-academy.htm");
+        openLabs.Click += static (_, _) => OpenUrl(AIAcademyLabsRelease.AppPageUrl);
 
         var retryButton = new Button { Content = "Retry verification", IsVisible = !expired };
         retryButton.Click += async (_, _) =>

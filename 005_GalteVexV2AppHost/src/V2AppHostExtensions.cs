@@ -1,4 +1,6 @@
 using GalteVex.V2.AppCatalog;
+using GalteVex.V2.AppLauncher;
+using GalteVex.V2.AppLauncher.Windows;
 using GalteVex.V2.Core.Assistant;
 using GalteVex.V2.Core.Diagnostics;
 using GalteVex.V2.Core.Engine;
@@ -265,6 +267,15 @@ public static class V2AppHostExtensions
         // The refresher is a typed HttpClient, so each resolution gets a factory-managed client;
         // it reads CatalogRefresherOptions registered just above.
         services.AddHttpClient<ICatalogRefresher, CloudflareCatalogRefresher>();
+
+        // The launcher and platform key the app cards use to probe and open sibling apps.
+        services.TryAddSingleton<IPlatformKeyProvider, OsPlatformKeyProvider>();
+        if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763))
+            services.TryAddSingleton<IAppLauncher, WindowsAppLauncher>();
+        else if (OperatingSystem.IsMacOS())
+            services.TryAddSingleton<IAppLauncher, MacosAppLauncher>();
+        else
+            services.TryAddSingleton<IAppLauncher, NoOpAppLauncher>();
 
         // ─── 8. Credits + promotions (Home page widgets) ──────────────────────────────
         services.AddSingleton<ICreditsService>(sp => new CreditsService(

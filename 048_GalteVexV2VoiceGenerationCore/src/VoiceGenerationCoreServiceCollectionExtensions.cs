@@ -6,6 +6,7 @@ namespace GalteVex.V2.VoiceGeneration.Core;
 using GalteVex.V2.AppServer.Client;
 using GalteVex.V2.Audio.Capture;
 using GalteVex.V2.Core.Licensing;
+using GalteVex.V2.Core.Storage;
 using GalteVex.V2.Core.Voice;
 using GalteVex.V2.Voice;
 using Microsoft.Extensions.Logging;
@@ -16,8 +17,8 @@ using Microsoft.Extensions.Logging;
 public static class VoiceGenerationCoreServiceCollectionExtensions
 {
     /// <summary>
-    /// Registers the audio transcoder fallback, the voice synthesis composite, the voice
-    /// generation services and the voice-clone manager
+    /// Registers the audio transcoder fallback, the Piper subprocess provider, the voice synthesis
+    /// composite, the voice generation services and the voice-clone manager
     /// (<see cref="VoiceCloneManager"/>). Idempotent via TryAdd.
     /// </summary>
     public static IServiceCollection AddVoiceGenerationCore(this IServiceCollection services)
@@ -25,6 +26,15 @@ public static class VoiceGenerationCoreServiceCollectionExtensions
         // Null transcoder fallback for hosts that haven't registered their
         // platform-specific IAudioTranscoder implementation.
         services.TryAddSingleton<IAudioTranscoder, NullAudioTranscoder>();
+
+        // The free default voice is Piper's, run as a child process unless Piper runs in-process.
+        if (new VoiceSynthesisOptions().IncludePiperSubprocess)
+        {
+            services.AddHttpClient(nameof(PiperSubprocessVoiceProvider));
+            services.TryAddEnumerable(ServiceDescriptor.Singleton<IVoiceSynthesisProvider, PiperSubprocessVoiceProvider>(sp =>
+                new PiperSubprocessVoiceProvider(sp.GetRequiredService<ISharedStorage>(),
+                    sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(PiperSubprocessVoiceProvider)))));
+        }
 
         // Local synthesis: every registered provider behind the licence gate, whose free keys are
         // the voice feature's own (the app-wide free-model policy may let every model through).

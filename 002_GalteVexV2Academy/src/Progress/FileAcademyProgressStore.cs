@@ -108,8 +108,7 @@ public sealed class FileAcademyProgressStore : IAcademyProgressStore
             }
 
             var blob = File.ReadAllBytes(_path);
-            // Decrypted with this machine's id, so a file written by an earlier run reads back.
-            var plain = UserDataProtector.Unprotect(blob, _machineId.MachineId);
+            var plain = UserDataProtector.Unprotect(blob);
             var doc = JsonSerializer.Deserialize<List<LearnerProgress>>(Encoding.UTF8.GetString(plain), Json);
             // A JSON literal null yields an empty list.
             return doc ?? new List<LearnerProgress>();

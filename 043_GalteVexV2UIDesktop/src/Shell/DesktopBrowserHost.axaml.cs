@@ -6,6 +6,8 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using GalteVex.V2.UI.Controls;
+using GalteVex.V2.UI.Desktop.Composition;
 using GalteVex.V2.UI.Desktop.ViewModels;
 using GalteVex.V2.UI.Dialogs;
 
@@ -13,7 +15,7 @@ namespace GalteVex.V2.UI.Desktop.Shell;
 
 /// <summary>
 /// The shell without window chrome: the menu of pages, the active page at the UI scale, the toasts and the
-/// overlay layer that dialogs find through <see cref="OverlayHostLocator"/>. The desktop window hosts it;
+/// overlay layer that dialogs (and the issue reports it joins) find through <see cref="OverlayHostLocator"/>. The desktop window hosts it;
 /// a single-view (browser) lifetime shows it directly.
 /// </summary>
 public partial class DesktopBrowserHost : UserControl, IOverlayHost
@@ -43,6 +45,7 @@ public partial class DesktopBrowserHost : UserControl, IOverlayHost
         shell.PropertyChanged += OnShellPropertyChanged;
         RefreshMenu();
         ApplyUiScale();
+        ServiceLocator.Resolve<IServiceProvider>()?.JoinIssueTracking(shell, this);
     }
 
     public void SetTitleBarLogo(Bitmap logo)

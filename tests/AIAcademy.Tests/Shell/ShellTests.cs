@@ -16,9 +16,13 @@ using GalteVex.V2.Core.Telemetry;
 using GalteVex.V2.Features;
 using GalteVex.V2.Home.Promotions;
 using GalteVex.V2.Home.ViewModels;
+using GalteVex.V2.IssueTracking.DependencyInjection;
+using GalteVex.V2.IssueTracking.ViewModels;
+using GalteVex.V2.IssueTracking.Views;
 using GalteVex.V2.Licensing.Lease;
 using GalteVex.V2.Localization;
 using GalteVex.V2.Localization.Resources;
+using GalteVex.V2.Registration;
 using GalteVex.V2.Theming;
 using GalteVex.V2.UI.Desktop.Composition;
 using GalteVex.V2.UI.Desktop.Dialogs;
@@ -33,6 +37,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using SukiUI.Controls;
 using SukiUI.Toasts;
+using StandIn.Servers;
 
 namespace AIAcademy.Tests.Shell;
 
@@ -58,12 +63,14 @@ public sealed class ShellTests
             settingsCard is null ? [] : [new(id + "-card", 1, _ => new TextBlock { Text = settingsCard })];
     }
 
-    private static ServiceProvider Compose()
+    private static ServiceProvider Compose(Uri? standIns = null)
     {
+        var registration = standIns is null ? "http://127.0.0.1:9/registration" : new Uri(standIns, "registration").AbsoluteUri;
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Telemetry:BaseUrl"] = "http://127.0.0.1:9/telemetry",
-            ["Registration:BaseUrl"] = "http://127.0.0.1:9/registration",
+            ["Registration:BaseUrl"] = registration,
+            ["IssueTracking:BaseUrl"] = registration,
         }).Build();
         var services = AppCore.Services(configuration, AppCore.TempRoot());
         services.Configure<LicenseOptions>(configuration.GetSection("Licensing"));
@@ -85,6 +92,7 @@ public sealed class ShellTests
             settingsStore: sp.GetService<IAppSettingsStore>(),
             localization: sp.GetService<ILocalizationService>(),
             logger: sp.GetService<ILogger<HomeViewModel>>()));
+        services.AddAIIssueTracking(configuration, AppCore.AppId);
         services.AddV2EngineRuntime(new V2EngineRuntimeOptions { AppId = AppCore.AppId, Configuration = configuration });
         services.AddV2DesktopShell(includeReferenceGallery: true);
         services.AddSingleton<IFeatureModule>(new Feature("demo", 5, "demo settings"));
@@ -212,5 +220,28 @@ public sealed class ShellTests
 
         Assert.False(await confirmed);
         Assert.False(host.FindControl<Panel>("OverlayLayer")!.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task A_Labs_prefill_opens_in_the_issue_report_and_the_unread_count_follows_the_issue_service()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        using var sp = Compose(standIns);
+        await sp.GetRequiredService<IRegistrationService>().BootstrapIfNeededAsync();
+        var (_, host, shell) = OpenWindow(sp);
+        Assert.Equal((true, 0), (shell.IsIssueTrackingAvailable, shell.UnreadIssueCount));
+
+        shell.PrefillNextIssueReport(new("[Labs mission m1] ", "Mission: m1", new() { ["mission_id"] = "m1" }));
+        var opening = shell.OpenIssueReportAsync!();
+        Dispatcher.UIThread.RunJobs();
+        var report = Assert.IsType<IssueReportViewModel>(InOverlays<IssueReportView>(host).Single().DataContext);
+        Assert.Equal(("[Labs mission m1] ", "Mission: m1", """{"mission_id":"m1"}"""), (report.Title, report.Description, report.ClientContextJson));
+        Assert.Null(shell.TakeIssueReportPrefill());
+
+        await report.SubmitCommand.ExecuteAsync(null);
+        await opening;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(1, shell.UnreadIssueCount);
     }
 }

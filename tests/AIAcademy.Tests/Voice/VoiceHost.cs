@@ -1,4 +1,4 @@
-using System.Buffers.Binary;
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using AIAcademy.Tests.AppServices;
@@ -7,8 +7,8 @@ using GalteVex.V2.Audio.Capture;
 using GalteVex.V2.Audio.Playback;
 using GalteVex.V2.Core.Engine;
 using GalteVex.V2.Core.Licensing;
+using GalteVex.V2.Core.Storage;
 using GalteVex.V2.Core.Vision;
-using GalteVex.V2.Core.Voice;
 using GalteVex.V2.Licensing.Lease;
 using GalteVex.V2.Vision;
 using GalteVex.V2.Voice;
@@ -28,13 +28,12 @@ internal static class VoiceHost
 {
     public static readonly string SdlOutput = Path.Combine(Path.GetTempPath(), $"aiacademy-sdl-{Environment.ProcessId}.raw");
 
-    public static ServiceProvider Build(Uri standIns, Action<IServiceCollection>? more = null)
+    public static ServiceProvider Build(Uri standIns)
     {
         var services = AppCore.Services(AppCore.Configuration(standIns), AppCore.TempRoot());
         services.Configure<LicenseOptions>(_ => { });
         LeaseLicensingExtensions.AddV2LeaseLicensing(services, AppCore.AppId);
         services.AddV2AppServerClient(new V2AppServerClientOptions { AppId = AppCore.AppId });
-        more?.Invoke(services);
         services.AddVoiceGenerationCore();
         services.AddAudioPlayback();
         return services.BuildServiceProvider();
@@ -61,13 +60,22 @@ internal static class VoiceHost
         return false;
     }
 
-    /// <summary>A mono PCM16 sine of <paramref name="samples"/> samples.</summary>
-    public static byte[] Tone(int samples, double hz, int sampleRate)
+    /// <summary>
+    /// Puts the Piper runtime where the provider runs it: the stand-in (stubs/Piper) built into
+    /// <c>{Runtimes}/piper</c>, and the voice's files as fixtures in the models folder.
+    /// </summary>
+    public static async Task InstallPiperAsync(ISharedStorage storage, ModelKey voice, int sampleRate, [CallerFilePath] string here = "")
     {
-        var pcm = new byte[samples * 2];
-        for (var i = 0; i < samples; i++)
-            BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 2), (short)(8000 * Math.Sin(2 * Math.PI * hz * i / sampleRate)));
-        return pcm;
+        var (onnx, json) = PiperVoiceAssets.VoiceFiles(storage, voice);
+        Directory.CreateDirectory(Path.GetDirectoryName(onnx)!);
+        await File.WriteAllBytesAsync(onnx, [0]);
+        await File.WriteAllTextAsync(json, "{\"audio\":{\"sample_rate\":" + sampleRate + "}}");
+        var project = Path.Combine(Path.GetDirectoryName(here)!, "../../../stubs/Piper/Piper.csproj");
+        using var build = Process.Start(new ProcessStartInfo("dotnet", ["build", project, "-o", Path.Combine(storage.Runtimes, "piper"),
+            "--artifacts-path", Path.Combine(storage.Root, "piper-build")]) { RedirectStandardOutput = true })!;
+        var log = await build.StandardOutput.ReadToEndAsync();
+        await build.WaitForExitAsync();
+        Assert.True(build.ExitCode == 0, log);
     }
 
     /// <summary>SDL reads the C environment, which Environment.SetEnvironmentVariable leaves alone on Unix; set before any SDL use.</summary>
@@ -82,42 +90,6 @@ internal static class VoiceHost
 
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
-}
-
-/// <summary>
-/// Plays a Piper engine: it serves Pro Piper voices, so it declares a paid tier and the free voice
-/// passes on the free-model policy. It speaks a 60 ms-a-character tone, streamed as a WAV whose
-/// header does not know its length yet.
-/// </summary>
-internal sealed class TonePiperProvider : IVoiceSynthesisProvider
-{
-    public int Calls;
-
-    public string Id => "piper";
-    public bool CanHandle(ModelKey model) => model.RuntimeId == VoiceCatalog.PiperRuntime;
-    public LicenseTier RequiredTier => LicenseTier.ProMonthly;
-
-    public Task<IReadOnlyList<VoiceDescriptor>> GetVoicesAsync(CancellationToken ct = default) =>
-        Task.FromResult<IReadOnlyList<VoiceDescriptor>>(VoiceCatalog.Seed.Where(v => CanHandle(v.Key))
-            .Select(v => new VoiceDescriptor(v.Key, v.Voice, v.DisplayName)).ToList());
-
-    public async IAsyncEnumerable<byte[]> SynthesizeStreamAsync(VoiceSynthesisRequest request, [EnumeratorCancellation] CancellationToken ct = default)
-    {
-        Interlocked.Increment(ref Calls);
-        var pcm = VoiceHost.Tone((int)(22050 * 0.06 * request.Text.Length / request.Speed), 220, 22050);
-        yield return WavAudio.Header(22050, 1, 16, 0);
-        foreach (var chunk in pcm.Chunk(4096))
-        {
-            await Task.Yield();
-            yield return chunk;
-        }
-    }
-
-    public Task<EnginePrerequisiteSummary> CheckPrerequisitesAsync(ModelKey model, CancellationToken ct = default) =>
-        Task.FromResult(EnginePrerequisiteSummary.Ok());
-
-    public Task DownloadAsync(ModelKey model, IProgress<DownloadProgress>? progress = null, CancellationToken ct = default) =>
-        Task.CompletedTask;
 }
 
 /// <summary>Plays the local detector: a paid-tier provider for python-vision that finds nothing.</summary>

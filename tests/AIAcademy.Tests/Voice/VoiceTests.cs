@@ -3,6 +3,7 @@ using GalteVex.V2.AppServer.Client;
 using GalteVex.V2.Audio.Capture;
 using GalteVex.V2.Core.Engine;
 using GalteVex.V2.Core.Licensing;
+using GalteVex.V2.Core.Storage;
 using GalteVex.V2.Core.Vision;
 using GalteVex.V2.Voice;
 using GalteVex.V2.Vision;
@@ -19,8 +20,8 @@ public class VoiceTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var piper = new TonePiperProvider();
-        using var sp = VoiceHost.Build(standIns, s => s.AddSingleton<IVoiceSynthesisProvider>(piper));
+        using var sp = VoiceHost.Build(standIns);
+        await VoiceHost.InstallPiperAsync(sp.GetRequiredService<ISharedStorage>(), VoiceCatalog.Default.Key, 16000);
         // A configured voice node is for paid tiers only: the App Server session stays inactive on Free.
         await sp.GetRequiredService<IAppServerConnection>().SetBaseUrlAsync(new Uri(standIns, "voicenode/").AbsoluteUri);
         var voice = sp.GetRequiredService<IVoiceGenerationService>();
@@ -30,10 +31,11 @@ public class VoiceTests
         await Assert.ThrowsAsync<LicenseRequiredException>(() => voice.SpeakToBytesAsync("Hello", paid, 1.0));
 
         Assert.Equal(LicenseTier.Free, sp.GetRequiredService<ILicenseService>().Tier);
-        Assert.Equal(1, piper.Calls);
-        // The stream's header did not know its length; the service wrote the real sizes in.
+        // Piper's raw PCM at the voice's own rate, under a header the service gave the real sizes.
+        Assert.True(WavStreamParser.TryParseHeader(wav, out var info));
+        Assert.Equal(16000, info.SampleRate);
         Assert.Equal((uint)(wav.Length - 8), BinaryPrimitives.ReadUInt32LittleEndian(wav.AsSpan(4)));
-        Assert.Equal((uint)(22050 * 0.06 * 5) * 2, BinaryPrimitives.ReadUInt32LittleEndian(wav.AsSpan(40)));
+        Assert.Equal((uint)(16000 * 0.06 * 5) * 2, BinaryPrimitives.ReadUInt32LittleEndian(wav.AsSpan(40)));
     }
 
     [Fact]

@@ -1,0 +1,68 @@
+using AIAcademy.App;
+using AIAcademy.Tests.AppServices;
+using GalteVex.V2.Academy.UI.Desktop;
+using GalteVex.V2.Capabilities.UI.Desktop;
+using GalteVex.V2.Core.Storage;
+using GalteVex.V2.Features;
+using GalteVex.V2.Localization;
+using GalteVex.V2.Theming;
+using GalteVex.V2.Training;
+using GalteVex.V2.UI.Controls;
+using GalteVex.V2.UI.Desktop.AppUse;
+using GalteVex.V2.UI.Desktop.Composition;
+using GalteVex.V2.UI.Desktop.ViewModels;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AIAcademy.Tests;
+
+/// <summary>
+/// The services exactly as AIAcademyApp.OnFrameworkInitializationCompleted composes them, with the
+/// outside addresses on the stand-ins (through the configuration keys the code reads, as
+/// ExternalConfiguration would carry them) and storage in a temp folder; then the steps App runs
+/// after an Ok gate verdict, up to the composed shell. The gate itself is not run here.
+/// </summary>
+internal static class AppComposition
+{
+    public static IConfiguration Configuration(Uri standIns) => new ConfigurationBuilder()
+        .AddConfiguration(AppCore.Configuration(standIns))
+        .AddInMemoryCollection(new Dictionary<string, string?> { ["IssueTracking:BaseUrl"] = new Uri(standIns, "registration").AbsoluteUri })
+        .Build();
+
+    public static ServiceProvider Compose(IConfiguration configuration, string root)
+    {
+        SharedStorage.DefaultRootOverride = root;
+        var services = new ServiceCollection();
+        services.AddAIAcademy(null, AIAcademyApp.UseLocalBackendByDefault, configuration, null, null);
+        services.AddV2DesktopShell(includeReferenceGallery: true);
+        services.AddV2EmbeddedEngineDesktop();
+        services.AddAcademyFeature();
+        services.AddSingleton<IFeatureModule, AIAcademyLabsMissionFeature>();
+        services.AddTraining(new TrainingOptions
+        {
+            LessonSource = () => LessonPack.LoadEmbedded(typeof(AIAcademyApp).Assembly, "AIAcademy.App.Assets.training.lessons.json"),
+            Branding = new TrainingBranding { HeaderText = "AI SUITE — AI ACADEMY" },
+        });
+        services.AddV2AppUse("galtevex.aiacademy", "AI Academy — Labs Preview", "0.1.0-labs.5", true, null);
+        var sp = services.BuildServiceProvider();
+        _ = sp.GetRequiredService<ISharedStorage>();
+        return sp;
+    }
+
+    /// <summary>App's steps after the gate, up to ComposeShellPages.</summary>
+    public static async Task<ShellViewModel> AfterGateAsync(IServiceProvider sp)
+    {
+        ServiceLocator.Initialize(sp);
+        CapabilityUiServices.UseCapabilityUi(sp);
+        var localization = sp.GetRequiredService<ILocalizationService>();
+        Tr.Initialize(localization);
+        await localization.InitializeAsync();
+        await sp.GetRequiredService<IThemeService>().InitializeAsync();
+        var shell = sp.GetRequiredService<ShellViewModel>();
+        shell.BaseAppTitle = "AI Academy — Labs Preview";
+        shell.ReleaseChannelBadge = "LABS PREVIEW";
+        shell.DefaultFunctionPageKey = AIAcademyApp.DefaultFunctionPageKey;
+        shell.MenuIconKind = "SchoolOutline";
+        return sp.ComposeShellPages();
+    }
+}
