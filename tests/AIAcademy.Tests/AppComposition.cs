@@ -24,9 +24,11 @@ namespace AIAcademy.Tests;
 /// </summary>
 internal static class AppComposition
 {
-    public static IConfiguration Configuration(Uri standIns) => new ConfigurationBuilder()
+    /// <summary>The stand-ins' addresses under the keys the code reads, plus a test's own <paramref name="more"/> keys.</summary>
+    public static IConfiguration Configuration(Uri standIns, params (string Key, string? Value)[] more) => new ConfigurationBuilder()
         .AddConfiguration(AppCore.Configuration(standIns))
         .AddInMemoryCollection(new Dictionary<string, string?> { ["IssueTracking:BaseUrl"] = new Uri(standIns, "registration").AbsoluteUri })
+        .AddInMemoryCollection(more.Select(m => KeyValuePair.Create(m.Key, m.Value)))
         .Build();
 
     public static ServiceProvider Compose(IConfiguration configuration, string root)

@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(AIAcademy.Tests.TestApp))]
+// The composed app keeps its storage root in a static (SharedStorage.DefaultRootOverride), so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AIAcademy.Tests;
 
