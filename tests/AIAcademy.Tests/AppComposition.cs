@@ -1,7 +1,7 @@
 using AIAcademy.App;
-using AIAcademy.Tests.AppServices;
 using GalteVex.V2.Academy.UI.Desktop;
 using GalteVex.V2.Capabilities.UI.Desktop;
+using GalteVex.V2.Core.Security;
 using GalteVex.V2.Core.Storage;
 using GalteVex.V2.Features;
 using GalteVex.V2.Localization;
@@ -26,12 +26,19 @@ internal static class AppComposition
 {
     /// <summary>The stand-ins' addresses under the keys the code reads, plus a test's own <paramref name="more"/> keys.</summary>
     public static IConfiguration Configuration(Uri standIns, params (string Key, string? Value)[] more) => new ConfigurationBuilder()
-        .AddConfiguration(AppCore.Configuration(standIns))
-        .AddInMemoryCollection(new Dictionary<string, string?> { ["IssueTracking:BaseUrl"] = new Uri(standIns, "registration").AbsoluteUri })
+        .AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Telemetry:BaseUrl"] = new Uri(standIns, "telemetry").AbsoluteUri,
+            ["Registration:BaseUrl"] = new Uri(standIns, "registration").AbsoluteUri,
+            ["IssueTracking:BaseUrl"] = new Uri(standIns, "registration").AbsoluteUri,
+            ["Licensing:CustomKey:LicenseServerBaseUrl"] = new Uri(standIns, "v1/licenses/").AbsoluteUri,
+        })
         .AddInMemoryCollection(more.Select(m => KeyValuePair.Create(m.Key, m.Value)))
         .Build();
 
-    public static ServiceProvider Compose(IConfiguration configuration, string root)
+    /// <param name="notInTheApp">Registrations the program itself never makes (e.g. the App Server client),
+    /// added after the app's own, as their caller would.</param>
+    public static ServiceProvider Compose(IConfiguration configuration, string root, Action<IServiceCollection>? notInTheApp = null)
     {
         SharedStorage.DefaultRootOverride = root;
         var services = new ServiceCollection();
@@ -46,8 +53,10 @@ internal static class AppComposition
             Branding = new TrainingBranding { HeaderText = "AI SUITE — AI ACADEMY" },
         });
         services.AddV2AppUse("galtevex.aiacademy", "AI Academy — Labs Preview", "0.1.0-labs.5", true, null);
+        notInTheApp?.Invoke(services);
         var sp = services.BuildServiceProvider();
-        _ = sp.GetRequiredService<ISharedStorage>();
+        // As App does right after building; this also fixes the storage root while the override points at it.
+        _ = sp.GetRequiredService<IUserDataCipher>();
         return sp;
     }
 

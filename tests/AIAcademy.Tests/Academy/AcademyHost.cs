@@ -1,37 +1,18 @@
-using GalteVex.V2.Academy.UI.Desktop;
 using GalteVex.V2.Academy.UI.Desktop.ViewModels;
-using GalteVex.V2.AppHost;
-using GalteVex.V2.Core.Licensing;
-using GalteVex.V2.Core.Settings;
-using GalteVex.V2.Core.Storage;
-using GalteVex.V2.Core.Telemetry;
-using GalteVex.V2.Telemetry.InstallId;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AIAcademy.Tests.Academy;
 
 /// <summary>
-/// The Academy as the app composes it behind the Labs gate: storage, machine id, settings, the
-/// Free-tier licence answer and the engine runtime, then AddAcademyFeature. Storage is a temp folder.
+/// The Academy as the app composes it behind the Labs gate (the app's whole composition, Free tier),
+/// with storage in a temp folder and the outside servers on the stand-ins, or on a closed port.
 /// </summary>
 internal static class AcademyHost
 {
     public static string TempRoot() => Directory.CreateTempSubdirectory("academy-").FullName;
 
-    public static ServiceProvider Compose(string root, Uri? modelServer = null)
-    {
-        var storage = new SharedStorage(root, userDataOverride: root);
-        var services = new ServiceCollection().AddLogging();
-        services.AddSingleton<ISharedStorage>(storage);
-        services.AddSingleton<IMachineIdProvider>(new FileBackedMachineIdProvider(storage));
-        services.AddSingleton<IAppSettingsStore>(new JsonAppSettingsStore(storage, "ai-academy"));
-        services.AddSingleton<ILicenseService>(new CompositeLicenseService([]));
-        if (modelServer is not null) services.AddHttpClient("galtevex.enginea", c => c.BaseAddress = modelServer);
-        services.AddV2EngineRuntime(new V2EngineRuntimeOptions { AppId = "ai-academy", Configuration = new ConfigurationBuilder().Build() });
-        services.AddAcademyFeature();
-        return services.BuildServiceProvider();
-    }
+    public static ServiceProvider Compose(string root, Uri? standIns = null)
+        => AppComposition.Compose(AppComposition.Configuration(standIns ?? new Uri("http://127.0.0.1:9/")), root);
 
     public static async Task AddLearnerAsync(AcademyViewModel vm, string name, string bandId)
     {

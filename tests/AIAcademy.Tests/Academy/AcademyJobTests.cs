@@ -6,9 +6,9 @@ using GalteVex.V2.Academy.UI.Desktop.ViewModels;
 using GalteVex.V2.Academy.UI.Desktop.Views;
 using GalteVex.V2.AppUse.Desktop;
 using GalteVex.V2.Core.Engine;
+using GalteVex.V2.Core.Providers;
 using GalteVex.V2.Core.Security;
 using GalteVex.V2.Core.Storage;
-using GalteVex.V2.Features;
 using Microsoft.Extensions.DependencyInjection;
 using StandIn.Servers;
 using static AIAcademy.Tests.Academy.AcademyHost;
@@ -84,7 +84,10 @@ public class AcademyJobTests
         var (server, baseUri) = await StandInServers.StartAsync();
         await using var _ = server;
         await using var sp = Compose(TempRoot(), baseUri);
-        await sp.GetRequiredService<IAIEngineService>().SetActiveModelAsync(new ModelKey("enginea", "llama3.2", "1b"));
+        // The provider as the learner configures it in the model picker: the stand-in's OpenAI-style routes.
+        await sp.GetRequiredService<IProviderCredentialStore>().SetAsync("cloud-openai",
+            new ProviderCredential { ApiKey = "standin-key", BaseUrl = new Uri(baseUri, "cloud/v1").AbsoluteUri });
+        await sp.GetRequiredService<IAIEngineService>().SetActiveModelAsync(new ModelKey("cloud-openai", "standin-gpt-mini", "default"));
         var vm = sp.GetRequiredService<AcademyViewModel>();
         await vm.RefreshCommand.ExecuteAsync(null);
         await AddLearnerAsync(vm, "Sam", "builders");
@@ -96,7 +99,7 @@ public class AcademyJobTests
         await player.AskTeacherCommand.ExecuteAsync(null);
 
         // Two messages: the persona with the lesson grounding, then the question.
-        Assert.StartsWith("[llama3.2:1b] You said: What can AI not do? (2 messages,", player.AdultReply);
+        Assert.StartsWith("[standin-gpt-mini] You said: What can AI not do? (2 messages,", player.AdultReply);
         Assert.True(updates > 3);
         Assert.False(player.IsAdultAskLoading);
     }
@@ -105,8 +108,8 @@ public class AcademyJobTests
     public async Task A_demo_asks_before_it_drives_another_app_and_drives_this_app_through_app_use()
     {
         await using var sp = Compose(TempRoot());
-        var page = sp.GetServices<IFeatureModule>().Single(m => m.Id == "academy").Pages.Single();
-        var view = (AcademyView)page.ViewFactory(sp);
+        var shell = await AppComposition.AfterGateAsync(sp);
+        var view = Assert.IsType<AcademyView>(shell.ActivePage!.Content);
         var window = new Window { Content = view };
         window.Show();
         var vm = (AcademyViewModel)view.DataContext!;

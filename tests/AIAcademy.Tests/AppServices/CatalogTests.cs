@@ -1,3 +1,4 @@
+using AIAcademy.App;
 using GalteVex.V2.AppCatalog;
 using Microsoft.Extensions.DependencyInjection;
 using StandIn.Servers;
@@ -11,14 +12,14 @@ public class CatalogTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var sp = AppCore.Services(AppCore.Configuration(standIns), AppCore.TempRoot()).BuildServiceProvider();
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppCore.TempRoot());
         var refresher = sp.GetRequiredService<ICatalogRefresher>();
 
         // Nothing published for the app and no Labs catalog configured: the refresh reports Skipped.
         Assert.Equal(CatalogRefreshOutcome.Skipped, (await refresher.RefreshAsync()).Outcome);
         Assert.Empty((await sp.GetRequiredService<IAppCatalogService>().LoadAsync()).Groups);
 
-        var published = await new HttpClient().PutAsync(new Uri(standIns, $"telemetry/v1/catalog/{AppCore.AppId}"), new StringContent("""
+        var published = await new HttpClient().PutAsync(new Uri(standIns, $"telemetry/v1/catalog/{AIAcademyComposition.AppId}"), new StringContent("""
             {"groups":[{"title":"Writing","items":[{"id":"ai-notepad","appId":"9NOTEPAD",
               "launchPlatforms":{"windows":{"protocol":"ai-notepad","packageFamilyName":"Vendor.AINotepad_abc"}},
               "linkUrls":{"windows":"https://apps.example/notepad","default":"https://example.org/notepad"}}]}]}
@@ -37,8 +38,9 @@ public class CatalogTests
     {
         var root = AppCore.TempRoot();
         var registry = Directory.CreateDirectory(Path.Combine(root, "registry")).FullName;
-        var catalog = new AppCatalogService(new GalteVex.V2.Core.Storage.SharedStorage(root, root), AppCore.AppId);
-        await File.WriteAllTextAsync(Path.Combine(registry, AppCatalogService.GetOverlayFileName(AppCore.AppId)),
+        using var sp = AppComposition.Compose(AppComposition.Configuration(new Uri("http://127.0.0.1:9/")), root);
+        var catalog = sp.GetRequiredService<IAppCatalogService>();
+        await File.WriteAllTextAsync(Path.Combine(registry, AppCatalogService.GetOverlayFileName(AIAcademyComposition.AppId)),
             """{"groups":[{"items":[{"id":"ai-notepad","linkUrl":"https://example.org/app"},{"id":""}]}]}""");
         await File.WriteAllTextAsync(Path.Combine(registry, "app-catalog.labs.json"),
             """{"groups":[{"items":[{"id":"AI-NOTEPAD","linkUrl":"https://example.org/labs"},{"id":"ai-sketch"}]}]}""");

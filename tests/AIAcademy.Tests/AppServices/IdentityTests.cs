@@ -11,17 +11,21 @@ public class IdentityTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var services = AppCore.Services(AppCore.Configuration(standIns), AppCore.TempRoot());
         // The browser: follows the provider's redirect back to the app's loopback listener.
         var browser = new HttpClient();
-        services.AddSingleton<IOidcRedirectStrategy>(new LoopbackOidcRedirectStrategy(uri => browser.GetAsync(uri)));
-        services.AddIdentity(entraClientId: "ai-academy-client", googleClientId: null);
-        services.Configure<OidcProviderOptions>(nameof(OidcProviderKind.Entra), o =>
+        // The program passes no identity options, so sign-in is added on top of the app's composition
+        // as AddV2AppCore would add it for a host with an Entra client id.
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppCore.TempRoot(), services =>
         {
-            o.AuthorizeEndpoint = new Uri(standIns, "signin/authorize").AbsoluteUri;
-            o.TokenEndpoint = new Uri(standIns, "signin/token").AbsoluteUri;
+            services.AddSingleton<IOidcRedirectStrategy>(new LoopbackOidcRedirectStrategy(uri => browser.GetAsync(uri)));
+            services.AddIdentity(entraClientId: "ai-academy-client", googleClientId: null);
+            services.Configure<OidcProviderOptions>(nameof(OidcProviderKind.Entra), o =>
+            {
+                o.AuthorizeEndpoint = new Uri(standIns, "signin/authorize").AbsoluteUri;
+                o.TokenEndpoint = new Uri(standIns, "signin/token").AbsoluteUri;
+            });
         });
-        var identity = services.BuildServiceProvider().GetRequiredService<IIdentityService>();
+        var identity = sp.GetRequiredService<IIdentityService>();
         var changes = 0;
         identity.UserChanged += (_, _) => changes++;
 

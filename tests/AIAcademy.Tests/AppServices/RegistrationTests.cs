@@ -13,7 +13,7 @@ public class RegistrationTests
     private static readonly HttpClient Browser = new();
 
     private static IRegistrationService Registration(Uri standIns, string root)
-        => AppCore.Services(AppCore.Configuration(standIns), root).BuildServiceProvider().GetRequiredService<IRegistrationService>();
+        => AppComposition.Compose(AppComposition.Configuration(standIns), root).GetRequiredService<IRegistrationService>();
 
     private static async Task<JsonElement> LastMailAsync(Uri standIns, string kind)
         => (await Browser.GetFromJsonAsync<JsonElement[]>(new Uri(standIns, $"registration/outbox?to={Email}")))!
@@ -62,7 +62,7 @@ public class RegistrationTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var sp = AppCore.Services(AppCore.Configuration(standIns), AppCore.TempRoot()).BuildServiceProvider();
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppCore.TempRoot());
         var poller = sp.GetRequiredService<RegistrationPoller>();
 
         await poller.StartAsync(CancellationToken.None);

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using AIAcademy.App;
 using GalteVex.V2.Core.Telemetry;
 using GalteVex.V2.Telemetry.Client;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,7 +11,7 @@ namespace AIAcademy.Tests.AppServices;
 public class TelemetryTests
 {
     private static async Task<JsonElement[]> ReceivedAsync(Uri standIns, string kind)
-        => await new HttpClient().GetFromJsonAsync<JsonElement[]>(new Uri(standIns, $"telemetry/v1/{kind}?appId={AppCore.AppId}")) ?? [];
+        => await new HttpClient().GetFromJsonAsync<JsonElement[]>(new Uri(standIns, $"telemetry/v1/{kind}?appId={AIAcademyComposition.AppId}")) ?? [];
 
     [Fact]
     public async Task Events_are_sent_with_consent_and_never_without()
@@ -18,7 +19,7 @@ public class TelemetryTests
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
         var root = AppCore.TempRoot();
-        var sp = AppCore.Services(AppCore.Configuration(standIns), root).BuildServiceProvider();
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), root);
         var consent = sp.GetRequiredService<ITelemetryConsentService>();
         var telemetry = sp.GetRequiredService<ITelemetryClient>();
 
@@ -42,7 +43,7 @@ public class TelemetryTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var sp = AppCore.Services(AppCore.Configuration(standIns), AppCore.TempRoot()).BuildServiceProvider();
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppCore.TempRoot());
         var consent = sp.GetRequiredService<ITelemetryConsentService>();
         var reporter = (CloudflareErrorReporter)sp.GetRequiredService<IErrorReporter>();
 
@@ -62,7 +63,7 @@ public class TelemetryTests
     [Fact]
     public void Tracking_links_carry_attribution_and_keep_what_is_there()
     {
-        var sp = AppCore.Services(AppCore.Configuration(new Uri("http://127.0.0.1:9/")), AppCore.TempRoot()).BuildServiceProvider();
+        using var sp = AppComposition.Compose(AppComposition.Configuration(new Uri("http://127.0.0.1:9/")), AppCore.TempRoot());
         var decorator = sp.GetRequiredService<ITrackingLinkDecorator>();
         var installId = sp.GetRequiredService<IInstallIdProvider>().CombinedId;
 

@@ -1,38 +1,43 @@
-using AIAcademy.Tests.AppServices;
-using GalteVex.V2.Chat.DependencyInjection;
-using GalteVex.V2.Chat.Voice.DependencyInjection;
 using GalteVex.V2.Chat.Voice.Services;
 using GalteVex.V2.Registration;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AIAcademy.Tests.Chat;
 
 /// <summary>
-/// One install with chat on, composed as AddV2AppCore §12c does after the app services (AppCore):
-/// AddAIChat then AddAIChatVoice, with the chat server and the worker pointed at the stand-ins.
-/// The transcription engine is played by <see cref="PushedTranscription"/>.
+/// One install of the app with chat on (GALTEVEX_ENABLE_CHAT=1, so AddV2AppCore §12c adds AddAIChat and
+/// AddAIChatVoice), its chat server and worker on the stand-ins through the keys the chat code reads.
 /// </summary>
 internal static class ChatHost
 {
-    public static async Task<ServiceProvider> InstallAsync(Uri standIns, bool bootstrap = true, Action<IServiceCollection>? configure = null)
+    public static async Task<ServiceProvider> InstallAsync(Uri standIns, bool bootstrap = true)
     {
-        var configuration = new ConfigurationBuilder()
-            .AddConfiguration(AppCore.Configuration(standIns))
-            .AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["Chat:ServerUrl"] = new Uri(standIns, "chat").AbsoluteUri,
-                ["ChatVoice:RegistrationBaseUrl"] = new Uri(standIns, "registration").AbsoluteUri,
-                ["ChatVoice:StunUrls:0"] = "stun:127.0.0.1:3478",
-            }).Build();
-        var services = AppCore.Services(configuration, AppCore.TempRoot());
-        ChatServiceCollectionExtensions.AddAIChat(services, configuration, AppCore.AppId);
-        ChatVoiceServiceCollectionExtensions.AddAIChatVoice(services, configuration);
-        services.AddSingleton<ILiveTranscriptionService, PushedTranscription>();
-        configure?.Invoke(services);
-        var sp = services.BuildServiceProvider();
+        var configuration = AppComposition.Configuration(standIns,
+            ("Chat:ServerUrl", new Uri(standIns, "chat").AbsoluteUri),
+            ("ChatVoice:RegistrationBaseUrl", new Uri(standIns, "registration").AbsoluteUri),
+            ("ChatVoice:StunUrls:0", "stun:127.0.0.1:3478"));
+        var was = Environment.GetEnvironmentVariable("GALTEVEX_ENABLE_CHAT");
+        Environment.SetEnvironmentVariable("GALTEVEX_ENABLE_CHAT", "1");
+        ServiceProvider sp;
+        try { sp = AppComposition.Compose(configuration, Directory.CreateTempSubdirectory("chat-").FullName); }
+        finally { Environment.SetEnvironmentVariable("GALTEVEX_ENABLE_CHAT", was); }
         if (bootstrap) await sp.GetRequiredService<IRegistrationService>().BootstrapIfNeededAsync();
         return sp;
+    }
+
+    /// <summary>
+    /// The install's call service as AddAIChatVoice builds it, with the transcription engine (Whisper, whose
+    /// model comes from a host the code names) played by <paramref name="transcription"/>.
+    /// </summary>
+    public static IVoiceCallService CallServiceWith(IServiceProvider sp, ILiveTranscriptionService transcription)
+        => ActivatorUtilities.CreateInstance<VoiceCallService>(sp,
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(VoiceCallService)), transcription);
+
+    /// <summary>Polls until <paramref name="check"/> holds or ten seconds pass.</summary>
+    public static async Task<bool> EventuallyAsync(Func<bool> check)
+    {
+        for (var i = 0; i < 100 && !check(); i++) await Task.Delay(100);
+        return check();
     }
 
     /// <summary>Waits for the first value <paramref name="subscribe"/> hands over.</summary>

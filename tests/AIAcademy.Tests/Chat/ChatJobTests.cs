@@ -5,7 +5,6 @@ using GalteVex.V2.Chat.ViewModels;
 using GalteVex.V2.Chat.Voice.Services;
 using GalteVex.V2.Chat.Voice.Views;
 using GalteVex.V2.Core.Telemetry;
-using GalteVex.V2.Features;
 using Microsoft.Extensions.DependencyInjection;
 using StandIn.Servers;
 
@@ -49,7 +48,8 @@ public class ChatJobTests
         var a = await ChatHost.InstallAsync(standIns);
         var b = await ChatHost.InstallAsync(standIns);
         var room = await a.GetRequiredService<IChatService>().GetOrCreateActiveSessionAsync();
-        var voiceA = a.GetRequiredService<IVoiceCallService>();
+        var transcription = new PushedTranscription();
+        var voiceA = ChatHost.CallServiceWith(a, transcription);
         var voiceB = b.GetRequiredService<IVoiceCallService>();
         await using var listenB = b.GetRequiredService<IChatService>().Connect(room.Id);
         await ChatHost.NextAsync<EventArgs>(f => listenB.RoomUpdated += (_, e) => f(e));
@@ -67,7 +67,7 @@ public class ChatJobTests
         await Task.WhenAll(aInCall, bInCall);
 
         var caption = ChatHost.NextAsync<TranscriptChunk>(f => voiceB.LiveTranscriptChunk += (_, c) => f(c));
-        ((PushedTranscription)a.GetRequiredService<ILiveTranscriptionService>()).Push("Can you hear me?", 1500);
+        transcription.Push("Can you hear me?", 1500);
         Assert.Equal(("remote", "Can you hear me?"), ((await caption).From, (await caption).Text));
         var bEnded = ChatHost.NextAsync<CallEndedInfo>(f => voiceB.CallEnded += (_, e) => f(e));
         var aEnded = ChatHost.NextAsync<CallEndedInfo>(f => voiceA.CallEnded += (_, e) => f(e));
@@ -89,12 +89,13 @@ public class ChatJobTests
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
         var sp = await ChatHost.InstallAsync(standIns);
-        var page = sp.GetServices<IFeatureModule>().Single(m => m.Id == "chat").Pages.Single();
-        var view = (Control)page.ViewFactory(sp);
+        var shell = await AppComposition.AfterGateAsync(sp);
+        shell.NavigateTo("chat");
+        var view = (Control)shell.ActivePage!.Content!;
         var vm = (ChatPageViewModel)view.DataContext!;
 
         new Window { Content = view }.Show();
-        Assert.True(await AppServices.AppCore.EventuallyAsync(() => Task.FromResult(vm.SelectedConversation?.ConnectionState == ChatConnectionState.Connected)));
+        Assert.True(await ChatHost.EventuallyAsync(() => vm.SelectedConversation?.ConnectionState == ChatConnectionState.Connected));
 
         var conversation = vm.SelectedConversation!;
         Assert.IsType<IncomingCallNotification>(vm.Overlay);
@@ -102,10 +103,10 @@ public class ChatJobTests
         Assert.Single(vm.Room.Rooms);
         conversation.DraftBody = "Hi there";
         await conversation.SendCommand.ExecuteAsync(null);
-        Assert.True(await AppServices.AppCore.EventuallyAsync(() => Task.FromResult(conversation.Messages.Any(m => m.Body == "Hi there"))));
+        Assert.True(await ChatHost.EventuallyAsync(() => conversation.Messages.Any(m => m.Body == "Hi there")));
         Assert.Equal(string.Empty, conversation.DraftBody);
 
         await server.StopAsync();
-        Assert.True(await AppServices.AppCore.EventuallyAsync(() => Task.FromResult(conversation.ConnectionState == ChatConnectionState.Reconnecting)));
+        Assert.True(await ChatHost.EventuallyAsync(() => conversation.ConnectionState == ChatConnectionState.Reconnecting));
     }
 }

@@ -107,9 +107,9 @@ public class ChatRuleTests
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
         var model = new ModelHost();
-        var sp = await ChatHost.InstallAsync(standIns, configure: s =>
-            s.AddHttpClient(nameof(WhisperModelManager)).ConfigurePrimaryHttpMessageHandler(() => model));
-        var models = sp.GetRequiredService<IWhisperModelManager>();
+        var sp = await ChatHost.InstallAsync(standIns);
+        // The manager as AddAIChatVoice builds it; the model's host is named in the code, so the client's handler plays it.
+        var models = ActivatorUtilities.CreateInstance<WhisperModelManager>(sp, new HttpClient(model));
         var progress = new List<WhisperModelProgress>();
 
         var path = await models.EnsureModelAsync(new Progress<WhisperModelProgress>(progress.Add));

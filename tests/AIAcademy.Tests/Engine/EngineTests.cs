@@ -191,7 +191,9 @@ public sealed class EngineTests : IAsyncLifetime
         var engine = sp.GetRequiredService<IAIEngineService>();
         var reports = new List<DownloadProgress>();
 
-        await engine.SetActiveModelAsync(key, new SyncProgress(reports.Add));
+        await engine.SetActiveModelAsync(key, new SyncProgress(r => { lock (reports) reports.Add(r); }));
+        // Engine B reports through Progress<T>, which posts to the thread pool: the first report may land after the await.
+        for (var i = 0; i < 50 && reports.Count == 0; i++) await Task.Delay(100);
 
         Assert.Equal(whole, await File.ReadAllBytesAsync(Path.Combine(dir, "qwen2.5-0.5b-instruct-q4_k_m.gguf")));
         Assert.Equal(whole.Length, reports[0].TotalBytes);

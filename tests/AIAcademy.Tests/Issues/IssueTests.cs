@@ -1,52 +1,29 @@
+using System.Collections.Specialized;
 using System.Net.Http.Json;
 using System.Text.Json;
-using AIAcademy.Tests.AppServices;
+using AIAcademy.Tests.Chat;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using GalteVex.V2.Core.Diagnostics;
-using GalteVex.V2.Core.Notifications;
 using GalteVex.V2.Core.Storage;
-using GalteVex.V2.Diagnostics.Logging;
-using GalteVex.V2.IssueTracking.DependencyInjection;
 using GalteVex.V2.IssueTracking.Services;
 using GalteVex.V2.IssueTracking.ViewModels;
-using GalteVex.V2.Localization;
-using GalteVex.V2.Localization.Resources;
 using GalteVex.V2.Registration;
-using Microsoft.Extensions.Configuration;
+using GalteVex.V2.UI.Desktop.Composition;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using StandIn.Servers;
+using SukiUI.Toasts;
 
 namespace AIAcademy.Tests.Issues;
 
 public class IssueTests
 {
-    private sealed class Toasts : IDesktopToastNotifier
-    {
-        public readonly List<(string Title, string Body, string IssueId)> Shown = [];
-        public void Show(string title, string body, string navigationId) => Shown.Add((title, body, navigationId));
-        public event EventHandler<DesktopToastActivatedEventArgs>? Activated;
-    }
-
-    /// <summary>The app-service registrations plus 005's log provider and AddAIIssueTracking, all pointed at the stand-ins.</summary>
-    private static ServiceProvider Compose(Uri standIns, string root)
-    {
-        var configuration = new ConfigurationBuilder().AddConfiguration(AppCore.Configuration(standIns))
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["IssueTracking:BaseUrl"] = new Uri(standIns, "registration").AbsoluteUri })
-            .Build();
-        var services = AppCore.Services(configuration, root);
-        services.AddLocalization([SharedStrings.ResourceManager]);
-        services.AddSingleton<IDiagnosticLogProvider>(sp => new RecentLogProvider(sp.GetRequiredService<ISharedStorage>(), AppCore.AppId, 262144, 2000));
-        services.AddSingleton<INotificationService, NullNotificationService>();
-        services.AddSingleton<IDesktopToastNotifier, Toasts>();
-        services.AddAIIssueTracking(configuration, AppCore.AppId);
-        var sp = services.BuildServiceProvider();
-        Tr.InitializeForTesting(sp.GetRequiredService<ILocalizationService>());
-        return sp;
-    }
+    /// <summary>The app as composed after the gate, its issue server (the registration worker) on the stand-ins.</summary>
+    private static ServiceProvider Compose(Uri standIns) => AppComposition.Compose(AppComposition.Configuration(standIns), Directory.CreateTempSubdirectory("issues-").FullName);
 
     private static async Task<ServiceProvider> BootstrappedAsync(Uri standIns)
     {
-        var sp = Compose(standIns, AppCore.TempRoot());
+        var sp = Compose(standIns);
         await sp.GetRequiredService<IRegistrationService>().BootstrapIfNeededAsync();
         return sp;
     }
@@ -59,12 +36,11 @@ public class IssueTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var root = AppCore.TempRoot();
-        var sp = Compose(standIns, root);
+        await using var sp = Compose(standIns);
+        var shell = await AppComposition.AfterGateAsync(sp);
         await sp.GetRequiredService<IRegistrationService>().BootstrapIfNeededAsync();
-        var day = DateTime.Now.ToString("yyyyMMdd");
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "logs", day)).FullName, $"ai-academy-{day}.log"), "Lesson player stopped at step 3\n");
-        var file = Path.Combine(root, "steps.txt");
+        sp.GetRequiredService<ILogger<IssueTests>>().LogWarning("Lesson player stopped at step 3");
+        var file = Path.Combine(sp.GetRequiredService<ISharedStorage>().Root, "steps.txt");
         File.WriteAllText(file, "1. open the lesson");
 
         // What the shell does with 001's Labs prefill: a fresh report view model, filled once.
@@ -87,27 +63,27 @@ public class IssueTests
         Assert.Equal((submitted.Id, "bug", 2), (row.Id, row.Category, row.AttachmentCount));
         inbox.Selected = row;
         var detail = inbox.DetailVm;
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(detail.HasIssue)));
+        Assert.True(await ChatHost.EventuallyAsync(() => detail.HasIssue));
         Assert.Contains("\"mission_id\":\"lesson-player\"", detail.Header!.ClientContextJson);
         string? opened = null;
         detail.OpenFileAsync = path => { opened = File.ReadAllText(path); return Task.CompletedTask; };
         await detail.OpenAttachmentCommand.ExecuteAsync(detail.Attachments.Single(a => a.Attachment.Filename == "ai-academy-logs.txt").Attachment);
         Assert.Contains("Lesson player stopped at step 3", opened);
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(inbox.Items.Single().UnreadForUser == 0)));
+        Assert.True(await ChatHost.EventuallyAsync(() => inbox.Items.Single().UnreadForUser == 0));
 
-        // The shell starts the watcher and the poller; the poller's first refresh sees the reply.
-        var toasts = (Toasts)sp.GetRequiredService<IDesktopToastNotifier>();
-        sp.GetRequiredService<IssueDesktopNotificationWatcher>();
+        // The app joins issue tracking to the shell (poller and watcher); the poller's first refresh sees the reply.
+        var toasts = new List<SukiToast>();
+        ((INotifyCollectionChanged)((SukiToastManager)shell.ToastManager).Toasts).CollectionChanged += (_, e) => toasts.AddRange(e.NewItems?.Cast<SukiToast>() ?? []);
         await StaffReplyAsync(standIns, row.Id, "Thanks, we can reproduce it.");
-        using var poller = sp.GetRequiredService<IssuePollingService>();
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(toasts.Shown.Count == 1 && inbox.Items.Single().UnreadForUser == 1)));
-        Assert.Equal(("Issue updated", row.Id), (toasts.Shown[0].Title, toasts.Shown[0].IssueId));
+        sp.JoinIssueTracking(shell, new Window());
+        Assert.True(await ChatHost.EventuallyAsync(() => toasts.Count == 1 && inbox.Items.Single().UnreadForUser == 1));
+        Assert.Equal(("Issue updated", $"Your issue \"{report.Title}\" has an update."), (toasts[0].Title, toasts[0].Content));
         Assert.Equal(1, sp.GetRequiredService<IIssueService>().UnreadCount);
-        Assert.Equal("Issue updated", ((NullNotificationService)sp.GetRequiredService<INotificationService>()).LastTitle);
+        Assert.Equal(1, shell.UnreadIssueCount);
 
         inbox.Selected = null;
         inbox.Selected = inbox.Items.Single();
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(detail.Comments.Count == 1)));
+        Assert.True(await ChatHost.EventuallyAsync(() => detail.Comments.Count == 1));
         Assert.Equal(("staff", "Thanks, we can reproduce it."), (detail.Comments[0].Comment.Author, detail.Comments[0].Comment.Body));
         detail.ReplyBody = "It also happens on step 4.";
         await detail.ReplyCommand.ExecuteAsync(null);
@@ -122,7 +98,7 @@ public class IssueTests
         await using var _ = server;
         var draft = new IssueDraft("", "Crash", "", IssueCategory.Bug, "1.0", "linux", "", []);
 
-        var never = Compose(standIns, AppCore.TempRoot()).GetRequiredService<IIssueService>();
+        var never = Compose(standIns).GetRequiredService<IIssueService>();
         var none = await Assert.ThrowsAsync<InvalidOperationException>(() => never.SubmitIssueAsync(draft));
         Assert.Contains("bootstrap", none.Message);
 

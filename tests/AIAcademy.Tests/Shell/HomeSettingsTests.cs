@@ -1,44 +1,33 @@
 using System.Globalization;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using AIAcademy.App;
 using AIAcademy.Tests.AppServices;
-using GalteVex.V2.AppHost;
 using GalteVex.V2.Core.Licensing;
-using GalteVex.V2.Core.Notifications;
 using GalteVex.V2.Core.Providers;
 using GalteVex.V2.Core.Settings;
-using GalteVex.V2.Core.Storage;
 using GalteVex.V2.Core.Telemetry;
 using GalteVex.V2.Engine.Discovery;
-using GalteVex.V2.Home.Promotions;
 using GalteVex.V2.Home.ViewModels;
-using GalteVex.V2.Licensing.Lease;
 using GalteVex.V2.Localization;
-using GalteVex.V2.Localization.Resources;
 using GalteVex.V2.Theming;
-using GalteVex.V2.UI.Desktop.Composition;
 using GalteVex.V2.UI.Desktop.Library;
 using GalteVex.V2.UI.Desktop.ViewModels;
 using GalteVex.V2.UI.Desktop.Views;
 using GalteVex.V2.UI.Desktop.Views.Settings;
 using GalteVex.V2.UI.ViewModels;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Logging;
 using StandIn.Servers;
 using SukiUI.Toasts;
 
 namespace AIAcademy.Tests.Shell;
 
 /// <summary>
-/// Home and Settings through the services as AddV2AppCore (§1–§10, copied until 005 is in the build),
-/// the engine runtime and AddV2DesktopShell compose them, with the outside servers stood in.
+/// Home and Settings through the services as the app composes them behind the Labs gate, with the outside
+/// servers stood in.
 /// </summary>
 public sealed class HomeSettingsTests : IAsyncLifetime
 {
@@ -63,50 +52,18 @@ public sealed class HomeSettingsTests : IAsyncLifetime
 
     public async ValueTask DisposeAsync() => await _server.DisposeAsync();
 
-    private ServiceProvider Compose()
+    /// <summary>The app's composition on the stand-ins, through App's steps after the gate.</summary>
+    private async Task<ServiceProvider> BehindTheGateAsync()
     {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Telemetry:BaseUrl"] = new Uri(_standIns, "telemetry").AbsoluteUri,
-            ["Registration:BaseUrl"] = new Uri(_standIns, "registration").AbsoluteUri,
-            ["Licensing:CustomKey:LicenseServerBaseUrl"] = new Uri(_standIns, "v1/licenses/").AbsoluteUri,
-        }).Build();
-        var services = AppCore.Services(configuration, _root);
-        services.Configure<LicenseOptions>(configuration.GetSection("Licensing"));
-        services.Configure<LeaseOptions>(configuration.GetSection("Licensing:Lease"));
-        LeaseLicensingExtensions.AddV2LeaseLicensing(services, AppCore.AppId);
-        services.AddSingleton<IStoreEntitlementCatalog>(_ => EmptyStoreEntitlementCatalog.Instance);
-        services.AddSingleton<IDeveloperModeDetector, DeveloperModeDetector>();
-        services.AddSingleton(sp => new SimulatedStoreLicenseService(
-            settings: sp.GetRequiredService<IAppSettingsStore>(), dev: sp.GetRequiredService<IDeveloperModeDetector>()));
-        services.AddLocalization([SharedStrings.ResourceManager]);
-        services.AddSingleton<LanguagePickerViewModel>();
-        services.AddSingleton<IPromoDismissalStore>(sp => new JsonPromoDismissalStore(
-            sp.GetRequiredService<ISharedStorage>(), sp.GetService<ILogger<JsonPromoDismissalStore>>()));
-        services.TryAddSingleton<IThemeService>(sp => new NoOpThemeService(sp.GetRequiredService<IAppSettingsStore>()));
-        services.TryAddSingleton<INotificationService, NullNotificationService>();
-        services.AddSingleton(sp => new HomeViewModel(
-            sp.GetRequiredService<GalteVex.V2.AppCatalog.IAppCatalogService>(),
-            sp.GetRequiredService<IInstallIdProvider>(),
-            promoDismissals: sp.GetService<IPromoDismissalStore>(),
-            settingsStore: sp.GetService<IAppSettingsStore>(),
-            localization: sp.GetService<ILocalizationService>(),
-            logger: sp.GetService<ILogger<HomeViewModel>>())
-        {
-            MachineIdDisplay = sp.GetService<IMachineIdProvider>()?.MachineId,
-        });
-        services.AddV2EngineRuntime(new V2EngineRuntimeOptions { AppId = AppCore.AppId, Configuration = configuration });
-        services.AddV2DesktopShell(false);
-        var sp = services.BuildServiceProvider();
-        Tr.InitializeForTesting(sp.GetRequiredService<ILocalizationService>());
-        GalteVex.V2.UI.Controls.ServiceLocator.Initialize(sp);
+        var sp = AppComposition.Compose(AppComposition.Configuration(_standIns), _root);
+        await AppComposition.AfterGateAsync(sp);
         return sp;
     }
 
     private async Task PublishCatalogAsync()
     {
         var registry = Directory.CreateDirectory(Path.Combine(_root, "registry")).FullName;
-        await File.WriteAllTextAsync(Path.Combine(registry, GalteVex.V2.AppCatalog.AppCatalogService.GetOverlayFileName(AppCore.AppId)), Catalog);
+        await File.WriteAllTextAsync(Path.Combine(registry, GalteVex.V2.AppCatalog.AppCatalogService.GetOverlayFileName(AIAcademyComposition.AppId)), Catalog);
     }
 
     private static IEnumerable<string> Toasts(ServiceProvider sp)
@@ -116,7 +73,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     public async Task Home_loads_its_tiles_from_the_catalog_and_copies_the_install_id()
     {
         await PublishCatalogAsync();
-        using var sp = Compose();
+        using var sp = await BehindTheGateAsync();
         var home = sp.GetRequiredService<HomeViewModel>();
         await home.LoadAsync();
 
@@ -139,7 +96,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task Settings_applies_a_theme_and_a_language()
     {
-        using var sp = Compose();
+        using var sp = await BehindTheGateAsync();
         var settings = sp.GetRequiredService<SettingsViewModel>();
         var language = sp.GetRequiredService<LanguagePickerViewModel>();
         var (culture, uiCulture) = (CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture);
@@ -166,7 +123,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task Settings_refuses_a_licence_key_at_the_licence_server_and_the_tier_stays_Free()
     {
-        using var sp = Compose();
+        using var sp = await BehindTheGateAsync();
         var settings = sp.GetRequiredService<SettingsViewModel>();
         settings.PromptForKeyAsync = () => Task.FromResult("AIA-1234-5678");
 
@@ -182,7 +139,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task Settings_stores_a_provider_key()
     {
-        using var sp = Compose();
+        using var sp = await BehindTheGateAsync();
         var providers = sp.GetRequiredService<ProvidersManagementViewModel>();
         var window = new Window { Content = new ProvidersManagementCard { DataContext = providers } };
         window.Show();
@@ -202,9 +159,9 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public void Settings_lists_the_engine_updates()
+    public async Task Settings_lists_the_engine_updates()
     {
-        using var sp = Compose();
+        using var sp = await BehindTheGateAsync();
         var settings = sp.GetRequiredService<SettingsViewModel>();
 
         Assert.True(settings.HasSelfUpdatingEngines);
@@ -217,7 +174,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     public async Task Private_promos_show_only_to_previewers_and_a_dismissal_outlives_a_restart()
     {
         await PublishCatalogAsync();
-        using (var sp = Compose())
+        using (var sp = await BehindTheGateAsync())
         {
             var home = sp.GetRequiredService<HomeViewModel>();
             var settings = sp.GetRequiredService<SettingsViewModel>();
@@ -227,7 +184,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
 
             await home.DismissPromoCommand.ExecuteAsync(home.Promotions[0]);
         }
-        using var restarted = Compose();
+        using var restarted = await BehindTheGateAsync();
         var again = restarted.GetRequiredService<HomeViewModel>();
         await again.LoadAsync();
         Assert.Equal(["beta"], again.Promotions.Select(p => p.Id));
@@ -236,7 +193,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task A_server_on_another_machine_needs_a_paid_tier_and_a_trusted_one_connects_without_asking_again()
     {
-        using var sp = Compose();
+        using var sp = await BehindTheGateAsync();
         var picker = sp.GetRequiredService<ConnectionPickerViewModel>();
         var registry = sp.GetRequiredService<ConnectionRegistry>();
         var upgrades = 0;
@@ -269,7 +226,8 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     [Fact]
     public async Task Library_pins_keep_their_order_across_a_restart_and_a_filter_can_match_nothing()
     {
-        var settings = new JsonAppSettingsStore(new SharedStorage(_root, _root), AppCore.AppId);
+        using var sp = AppComposition.Compose(AppComposition.Configuration(_standIns), _root);
+        var settings = sp.GetRequiredService<IAppSettingsStore>();
         var now = DateTimeOffset.UtcNow;
         var items = new Items([new("a", "/d/a.txt", "Alpha", "txt", LastOpenedUtc: now), new("b", "/d/b.txt", "Beta", "txt", LastOpenedUtc: now.AddHours(-1)),
             new("c", "/d/c.txt", "Gamma", "txt", LastOpenedUtc: now.AddHours(-2))]);

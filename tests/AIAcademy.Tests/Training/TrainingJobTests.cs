@@ -32,7 +32,7 @@ public class TrainingJobTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        await using var sp = TrainingHost.Start(standIns);
+        await using var sp = await TrainingHost.StartAsync(standIns);
         var shell = sp.GetRequiredService<ShellViewModel>();
 
         var view = Assert.IsType<TrainingView>(shell.ActivePage!.Content);
@@ -56,7 +56,7 @@ public class TrainingJobTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        await using var sp = TrainingHost.Start(standIns);
+        await using var sp = await TrainingHost.StartAsync(standIns);
         var vm = sp.ViewModel();
         var shell = sp.GetRequiredService<ShellViewModel>();
         var steps = vm.SelectedLesson!.Model.Steps;
@@ -79,7 +79,7 @@ public class TrainingJobTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        await using var sp = TrainingHost.Start(standIns);
+        await using var sp = await TrainingHost.StartAsync(standIns);
         await TrainingHost.RegisterAndConfirmAsync(sp, standIns);
         var vm = sp.ViewModel();
         await TrainingHost.CompleteAllAsync(vm);
@@ -98,7 +98,7 @@ public class TrainingJobTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        await using var sp = TrainingHost.Start(standIns);
+        await using var sp = await TrainingHost.StartAsync(standIns);
         await TrainingHost.RegisterAndConfirmAsync(sp, standIns);
         var vm = sp.ViewModel();
 
@@ -117,7 +117,7 @@ public class TrainingJobTests
         await using var _ = server;
         await PutAsync(standIns, "agents/Blank/agent.js", System.Text.Encoding.UTF8.GetBytes(BlankAgentJs));
         await PutAsync(standIns, "agents/Blank/map.png", BlankMapPng);
-        await using var sp = TrainingHost.Start(standIns);
+        await using var sp = await TrainingHost.StartAsync(standIns);
         var controller = sp.GetRequiredService<AssistantController>();
         var vm = sp.ViewModel();
 

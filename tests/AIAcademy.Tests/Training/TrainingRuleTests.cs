@@ -20,7 +20,7 @@ public class TrainingRuleTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        await using var sp = TrainingHost.Start(standIns);
+        await using var sp = await TrainingHost.StartAsync(standIns);
         var opened = new List<string>();
         var vm = new TrainingViewModel(sp.GetRequiredService<TrainingInteractionService>(), sp.GetRequiredService<TrainingOptions>(),
             sp.GetRequiredService<IAppSettingsStore>(), sp.GetRequiredService<IRegistrationService>(), opened.Add);
@@ -52,13 +52,16 @@ public class TrainingRuleTests
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
         var undo = new FormUndo();
-        var options = TrainingHost.AppOptions();
-        options = new TrainingOptions
+        // The app's own options plus the autofill targets and undo provider an app with forms would add.
+        await using var sp = await TrainingHost.StartAsync(standIns, s =>
         {
-            LessonSource = options.LessonSource,
-            AutofillTargets = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase) { ["learner"] = typeof(LearnerForm) },
-        };
-        await using var sp = TrainingHost.Start(standIns, options, s => s.AddSingleton<ITrainingUndoProvider>(undo).AddSingleton(undo.Form));
+            var app = (TrainingOptions)s.Single(d => d.ServiceType == typeof(TrainingOptions)).ImplementationInstance!;
+            s.AddSingleton<ITrainingUndoProvider>(undo).AddSingleton(undo.Form).AddSingleton(new TrainingOptions
+            {
+                LessonSource = app.LessonSource,
+                AutofillTargets = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase) { ["learner"] = typeof(LearnerForm) },
+            });
+        });
         var vm = sp.ViewModel();
 
         await vm.RunInteractionCommand.ExecuteAsync(Fill("Age", "9"));
@@ -112,7 +115,7 @@ public class TrainingRuleTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        await using var sp = TrainingHost.Start(standIns);
+        await using var sp = await TrainingHost.StartAsync(standIns);
         var controller = sp.GetRequiredService<AssistantController>();
         var vm = sp.ViewModel();
         var dir = Directory.CreateTempSubdirectory().FullName;

@@ -1,3 +1,4 @@
+using AIAcademy.App;
 using GalteVex.V2.AppServer.Client;
 using GalteVex.V2.Audio.Playback;
 using GalteVex.V2.Voice;
@@ -7,14 +8,6 @@ using StandIn.Servers;
 
 namespace AIAcademy.Tests.Voice;
 
-/// <summary>
-/// Every SDL device of the test run writes to the one disk-driver file, so the test that reads it
-/// runs alone, after the parallel tests.
-/// </summary>
-[CollectionDefinition(nameof(SoundCardTests), DisableParallelization = true)]
-public class SoundCardCollection;
-
-[Collection(nameof(SoundCardTests))]
 public class SoundCardTests
 {
     [Fact]
@@ -22,7 +15,8 @@ public class SoundCardTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        using var sp = VoiceHost.Build(standIns);
+        // The program never adds the App Server client, whose session the voice node needs: added as its caller would.
+        using var sp = VoiceHost.Build(standIns, s => s.AddV2AppServerClient(new V2AppServerClientOptions { AppId = AIAcademyComposition.AppId }));
         await sp.GetRequiredService<IAppServerConnection>().SetBaseUrlAsync(new Uri(standIns, "voicenode/").AbsoluteUri);
         var node = sp.GetRequiredService<RemoteVoiceGenerationService>();
         var sink = Assert.IsType<SdlStreamingPlaybackSink>(sp.GetRequiredService<IAudioPlaybackSink>());

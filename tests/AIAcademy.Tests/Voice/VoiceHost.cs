@@ -1,15 +1,12 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using AIAcademy.Tests.AppServices;
-using GalteVex.V2.AppServer.Client;
 using GalteVex.V2.Audio.Capture;
 using GalteVex.V2.Audio.Playback;
 using GalteVex.V2.Core.Engine;
 using GalteVex.V2.Core.Licensing;
 using GalteVex.V2.Core.Storage;
 using GalteVex.V2.Core.Vision;
-using GalteVex.V2.Licensing.Lease;
 using GalteVex.V2.Vision;
 using GalteVex.V2.Voice;
 using GalteVex.V2.VoiceGeneration.Core;
@@ -19,25 +16,16 @@ using NAudio.Wave;
 namespace AIAcademy.Tests.Voice;
 
 /// <summary>
-/// The voice composition of AddAIAcademy (AddVoiceGenerationCore, AddAudioPlayback) over the app
-/// services, the App Server client (008) and the program's lease licence, which stays Free (no key
-/// is ever accepted). SDL's disk driver stands in for the sound card: what the SDL sink plays is
-/// written to <see cref="SdlOutput"/>.
+/// The app as composed after the gate (its voice: AddAcademyFeature's AddVoiceGenerationCore and
+/// AddAudioPlayback; its licence stays Free, no key is ever accepted). SDL's disk driver stands in
+/// for the sound card: what the SDL sink plays is written to <see cref="SdlOutput"/>.
 /// </summary>
 internal static class VoiceHost
 {
     public static readonly string SdlOutput = Path.Combine(Path.GetTempPath(), $"aiacademy-sdl-{Environment.ProcessId}.raw");
 
-    public static ServiceProvider Build(Uri standIns)
-    {
-        var services = AppCore.Services(AppCore.Configuration(standIns), AppCore.TempRoot());
-        services.Configure<LicenseOptions>(_ => { });
-        LeaseLicensingExtensions.AddV2LeaseLicensing(services, AppCore.AppId);
-        services.AddV2AppServerClient(new V2AppServerClientOptions { AppId = AppCore.AppId });
-        services.AddVoiceGenerationCore();
-        services.AddAudioPlayback();
-        return services.BuildServiceProvider();
-    }
+    public static ServiceProvider Build(Uri standIns, Action<IServiceCollection>? notInTheApp = null)
+        => AppComposition.Compose(AppComposition.Configuration(standIns), Directory.CreateTempSubdirectory("voice-").FullName, notInTheApp);
 
     /// <summary>
     /// Waits until the SDL output holds <paramref name="pcm"/>. SDL plays silence whenever its queue

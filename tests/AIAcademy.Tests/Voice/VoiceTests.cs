@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using GalteVex.V2.AppServer.Client;
 using GalteVex.V2.Audio.Capture;
 using GalteVex.V2.Core.Engine;
 using GalteVex.V2.Core.Licensing;
@@ -22,8 +21,6 @@ public class VoiceTests
         await using var _ = server;
         using var sp = VoiceHost.Build(standIns);
         await VoiceHost.InstallPiperAsync(sp.GetRequiredService<ISharedStorage>(), VoiceCatalog.Default.Key, 16000);
-        // A configured voice node is for paid tiers only: the App Server session stays inactive on Free.
-        await sp.GetRequiredService<IAppServerConnection>().SetBaseUrlAsync(new Uri(standIns, "voicenode/").AbsoluteUri);
         var voice = sp.GetRequiredService<IVoiceGenerationService>();
         var paid = VoiceCatalog.Seed.First(v => v.Key.RuntimeId == VoiceCatalog.PiperRuntime && v.RequiresPro);
 
