@@ -76,4 +76,19 @@ internal static class AppComposition
         shell.MenuIconKind = "SchoolOutline";
         return sp.ComposeShellPages();
     }
+
+    public static string TempRoot() => Directory.CreateTempSubdirectory("aiacademy-").FullName;
+
+    /// <summary>Polls until <paramref name="check"/> holds or ten seconds pass.</summary>
+    public static async Task<bool> EventuallyAsync(Func<Task<bool>> check)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (await check()) return true;
+            await Task.Delay(100);
+        }
+        return false;
+    }
+
+    public static Task<bool> EventuallyAsync(Func<bool> check) => EventuallyAsync(() => Task.FromResult(check()));
 }

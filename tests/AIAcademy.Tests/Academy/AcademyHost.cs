@@ -9,7 +9,6 @@ namespace AIAcademy.Tests.Academy;
 /// </summary>
 internal static class AcademyHost
 {
-    public static string TempRoot() => Directory.CreateTempSubdirectory("academy-").FullName;
 
     public static ServiceProvider Compose(string root, Uri? standIns = null)
         => AppComposition.Compose(AppComposition.Configuration(standIns ?? new Uri("http://127.0.0.1:9/")), root);

@@ -20,7 +20,7 @@ public class AcademyJobTests
     [Fact]
     public async Task Two_learners_of_different_age_groups_are_served_different_lessons_and_wording()
     {
-        await using var sp = Compose(TempRoot());
+        await using var sp = Compose(AppComposition.TempRoot());
         var vm = sp.GetRequiredService<AcademyViewModel>();
         await vm.RefreshCommand.ExecuteAsync(null);
         Assert.True(vm.IsEditingProfile);
@@ -47,7 +47,7 @@ public class AcademyJobTests
     [Fact]
     public async Task A_passed_quiz_is_saved_encrypted_and_the_learner_and_progress_come_back_after_a_restart()
     {
-        var root = TempRoot();
+        var root = AppComposition.TempRoot();
         await using (var sp = Compose(root))
         {
             var vm = sp.GetRequiredService<AcademyViewModel>();
@@ -83,7 +83,7 @@ public class AcademyJobTests
     {
         var (server, baseUri) = await StandInServers.StartAsync();
         await using var _ = server;
-        await using var sp = Compose(TempRoot(), baseUri);
+        await using var sp = Compose(AppComposition.TempRoot(), baseUri);
         // The provider as the learner configures it in the model picker: the stand-in's OpenAI-style routes.
         await sp.GetRequiredService<IProviderCredentialStore>().SetAsync("cloud-openai",
             new ProviderCredential { ApiKey = "standin-key", BaseUrl = new Uri(baseUri, "cloud/v1").AbsoluteUri });
@@ -107,7 +107,7 @@ public class AcademyJobTests
     [AvaloniaFact]
     public async Task A_demo_asks_before_it_drives_another_app_and_drives_this_app_through_app_use()
     {
-        await using var sp = Compose(TempRoot());
+        await using var sp = Compose(AppComposition.TempRoot());
         var shell = await AppComposition.AfterGateAsync(sp);
         var view = Assert.IsType<AcademyView>(shell.ActivePage!.Content);
         var window = new Window { Content = view };

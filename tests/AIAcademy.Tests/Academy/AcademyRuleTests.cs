@@ -21,7 +21,7 @@ public class AcademyRuleTests
     [Fact]
     public async Task A_failed_quiz_drops_the_pages_to_the_simpler_level_and_a_second_fail_sends_the_learner_back_a_lesson()
     {
-        var (sp, vm) = await LearnerAsync("builders", TempRoot());
+        var (sp, vm) = await LearnerAsync("builders", AppComposition.TempRoot());
         await using var _ = sp;
         var player = await OpenAsync(vm, "Asking good questions");
 
@@ -42,7 +42,7 @@ public class AcademyRuleTests
     [Fact]
     public async Task Without_an_active_model_the_teacher_says_it_cannot_answer()
     {
-        var (sp, vm) = await LearnerAsync("creators", TempRoot());
+        var (sp, vm) = await LearnerAsync("creators", AppComposition.TempRoot());
         await using var _ = sp;
         var player = await OpenAsync(vm, "What is AI?");
 
@@ -55,7 +55,7 @@ public class AcademyRuleTests
     [Fact]
     public async Task A_lesson_without_content_offers_the_prompt_that_generates_it_for_the_learners_age_group()
     {
-        var (sp, vm) = await LearnerAsync("pioneers", TempRoot());
+        var (sp, vm) = await LearnerAsync("pioneers", AppComposition.TempRoot());
         await using var _ = sp;
         var player = await OpenAsync(vm, "What AI should not decide");
 
@@ -72,7 +72,7 @@ public class AcademyRuleTests
     [Fact]
     public async Task A_learner_is_deleted_only_after_confirming_and_then_a_new_one_must_be_made()
     {
-        var (sp, vm) = await LearnerAsync("lifelong", TempRoot());
+        var (sp, vm) = await LearnerAsync("lifelong", AppComposition.TempRoot());
         await using var _ = sp;
         var store = sp.GetRequiredService<IAcademyProgressStore>();
 
@@ -90,7 +90,7 @@ public class AcademyRuleTests
     [Fact]
     public async Task A_lesson_pack_in_shared_storage_comes_before_the_built_in_lessons()
     {
-        await using var sp = Compose(TempRoot());
+        await using var sp = Compose(AppComposition.TempRoot());
         var pack = Directory.CreateDirectory(Path.Combine(sp.GetRequiredService<ISharedStorage>().Root, "academy", "packs", "school"));
         File.WriteAllText(Path.Combine(pack.FullName, "ai-basics.meet-ai.what-is-ai.creators.json"),
             """{"lessonId":"ai-basics.meet-ai.what-is-ai","title":"AI, the school version"}""");

@@ -47,7 +47,7 @@ public class AppServerSyncTests
             services.AddSingleton<IRoamingSettingsContributor, UiRoams>();
             services.AddV2AppServerClient(new V2AppServerClientOptions { AppId = AppId });
         }
-        var root = AppCore.TempRoot();
+        var root = AppComposition.TempRoot();
         IServiceProvider sp;
         if (inTheApp)
             sp = AppComposition.Compose(AppComposition.Configuration(standIns), root, Client);

@@ -12,7 +12,7 @@ public class CatalogTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppCore.TempRoot());
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppComposition.TempRoot());
         var refresher = sp.GetRequiredService<ICatalogRefresher>();
 
         // Nothing published for the app and no Labs catalog configured: the refresh reports Skipped.
@@ -36,7 +36,7 @@ public class CatalogTests
     [Fact]
     public async Task The_app_overlay_wins_over_the_Labs_catalog_and_a_broken_file_is_skipped()
     {
-        var root = AppCore.TempRoot();
+        var root = AppComposition.TempRoot();
         var registry = Directory.CreateDirectory(Path.Combine(root, "registry")).FullName;
         using var sp = AppComposition.Compose(AppComposition.Configuration(new Uri("http://127.0.0.1:9/")), root);
         var catalog = sp.GetRequiredService<IAppCatalogService>();

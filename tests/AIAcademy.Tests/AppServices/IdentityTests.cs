@@ -15,7 +15,7 @@ public class IdentityTests
         var browser = new HttpClient();
         // The program passes no identity options, so sign-in is added on top of the app's composition
         // as AddV2AppCore would add it for a host with an Entra client id.
-        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppCore.TempRoot(), services =>
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppComposition.TempRoot(), services =>
         {
             services.AddSingleton<IOidcRedirectStrategy>(new LoopbackOidcRedirectStrategy(uri => browser.GetAsync(uri)));
             services.AddIdentity(entraClientId: "ai-academy-client", googleClientId: null);

@@ -32,7 +32,7 @@ public class RegistrationTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var registration = Registration(standIns, AppCore.TempRoot());
+        var registration = Registration(standIns, AppComposition.TempRoot());
 
         await registration.BootstrapIfNeededAsync();
         Assert.Equal(BootstrapState.Ready, registration.State);
@@ -62,12 +62,12 @@ public class RegistrationTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppCore.TempRoot());
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppComposition.TempRoot());
         var poller = sp.GetRequiredService<RegistrationPoller>();
 
         await poller.StartAsync(CancellationToken.None);
 
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(sp.GetRequiredService<IRegistrationService>().CurrentToken is not null)));
+        Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(sp.GetRequiredService<IRegistrationService>().CurrentToken is not null)));
         Assert.Equal("Free", sp.GetRequiredService<IRegistrationService>().CurrentToken!.RecordedTier);
         await poller.StopAsync(CancellationToken.None);
     }
@@ -79,7 +79,7 @@ public class RegistrationTests
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = oldServer;
         await using var __ = server;
-        var root = AppCore.TempRoot();
+        var root = AppComposition.TempRoot();
         await Registration(oldStandIns, root).BootstrapIfNeededAsync();
         var secretPath = Path.Combine(root, "registration", "secret.bin");
         var oldSecret = await File.ReadAllBytesAsync(secretPath);
@@ -87,7 +87,7 @@ public class RegistrationTests
         // The loaded secret is unknown here: the first status sync gets 401, wipes it and bootstraps.
         var registration = Registration(standIns, root);
 
-        Assert.True(await AppCore.EventuallyAsync(async () => (await registration.SyncStatusAsync(LicenseTier.Free)).Success));
+        Assert.True(await AppComposition.EventuallyAsync(async () => (await registration.SyncStatusAsync(LicenseTier.Free)).Success));
         Assert.Equal(BootstrapState.Ready, registration.State);
         Assert.NotEqual(oldSecret, await File.ReadAllBytesAsync(secretPath));
     }
@@ -97,7 +97,7 @@ public class RegistrationTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var root = AppCore.TempRoot();
+        var root = AppComposition.TempRoot();
         var original = Registration(standIns, root);
         await RegisterInBrowserAsync(original);
         (await Browser.GetAsync(new Uri(standIns, (await LastMailAsync(standIns, "confirm")).GetProperty("link").GetString()))).EnsureSuccessStatusCode();
@@ -119,7 +119,7 @@ public class RegistrationTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var registration = Registration(standIns, AppCore.TempRoot());
+        var registration = Registration(standIns, AppComposition.TempRoot());
         await RegisterInBrowserAsync(registration);
         (await Browser.GetAsync(new Uri(standIns, (await LastMailAsync(standIns, "confirm")).GetProperty("link").GetString()))).EnsureSuccessStatusCode();
 

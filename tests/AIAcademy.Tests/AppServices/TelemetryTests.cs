@@ -18,7 +18,7 @@ public class TelemetryTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        var root = AppCore.TempRoot();
+        var root = AppComposition.TempRoot();
         using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), root);
         var consent = sp.GetRequiredService<ITelemetryConsentService>();
         var telemetry = sp.GetRequiredService<ITelemetryClient>();
@@ -29,12 +29,12 @@ public class TelemetryTests
         await consent.SetConsentAsync(telemetry: true, errorReporting: false);
         await telemetry.TrackAsync("model.used", new Dictionary<string, object?> { ["model_key"] = "llama3.2:1b" });
 
-        Assert.True(await AppCore.EventuallyAsync(async () => (await ReceivedAsync(standIns, "events")).Length > 0));
+        Assert.True(await AppComposition.EventuallyAsync(async () => (await ReceivedAsync(standIns, "events")).Length > 0));
         var received = Assert.Single(await ReceivedAsync(standIns, "events"));
         Assert.Equal("model.used", received.GetProperty("eventName").GetString());
         Assert.Equal("llama3.2:1b", received.GetProperty("data").GetProperty("model_key").GetString());
         Assert.Equal(sp.GetRequiredService<IInstallIdProvider>().CombinedId, received.GetProperty("installId").GetString());
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(
+        Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(
             Directory.GetFiles(Path.Combine(root, "telemetry", "spool"), "*.jsonl").Length == 0)));
     }
 
@@ -43,7 +43,7 @@ public class TelemetryTests
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
-        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppCore.TempRoot());
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), AppComposition.TempRoot());
         var consent = sp.GetRequiredService<ITelemetryConsentService>();
         var reporter = (CloudflareErrorReporter)sp.GetRequiredService<IErrorReporter>();
 
@@ -63,7 +63,7 @@ public class TelemetryTests
     [Fact]
     public void Tracking_links_carry_attribution_and_keep_what_is_there()
     {
-        using var sp = AppComposition.Compose(AppComposition.Configuration(new Uri("http://127.0.0.1:9/")), AppCore.TempRoot());
+        using var sp = AppComposition.Compose(AppComposition.Configuration(new Uri("http://127.0.0.1:9/")), AppComposition.TempRoot());
         var decorator = sp.GetRequiredService<ITrackingLinkDecorator>();
         var installId = sp.GetRequiredService<IInstallIdProvider>().CombinedId;
 

@@ -33,12 +33,6 @@ internal static class ChatHost
         => ActivatorUtilities.CreateInstance<VoiceCallService>(sp,
             sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(VoiceCallService)), transcription);
 
-    /// <summary>Polls until <paramref name="check"/> holds or ten seconds pass.</summary>
-    public static async Task<bool> EventuallyAsync(Func<bool> check)
-    {
-        for (var i = 0; i < 100 && !check(); i++) await Task.Delay(100);
-        return check();
-    }
 
     /// <summary>Waits for the first value <paramref name="subscribe"/> hands over.</summary>
     public static async Task<T> NextAsync<T>(Action<Action<T>> subscribe)

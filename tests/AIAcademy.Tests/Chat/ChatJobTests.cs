@@ -95,7 +95,7 @@ public class ChatJobTests
         var vm = (ChatPageViewModel)view.DataContext!;
 
         new Window { Content = view }.Show();
-        Assert.True(await ChatHost.EventuallyAsync(() => vm.SelectedConversation?.ConnectionState == ChatConnectionState.Connected));
+        Assert.True(await AppComposition.EventuallyAsync(() => vm.SelectedConversation?.ConnectionState == ChatConnectionState.Connected));
 
         var conversation = vm.SelectedConversation!;
         Assert.IsType<IncomingCallNotification>(vm.Overlay);
@@ -103,10 +103,10 @@ public class ChatJobTests
         Assert.Single(vm.Room.Rooms);
         conversation.DraftBody = "Hi there";
         await conversation.SendCommand.ExecuteAsync(null);
-        Assert.True(await ChatHost.EventuallyAsync(() => conversation.Messages.Any(m => m.Body == "Hi there")));
+        Assert.True(await AppComposition.EventuallyAsync(() => conversation.Messages.Any(m => m.Body == "Hi there")));
         Assert.Equal(string.Empty, conversation.DraftBody);
 
         await server.StopAsync();
-        Assert.True(await ChatHost.EventuallyAsync(() => conversation.ConnectionState == ChatConnectionState.Reconnecting));
+        Assert.True(await AppComposition.EventuallyAsync(() => conversation.ConnectionState == ChatConnectionState.Reconnecting));
     }
 }

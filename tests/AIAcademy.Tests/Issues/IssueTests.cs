@@ -63,27 +63,27 @@ public class IssueTests
         Assert.Equal((submitted.Id, "bug", 2), (row.Id, row.Category, row.AttachmentCount));
         inbox.Selected = row;
         var detail = inbox.DetailVm;
-        Assert.True(await ChatHost.EventuallyAsync(() => detail.HasIssue));
+        Assert.True(await AppComposition.EventuallyAsync(() => detail.HasIssue));
         Assert.Contains("\"mission_id\":\"lesson-player\"", detail.Header!.ClientContextJson);
         string? opened = null;
         detail.OpenFileAsync = path => { opened = File.ReadAllText(path); return Task.CompletedTask; };
         await detail.OpenAttachmentCommand.ExecuteAsync(detail.Attachments.Single(a => a.Attachment.Filename == "ai-academy-logs.txt").Attachment);
         Assert.Contains("Lesson player stopped at step 3", opened);
-        Assert.True(await ChatHost.EventuallyAsync(() => inbox.Items.Single().UnreadForUser == 0));
+        Assert.True(await AppComposition.EventuallyAsync(() => inbox.Items.Single().UnreadForUser == 0));
 
         // The app joins issue tracking to the shell (poller and watcher); the poller's first refresh sees the reply.
         var toasts = new List<SukiToast>();
         ((INotifyCollectionChanged)((SukiToastManager)shell.ToastManager).Toasts).CollectionChanged += (_, e) => toasts.AddRange(e.NewItems?.Cast<SukiToast>() ?? []);
         await StaffReplyAsync(standIns, row.Id, "Thanks, we can reproduce it.");
         sp.JoinIssueTracking(shell, new Window());
-        Assert.True(await ChatHost.EventuallyAsync(() => toasts.Count == 1 && inbox.Items.Single().UnreadForUser == 1));
+        Assert.True(await AppComposition.EventuallyAsync(() => toasts.Count == 1 && inbox.Items.Single().UnreadForUser == 1));
         Assert.Equal(("Issue updated", $"Your issue \"{report.Title}\" has an update."), (toasts[0].Title, toasts[0].Content));
         Assert.Equal(1, sp.GetRequiredService<IIssueService>().UnreadCount);
         Assert.Equal(1, shell.UnreadIssueCount);
 
         inbox.Selected = null;
         inbox.Selected = inbox.Items.Single();
-        Assert.True(await ChatHost.EventuallyAsync(() => detail.Comments.Count == 1));
+        Assert.True(await AppComposition.EventuallyAsync(() => detail.Comments.Count == 1));
         Assert.Equal(("staff", "Thanks, we can reproduce it."), (detail.Comments[0].Comment.Author, detail.Comments[0].Comment.Body));
         detail.ReplyBody = "It also happens on step 4.";
         await detail.ReplyCommand.ExecuteAsync(null);

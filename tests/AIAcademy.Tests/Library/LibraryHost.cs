@@ -35,7 +35,6 @@ internal static class LibraryHost
         return services.BuildServiceProvider();
     }
 
-    public static string TempRoot() => Directory.CreateTempSubdirectory("library-").FullName;
 
     private sealed record FixedMachine(string MachineId) : IMachineIdProvider
     {

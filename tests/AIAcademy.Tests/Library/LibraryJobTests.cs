@@ -22,7 +22,7 @@ public class LibraryJobTests
     [Fact]
     public async Task A_document_is_classified_stored_and_read_back()
     {
-        await using var sp = Build(TempRoot());
+        await using var sp = Build(AppComposition.TempRoot());
 
         var c = await sp.GetRequiredService<IDocumentClassifier>().ClassifyAsync(
             "statement-1", "Financial statement from the bank. Pay by Friday. Questions: anna@example.com", Model);
@@ -39,7 +39,7 @@ public class LibraryJobTests
     [Fact]
     public async Task A_document_is_indexed_and_its_passage_found()
     {
-        await using var sp = Build(TempRoot());
+        await using var sp = Build(AppComposition.TempRoot());
         var indexer = sp.GetRequiredService<IDocumentIndexer>();
         var text = string.Concat(Enumerable.Repeat("The garden is watered every morning before school. ", 8))
                  + string.Concat(Enumerable.Repeat("Invoices are paid at the end of each month. ", 8));
@@ -54,7 +54,7 @@ public class LibraryJobTests
     [Fact]
     public async Task Folders_form_a_tree_hold_items_and_come_back_after_a_restore()
     {
-        var root = TempRoot();
+        var root = AppComposition.TempRoot();
         string workId, taxesId;
         await using (var sp = Build(root))
         {
@@ -82,7 +82,7 @@ public class LibraryJobTests
     [Fact]
     public async Task The_library_joins_registry_pins_folders_and_classification()
     {
-        var root = TempRoot();
+        var root = AppComposition.TempRoot();
         await using var sp = Build(root);
         var library = sp.GetRequiredService<IUserLibrary>();
         var folders = sp.GetRequiredService<IVirtualFolderStore>();
@@ -108,7 +108,7 @@ public class LibraryJobTests
     [Fact]
     public async Task File_provenance_is_recorded_protected_and_read_back()
     {
-        var root = TempRoot();
+        var root = AppComposition.TempRoot();
         await using (var sp = Build(root))
         {
             var recorder = sp.GetRequiredService<IFileProvenanceRecorder>();
@@ -130,7 +130,7 @@ public class LibraryJobTests
     [Fact]
     public async Task A_cross_app_query_finds_shared_items_ranks_pins_first_and_follows_the_settings()
     {
-        await using var sp = Build(TempRoot());
+        await using var sp = Build(AppComposition.TempRoot());
         var corpus = sp.GetRequiredService<ISharedStorage>().UserDataCorpus;
         var machineId = sp.GetRequiredService<IMachineIdProvider>().MachineId;
         FileClassificationStore StoreOf(string app) => new(Path.Combine(corpus, app, "classifications"), machineId);

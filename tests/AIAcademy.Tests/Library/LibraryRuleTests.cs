@@ -50,7 +50,7 @@ public class LibraryRuleTests
     [Fact]
     public async Task Suggestions_sum_folder_neighbours_and_history_and_pre_tick_only_what_beats_the_pool()
     {
-        await using var sp = Build(TempRoot());
+        await using var sp = Build(AppComposition.TempRoot());
         var folders = sp.GetRequiredService<IVirtualFolderStore>();
         var bills = await folders.CreateFolderAsync("Bills");
         await folders.AddItemsAsync(bills.Id, ["new", "old-1", "old-2"]);
@@ -86,7 +86,7 @@ public class LibraryRuleTests
     [Fact]
     public async Task A_sensitive_item_shares_only_its_labels_unless_the_app_opts_into_full_exposure()
     {
-        await using var sp = Build(TempRoot());
+        await using var sp = Build(AppComposition.TempRoot());
         await sp.GetRequiredService<IClassificationStore>().UpsertAsync(Classified("passport",
             ("type", "Identity", false), ("sensitivity", "Critical-Irreplaceable", false), ("counterparty", "Passport Office", false)));
         var knowledge = sp.GetRequiredService<ICrossAppKnowledgeIndex>();
@@ -102,7 +102,7 @@ public class LibraryRuleTests
     [Fact]
     public async Task Ranking_signals_reach_every_alias_of_an_item_and_boost_its_score()
     {
-        await using var sp = Build(TempRoot());
+        await using var sp = Build(AppComposition.TempRoot());
         var registry = sp.GetRequiredService<ILibraryItemRegistry>();
         var folders = sp.GetRequiredService<IVirtualFolderStore>();
         var store = sp.GetRequiredService<IClassificationStore>();
@@ -124,7 +124,7 @@ public class LibraryRuleTests
     [Fact]
     public async Task Another_machine_reads_none_of_the_stores_and_the_index_is_rebuilt()
     {
-        var root = TempRoot();
+        var root = AppComposition.TempRoot();
         var reads = 0;
         Task<string> Text(CancellationToken _) { reads++; return Task.FromResult("Solar panels cover the roof of the school."); }
         await using (var sp = Build(root))
@@ -147,7 +147,7 @@ public class LibraryRuleTests
     [Fact]
     public async Task The_indexing_lock_holds_a_second_builder_until_the_first_lets_go()
     {
-        await using var sp = Build(TempRoot());
+        await using var sp = Build(AppComposition.TempRoot());
         var gate = sp.GetRequiredService<IIndexingLock>();
 
         var first = await gate.AcquireAsync("doc|model|sig");

@@ -47,7 +47,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     public async ValueTask InitializeAsync()
     {
         (_server, _standIns) = await StandInServers.StartAsync();
-        _root = AppCore.TempRoot();
+        _root = AppComposition.TempRoot();
     }
 
     public async ValueTask DisposeAsync() => await _server.DisposeAsync();
@@ -89,7 +89,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         window.Show();
         view.FindControl<Button>("CopyInstallIdButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var installId = sp.GetRequiredService<IInstallIdProvider>().CombinedId;
-        Assert.True(await AppCore.EventuallyAsync(async () => await window.Clipboard!.TryGetTextAsync() == installId));
+        Assert.True(await AppComposition.EventuallyAsync(async () => await window.Clipboard!.TryGetTextAsync() == installId));
         Assert.Contains("Copied", Toasts(sp));
     }
 
@@ -106,7 +106,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
             settings.UiScale = 1.2;
             language.SelectedLanguage = language.Languages.Single(l => l.CultureName == "fr");
             var theme = sp.GetRequiredService<IThemeService>();
-            Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(sp.GetRequiredService<ShellViewModel>().UiScale == 1.2
+            Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(sp.GetRequiredService<ShellViewModel>().UiScale == 1.2
                 && sp.GetRequiredService<IAppSettingsStore>().Get<string>("ui.culture") == "fr")));
             Assert.Equal((BaseTheme.Dark, 1.2), (theme.Current.BaseTheme, theme.Current.EffectiveUiScale));
             Assert.Equal(1.2, sp.GetRequiredService<ShellViewModel>().UiScale);
@@ -147,11 +147,11 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         Assert.Equal("Not configured", providers.Providers.Single(p => p.Id == "cloud-openai").StatusText);
 
         providers.ConfigureCommand.Execute("cloud-openai");
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(window.OwnedWindows.Count == 1)));
+        Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(window.OwnedWindows.Count == 1)));
         var dialog = Assert.Single(window.OwnedWindows);
         dialog.GetVisualDescendants().OfType<TextBox>().First().Text = "sk-test";
         dialog.GetVisualDescendants().OfType<Button>().Single(b => "Save".Equals(b.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(
+        Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(
             providers.Providers.Single(p => p.Id == "cloud-openai").StatusText == "Key stored")));
 
         Assert.Empty(window.OwnedWindows);
@@ -179,7 +179,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
             var home = sp.GetRequiredService<HomeViewModel>();
             var settings = sp.GetRequiredService<SettingsViewModel>();
             settings.PreviewPromoIds = "BETA";
-            Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(home.Promotions.Count == 2)));
+            Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(home.Promotions.Count == 2)));
             Assert.Equal(["spring", "beta"], home.Promotions.Select(p => p.Id));
 
             await home.DismissPromoCommand.ExecuteAsync(home.Promotions[0]);

@@ -35,7 +35,7 @@ public sealed class ShellTests
 {
     private static async Task<(ServiceProvider Sp, DesktopShellWindow Window, DesktopBrowserHost Host, ShellViewModel Shell)> OpenWindowAsync(Uri? standIns = null)
     {
-        var sp = AppComposition.Compose(AppComposition.Configuration(standIns ?? new Uri("http://127.0.0.1:9/")), AppCore.TempRoot());
+        var sp = AppComposition.Compose(AppComposition.Configuration(standIns ?? new Uri("http://127.0.0.1:9/")), AppComposition.TempRoot());
         var shell = await AppComposition.AfterGateAsync(sp);
         var window = new DesktopShellWindow(shell);
         window.Show();

@@ -26,7 +26,7 @@ public sealed class StartTests
     private static async Task<(ServiceProvider Sp, ShellViewModel Shell, string Root, IAsyncDisposable Server)> BehindTheGateAsync()
     {
         var (server, standIns) = await StandInServers.StartAsync();
-        var root = AppCore.TempRoot();
+        var root = AppComposition.TempRoot();
         var sp = AppComposition.Compose(AppComposition.Configuration(standIns), root);
         return (sp, await AppComposition.AfterGateAsync(sp), root, server);
     }
@@ -34,7 +34,7 @@ public sealed class StartTests
     [AvaloniaFact]
     public void The_start_shows_the_Labs_status_window_because_trusted_time_cannot_be_verified()
     {
-        SharedStorage.DefaultRootOverride = AppCore.TempRoot();
+        SharedStorage.DefaultRootOverride = AppComposition.TempRoot();
         var app = new AIAcademyApp();
         app.Initialize();
         var desktop = new ClassicDesktopStyleApplicationLifetime();
@@ -76,7 +76,7 @@ public sealed class StartTests
         var check = page.GetLogicalDescendants().OfType<CheckBox>().First();
         check.IsChecked = true;
         // The progress line follows once the setting is saved.
-        Assert.True(await AppCore.EventuallyAsync(() => Task.FromResult(
+        Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(
             page.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("1 of 5 missions marked complete") == true))));
         Assert.True(new JsonAppSettingsStore(new SharedStorage(root), AIAcademyComposition.AppId).Get<bool>("Labs.Mission.0.1.0-labs.5.learner-profile"));
 
