@@ -120,6 +120,8 @@ public sealed class AppUseToolRouter : IAppUseObserver
         var secret = name.StartsWith("app.tokens.", StringComparison.Ordinal)
             || (name == "app.set_value" && (await SensitiveKeysAsync(ct).ConfigureAwait(false)).Contains(element));
         var tapArguments = secret ? ResultCodes.RedactedValue : argumentsJson;
+        // Reads of the tap and the audit are audited without their output, so the audit never copies itself.
+        var read = name is "app.tap" or "app.audit.tail" or "app.audit.search";
 
         if (name != "app.tap") Tap("call", name, tapArguments, string.Empty, caller, label);
         McpCallResult result;
@@ -138,7 +140,7 @@ public sealed class AppUseToolRouter : IAppUseObserver
             try
             {
                 await _audit.WriteAsync(new AppUseAuditEntry(DateTimeOffset.UtcNow, _instance, name, element, caller, label,
-                    !result.IsError, Record(result), string.Empty, string.Empty), ct).ConfigureAwait(false);
+                    !result.IsError, read && !result.IsError ? string.Empty : Record(result), string.Empty, string.Empty), ct).ConfigureAwait(false);
             }
             catch (Exception) when (!ct.IsCancellationRequested) { /* a broken log never breaks a call */ }
         }
@@ -165,6 +167,9 @@ public sealed class AppUseToolRouter : IAppUseObserver
         if (_approve is not null && !await _approve(name, risk, ct).ConfigureAwait(false))
             return Error($"{ResultCodes.Forbidden}: the host declined '{name}'");
         if (name != "app.set_value" || _allowedForSession.ContainsKey(element)) return null;
+        // The key is checked as app.get_value checks it, before the user is asked.
+        var known = await _surface.GetValueAsync(element, ct).ConfigureAwait(false);
+        if (!known.Ok && known.Detail.StartsWith(ResultCodes.UnknownKey, StringComparison.Ordinal)) return From(known);
 
         var decision = await _consent.RequestAsync(
             new ConsentRequest(name, element, Str(args, "value") ?? string.Empty, caller, label), ct).ConfigureAwait(false);

@@ -72,19 +72,22 @@ public class AppUseHostTests
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Writes_need_a_writing_token_the_automation_switch_and_consent()
     {
+        AppUseAttached.SetKey(new TextBox(), "apptest.gated");
         await using var sp = await AppUseTestHost.StartAsync("test.gates");
         var endpoint = AppUseTestHost.Endpoint(sp);
         await using var admin = AppUseTestHost.Client(endpoint, endpoint.Token);
         var issued = await admin.CallToolAsync("app.tokens.issue", """{"scope":"ReadOnly","label":"viewer"}""");
         await using var viewer = AppUseTestHost.Client(endpoint, Field(issued, "Bearer"));
-        const string write = """{"control":"apptest.none","value":"x"}""";
+        const string write = """{"control":"apptest.gated","value":"x"}""";
 
         Assert.StartsWith("forbidden:", (await viewer.CallToolAsync("app.set_value", write)).OutputText);
         Assert.StartsWith("automation_disabled:", (await admin.CallToolAsync("app.set_value", write)).OutputText);
         sp.GetRequiredService<AppUseAutomationScope>().Enable();
+        // An unknown key is refused before the user is asked (asked first, no prompt here would reject it).
+        Assert.StartsWith("unknown_key:", (await admin.CallToolAsync("app.set_value", """{"control":"","value":"x"}""")).OutputText);
         var denied = await admin.CallToolAsync("app.set_value", write);
         Assert.True(denied.IsError);
         Assert.Contains("Rejected", denied.OutputText);
@@ -103,6 +106,9 @@ public class AppUseHostTests
         var tail = JsonDocument.Parse((await admin.CallToolAsync("app.audit.tail", "{}")).OutputText!).RootElement;
         Assert.True(tail.GetProperty("ChainOk").GetBoolean());
         Assert.Equal(3, tail.GetProperty("Entries").GetArrayLength());
+        // An audit read is audited without its output, so it leaves the next read the same size.
+        var next = JsonDocument.Parse((await admin.CallToolAsync("app.audit.tail", """{"max":1}""")).OutputText!).RootElement;
+        Assert.Equal("", next.GetProperty("Entries")[0].GetProperty("Entry").GetProperty("Detail").GetString());
 
         var dir = AppUsePaths.FromEnvironment().AuditDir("test.audit");
         var file = Directory.GetFiles(dir, "audit.jsonl", SearchOption.AllDirectories).Single();
