@@ -308,6 +308,7 @@ public sealed class VoiceCallService : IVoiceCallService, IAsyncDisposable
                     break;
                 case "call-decline":
                     await CleanupAsync().ConfigureAwait(false);
+                    if (CurrentCall is { } declined) CallEnded?.Invoke(this, new CallEndedInfo(declined.CallId, declined.SessionId, 0, "declined", null));
                     CurrentCall = null;
                     SetState(VoiceCallState.Idle);
                     break;

@@ -84,6 +84,14 @@ internal sealed class VoiceConversationConfigurator : IChatConversationConfigura
             }
         };
 
+        // An accepted incoming call gets the same call screen, which OnCallEnded clears.
+        _voice.CallStateChanged += (_, state) =>
+        {
+            if (state != VoiceCallState.Connecting || _voice.CurrentCall is not { IsInitiator: false }) return;
+            vm.OverlayContent = new VoiceCallOverlay { DataContext = _services.GetRequiredService<VoiceCallViewModel>() };
+            _voice.CallEnded += OnCallEnded;
+        };
+
         void OnCallEnded(object? s, CallEndedInfo info)
         {
             // Unsubscribing first makes the handler run at most once per subscription, even if

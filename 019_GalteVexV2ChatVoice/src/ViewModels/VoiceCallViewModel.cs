@@ -42,6 +42,8 @@ public partial class VoiceCallViewModel : ObservableObject, IDisposable
     {
         _voice = voice;
         _log = log ?? NullLogger<VoiceCallViewModel>.Instance;
+        // A screen made for a call already under way (an accepted one) starts from the call's state.
+        State = voice.State;
 
         _tick = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _tick.Tick += (_, _) => UpdateDuration();

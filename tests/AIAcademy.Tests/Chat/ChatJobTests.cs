@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using GalteVex.V2.Chat.Services;
 using GalteVex.V2.Chat.ViewModels;
 using GalteVex.V2.Chat.Voice.Services;
+using GalteVex.V2.Chat.Voice.ViewModels;
 using GalteVex.V2.Chat.Voice.Views;
 using GalteVex.V2.Core.Telemetry;
 using Microsoft.Extensions.DependencyInjection;
@@ -40,7 +41,7 @@ public class ChatJobTests
         Assert.Equal(room.Id, (await chatB.ListSessionsAsync()).Single().Id);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task A_call_is_set_up_captioned_and_ended_through_the_room_signalling()
     {
         var (server, standIns) = await StandInServers.StartAsync();
@@ -59,11 +60,15 @@ public class ChatJobTests
         var aInCall = ChatHost.NextAsync<VoiceCallState>(f => voiceA.CallStateChanged += (_, s) => { if (s == VoiceCallState.InCall) f(s); });
         var callA = a.GetRequiredService<IChatService>().Connect(room.Id);
         await ChatHost.NextAsync<EventArgs>(f => callA.RoomUpdated += (_, e) => f(e));
+        var conversationB = new ChatConversationViewModel();
+        await b.GetRequiredService<IChatConversationConfigurator>().ConfigureAsync(conversationB);
 
         await voiceA.BeginCallAsync(room.Id, callA);
         var call = await incoming;
         Assert.Equal((room.Id, "user", VoiceCallState.IncomingRinging), (call.SessionId, call.CallerRole, voiceB.State));
         await voiceB.AcceptIncomingAsync();
+        var screenB = Assert.IsType<VoiceCallOverlay>(conversationB.OverlayContent);
+        Assert.NotEqual(VoiceCallState.Idle, ((VoiceCallViewModel)screenB.DataContext!).State);
         await Task.WhenAll(aInCall, bInCall);
 
         var caption = ChatHost.NextAsync<TranscriptChunk>(f => voiceB.LiveTranscriptChunk += (_, c) => f(c));
@@ -77,6 +82,7 @@ public class ChatJobTests
         Assert.Equal(("normal", call.CallId), (ended.Reason, ended.CallId));
         Assert.Equal("remote-hangup", (await bEnded).Reason);
         Assert.Equal(VoiceCallState.Idle, voiceA.State);
+        Assert.True(await AppComposition.EventuallyAsync(() => conversationB.OverlayContent is null));
         var history = await b.GetRequiredService<IChatService>().GetSessionAsync(room.Id);
         var record = history.Messages.Single(m => m.MessageType == "call");
         Assert.Equal(ended.AppendedMessageId, record.Id);

@@ -1,6 +1,9 @@
 using System.Net;
+using Avalonia.Headless.XUnit;
 using GalteVex.V2.Chat.Services;
+using GalteVex.V2.Chat.ViewModels;
 using GalteVex.V2.Chat.Voice.Services;
+using GalteVex.V2.Chat.Voice.Views;
 using GalteVex.V2.Core.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using StandIn.Servers;
@@ -76,8 +79,8 @@ public class ChatRuleTests
         Assert.Null((await Assert.ThrowsAsync<AIChatException>(() => chat.ListSessionsAsync())).StatusCode);
     }
 
-    [Fact]
-    public async Task A_declined_call_returns_both_sides_to_idle()
+    [AvaloniaFact]
+    public async Task A_declined_call_returns_both_sides_to_idle_and_takes_down_the_callers_call_screen()
     {
         var (server, standIns) = await StandInServers.StartAsync();
         await using var _ = server;
@@ -90,14 +93,19 @@ public class ChatRuleTests
         voiceB.Listen(listenB);
         var incoming = ChatHost.NextAsync<IncomingCallEvent>(f => voiceB.IncomingCall += (_, e) => f(e));
         var aIdle = ChatHost.NextAsync<VoiceCallState>(f => voiceA.CallStateChanged += (_, s) => { if (s == VoiceCallState.Idle) f(s); });
+        var conversationA = new ChatConversationViewModel();
+        await a.GetRequiredService<IChatConversationConfigurator>().ConfigureAsync(conversationA);
+        await conversationA.OpenAsync(a.GetRequiredService<IChatService>(), room);
 
-        await voiceA.BeginCallAsync(room.Id, a.GetRequiredService<IChatService>().Connect(room.Id));
+        await conversationA.StartCallCommand.ExecuteAsync(null);
         Assert.Equal(VoiceCallState.Ringing, voiceA.State);
+        Assert.IsType<VoiceCallOverlay>(conversationA.OverlayContent);
         await incoming;
         await voiceB.DeclineIncomingAsync();
 
         await aIdle;
         Assert.Null(voiceA.CurrentCall);
+        Assert.True(await AppComposition.EventuallyAsync(() => conversationA.OverlayContent is null));
         Assert.Equal(VoiceCallState.Idle, voiceB.State);
     }
 
