@@ -84,10 +84,10 @@ internal sealed class VoiceConversationConfigurator : IChatConversationConfigura
             }
         };
 
-        // An accepted incoming call gets the same call screen, which OnCallEnded clears.
+        // An accepted incoming call to this room gets the same call screen, which OnCallEnded clears.
         _voice.CallStateChanged += (_, state) =>
         {
-            if (state != VoiceCallState.Connecting || _voice.CurrentCall is not { IsInitiator: false }) return;
+            if (state != VoiceCallState.Connecting || _voice.CurrentCall is not { IsInitiator: false } call || call.SessionId != vm.Session?.Id) return;
             vm.OverlayContent = new VoiceCallOverlay { DataContext = _services.GetRequiredService<VoiceCallViewModel>() };
             _voice.CallEnded += OnCallEnded;
         };

@@ -62,6 +62,7 @@ public class ChatJobTests
         await ChatHost.NextAsync<EventArgs>(f => callA.RoomUpdated += (_, e) => f(e));
         var conversationB = new ChatConversationViewModel();
         await b.GetRequiredService<IChatConversationConfigurator>().ConfigureAsync(conversationB);
+        await conversationB.OpenAsync(b.GetRequiredService<IChatService>(), room);
 
         await voiceA.BeginCallAsync(room.Id, callA);
         var call = await incoming;
