@@ -298,14 +298,15 @@ public static class V2AppHostExtensions
 
         // ─── 10. HomeViewModel ────────────────────────────────────────────────────────
         // Singleton, so the instance the host configures is the one the shell and Settings show;
-        // promo dismissals, settings, localization and logger are optional.
+        // promo dismissals, settings, localization, logger and catalog refresher are optional.
         services.AddSingleton<HomeViewModel>(sp => new HomeViewModel(
             sp.GetRequiredService<IAppCatalogService>(),
             sp.GetRequiredService<IInstallIdProvider>(),
             promoDismissals: sp.GetService<IPromoDismissalStore>(),
             settingsStore: sp.GetService<IAppSettingsStore>(),
             localization: sp.GetService<ILocalizationService>(),
-            logger: sp.GetService<ILogger<HomeViewModel>>())
+            logger: sp.GetService<ILogger<HomeViewModel>>(),
+            refresher: sp.GetService<ICatalogRefresher>())
         {
             MachineIdDisplay = sp.GetService<IMachineIdProvider>()?.MachineId,
         });

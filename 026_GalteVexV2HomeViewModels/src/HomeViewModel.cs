@@ -23,6 +23,7 @@ public partial class HomeViewModel : ObservableObject
     private const string WelcomeDismissedKey = "Home.WelcomeDismissed";
 
     private readonly IAppCatalogService _catalog;
+    private readonly ICatalogRefresher? _refresher;
     private readonly IPromoDismissalStore? _promoDismissals;
     private readonly IAppSettingsStore? _settings;
     private readonly ILogger<HomeViewModel>? _logger;
@@ -63,9 +64,11 @@ public partial class HomeViewModel : ObservableObject
         IPromoDismissalStore? promoDismissals = null,
         IAppSettingsStore? settingsStore = null,
         ILocalizationService? localization = null,
-        ILogger<HomeViewModel>? logger = null)
+        ILogger<HomeViewModel>? logger = null,
+        ICatalogRefresher? refresher = null)
     {
         _catalog = catalog;
+        _refresher = refresher;
         _promoDismissals = promoDismissals;
         _settings = settingsStore;
         _logger = logger;
@@ -109,7 +112,8 @@ public partial class HomeViewModel : ObservableObject
     public Action<string> OpenUrl { get; set; } = OpenInShell;
 
     /// <summary>
-    /// Reads the catalog and rebuilds the rail, sections and promo band. A second call without
+    /// Refreshes the cached catalog from its server (a failed refresh keeps the cached copy), reads it
+    /// and rebuilds the rail, sections and promo band. A second call without
     /// <paramref name="forceRefresh"/> keeps what the first one loaded.
     /// </summary>
     public async Task LoadAsync(CancellationToken ct = default, bool forceRefresh = false)
@@ -118,6 +122,7 @@ public partial class HomeViewModel : ObservableObject
         AppCatalog.AppCatalog catalog;
         try
         {
+            if (_refresher is not null) await _refresher.RefreshAsync(ct);
             catalog = await _catalog.LoadAsync(ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -28,6 +28,7 @@ public partial class TimeZonePickerViewModel : ObservableObject
         _loading = true;
         SelectedTimeZone = TimeZones.FirstOrDefault(z => z.Id == stored)
             ?? TimeZones.FirstOrDefault(z => z.Id == TimeZoneInfo.Local.Id)
+            ?? TimeZones.FirstOrDefault(z => z.HasSameRules(TimeZoneInfo.Local))
             ?? TimeZones.FirstOrDefault();
         _loading = false;
     }

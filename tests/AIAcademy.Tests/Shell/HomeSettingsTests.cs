@@ -60,11 +60,8 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         return sp;
     }
 
-    private async Task PublishCatalogAsync()
-    {
-        var registry = Directory.CreateDirectory(Path.Combine(_root, "registry")).FullName;
-        await File.WriteAllTextAsync(Path.Combine(registry, GalteVex.V2.AppCatalog.AppCatalogService.GetOverlayFileName(AIAcademyComposition.AppId)), Catalog);
-    }
+    private async Task PublishCatalogAsync() => (await new HttpClient().PutAsync(
+        new Uri(_standIns, $"telemetry/v1/catalog/{AIAcademyComposition.AppId}"), new StringContent(Catalog))).EnsureSuccessStatusCode();
 
     private static IEnumerable<string> Toasts(ServiceProvider sp)
         => ((SukiToastManager)sp.GetRequiredService<ShellViewModel>().ToastManager).Toasts.Select(t => t.Title);
@@ -168,6 +165,24 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         Assert.Equal(sp.GetRequiredService<GalteVex.V2.Core.Engine.IAIEngineService>().GetEngineUpdateStatuses().Select(s => s.RuntimeId),
             settings.Engines.Select(e => e.RuntimeId));
         Assert.All(settings.Engines, e => Assert.Equal("Not installed", e.InstalledVersionLabel));
+    }
+
+    [Fact]
+    public void The_time_zone_card_starts_on_this_computers_zone_when_the_system_list_names_it_otherwise()
+    {
+        var tz = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Etc/UTC");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            using var sp = AppComposition.Compose(AppComposition.Configuration(_standIns), _root);
+            Assert.Equal("UTC", sp.GetRequiredService<TimeZonePickerViewModel>().SelectedTimeZone!.Id);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [AvaloniaFact]
