@@ -67,11 +67,11 @@ public static class VoiceCloneEngines
         sourcePackage: "git+https://github.com/Zyphra/Zonos.git#egg=zonos",
         parameters:
         [
-            TunableParameter.Number("max_seconds", "Max length per sentence", 30, 5, 60, 5, "s", "Caps how long each sentence may speak. Raise for very long sentences; lower for speed."),
-            TunableParameter.Number("cfg_scale", "Text adherence", 2.0, 1.1, 5.0, 0.1, null, "Higher sticks closer to the text (clearer words); lower is more natural but may wander."),
-            TunableParameter.Number("speaking_rate", "Speaking rate", 15, 5, 35, 1, null, "Phonemes per minute — about 15 is normal, higher is faster speech."),
-            TunableParameter.Number("pitch_std", "Expressiveness", 20, 0, 150, 5, null, "Pitch variation: low is flat/calm, high is more expressive intonation."),
-            TunableParameter.Number("min_p", "Variety", 0.1, 0.0, 0.5, 0.05, null, "Sampling randomness — higher gives more varied delivery between runs.")
+            TunableParameter.Number("max_seconds", "Max length per sentence", 30, 5, 60, 5, "s", "Caps how long each sentence may speak. Raise for very long sentences; lower for speed.", supported: true),
+            TunableParameter.Number("cfg_scale", "Text adherence", 2.0, 1.1, 5.0, 0.1, null, "Higher sticks closer to the text (clearer words); lower is more natural but may wander.", supported: true),
+            TunableParameter.Number("speaking_rate", "Speaking rate", 15, 5, 35, 1, null, "Phonemes per minute — about 15 is normal, higher is faster speech.", supported: true),
+            TunableParameter.Number("pitch_std", "Expressiveness", 20, 0, 150, 5, null, "Pitch variation: low is flat/calm, high is more expressive intonation.", supported: true),
+            TunableParameter.Number("min_p", "Variety", 0.1, 0.0, 0.5, 0.05, null, "Sampling randomness — higher gives more varied delivery between runs.", supported: true)
         ]);
 
     /// <summary>MetaVoice-1B — Apache-2.0 zero-shot clone from ~30 s. GPU-only (12 GB+ VRAM).</summary>
@@ -106,9 +106,9 @@ public static class VoiceCloneEngines
         condaPackages: ["python=3.11", "ffmpeg", "pip", "setuptools<81", "wheel", "cython"],
         parameters:
         [
-            TunableParameter.Number("alpha", "Timbre match", 0.3, 0.0, 1.0, 0.1, null, "How strongly the voice timbre follows the reference (higher = closer to the reference)."),
-            TunableParameter.Number("beta", "Prosody match", 0.7, 0.0, 1.0, 0.1, null, "How strongly the rhythm/intonation follows the reference."),
-            TunableParameter.Number("diffusion_steps", "Quality steps", 5, 3, 20, 1, null, "More steps = smoother quality but slower.")
+            TunableParameter.Number("alpha", "Timbre match", 0.3, 0.0, 1.0, 0.1, null, "How strongly the voice timbre follows the reference (higher = closer to the reference).", supported: true),
+            TunableParameter.Number("beta", "Prosody match", 0.7, 0.0, 1.0, 0.1, null, "How strongly the rhythm/intonation follows the reference.", supported: true),
+            TunableParameter.Number("diffusion_steps", "Quality steps", 5, 3, 20, 1, null, "More steps = smoother quality but slower.", supported: true)
         ]);
 
     /// <summary>IndexTTS-2 (Apache-2.0) — industrial zero-shot clone, single reference
@@ -137,8 +137,8 @@ public static class VoiceCloneEngines
         condaPackages: ["python=3.11", "ffmpeg", "pip", "setuptools<81", "wheel"],
         parameters:
         [
-            TunableParameter.Number("cfg_value", "Text adherence", 2.0, 1.0, 4.0, 0.1, null, "Higher sticks closer to the text; lower is more natural but may wander."),
-            TunableParameter.Number("inference_timesteps", "Quality steps", 10, 4, 30, 1, null, "More steps = higher quality but slower.")
+            TunableParameter.Number("cfg_value", "Text adherence", 2.0, 1.0, 4.0, 0.1, null, "Higher sticks closer to the text; lower is more natural but may wander.", supported: true),
+            TunableParameter.Number("inference_timesteps", "Quality steps", 10, 4, 30, 1, null, "More steps = higher quality but slower.", supported: true)
         ],
         vramMinGb: 8);
 

@@ -38,6 +38,9 @@ namespace GalteVex.V2.Core.Parameters
 
         public bool Advanced { get; init; } = true;
 
+        /// <summary>True when the engine is known to honour this control.</summary>
+        public bool Supported { get; init; }
+
         /// <summary>The default value for this parameter, as the dictionary form expects it.</summary>
         public object DefaultValue => Kind switch
         {
@@ -49,7 +52,7 @@ namespace GalteVex.V2.Core.Parameters
         /// <summary>A slider parameter.</summary>
         public static TunableParameter Number(string key, string label, double def, double min, double max,
                                               double step = 0, string? unit = null, string description = "",
-                                              bool advanced = true) => new()
+                                              bool advanced = true, bool supported = false) => new()
         {
             Key = key,
             Label = label,
@@ -60,7 +63,8 @@ namespace GalteVex.V2.Core.Parameters
             Max = max,
             Step = step > 0 ? step : RoundStep((max - min) / 100.0),
             Unit = unit,
-            Advanced = advanced
+            Advanced = advanced,
+            Supported = supported
         };
 
         /// <summary>An on/off switch.</summary>
