@@ -5,7 +5,7 @@ namespace GalteVex.V2.AppServer.Client;
 /// the API key that authenticates the calling application. Both are
 /// application-level configuration — they identify the *app* to the
 /// server and are never tied to a user. The base URL is plain settings;
-/// so is the API key (see <c>ApiKeySettingsKey</c>).
+/// the API key is stored encrypted (see <c>ApiKeySettingsKey</c>).
 /// </summary>
 public interface IAppServerConnection
 {
@@ -16,8 +16,8 @@ public interface IAppServerConnection
     string BaseUrl { get; }
 
     /// <summary>
-    /// Current app API key, or empty when not configured.
-    /// Kept in local settings; never pushed to the server.
+    /// Current app API key, decrypted, or empty when not configured.
+    /// Never persisted in plain text or pushed to the server.
     /// </summary>
     string ApiKey { get; }
 
@@ -28,7 +28,7 @@ public interface IAppServerConnection
     Task SetBaseUrlAsync(string baseUrl);
 
     /// <summary>
-    /// Persist the app API key and notify
+    /// Persist the app API key (encrypted) and notify
     /// <see cref="Changed"/>. Pass empty to clear.
     /// </summary>
     Task SetApiKeyAsync(string apiKey);

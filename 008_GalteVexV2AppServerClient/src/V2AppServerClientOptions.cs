@@ -22,9 +22,10 @@ public sealed class V2AppServerClientOptions
 
     /// <summary>
     /// Settings key under which the connection API key is stored.
-    /// Default <c>appserver.apiKey</c>, in the same plain settings bag;
-    /// it stays local to this machine and off the shared settings blob
-    /// that gets pushed to the server.
+    /// Default <c>appserver.apiKey</c>. The binding layer stores it
+    /// <i>encrypted</i> (AES-GCM via <c>ICredentialStore</c>) in this
+    /// same plain settings bag, so it stays local to this machine and
+    /// off the shared settings blob that gets pushed to the server.
     /// </summary>
     public string ApiKeySettingsKey { get; init; } = "appserver.apiKey";
 
@@ -36,6 +37,7 @@ public sealed class V2AppServerClientOptions
 
     /// <summary>
     /// Optional initial API key to seed into settings on first launch.
+    /// Seeded encrypted (same scheme as <c>IAppServerConnection.SetApiKeyAsync</c>).
     /// </summary>
     public string? InitialApiKey { get; init; }
 }

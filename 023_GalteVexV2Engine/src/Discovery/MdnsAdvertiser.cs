@@ -49,8 +49,8 @@ public sealed class MdnsAdvertiser : IDisposable
 
             _sd = new ServiceDiscovery();
             _sd.Advertise(_profile);
-            // Sends the announcement twice up front so browsers already listening pick it up
-            // without querying.
+            // Announces up front (the library sends two responses a second apart) so browsers
+            // already listening pick it up without querying.
             _sd.Announce(_profile);
             _log.LogInformation("mDNS advertising '{Instance}.{Service}' on port {Port}",
                 _profile.InstanceName, ServiceType, port);
