@@ -104,7 +104,6 @@ public class AIAcademyApp : Application
             null);
 
         Services = services.BuildServiceProvider();
-        _ = Services.GetRequiredService<GalteVex.V2.Core.Security.IUserDataCipher>(); // knows this machine's id, so user data from an earlier run decrypts
 
         var labsGate = Services.GetRequiredService<ILabsReleaseGate>();
         // The startup check is awaited synchronously so that the verdict is known before any UI,

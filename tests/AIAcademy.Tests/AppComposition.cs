@@ -1,7 +1,6 @@
 using AIAcademy.App;
 using GalteVex.V2.Academy.UI.Desktop;
 using GalteVex.V2.Capabilities.UI.Desktop;
-using GalteVex.V2.Core.Security;
 using GalteVex.V2.Core.Storage;
 using GalteVex.V2.Features;
 using GalteVex.V2.Localization;
@@ -54,10 +53,7 @@ internal static class AppComposition
         });
         services.AddV2AppUse("galtevex.aiacademy", "AI Academy — Labs Preview", "0.1.0-labs.5", true, null);
         notInTheApp?.Invoke(services);
-        var sp = services.BuildServiceProvider();
-        // As App does right after building; this also fixes the storage root while the override points at it.
-        _ = sp.GetRequiredService<IUserDataCipher>();
-        return sp;
+        return services.BuildServiceProvider();
     }
 
     /// <summary>App's steps after the gate, up to ComposeShellPages.</summary>

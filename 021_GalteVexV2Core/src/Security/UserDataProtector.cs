@@ -10,8 +10,8 @@ namespace GalteVex.V2.Core.Security;
 /// Layout: <c>"GVUD" | version | key id (8) | salt (16) | nonce (12) | tag (16) | ciphertext</c>.
 /// The key id is a hash of the machine id, never the id itself. <see cref="Unprotect(byte[])"/>
 /// takes no id: it uses the machine ids this process was given (through <see cref="Protect"/>,
-/// <see cref="EncryptedUserFile"/> or <see cref="UserDataCipherAdapter"/>), so data protected
-/// under any other machine id fails to decrypt.
+/// <see cref="EncryptedUserFile"/>, <see cref="UserDataCipherAdapter"/> or the machine id provider),
+/// so data protected under any other machine id fails to decrypt.
 /// </summary>
 public static class UserDataProtector
 {

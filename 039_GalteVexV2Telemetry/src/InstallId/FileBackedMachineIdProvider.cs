@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using GalteVex.V2.Core.Security;
 using GalteVex.V2.Core.Storage;
 using GalteVex.V2.Core.Telemetry;
 
@@ -31,6 +32,8 @@ public sealed class FileBackedMachineIdProvider : IMachineIdProvider
 		}
 		IsOsDerived = osDerived;
 		MachineId = Hash(raw!);
+		// The protector learns the id here, so user data from an earlier run decrypts.
+		UserDataProtector.Remember(MachineId);
 	}
 
 	public string MachineId { get; }
