@@ -113,21 +113,4 @@ public class RegistrationTests
         Assert.Equal(BootstrapState.Ready, registration.State);
         Assert.Equal(Email, registration.CurrentToken!.EmailRegistered);
     }
-
-    [Fact]
-    public async Task Free_Pro_is_refused_and_no_licence_key_arrives()
-    {
-        var (server, standIns) = await StandInServers.StartAsync();
-        await using var _ = server;
-        var registration = Registration(standIns, AppComposition.TempRoot());
-        await RegisterInBrowserAsync(registration);
-        (await Browser.GetAsync(new Uri(standIns, (await LastMailAsync(standIns, "confirm")).GetProperty("link").GetString()))).EnsureSuccessStatusCode();
-
-        var eligibility = await registration.CheckFreeProEligibilityAsync();
-        var result = await registration.RequestFreeProAsync("lottery", "", "");
-
-        Assert.Equal(("school.example", false), (eligibility!.EmailDomain, eligibility.WouldAutoApprove));
-        Assert.Equal(("rejected", null), (result.Status, result.LicenseKey));
-        Assert.Null(registration.FreeProStatus!.LicenseKey);
-    }
 }

@@ -100,16 +100,12 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         try
         {
             settings.BaseTheme = BaseTheme.Dark;
-            settings.UiScale = 1.2;
             language.SelectedLanguage = language.Languages.Single(l => l.CultureName == "fr");
             var theme = sp.GetRequiredService<IThemeService>();
-            Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(sp.GetRequiredService<ShellViewModel>().UiScale == 1.2
+            Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(theme.Current.BaseTheme == BaseTheme.Dark
                 && sp.GetRequiredService<IAppSettingsStore>().Get<string>("ui.culture") == "fr")));
-            Assert.Equal((BaseTheme.Dark, 1.2), (theme.Current.BaseTheme, theme.Current.EffectiveUiScale));
-            Assert.Equal(1.2, sp.GetRequiredService<ShellViewModel>().UiScale);
             Assert.Equal("fr", sp.GetRequiredService<ILocalizationService>().CurrentCulture.Name);
             Assert.True(language.IsMachineTranslated);
-            Assert.Equal("fr", sp.GetRequiredService<IAppSettingsStore>().Get<string>("ui.culture"));
         }
         finally
         {

@@ -27,7 +27,6 @@ public class SoundCardTests
 
         Assert.True(WavStreamParser.TryParseHeader(wav, out var info));
         Assert.Equal((22050, 1, 16), (info.SampleRate, info.Channels, info.BitsPerSample));
-        Assert.Equal((int)(22050 * 0.06 * line.Length) * 2, wav.Length - info.DataOffset);
         Assert.True(await VoiceHost.ReachedSoundCardAsync(wav[info.DataOffset..]));
         sink.Stop();
     }

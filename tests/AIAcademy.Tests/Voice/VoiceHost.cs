@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using GalteVex.V2.Audio.Capture;
 using GalteVex.V2.Audio.Playback;
 using GalteVex.V2.Core.Engine;
 using GalteVex.V2.Core.Licensing;
@@ -11,7 +10,6 @@ using GalteVex.V2.Vision;
 using GalteVex.V2.Voice;
 using GalteVex.V2.VoiceGeneration.Core;
 using Microsoft.Extensions.DependencyInjection;
-using NAudio.Wave;
 
 namespace AIAcademy.Tests.Voice;
 
@@ -95,48 +93,4 @@ internal sealed class EmptyVisionProvider : IVisionProvider
 
     public Task DownloadAsync(ModelKey model, IProgress<DownloadProgress>? progress = null, CancellationToken ct = default) =>
         Task.CompletedTask;
-}
-
-/// <summary>
-/// Plays system-output capture: "what the machine plays" is a WAV file, delivered like WASAPI
-/// loopback in 100 ms buffers of the file's own format and converted to mono 16 kHz PCM16.
-/// </summary>
-internal sealed class WavLoopbackFactory(string path) : IAudioCaptureSourceFactory
-{
-    public bool IsAvailable(AudioInputKind kind) => kind == AudioInputKind.Loopback;
-    public IAudioCaptureSource Create(AudioInputKind kind) => Create(kind, null);
-    public IAudioCaptureSource Create(AudioInputKind kind, string? deviceId) => new Source(path);
-    public IReadOnlyList<AudioCaptureDevice> GetDevices(AudioInputKind kind) => [new(path, "Loopback: " + Path.GetFileName(path), kind)];
-
-    private sealed class Source(string path) : IAudioCaptureSource
-    {
-        private readonly PcmStream _stream = new();
-        public AudioInputKind Kind => AudioInputKind.Loopback;
-
-        public Stream Start(CancellationToken ct = default)
-        {
-            var wav = File.ReadAllBytes(path);
-            WavAudio.TryReadFormat(wav, out var rate, out var channels, out var bits, out var offset, out var length);
-            var format = new WaveFormat(rate, bits, channels);
-            _ = Task.Run(() =>
-            {
-                for (var at = 0; at < length && !ct.IsCancellationRequested; at += format.AverageBytesPerSecond / 10)
-                {
-                    var buffer = wav.AsSpan(offset + at, Math.Min(format.AverageBytesPerSecond / 10, length - at)).ToArray();
-                    var pcm = AudioConverter.ToMono16kPcm16(buffer, buffer.Length, format);
-                    _stream.Push(pcm, 0, pcm.Length);
-                }
-                _stream.CompleteWriting();
-            }, ct);
-            return _stream;
-        }
-
-        public Task StopAsync()
-        {
-            _stream.CompleteWriting();
-            return Task.CompletedTask;
-        }
-
-        public ValueTask DisposeAsync() => new(StopAsync());
-    }
 }

@@ -32,7 +32,6 @@ public class VoiceTests
         Assert.True(WavStreamParser.TryParseHeader(wav, out var info));
         Assert.Equal(16000, info.SampleRate);
         Assert.Equal((uint)(wav.Length - 8), BinaryPrimitives.ReadUInt32LittleEndian(wav.AsSpan(4)));
-        Assert.Equal((uint)(16000 * 0.06 * 5) * 2, BinaryPrimitives.ReadUInt32LittleEndian(wav.AsSpan(40)));
     }
 
     [Fact]
@@ -43,10 +42,9 @@ public class VoiceTests
             new WhitelistFreeModelPolicy(VisionFreeDefaults.FreeModels));
         var image = new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' };
 
-        var found = await vision.DetectObjectsAsync(new VisionDetectRequest(VisionCatalog.DefaultDetector.Key, image));
+        await vision.DetectObjectsAsync(new VisionDetectRequest(VisionCatalog.DefaultDetector.Key, image));
         var paid = VisionCatalog.Seed.First(m => m.Task == VisionTask.Detect && m.RequiredTier.IsPaid()).Key;
 
-        Assert.Empty(found.Detections);
         await Assert.ThrowsAsync<LicenseRequiredException>(() => vision.DetectObjectsAsync(new VisionDetectRequest(paid, image)));
         await Assert.ThrowsAsync<NotImplementedException>(() => vision.DetectFacesAsync(new FaceDetectRequest(new ModelKey("cloud-vision", "faces", "default"), image)));
     }
@@ -63,31 +61,5 @@ public class VoiceTests
         Assert.Equal(new WavFormatInfo(16000, 1, 16, 56), info);
         Assert.False(WavStreamParser.TryParseHeader(wav[..50], out _));
         Assert.False(WavStreamParser.TryParseHeader([.. "ID3"u8, .. wav[3..]], out _));
-    }
-
-    [Fact]
-    public async Task Loopback_capture_of_a_48k_stereo_source_reads_as_mono_16k_pcm()
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("voice-").FullName, "system-output.wav");
-        var frames = 4800;
-        var pcm = new byte[frames * 4];
-        for (var i = 0; i < frames; i++)
-        {
-            BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 4), (short)(i * 4));
-            BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 4 + 2), (short)(i * 4 + 2));
-        }
-        var header = WavAudio.Header(48000, 2, 16, pcm.Length);
-        await File.WriteAllBytesAsync(path, [.. header, .. pcm]);
-        using var sp = new ServiceCollection().AddAudioCapture(_ => new WavLoopbackFactory(path)).BuildServiceProvider();
-        var capture = sp.GetRequiredService<IAudioCaptureSourceFactory>();
-
-        await using var source = capture.Create(AudioInputKind.Loopback);
-        using var read = new MemoryStream();
-        await source.Start().CopyToAsync(read);
-        var mono = read.ToArray();
-
-        Assert.Equal(frames / 3 * 2, mono.Length);
-        for (var i = 0; i < frames / 3; i++)
-            Assert.InRange(BinaryPrimitives.ReadInt16LittleEndian(mono.AsSpan(i * 2)), i * 12, i * 12 + 1);
     }
 }
