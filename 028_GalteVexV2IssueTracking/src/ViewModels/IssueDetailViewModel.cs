@@ -113,7 +113,7 @@ public partial class IssueDetailViewModel : ObservableObject
     public bool CanReopen => Header?.Status is "resolved" or "closed" or "auto_stale";
 
     /// <summary>True when the open issue is an announcement thread (spec §4.7 / §5.11).</summary>
-    public bool IsAnnouncement => Header?.Category == "announcement";
+    public bool IsLocked => Header?.Category == "announcement";
 
     /// <summary>Empties the pane and forgets the loaded issue.</summary>
     public void Clear()
@@ -137,7 +137,7 @@ public partial class IssueDetailViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(HasIssue));
         OnPropertyChanged(nameof(CanReopen));
-        OnPropertyChanged(nameof(IsAnnouncement));
+        OnPropertyChanged(nameof(IsLocked));
     }
 
     /// <summary>Comment rows with their attached files pre-grouped — keeps the view template structural (no cast).</summary>

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -73,6 +74,8 @@ public partial class DesktopBrowserHost : UserControl, IOverlayHost
         if (_menu.SelectedItem is ShellPage page && !ReferenceEquals(page, _shell.ActivePage))
             _shell.NavigateTo(page.Id);
     }
+
+    private void OnIssueInboxClick(object? sender, RoutedEventArgs e) => _shell.OpenIssueInboxAsync?.Invoke();
 
     private void ApplyUiScale() => _scaledPage.LayoutTransform = new ScaleTransform(_shell.UiScale, _shell.UiScale);
 

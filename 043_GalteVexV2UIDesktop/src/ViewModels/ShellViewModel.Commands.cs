@@ -10,6 +10,9 @@ public sealed partial class ShellViewModel
     /// <summary>Opens the issue report dialog; set by the issue-report host, null while none is wired.</summary>
     public Func<Task>? OpenIssueReportAsync { get; set; }
 
+    /// <summary>Opens the issue inbox (the user's issues and the detail of one); set with the report opener.</summary>
+    public Func<Task>? OpenIssueInboxAsync { get; set; }
+
     /// <summary>Raised when a page asks the Settings page to bring a section (and an item in it) into view.</summary>
     public event EventHandler<HighlightSettingsSectionEventArgs>? HighlightSettingsSection;
 

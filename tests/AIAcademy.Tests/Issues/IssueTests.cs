@@ -4,11 +4,16 @@ using System.Text.Json;
 using AIAcademy.Tests.Chat;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using GalteVex.V2.Core.Storage;
 using GalteVex.V2.IssueTracking.Services;
 using GalteVex.V2.IssueTracking.ViewModels;
+using GalteVex.V2.IssueTracking.Views;
 using GalteVex.V2.Registration;
-using GalteVex.V2.UI.Desktop.Composition;
+using GalteVex.V2.UI.Controls;
+using GalteVex.V2.UI.Desktop.Shell;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using StandIn.Servers;
@@ -71,20 +76,30 @@ public class IssueTests
         Assert.Contains("Lesson player stopped at step 3", opened);
         Assert.True(await AppComposition.EventuallyAsync(() => inbox.Items.Single().UnreadForUser == 0));
 
-        // The app joins issue tracking to the shell (poller and watcher); the poller's first refresh sees the reply.
+        // The shell window joins issue tracking (poller and watcher); the poller's first refresh sees the reply.
         var toasts = new List<SukiToast>();
         ((INotifyCollectionChanged)((SukiToastManager)shell.ToastManager).Toasts).CollectionChanged += (_, e) => toasts.AddRange(e.NewItems?.Cast<SukiToast>() ?? []);
         await StaffReplyAsync(standIns, row.Id, "Thanks, we can reproduce it.");
-        sp.JoinIssueTracking(shell, new Window());
+        var window = new DesktopShellWindow(shell);
+        window.Show();
         Assert.True(await AppComposition.EventuallyAsync(() => toasts.Count == 1 && inbox.Items.Single().UnreadForUser == 1));
         Assert.Equal(("Issue updated", $"Your issue \"{report.Title}\" has an update."), (toasts[0].Title, toasts[0].Content));
         Assert.Equal(1, sp.GetRequiredService<IIssueService>().UnreadCount);
         Assert.Equal(1, shell.UnreadIssueCount);
 
-        inbox.Selected = null;
-        inbox.Selected = inbox.Items.Single();
-        Assert.True(await AppComposition.EventuallyAsync(() => detail.Comments.Count == 1));
-        Assert.Equal(("staff", "Thanks, we can reproduce it."), (detail.Comments[0].Comment.Author, detail.Comments[0].Comment.Body));
+        // The shell's entry shows the count and opens the inbox; picking the issue there shows the staff comment.
+        var entry = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "IssueInboxEntry");
+        Assert.Contains(entry.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "1" && t.IsEffectivelyVisible);
+        entry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var list = window.GetVisualDescendants().OfType<IssueInboxView>().Single().FindControl<ListBox>("IssueList")!;
+        Assert.True(await AppComposition.EventuallyAsync(() => !inbox.IsLoading));
+        list.SelectedItem = list.Items.Single();
+        // Reading the reply clears the unread count and reloads the list; the detail goes on showing it.
+        Assert.True(await AppComposition.EventuallyAsync(() => shell.UnreadIssueCount == 0 && !inbox.IsLoading));
+        Assert.True(await AppComposition.EventuallyAsync(() => window.GetVisualDescendants().OfType<IssueDetailView>().Single()
+            .GetVisualDescendants().OfType<MarkdownView>().Any(m => m.Markdown == "Thanks, we can reproduce it.")));
+        Assert.Equal("staff", detail.Comments.Single().Comment.Author);
         detail.ReplyBody = "It also happens on step 4.";
         await detail.ReplyCommand.ExecuteAsync(null);
         Assert.Equal(2, detail.Comments.Count);
