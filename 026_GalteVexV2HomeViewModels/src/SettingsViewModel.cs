@@ -153,6 +153,9 @@ public partial class SettingsViewModel : ObservableObject
     public bool HasAppServer => _appServer is not null;
     public bool HasAccount => _identity is not null;
 
+    /// <summary>The page shows its cards without tabs, so the one tab's title is the page title.</summary>
+    public string SelectedTabTitle => Tr.Get("Settings.Title");
+
     /// <summary>Refresh the read-only org-policy display from the current resolved policy.</summary>
     private void RefreshOrgPolicy()
     {

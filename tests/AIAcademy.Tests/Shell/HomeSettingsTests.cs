@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AIAcademy.App;
 using AIAcademy.Tests.AppServices;
@@ -15,6 +16,7 @@ using GalteVex.V2.Home.ViewModels;
 using GalteVex.V2.Localization;
 using GalteVex.V2.Theming;
 using GalteVex.V2.UI.Desktop.Library;
+using GalteVex.V2.UI.Desktop.Shell;
 using GalteVex.V2.UI.Desktop.ViewModels;
 using GalteVex.V2.UI.Desktop.Views;
 using GalteVex.V2.UI.Desktop.Views.Settings;
@@ -133,23 +135,34 @@ public sealed class HomeSettingsTests : IAsyncLifetime
     public async Task Settings_stores_a_provider_key()
     {
         using var sp = await BehindTheGateAsync();
-        var providers = sp.GetRequiredService<ProvidersManagementViewModel>();
-        var window = new Window { Content = new ProvidersManagementCard { DataContext = providers } };
+        var shell = sp.GetRequiredService<ShellViewModel>();
+        var window = new DesktopShellWindow(shell);
         window.Show();
+        shell.NavigateTo("settings");
+        Dispatcher.UIThread.RunJobs();
+        Click(window.GetVisualDescendants().OfType<SettingsView>().Single().FindControl<Control>("ProvidersSummaryCard")!
+            .GetVisualDescendants().OfType<Button>().Single());
+        Dispatcher.UIThread.RunJobs();
+        var card = window.GetVisualDescendants().OfType<ProvidersManagementCard>().Single();
+        var providers = (ProvidersManagementViewModel)card.DataContext!;
         await providers.RefreshAsync();
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal("Not configured", providers.Providers.Single(p => p.Id == "cloud-openai").StatusText);
 
         providers.ConfigureCommand.Execute("cloud-openai");
-        Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(window.OwnedWindows.Count == 1)));
-        var dialog = Assert.Single(window.OwnedWindows);
-        dialog.GetVisualDescendants().OfType<TextBox>().First().Text = "sk-test";
-        dialog.GetVisualDescendants().OfType<Button>().Single(b => "Save".Equals(b.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(
-            providers.Providers.Single(p => p.Id == "cloud-openai").StatusText == "Key stored")));
+        Assert.True(await AppComposition.EventuallyAsync(() => SaveButtons(window).Any()));
+        window.GetVisualDescendants().OfType<TextBox>().Single(t => "API key".Equals(t.Watermark)).Text = "sk-test";
+        Click(SaveButtons(window).Single());
+        Assert.True(await AppComposition.EventuallyAsync(() =>
+            providers.Providers.Single(p => p.Id == "cloud-openai").StatusText == "Key stored"));
 
-        Assert.Empty(window.OwnedWindows);
+        Assert.Empty(SaveButtons(window));
         Assert.Equal("sk-test", (await sp.GetRequiredService<IProviderCredentialStore>().GetAsync("cloud-openai"))!.ApiKey);
     }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static IEnumerable<Button> SaveButtons(Window window) => window.GetVisualDescendants().OfType<Button>().Where(b => "Save".Equals(b.Content));
 
     [AvaloniaFact]
     public async Task Settings_lists_the_engine_updates()
@@ -234,7 +247,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         Assert.Equal(saved.Id, (await registry.GetActiveAsync())!.Id);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Library_pins_keep_their_order_across_a_restart_and_a_filter_can_match_nothing()
     {
         using var sp = AppComposition.Compose(AppComposition.Configuration(_standIns), _root);
@@ -252,6 +265,10 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         await restarted.LoadAsync();
         Assert.Equal(["c", "b"], restarted.PinnedCards.Select(c => c.ContentHash));
         Assert.Equal(["a"], restarted.RecentCards.Select(c => c.ContentHash));
+        var window = new Window { Content = new LibraryView { DataContext = restarted } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["Gamma", "Beta", "Alpha"], window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t is "Alpha" or "Beta" or "Gamma"));
         restarted.FilterText = "delta";
         Assert.True(restarted.ShowNoMatches);
     }
