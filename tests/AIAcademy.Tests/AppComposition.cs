@@ -1,4 +1,6 @@
 using AIAcademy.App;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using GalteVex.V2.Academy.UI.Desktop;
 using GalteVex.V2.Capabilities.UI.Desktop;
 using GalteVex.V2.Core.Storage;
@@ -87,4 +89,7 @@ internal static class AppComposition
     }
 
     public static Task<bool> EventuallyAsync(Func<bool> check) => EventuallyAsync(() => Task.FromResult(check()));
+
+    /// <summary>Clicks <paramref name="button"/> as a user would.</summary>
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }

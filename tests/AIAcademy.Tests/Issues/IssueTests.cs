@@ -4,7 +4,6 @@ using System.Text.Json;
 using AIAcademy.Tests.Chat;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalteVex.V2.Core.Storage;
@@ -90,7 +89,7 @@ public class IssueTests
         // The shell's entry shows the count and opens the inbox; picking the issue there shows the staff comment.
         var entry = window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "IssueInboxEntry");
         Assert.Contains(entry.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "1" && t.IsEffectivelyVisible);
-        entry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        AppComposition.Click(entry);
         Dispatcher.UIThread.RunJobs();
         var list = window.GetVisualDescendants().OfType<IssueInboxView>().Single().FindControl<ListBox>("IssueList")!;
         Assert.True(await AppComposition.EventuallyAsync(() => !inbox.IsLoading));

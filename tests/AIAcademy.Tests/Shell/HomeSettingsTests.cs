@@ -2,7 +2,6 @@ using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AIAcademy.App;
@@ -86,7 +85,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         var view = sp.GetRequiredService<HomeView>();
         var window = new Window { Content = view, Width = 1000, Height = 800 };
         window.Show();
-        view.FindControl<Button>("CopyInstallIdButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        AppComposition.Click(view.FindControl<Button>("CopyInstallIdButton")!);
         var installId = sp.GetRequiredService<IInstallIdProvider>().CombinedId;
         Assert.True(await AppComposition.EventuallyAsync(async () => await window.Clipboard!.TryGetTextAsync() == installId));
         Assert.Contains("Copied", Toasts(sp));
@@ -140,7 +139,7 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         window.Show();
         shell.NavigateTo("settings");
         Dispatcher.UIThread.RunJobs();
-        Click(window.GetVisualDescendants().OfType<SettingsView>().Single().FindControl<Control>("ProvidersSummaryCard")!
+        AppComposition.Click(window.GetVisualDescendants().OfType<SettingsView>().Single().FindControl<Control>("ProvidersSummaryCard")!
             .GetVisualDescendants().OfType<Button>().Single());
         Dispatcher.UIThread.RunJobs();
         var card = window.GetVisualDescendants().OfType<ProvidersManagementCard>().Single();
@@ -152,15 +151,13 @@ public sealed class HomeSettingsTests : IAsyncLifetime
         providers.ConfigureCommand.Execute("cloud-openai");
         Assert.True(await AppComposition.EventuallyAsync(() => SaveButtons(window).Any()));
         window.GetVisualDescendants().OfType<TextBox>().Single(t => "API key".Equals(t.Watermark)).Text = "sk-test";
-        Click(SaveButtons(window).Single());
+        AppComposition.Click(SaveButtons(window).Single());
         Assert.True(await AppComposition.EventuallyAsync(() =>
             providers.Providers.Single(p => p.Id == "cloud-openai").StatusText == "Key stored"));
 
         Assert.Empty(SaveButtons(window));
         Assert.Equal("sk-test", (await sp.GetRequiredService<IProviderCredentialStore>().GetAsync("cloud-openai"))!.ApiKey);
     }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static IEnumerable<Button> SaveButtons(Window window) => window.GetVisualDescendants().OfType<Button>().Where(b => "Save".Equals(b.Content));
 

@@ -2,7 +2,6 @@ using Avalonia;
 using AIAcademy.Tests.AppServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -42,8 +41,6 @@ public sealed class ShellTests
         Dispatcher.UIThread.RunJobs();
         return (sp, window, (DesktopBrowserHost)window.Content!, shell);
     }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static IEnumerable<T> InOverlays<T>(DesktopBrowserHost host) where T : Visual =>
         host.FindControl<Panel>("OverlayLayer")!.GetVisualDescendants().OfType<T>();
@@ -106,7 +103,7 @@ public sealed class ShellTests
         Assert.Equal("Voice chat is a Pro feature.", dialog.FindControl<TextBlock>("LockedModelText")!.Text);
         Assert.True(dialog.FindControl<TextBlock>("NoPlansText")!.IsVisible);
 
-        Click(dialog.FindControl<Border>("FreeProCard")!.GetVisualDescendants().OfType<Button>().Single());
+        AppComposition.Click(dialog.FindControl<Border>("FreeProCard")!.GetVisualDescendants().OfType<Button>().Single());
 
         Assert.False(await upgraded);
         Assert.Equal(("settings", "registration"), (shell.ActivePage!.Id, highlighted));
@@ -124,12 +121,12 @@ public sealed class ShellTests
         var entering = sp.GetRequiredService<SettingsViewModel>().EnterLicenseKeyCommand.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
         var buttons = InOverlays<Button>(host).ToList();
-        Click(buttons.Single(b => Equals(b.Content, "Apply")));
+        AppComposition.Click(buttons.Single(b => Equals(b.Content, "Apply")));
 
         Assert.Contains(InOverlays<TextBlock>(host), t => t.Text == "Enter a license key to continue.");
         Assert.False(entering.IsCompleted);
 
-        Click(buttons.Single(b => Equals(b.Content, "Cancel")));
+        AppComposition.Click(buttons.Single(b => Equals(b.Content, "Cancel")));
         await entering;
         Assert.Empty(InOverlays<Button>(host));
         Assert.Empty(((SukiToastManager)shell.ToastManager).Toasts);

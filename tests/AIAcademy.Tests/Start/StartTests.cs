@@ -3,7 +3,6 @@ using AIAcademy.Tests.AppServices;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using GalteVex.V2.Core.Settings;
@@ -18,8 +17,6 @@ namespace AIAcademy.Tests.Start;
 
 public sealed class StartTests
 {
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     private static Button ButtonIn(ILogical root, string content) =>
         root.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, content));
 
@@ -82,7 +79,7 @@ public sealed class StartTests
 
         ShellViewModel.IssueReportPrefill? opened = null;
         shell.OpenIssueReportAsync = () => { opened = shell.TakeIssueReportPrefill(); return Task.CompletedTask; };
-        Click(page.GetLogicalDescendants().OfType<Button>().Where(b => Equals(b.Content, "Report what happened")).ElementAt(2));
+        AppComposition.Click(page.GetLogicalDescendants().OfType<Button>().Where(b => Equals(b.Content, "Report what happened")).ElementAt(2));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("[Labs mission teacher] ", opened!.Title);
         Assert.Equal("teacher", opened.Context["mission_id"]);
@@ -103,13 +100,13 @@ public sealed class StartTests
         await consent.SetConsentAsync(false, false);
 
         var declining = AIAcademyApp.AcceptLabsTermsAsync(owner, sp, gate);
-        Click(ButtonIn(Assert.IsType<LabsWelcomeDialog>(owner.OwnedWindows.Single()), "Decline and exit"));
+        AppComposition.Click(ButtonIn(Assert.IsType<LabsWelcomeDialog>(owner.OwnedWindows.Single()), "Decline and exit"));
         Assert.False(await declining);
         Assert.False(settings.Contains("Labs.TermsAccepted.2026-08-16-usage-v1"));
         Assert.False(consent.TelemetryEnabled);
 
         var accepting = AIAcademyApp.AcceptLabsTermsAsync(owner, sp, gate);
-        Click(ButtonIn(owner.OwnedWindows.OfType<LabsWelcomeDialog>().Single(), "Accept and continue"));
+        AppComposition.Click(ButtonIn(owner.OwnedWindows.OfType<LabsWelcomeDialog>().Single(), "Accept and continue"));
         Assert.True(await accepting);
         Assert.True(settings.Get<bool>("Labs.TermsAccepted.2026-08-16-usage-v1"));
         Assert.True(settings.Get<bool>("Labs.TermsAccepted.2026-08-16-usage-v1.UsageStatisticsConsent"));
