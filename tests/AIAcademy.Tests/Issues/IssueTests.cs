@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using AIAcademy.Tests.Chat;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -98,6 +99,10 @@ public class IssueTests
         Assert.True(await AppComposition.EventuallyAsync(() => shell.UnreadIssueCount == 0 && !inbox.IsLoading));
         Assert.True(await AppComposition.EventuallyAsync(() => window.GetVisualDescendants().OfType<IssueDetailView>().Single()
             .GetVisualDescendants().OfType<MarkdownView>().Any(m => m.Markdown == "Thanks, we can reproduce it.")));
+        // The server sends neither date: the view writes none back into the issue, and neither the expected nor the completed row shows.
+        Assert.Equal<DateTimeOffset?[]>([null, null], [detail.Header!.ExpectedCompleteUtc, detail.Header.ActualCompleteUtc]);
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<IssueDetailView>().Single().GetVisualDescendants().OfType<TextBlock>(),
+            t => t.IsEffectivelyVisible && t.Inlines!.OfType<Run>().Any(r => r.Text is "Expected" or "Completed"));
         Assert.Equal("staff", detail.Comments.Single().Comment.Author);
         detail.ReplyBody = "It also happens on step 4.";
         await detail.ReplyCommand.ExecuteAsync(null);
