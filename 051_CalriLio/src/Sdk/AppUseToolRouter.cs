@@ -134,6 +134,10 @@ public sealed class AppUseToolRouter : IAppUseObserver
         {
             result = Error("error: " + ex.Message);
         }
+        // A polled consent request shows the value it asks for; one for a sensitive element is recorded as its set_value is.
+        secret |= name == "app.consent.poll" && !result.IsError
+            && JsonSerializer.Deserialize<PendingConsent>(result.OutputText!, Wire) is { } polled
+            && (await SensitiveKeysAsync(ct).ConfigureAwait(false)).Contains(polled.Request.ElementKey);
 
         if (risk >= ToolRiskLevel.Write || refusal is not null)
         {

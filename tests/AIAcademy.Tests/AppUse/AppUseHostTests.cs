@@ -12,6 +12,7 @@ using GalteVex.V2.AppUse.Desktop;
 using GalteVex.V2.Capabilities;
 using GalteVex.V2.Capabilities.AppUse;
 using GalteVex.V2.Capabilities.Providers;
+using GalteVex.V2.UI.Desktop.AppUse;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AIAcademy.Tests.AppUse;
@@ -29,9 +30,11 @@ public class AppUseHostTests
         go.Click += (_, _) => clicks++;
         AppUseAttached.SetKey(name, "apptest.name");
         AppUseAttached.SetKey(go, "apptest.go");
-        var window = new Window { Content = new StackPanel { Children = { name, go } } };
+        var apiKey = new TextBox();
+        AppUseAttached.SetKey(apiKey, "settings.app-server-api-key");
+        var window = new Window { Content = new StackPanel { Children = { name, go, apiKey } } };
         window.Show();
-        await using var sp = await AppUseTestHost.StartAsync("test.appuse");
+        await using var sp = await AppUseTestHost.StartAsync("test.appuse", more: s => s.AddSingleton<IAppUseSpecContributor, ShellAppUseSpecContributor>());
         var endpoint = AppUseTestHost.Endpoint(sp);
         var descriptor = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppUseTestHost.AppUseDir, "test.appuse.endpoint.json"))).RootElement;
         Assert.Equal(endpoint.Token, descriptor.GetProperty("token").GetString());
@@ -53,6 +56,15 @@ public class AppUseHostTests
         Assert.Equal("Ada", (await client.CallToolAsync("app.get_value", """{"controlId":"apptest.name"}""")).OutputText);
         Assert.False((await client.CallToolAsync("app.invoke", """{"control":"apptest.go"}""")).IsError);
         Assert.Equal(1, clicks);
+
+        // A pending value for a sensitive key: the console is shown it, the audit and the tap are not.
+        var secret = client.CallToolAsync("app.set_value", """{"control":"settings.app-server-api-key","value":"sk-try-SECRET-42"}""");
+        var asked = await client.CallToolAsync("app.consent.poll", """{"timeoutMs":5000}""");
+        Assert.Contains("sk-try-SECRET-42", asked.OutputText);
+        await client.CallToolAsync("app.consent.respond", $$"""{"requestId":"{{Field(asked, "RequestId")}}","decision":"Allow"}""");
+        Assert.False((await secret).IsError);
+        Assert.DoesNotContain("sk-try-SECRET-42", (await client.CallToolAsync("app.audit.tail", "{}")).OutputText);
+        Assert.DoesNotContain("sk-try-SECRET-42", (await client.CallToolAsync("app.tap", "{}")).OutputText);
         window.Close();
     }
 
