@@ -61,7 +61,7 @@ public sealed class FileAcademyProgressStore : IAcademyProgressStore
         {
             // The whole read, modify and write happens inside the gate so concurrent saves cannot
             // drop each other's profiles.
-            var all = LoadUnlocked().ToList();
+            var all = LoadUnlocked(forWrite: true).ToList();
             // An existing profile is replaced in place and a new one is appended, so list order is
             // kept.
             var i = all.FindIndex(p => string.Equals(p.Profile.Id, progress.Profile.Id, StringComparison.Ordinal));
@@ -88,7 +88,7 @@ public sealed class FileAcademyProgressStore : IAcademyProgressStore
         try
         {
             // Deleting an unknown id still rewrites the file with the same contents.
-            var all = LoadUnlocked().Where(p => !string.Equals(p.Profile.Id, profileId, StringComparison.Ordinal)).ToList();
+            var all = LoadUnlocked(forWrite: true).Where(p => !string.Equals(p.Profile.Id, profileId, StringComparison.Ordinal)).ToList();
             WriteUnlocked(all);
         }
         finally
@@ -97,7 +97,7 @@ public sealed class FileAcademyProgressStore : IAcademyProgressStore
         }
     }
 
-    private IReadOnlyList<LearnerProgress> LoadUnlocked()
+    private IReadOnlyList<LearnerProgress> LoadUnlocked(bool forWrite = false)
     {
         try
         {
@@ -115,17 +115,26 @@ public sealed class FileAcademyProgressStore : IAcademyProgressStore
         }
         catch (Exception ex)
         {
-            // Any read, unprotect or parse failure returns an empty list. The next save overwrites
-            // the file, leaving the .bak as the only copy of the old data.
+            // Any read, unprotect or parse failure returns an empty list to readers. A save or
+            // delete rethrows when the file could not be read or kept as .bak, so it never
+            // overwrites the file from an empty list; content that cannot be decrypted or parsed
+            // starts fresh once it is kept as .bak.
             _log?.LogWarning(ex, "Academy progress store unreadable — starting fresh (file kept as .bak)");
+            var kept = false;
             try
             {
                 // If the copy fails, the failure is ignored and the load still returns empty.
                 File.Copy(_path, _path + ".bak", overwrite: true);
+                kept = true;
             }
             catch
             {
                 // best effort
+            }
+
+            if (forWrite && (!kept || ex is IOException or UnauthorizedAccessException))
+            {
+                throw;
             }
 
             return Array.Empty<LearnerProgress>();

@@ -88,6 +88,22 @@ public class AcademyRuleTests
     }
 
     [Fact]
+    public async Task A_save_while_the_progress_file_cannot_be_read_keeps_the_other_learners()
+    {
+        await using var sp = Compose(AppComposition.TempRoot());
+        var store = sp.GetRequiredService<IAcademyProgressStore>();
+        foreach (var name in new[] { "Mia", "Sam" })
+            await store.SaveAsync(new LearnerProgress { Profile = new LearnerProfile(name, name, "builders", DateTimeOffset.UtcNow) });
+        var file = Path.Combine(sp.GetRequiredService<ISharedStorage>().UserDataCorpus, "ai-academy", "progress.stud");
+
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() =>
+                store.SaveAsync(new LearnerProgress { Profile = new LearnerProfile("Ada", "Ada", "builders", DateTimeOffset.UtcNow) }));
+
+        Assert.Equal(["Mia", "Sam"], (await store.GetAllAsync()).Select(p => p.Profile.Name));
+    }
+
+    [Fact]
     public async Task A_lesson_pack_in_shared_storage_comes_before_the_built_in_lessons()
     {
         await using var sp = Compose(AppComposition.TempRoot());
