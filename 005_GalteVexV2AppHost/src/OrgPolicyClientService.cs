@@ -88,7 +88,7 @@ public sealed class OrgPolicyClientService : IOrgPolicyClient, IDisposable
                 // successive attempts are spaced one interval after the previous one finishes, not
                 // on a fixed clock.
                 try { await RefreshAsync(_cts.Token); }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) when (_cts.IsCancellationRequested) { break; }
                 catch { /* fail-soft: never let the refresh loop crash the host */ }
                 try { await Task.Delay(_refreshInterval, _cts.Token); }
                 catch (OperationCanceledException) { break; }
