@@ -46,7 +46,12 @@ public sealed class OrgSharingPolicy : ISharingPolicy
         // Prefix match, trailing-slash-insensitive: a resolved URL may extend its listed base.
         var candidate = Normalize(relayUrl);
         foreach (var a in allowed)
-            if (candidate.StartsWith(Normalize(a), StringComparison.OrdinalIgnoreCase)) return;
+        {
+            var listed = Normalize(a);
+            if (string.Equals(candidate, listed, StringComparison.OrdinalIgnoreCase)
+                || candidate.StartsWith(listed + "/", StringComparison.OrdinalIgnoreCase)
+                || candidate.StartsWith(listed + "?", StringComparison.OrdinalIgnoreCase)) return;
+        }
         throw new SharingPolicyRestrictedException(
             "Your organization's policy does not allow this sharing relay.");
     }
