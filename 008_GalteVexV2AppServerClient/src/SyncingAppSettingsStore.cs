@@ -123,7 +123,7 @@ public sealed class SyncingAppSettingsStore : IAppSettingsStore, IDisposable
             {
                 // Reached only when the server has no stamp; a server that is older than local is
                 // left alone here.
-                await PushRoamingDocAsync(ct); // first connect: seed server from local
+                await PushRoamingDocAsync(ct, underSyncGate: true); // first connect: seed server from local
             }
             // Reached whenever the pull finishes, including the seeding path, whose push swallows
             // its own errors, so a failed seed still clears the status.
@@ -140,7 +140,7 @@ public sealed class SyncingAppSettingsStore : IAppSettingsStore, IDisposable
         finally { _syncGate.Release(); }
     }
 
-    private async Task PushRoamingDocAsync(CancellationToken ct)
+    private async Task PushRoamingDocAsync(CancellationToken ct, bool underSyncGate = false)
     {
         try
         {
@@ -163,8 +163,10 @@ public sealed class SyncingAppSettingsStore : IAppSettingsStore, IDisposable
             }
             catch (AppServerException ex) when (ex.StatusCode == 409)
             {
-                // Remote changed underneath us — pull and merge (LWW).
-                await SyncNowAsync(ct);
+                // Remote changed underneath us — pull and merge (LWW). The first-connect seed holds
+                // the sync gate, so its pull starts once the gate is free.
+                if (underSyncGate) _ = SyncNowAsync(ct);
+                else await SyncNowAsync(ct);
             }
         }
         catch (Exception ex)
