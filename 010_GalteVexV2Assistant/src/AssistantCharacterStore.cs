@@ -167,6 +167,8 @@ public sealed class AssistantCharacterStore
         Directory.CreateDirectory(dest);
         string target = Path.Combine(dest, Path.GetFileName(source));
         File.Copy(source, target, overwrite: true);
+        if (ext.Equals(".gltf", StringComparison.OrdinalIgnoreCase))
+            CopyGltfDependencies(source, dest);
         var character = new AssistantCharacter(id, name, AssistantCharacterFormat.Gltf, target,
             CanRender: true, UnsupportedReason: null);
         WriteManifest(dest, character);
@@ -202,6 +204,39 @@ public sealed class AssistantCharacterStore
         // Sixteen hex characters keep the first 64 bits of the SHA-256, short enough for folder
         // names.
         return Convert.ToHexString(hash)[..16].ToLowerInvariant();
+    }
+
+    private static void CopyGltfDependencies(string source, string dest)
+    {
+        // Buffers and images referenced by relative uri are copied with the same layout beside
+        // the stored .gltf; embedded data: uris and absolute urls need no copy. References that
+        // are missing or lead outside the character folder are left as they are, and a .gltf
+        // that isn't JSON is stored alone, as before.
+        string sourceDir = Path.GetDirectoryName(Path.GetFullPath(source))!;
+        string destRoot = Path.GetFullPath(dest) + Path.DirectorySeparatorChar;
+        JsonDocument doc;
+        try { doc = JsonDocument.Parse(File.ReadAllText(source)); }
+        catch (JsonException) { return; }
+        using (doc)
+        {
+            foreach (string section in new[] { "buffers", "images" })
+            {
+                if (!doc.RootElement.TryGetProperty(section, out var items) || items.ValueKind != JsonValueKind.Array) continue;
+                foreach (var item in items.EnumerateArray())
+                {
+                    if (item.ValueKind != JsonValueKind.Object
+                        || !item.TryGetProperty("uri", out var uriProp) || uriProp.ValueKind != JsonValueKind.String) continue;
+                    string uri = uriProp.GetString()!;
+                    if (uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase) || uri.Contains("://")) continue;
+                    string relative = Uri.UnescapeDataString(uri);
+                    string file = Path.Combine(sourceDir, relative);
+                    string copy = Path.GetFullPath(Path.Combine(dest, relative));
+                    if (!copy.StartsWith(destRoot, StringComparison.Ordinal) || !File.Exists(file)) continue;
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                    File.Copy(file, copy, overwrite: true);
+                }
+            }
+        }
     }
 
     private static void WriteManifest(string destination, AssistantCharacter character) =>
