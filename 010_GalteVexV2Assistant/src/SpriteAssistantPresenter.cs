@@ -18,8 +18,9 @@ public sealed class SpriteAssistantPresenter : AssistantPresenterBase
         AssistantSpriteDefinition definition = ClippyJsCharacterReader.Read(character.SourcePath);
         // The previous sheet is disposed only after the definition has been read, so a failed read
         // leaves the old sheet in place.
+        Bitmap bitmap = new Bitmap(definition.SpritePath);
         _bitmap?.Dispose();
-        _bitmap = new Bitmap(definition.SpritePath);
+        _bitmap = bitmap;
         _frameWidth = definition.FrameWidth;
         _frameHeight = definition.FrameHeight;
         _frames.Clear();
