@@ -167,14 +167,6 @@ public sealed class AdaptiveBackgroundWorkScheduler : IBackgroundWorkScheduler, 
             _ => _normal,
         };
 
-        // Unbounded channels refuse a write only once they are completed; the caller then gets a
-        // faulted task and no row or counter is touched.
-        if (!channel.Writer.TryWrite(entry))
-        {
-            tcs.TrySetException(new InvalidOperationException("The background scheduler is shutting down."));
-            return tcs.Task;
-        }
-
         _items[id] = new WorkItemSnapshot(id, label ?? "work", WorkItemState.Queued);
         lock (_progressLock)
         {
@@ -190,6 +182,21 @@ public sealed class AdaptiveBackgroundWorkScheduler : IBackgroundWorkScheduler, 
         }
 
         Interlocked.Increment(ref _pending);
+
+        // Unbounded channels refuse a write only once they are completed; the caller then gets a
+        // faulted task and the row and counters recorded above are undone.
+        if (!channel.Writer.TryWrite(entry))
+        {
+            _items.TryRemove(id, out _);
+            lock (_progressLock)
+            {
+                _batchTotal--;
+            }
+            Interlocked.Decrement(ref _pending);
+            tcs.TrySetException(new InvalidOperationException("The background scheduler is shutting down."));
+            return tcs.Task;
+        }
+
         _signal.Release();
         RaiseStateChanged();
         return tcs.Task;
@@ -510,6 +517,10 @@ public sealed class AdaptiveBackgroundWorkScheduler : IBackgroundWorkScheduler, 
     {
         // Cancelling stops the dispatcher and, through the linked tokens, signals running work.
         // The release wakes a dispatcher that is blocked on an infinite wait.
+        // Completing the channels first makes later enqueues be refused.
+        _high.Writer.TryComplete();
+        _normal.Writer.TryComplete();
+        _low.Writer.TryComplete();
         _cts.Cancel();
         _signal.Release();
         try
@@ -521,6 +532,7 @@ public sealed class AdaptiveBackgroundWorkScheduler : IBackgroundWorkScheduler, 
         catch
         {
         }
+        CancelQueued();
         _autoResume?.Dispose();
         _cts.Dispose();
         _signal.Dispose();
