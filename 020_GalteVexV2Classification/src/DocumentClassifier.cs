@@ -52,9 +52,9 @@ public sealed class DocumentClassifier : IDocumentClassifier
 
         string raw;
         // A failed model call is logged and treated as an empty reply, so the method still returns
-        // a classification (with no model aspects) instead of throwing.
+        // a classification (with no model aspects) instead of throwing; caller cancellation propagates.
         try { raw = await _engine.CompleteAsync(model, request, ct).ConfigureAwait(false); }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _log?.LogWarning(ex, "Classification model call failed for {Doc}", Short(documentId));
             raw = string.Empty;
@@ -105,7 +105,7 @@ public sealed class DocumentClassifier : IDocumentClassifier
 
         string raw;
         try { raw = await _engine.CompleteAsync(model, request, ct).ConfigureAwait(false); }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _log?.LogWarning(ex, "Image classification model call failed for {Doc}", Short(documentId));
             raw = string.Empty;
@@ -120,7 +120,7 @@ public sealed class DocumentClassifier : IDocumentClassifier
             try { raw = await _engine.CompleteAsync(model, request, ct).ConfigureAwait(false);
                   var retry = MergeDiscovered(ParseAspects(raw, schema), ParseDiscoveredAspects(raw, schema));
                   if (retry.Count > 0) aspects = retry; }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             { _log?.LogDebug(ex, "Image classification retry failed for {Doc}", Short(documentId)); }
         }
 
