@@ -127,8 +127,9 @@ public sealed class FileUserAspectCatalogStore : IUserAspectCatalogStore {
 				if (JsonSerializer.Deserialize<StoreDto>(bytes, JsonOpts) is { } dto)
 					return _dto = dto;
 			}
-		} catch {
-			// Treated as empty rather than fatal; the next save rewrites the file.
+		} catch (JsonException) {
+			// Unparseable content is treated as empty rather than fatal; the next save rewrites the file.
+			// Read and decryption errors propagate so nothing is cached and the next call retries.
 		}
 		// The empty catalog is cached too, so a corrupt or missing file is read only once; the
 		// cached copy is what the next save writes back.
