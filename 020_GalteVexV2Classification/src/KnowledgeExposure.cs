@@ -24,11 +24,12 @@ public static class KnowledgeExposure
             return CrossAppExposure.None;
 
         // An explicit PII/critical sensitivity assertion limits sharing to labels.
-        var sensitivity = classification["sensitivity"]?.Values.FirstOrDefault();
-        // Only the first sensitivity value is checked, so a personal value listed second does not
-        // restrict the item.
-        if (string.Equals(sensitivity, "Personal-Sensitive", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(sensitivity, "Critical-Irreplaceable", StringComparison.OrdinalIgnoreCase))
+        var sensitivity = classification["sensitivity"]?.Values;
+        // Every sensitivity value is checked, so a personal value listed second still restricts
+        // the item.
+        if (sensitivity is not null
+            && sensitivity.Any(s => string.Equals(s, "Personal-Sensitive", StringComparison.OrdinalIgnoreCase)
+                                    || string.Equals(s, "Critical-Irreplaceable", StringComparison.OrdinalIgnoreCase)))
             return CrossAppExposure.LabelsOnly;
 
         // An item with neither a regulated assertion nor a restricted sensitivity, including one

@@ -100,6 +100,21 @@ public class LibraryRuleTests
     }
 
     [Fact]
+    public async Task A_personal_sensitivity_listed_second_still_shares_only_labels()
+    {
+        await using var sp = Build(AppComposition.TempRoot());
+        await sp.GetRequiredService<IClassificationStore>().UpsertAsync(new DocumentClassification(
+            "letter", Model.ToString(), DateTimeOffset.UtcNow,
+            [new AspectValue("type", ["Identity"], 0.9),
+             new AspectValue("sensitivity", ["Personal-Low", "Personal-Sensitive"], 0.9),
+             new AspectValue("counterparty", ["Passport Office"], 0.9)], []));
+
+        var item = await sp.GetRequiredService<ICrossAppKnowledgeIndex>().GetAsync("letter");
+
+        Assert.Equal(CrossAppExposure.LabelsOnly, item!.Exposure);
+    }
+
+    [Fact]
     public async Task Ranking_signals_reach_every_alias_of_an_item_and_boost_its_score()
     {
         await using var sp = Build(AppComposition.TempRoot());
