@@ -78,7 +78,7 @@ namespace GalteVex.V2.Core.Providers
         private async Task<Dictionary<string, ProviderCredential>> LoadAsync(CancellationToken ct)
         {
             await _gate.WaitAsync(ct).ConfigureAwait(false);
-            try { return await LoadUnlockedAsync(ct).ConfigureAwait(false); }
+            try { return new Dictionary<string, ProviderCredential>(await LoadUnlockedAsync(ct).ConfigureAwait(false), StringComparer.OrdinalIgnoreCase); }
             finally { _gate.Release(); }
         }
 
@@ -111,11 +111,11 @@ namespace GalteVex.V2.Core.Providers
                 _cacheStampLength = info.Length;
                 return _cache;
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException and not IOException and not UnauthorizedAccessException)
             {
-                // Corrupt/unreadable file: behave as empty and cache the empty view.
+                // Corrupt file: behave as empty and cache the empty view.
                 _cache = new Dictionary<string, ProviderCredential>(StringComparer.OrdinalIgnoreCase);
-                // The empty view is stamped with the unreadable file's time and length, so the
+                // The empty view is stamped with the corrupt file's time and length, so the
                 // same bad file is not parsed again until it changes.
                 _cacheStampUtc = info.LastWriteTimeUtc;
                 _cacheStampLength = info.Length;

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using GalteVex.V2.Core.Providers;
 using GalteVex.V2.Core.Security;
 using GalteVex.V2.Core.Settings;
 using GalteVex.V2.Core.Storage;
@@ -30,6 +31,20 @@ public class SettingsAndCipherTests
         var reopened = new JsonAppSettingsStore(new SharedStorage(root), "ai-academy");
         Assert.Equal(["a", "b"], reopened.Get<List<string>>("lists"));
         Assert.Equal(7, reopened.Get("missing", 7));
+    }
+
+    [Fact]
+    public async Task Setting_a_provider_key_while_the_file_is_locked_keeps_the_stored_keys()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var storage = new SharedStorage(root, root);
+        await new JsonProviderCredentialStore(storage).SetAsync("cloud-openai", new ProviderCredential { ApiKey = "sk-a" });
+        var store = new JsonProviderCredentialStore(storage);
+
+        using (new FileStream(Path.Combine(root, "credentials", "providers.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() => store.SetAsync("cloud-anthropic", new ProviderCredential { ApiKey = "sk-b" }));
+
+        Assert.Equal("sk-a", (await store.GetAsync("cloud-openai"))!.ApiKey);
     }
 
     [Fact]
