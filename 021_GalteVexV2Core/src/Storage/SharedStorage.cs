@@ -379,7 +379,16 @@ public sealed class SharedStorage : ISharedStorage
             catch (IOException)
             {
                 // Cross-volume: copy+delete instead.
-                CopyDirectory(perApp, group);
+                try
+                {
+                    CopyDirectory(perApp, group);
+                }
+                catch
+                {
+                    // Remove the partial copy so the next launch retries from the source.
+                    try { System.IO.Directory.Delete(group, recursive: true); } catch { }
+                    throw;
+                }
                 // If the delete fails, the source stays in place, but the destination now exists,
                 // so later calls skip the move and leave both copies.
                 try { System.IO.Directory.Delete(perApp, recursive: true); } catch { }
