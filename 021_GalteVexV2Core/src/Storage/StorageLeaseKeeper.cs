@@ -167,9 +167,11 @@ public sealed class StorageLeaseKeeper : IDisposable
     {
         try
         {
-            // This reads the pointer from the machine default, not from storage.SharedCacheRoot,
-            // so a test or group override does not move where the lease is written.
-            return StorageLocation.ResolveActiveCacheRoot(SharedStorage.DefaultCacheRoot);
+            // The storage's own cache root is already pointer-resolved, or pinned by a test or
+            // group override, so the lease is written where this process's readers check.
+            return storage is SharedStorage shared
+                ? shared.SharedCacheRoot
+                : Path.GetDirectoryName(storage.Models) ?? storage.Models;
         }
         catch
         {
