@@ -33,8 +33,10 @@ public sealed class ModelStorageService : IModelStorageService
     {
         var effective = CurrentRoot;
         var defaultRoot = SharedStorage.DefaultCacheRoot;
-        var configured = StorageLocation.ReadPointer(defaultRoot)?.ActiveRoot ?? defaultRoot;
-        var offline = !StorageLocation.IsVolumeReady(configured);
+        var pointed = StorageLocation.ReadPointer(defaultRoot)?.ActiveRoot;
+        var configured = pointed ?? defaultRoot;
+        // A pointed root that is gone lies on a detached volume, as ResolveActiveCacheRoot judges it.
+        var offline = !StorageLocation.IsVolumeReady(configured) || (pointed is not null && !Directory.Exists(pointed));
         var (drive, label, total, free) = StorageLocation.DescribeVolume(effective);
         // A pointer that names a usable root other than the one in use takes effect at the next start.
         var pending = _pending ?? (!offline && !StorageLocation.PathsEqual(configured, effective)

@@ -134,8 +134,10 @@ public static class StorageLocation
             return defaultCacheRoot;
         }
         // A pointer to a drive that is not ready returns the default root but leaves the pointer
-        // file as it is, so the chosen root is used again once the drive is back.
-        return IsRootUsable(ptr.ActiveRoot) ? ptr.ActiveRoot : defaultCacheRoot;
+        // file as it is, so the chosen root is used again once the drive is back. The move made
+        // the target before writing the pointer, so a missing target is a detached volume (a
+        // detached Unix mount is not listed and falls on the system root) and is not recreated.
+        return Directory.Exists(ptr.ActiveRoot) && IsRootUsable(ptr.ActiveRoot) ? ptr.ActiveRoot : defaultCacheRoot;
     }
 
     /// <summary>
@@ -183,22 +185,20 @@ public static class StorageLocation
             {
                 return true; // no root — conservative default
             }
-            foreach (var candidate in DriveInfo.GetDrives())
+            // The deepest listed mount point holding the path is its volume, so a separately
+            // mounted folder is not judged by the system root.
+            var candidate = FindVolume(full);
+            if (candidate is not null)
             {
-                // Drive names carry a trailing separator (for example "D:\"); PathsEqual trims it,
-                // so they compare equal to GetPathRoot output.
-                if (PathsEqual(candidate.Name, drive))
+                try
                 {
-                    try
-                    {
-                        return candidate.IsReady;
-                    }
-                    catch
-                    {
-                        // A drive that is listed but cannot be read reports not ready, unlike a
-                        // path whose drive is not listed at all.
-                        return false; // present in the drive list but unreadable → unsafe
-                    }
+                    return candidate.IsReady;
+                }
+                catch
+                {
+                    // A drive that is listed but cannot be read reports not ready, unlike a
+                    // path whose drive is not listed at all.
+                    return false; // present in the drive list but unreadable → unsafe
                 }
             }
             // A path whose drive is not listed is assumed present, so a mount that cannot be
@@ -250,7 +250,7 @@ public static class StorageLocation
             {
                 return -1L;
             }
-            var info = new DriveInfo(drive);
+            var info = FindVolume(Path.GetFullPath(path)) ?? new DriveInfo(drive);
             return info.IsReady ? info.AvailableFreeSpace : -1L;
         }
         catch
@@ -270,8 +270,9 @@ public static class StorageLocation
     {
         try
         {
-            var drive = Path.GetPathRoot(Path.GetFullPath(path)) ?? path;
-            var info = new DriveInfo(drive);
+            var full = Path.GetFullPath(path);
+            var drive = Path.GetPathRoot(full) ?? path;
+            var info = FindVolume(full) ?? new DriveInfo(drive);
             if (!info.IsReady)
             {
                 return (drive, null, -1L, -1L);
@@ -282,6 +283,20 @@ public static class StorageLocation
         {
             return (path, null, -1L, -1L);
         }
+    }
+
+    private static DriveInfo? FindVolume(string fullPath)
+    {
+        DriveInfo? best = null;
+        foreach (var candidate in DriveInfo.GetDrives())
+        {
+            if (IsSameOrUnder(fullPath, candidate.Name)
+                && (best is null || candidate.Name.Length > best.Name.Length))
+            {
+                best = candidate;
+            }
+        }
+        return best;
     }
 
     private static string? SafeLabel(DriveInfo di)
@@ -315,8 +330,11 @@ public static class StorageLocation
         }
         // Trailing separators are trimmed, so "D:\GalteVex\v2\" is matched as already ending in the
         // suffix.
-        var normalized = Path.GetFullPath(pickedFolder)
-            .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var full = Path.GetFullPath(pickedFolder);
+        // A bare volume root keeps its separator so the combined path stays absolute.
+        var normalized = string.Equals(full, Path.GetPathRoot(full), StringComparison.Ordinal)
+            ? full
+            : full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // Target root is GalteVex/v2 — match case-insensitively when the OS does.
         var suffix = Path.Combine("GalteVex", "v2");
         var comparison = PathComparison;
