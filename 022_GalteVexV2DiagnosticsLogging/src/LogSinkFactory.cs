@@ -27,11 +27,20 @@ public sealed class LogSinkFactory(ISharedStorage storage) : ILogSinkFactory
         var dir = Path.Combine(_storage.Root, "logs");
         Directory.CreateDirectory(dir);
         var out_ = Path.Combine(_storage.Root, $"diagnostics-{DateTime.UtcNow:yyyyMMddTHHmmssZ}.zip");
-        // Two exports in the same second share a name, and CreateFromDirectory throws if the file
+        // Two exports in the same second share a name, and creating the zip throws if the file
         // exists.
         if (File.Exists(out_)) File.Delete(out_);
         // The zip is written under Root, outside the logs folder, so it never contains itself.
-        ZipFile.CreateFromDirectory(dir, out_);
+        using (var zip = ZipFile.Open(out_, ZipArchiveMode.Create))
+        {
+            foreach (var file in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
+            {
+                var name = Path.GetRelativePath(dir, file).Replace(Path.DirectorySeparatorChar, '/');
+                using var src = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                using var dst = zip.CreateEntry(name).Open();
+                src.CopyTo(dst);
+            }
+        }
         return Task.FromResult(out_);
     }
 }
