@@ -19,6 +19,7 @@ public sealed class LocalSubprocessBackend : IEngineBackend, IAsyncDisposable
     private Process? _process;
     private int _port;
     private EngineStatus _status = EngineStatus.NotInstalled;
+    private readonly SemaphoreSlim _startLock = new(1, 1);
 
     public LocalSubprocessBackend(ISharedStorage storage, DownloadManager downloads, ILogger<LocalSubprocessBackend> log)
     {
@@ -39,6 +40,12 @@ public sealed class LocalSubprocessBackend : IEngineBackend, IAsyncDisposable
     }
 
     public async Task StartAsync(CancellationToken ct)
+    {
+        await _startLock.WaitAsync(ct);
+        try { await StartCoreAsync(ct); } finally { _startLock.Release(); }
+    }
+
+    private async Task StartCoreAsync(CancellationToken ct)
     {
         // A running process makes this a no-op, so concurrent or repeated callers do not spawn a
         // second daemon.
@@ -68,15 +75,17 @@ public sealed class LocalSubprocessBackend : IEngineBackend, IAsyncDisposable
         // Wait for /api/health to come up (up to 30s).
         for (var i = 0; i < 60; i++)
         {
-            ct.ThrowIfCancellationRequested();
+            if (ct.IsCancellationRequested) { try { _process.Kill(entireProcessTree: true); _process.WaitForExit(); } catch { } ct.ThrowIfCancellationRequested(); }
             try
             {
                 var probe = await _http.GetAsync($"{BaseUri}/api/health", ct);
                 if (probe.IsSuccessStatusCode) { SetStatus(EngineStatus.Ready); return; }
             }
             catch { /* not yet up */ }
-            await Task.Delay(500, ct);
+            try { await Task.Delay(500, ct); } catch (OperationCanceledException) { }
         }
+        try { _process.Kill(entireProcessTree: true); _process.WaitForExit(); } catch { }
+        ct.ThrowIfCancellationRequested();
         _log.LogError("Daemon failed health check in timeout window. baseUri={BaseUri}", BaseUri);
         SetStatus(EngineStatus.Failed, "Daemon failed to become healthy in 30s");
         throw new TimeoutException("engine-host daemon did not start in time");
