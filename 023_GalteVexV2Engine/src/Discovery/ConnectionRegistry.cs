@@ -210,12 +210,13 @@ public sealed class ConnectionRegistry
             _cache = f ?? new RegistryFile();
             return _cache;
         }
+        catch (OperationCanceledException) { throw; }
+        catch (IOException) { throw; }
         catch
         {
-            // Unreadable or malformed files are treated as empty; the next save then overwrites
-            // them.
-            _cache = new RegistryFile();
-            return _cache;
+            // Malformed files are treated as empty but not cached, so the next load reads the file
+            // again; a save then overwrites them.
+            return new RegistryFile();
         }
     }
 
