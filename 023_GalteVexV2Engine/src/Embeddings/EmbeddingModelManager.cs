@@ -16,7 +16,8 @@ namespace GalteVex.V2.Engine.Embeddings;
 /// Install and inference resolve independently. Inference goes through
 /// <see cref="IEmbeddingsService"/>; install prefers a connected AI Server and otherwise goes
 /// through <see cref="BackendFor"/>, which matches the model's runtime id against the registered
-/// backends. <see cref="RemoveAsync"/> uses the same <see cref="BackendFor"/> resolution.
+/// backends. <see cref="RemoveAsync"/> removes from a connected AI Server that holds the model,
+/// otherwise it uses the same <see cref="BackendFor"/> resolution.
 /// </remarks>
 public sealed class EmbeddingModelManager
 {
@@ -189,8 +190,21 @@ public sealed class EmbeddingModelManager
 
     public async Task RemoveAsync(ModelKey key, CancellationToken ct = default)
     {
-        // Removal does not go through the AI Server; if no local backend matches the runtime,
-        // nothing happens and no error is raised.
+        // A connected AI Server that holds the model removes it from its store. Otherwise, if no
+        // local backend matches the runtime, nothing happens and no error is raised.
+        var daemon = await TryGetDaemonAsync(ct).ConfigureAwait(false);
+        if (daemon is not null)
+        {
+            var onServer = false;
+            try { onServer = await daemon.IsModelInstalledAsync(key, ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex) { _log.LogDebug(ex, "AI Server embedding-model install probe failed for {Key}", key); }
+            if (onServer)
+            {
+                await ((IEngineBackend)daemon).RemoveModelAsync(key, ct).ConfigureAwait(false);
+                return;
+            }
+        }
         var backend = BackendFor(key);
         if (backend is not null) await backend.RemoveModelAsync(key, ct).ConfigureAwait(false);
     }
