@@ -270,7 +270,7 @@ public sealed class FileInstalledModelIndex : IInstalledModelIndex
         // read.
         if (_newerSchemaOnDisk)
         {
-            _log.LogWarning("Installed-index: on-disk schema is newer than this build; skipping write");
+            _log.LogWarning("Installed-index: on-disk file is unreadable or its schema is newer than this build; skipping write");
             return;
         }
         var changed = apply(map);
@@ -298,7 +298,7 @@ public sealed class FileInstalledModelIndex : IInstalledModelIndex
     {
         var filePath = FilePath;
         // Only IOException is retried, up to three times 50 ms apart; if all fail the result is an
-        // empty map, indistinguishable from no file.
+        // empty map and the flag is set so MutateAsync skips the write.
         for (var attempt = 0; attempt < 3; attempt++)
         {
             try
@@ -350,9 +350,11 @@ public sealed class FileInstalledModelIndex : IInstalledModelIndex
             catch (Exception ex)
             {
                 _log.LogDebug(ex, "Installed-index: read failed");
+                _newerSchemaOnDisk = true;
                 return new Dictionary<string, InstalledModelEntry>(StringComparer.Ordinal);
             }
         }
+        _newerSchemaOnDisk = true;
         return new Dictionary<string, InstalledModelEntry>(StringComparer.Ordinal);
     }
 
