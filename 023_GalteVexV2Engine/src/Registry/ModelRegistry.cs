@@ -125,17 +125,19 @@ public sealed class ModelRegistry
                 Models = modelList,
                 DiscoveredRuntimes = _discoveredRuntimes.ToList(),
             };
-            await using (var fs = File.Create(path))
+            var tmpPath = path + ".tmp";
+            await using (var fs = File.Create(tmpPath))
             {
                 await JsonSerializer.SerializeAsync(fs, file, JsonOpts, ct);
-                // Memory is updated only after serialization succeeds; if it throws, _models stays
-                // as it was, though the file may be left truncated.
-                _models.Clear();
-                _models.AddRange(modelList);
-                // Marking loaded prevents a later LoadAsync from rebuilding over the overlay just
-                // saved.
-                _loaded = true;
             }
+            File.Move(tmpPath, path, overwrite: true);
+            // Memory is updated only after the file is replaced; if serialization throws,
+            // _models and models.json stay as they were.
+            _models.Clear();
+            _models.AddRange(modelList);
+            // Marking loaded prevents a later LoadAsync from rebuilding over the overlay just
+            // saved.
+            _loaded = true;
         }
         finally { _gate.Release(); }
     }
