@@ -73,9 +73,9 @@ public static class TranslationOutputSanitizer
                     var closeIdx = slice.IndexOf("</think>", StringComparison.OrdinalIgnoreCase);
                     if (closeIdx < 0)
                     {
-                        // Inside an unclosed think block everything buffered is dropped; only the
-                        // close tag state is kept.
-                        _buf.Clear();
+                        // Inside an unclosed think block buffered text is dropped, except a short
+                        // tail that may be the start of a close tag split across tokens.
+                        if (slice.Length > 7) _buf.Remove(0, slice.Length - 7);
                         return output.ToString();
                     }
                     // Text after the close tag stays buffered and is processed on the next loop
