@@ -35,7 +35,7 @@ public sealed class AvaloniaScreenCaptureService : IScreenCaptureService
 
             try
             {
-                var bitmap = new RenderTargetBitmap(new PixelSize(width, height), new Vector(96, 96));
+                using var bitmap = new RenderTargetBitmap(new PixelSize(width, height), new Vector(96, 96));
                 bitmap.Render(visual);
 
                 using var stream = new MemoryStream(256 * 1024);
