@@ -23,6 +23,12 @@ public partial class IssueDetailViewModel : ObservableObject
     private readonly ILogger<IssueDetailViewModel>? _log;
     private string? _loadedIssueId;
 
+    /// <summary>Attachment types handed straight to the OS default handler; any other type opens its folder instead.</summary>
+    private static readonly HashSet<string> DirectOpenExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".webp", ".pdf", ".txt", ".log", ".md", ".csv", ".json", ".zip",
+    };
+
     public IssueDetailViewModel(IIssueService service, ILogger<IssueDetailViewModel>? log = null)
     {
         _service = service;
@@ -66,12 +72,18 @@ public partial class IssueDetailViewModel : ObservableObject
             await using (var dst = File.Create(tempPath))
                 await stream.CopyToAsync(dst);
 
-            // The injected hook wins; otherwise shell execution hands the file to the OS default
+            // Only known document and image types are opened directly; any other type opens the
+            // containing folder so the file is not run by the shell.
+            var target = DirectOpenExtensions.Contains(Path.GetExtension(fileSafe))
+                ? tempPath
+                : Path.GetDirectoryName(tempPath) ?? Path.GetTempPath();
+
+            // The injected hook wins; otherwise shell execution hands the target to the OS default
             // handler.
             if (OpenFileAsync is not null)
-                await OpenFileAsync(tempPath);
+                await OpenFileAsync(target);
             else
-                Process.Start(new ProcessStartInfo(tempPath) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
         }
         catch (Exception ex)
         {
