@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace GalteVex.V2.Localization;
 
 /// <summary>
@@ -7,6 +9,7 @@ namespace GalteVex.V2.Localization;
 /// </summary>
 public static class LocalizationExtensions
 {
+    private static readonly ConditionalWeakTable<ILocalizationService, ConditionalWeakTable<object, List<Action>>> Subscribers = new();
     /// <summary>
     /// Invoke <paramref name="raise"/> whenever the current culture changes.
     /// Caller is responsible for any thread marshalling needed by the UI
@@ -22,12 +25,37 @@ public static class LocalizationExtensions
         }
 
         // If the service isn't initialized yet, nothing is subscribed and no later retry happens,
-        // so call this only after Tr.Initialize. The handler is never removed, so the service
-        // keeps the subscriber alive.
+        // so call this only after Tr.Initialize. The callback is held only while the receiver is
+        // alive, so the service does not keep the subscriber alive.
         var svc = Tr.Current;
         if (svc is not null)
         {
-            svc.CurrentCultureChanged += (_, __) => raise();
+            lock (Subscribers)
+            {
+                if (!Subscribers.TryGetValue(svc, out var receivers))
+                {
+                    receivers = new ConditionalWeakTable<object, List<Action>>();
+                    Subscribers.Add(svc, receivers);
+                    svc.CurrentCultureChanged += (_, __) => RaiseAll(receivers);
+                }
+                receivers.GetOrCreateValue(_ ?? Subscribers).Add(raise);
+            }
+        }
+    }
+
+    private static void RaiseAll(ConditionalWeakTable<object, List<Action>> receivers)
+    {
+        var actions = new List<Action>();
+        lock (Subscribers)
+        {
+            foreach (var entry in receivers)
+            {
+                actions.AddRange(entry.Value);
+            }
+        }
+        foreach (var action in actions)
+        {
+            action();
         }
     }
 }
