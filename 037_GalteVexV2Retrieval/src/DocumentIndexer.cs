@@ -53,7 +53,7 @@ public sealed class DocumentIndexer : IDocumentIndexer
         // clamp alike share one stored index.
         var opts = (chunkOptions ?? ChunkOptions.Default).Clamped();
         // The store key uses the chunk signature only, never the breadcrumb, so a stored index
-        // built with a different breadcrumb is still returned as a hit.
+        // counts as a hit only when its saved breadcrumb matches this call's.
         string chunkSignature = opts.Signature;
         string modelStr = embeddingModel.ToString();
         // Embedding-reuse key folds in a hash of the preamble so a breadcrumb change re-embeds even on
@@ -67,7 +67,7 @@ public sealed class DocumentIndexer : IDocumentIndexer
 
         // Checked before taking the lock, so a hit costs no lock wait.
         var cached = await _store.TryLoadAsync(docId, embeddingModel, chunkSignature, ct).ConfigureAwait(false);
-        if (cached != null)
+        if (cached != null && string.Equals(cached.Breadcrumb ?? "", breadcrumb ?? "", StringComparison.Ordinal))
         {
             _log?.LogInformation("Vector index cache hit for {Doc}/{Model} ({Chunks} chunks)", Short(docId), embeddingModel, cached.Chunks.Count);
             return cached;
@@ -94,7 +94,7 @@ public sealed class DocumentIndexer : IDocumentIndexer
             if (buildLease != null)
             {
                 var built = await _store.TryLoadAsync(docId, embeddingModel, chunkSignature, ct).ConfigureAwait(false);
-                if (built != null)
+                if (built != null && string.Equals(built.Breadcrumb ?? "", breadcrumb ?? "", StringComparison.Ordinal))
                 {
                     _log?.LogInformation("Vector index built by another process while waiting for {Doc}/{Model} — reusing it", Short(docId), embeddingModel);
                     return built;
@@ -218,6 +218,7 @@ public sealed class DocumentIndexer : IDocumentIndexer
             // there are 40 texts.
             var batch = texts.Skip(offset).Take(EmbedBatch).ToList();
             var vectors = await _embeddings.EmbedAsync(batch, model, ct).ConfigureAwait(false);
+            if (vectors.Count != batch.Count) throw new InvalidOperationException($"Embedding model {model} returned {vectors.Count} vectors for {batch.Count} texts.");
             for (int v = 0; v < vectors.Count; v++)
             {
                 var vec = vectors[v];
@@ -235,13 +236,13 @@ public sealed class DocumentIndexer : IDocumentIndexer
                 // position within the batch.
                 vec.CopyTo(matrix, (long)(offset + v) * dims);
             }
-            // Advances by the full batch size even when the service returns fewer vectors, so a
-            // short reply leaves those rows as zeros.
+            // Advances by the full batch size; a short reply has already been rejected above, so
+            // no rows are left as zeros.
             offset += EmbedBatch;
         }
         progress?.Report(new IndexingProgress("embedding", texts.Count, texts.Count));
-        // Non-null here because the caller rejects zero chunks, so at least one batch runs; it
-        // stays null only if the service returns no vectors at all.
+        // Non-null here because the caller rejects zero chunks, so at least one batch runs, and
+        // every batch must return one vector per text.
         return (matrix!, dims);
     }
 
