@@ -127,9 +127,11 @@ public sealed class CloudflareTelemetryClient : ITelemetryClient
                     var workerEvents = new List<object>(lines.Length);
                     foreach (var line in lines.Where(l => !string.IsNullOrWhiteSpace(l)))
                     {
-                        // A malformed line throws and ends this cycle with a backoff, so the same
-                        // file stops the files behind it on every retry.
-                        var evt = JsonSerializer.Deserialize<TelemetryEvent>(line, JsonOpts);
+                        // A malformed line is skipped, so the same file cannot stop the files
+                        // behind it on every retry.
+                        TelemetryEvent? evt;
+                        try { evt = JsonSerializer.Deserialize<TelemetryEvent>(line, JsonOpts); }
+                        catch (JsonException) { continue; }
                         if (evt is not null)
                             workerEvents.Add(ToWorkerEvent(evt));
                     }

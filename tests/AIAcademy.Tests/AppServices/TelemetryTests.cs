@@ -39,6 +39,26 @@ public class TelemetryTests
     }
 
     [Fact]
+    public async Task A_spool_file_cut_off_mid_line_is_dropped_and_later_events_still_go_out()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        var root = AppComposition.TempRoot();
+        using var sp = AppComposition.Compose(AppComposition.Configuration(standIns), root);
+        var telemetry = sp.GetRequiredService<ITelemetryClient>();
+        await sp.GetRequiredService<ITelemetryConsentService>().SetConsentAsync(telemetry: true, errorReporting: false);
+        // An earlier run stopped while appending, so its spool file ends in half a line.
+        var spool = Path.Combine(root, "telemetry", "spool");
+        File.WriteAllText(Path.Combine(spool, "events-20000101.jsonl"), "{\"event\":\"lesson.opened\",\"time");
+
+        await telemetry.TrackAsync("model.used");
+
+        Assert.True(await AppComposition.EventuallyAsync(async () => (await ReceivedAsync(standIns, "events")).Length > 0));
+        Assert.Equal("model.used", Assert.Single(await ReceivedAsync(standIns, "events")).GetProperty("eventName").GetString());
+        Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(Directory.GetFiles(spool, "*.jsonl").Length == 0)));
+    }
+
+    [Fact]
     public async Task Error_report_is_sent_redacted_unless_declined_or_without_consent()
     {
         var (server, standIns) = await StandInServers.StartAsync();
