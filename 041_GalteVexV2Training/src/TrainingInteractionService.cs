@@ -168,7 +168,7 @@ public sealed class TrainingInteractionService
                 : value;
             // The write is posted, not awaited, so it happens on the UI thread after this method
             // returns.
-            Dispatcher.UIThread.Post(() => pi.SetValue(vm, converted));
+            Dispatcher.UIThread.Post(() => { try { pi.SetValue(vm, converted); } catch { /* best effort */ } });
         }
         catch { /* best effort */ }
     }
