@@ -165,6 +165,7 @@ public sealed partial class LibraryItemCardViewModel : ObservableObject
                 // Events are offered only while the item is Current.
                 EventsAreAvailable = value == LibraryItemLifecycle.Current;
                 // IsStatusBadgeVisible is computed, so it needs its own notification.
+                OnPropertyChanged(nameof(StatusBadge));
                 OnPropertyChanged(nameof(IsStatusBadgeVisible));
             }
         }
@@ -264,7 +265,7 @@ public sealed partial class LibraryItemCardViewModel : ObservableObject
         using var stream = new MemoryStream(content, writable: false);
         // The first decode targets the bounded width, so large PNGs are not fully decoded.
         var decoded = Bitmap.DecodeToWidth(stream, CurrentImageWidth(displayScaling));
-        var renderSize = PreferredRenderSizeFor(decoded.PixelSize.Width, decoded.PixelSize.Height, displayScaling);
+        var renderSize = PreferredRenderSizeFor(decoded.PixelSize.Width, decoded.PixelSize.Height, 1d);
         // A second decode happens only when the first result differs from the preferred size
         // recomputed from its own pixels.
         return decoded.PixelSize.Width == renderSize.Width && decoded.PixelSize.Height == renderSize.Height
