@@ -112,7 +112,12 @@ public sealed partial class LibraryItemCardViewModel : ObservableObject
     public bool SupportsRectangleSelection { get; }
 
     /// <summary>状態バッジ（失効などはこの表示と通知で示すだけで削除しない）。</summary>
-    public string? StatusBadge { get; set; }
+    public string? StatusBadge
+    {
+        get => _statusBadge;
+        set => SetProperty(ref _statusBadge, value);
+    }
+    private string? _statusBadge;
 
     /// <summary>状態バッジを表示するか（失効表示の切り替え用）。</summary>
     public bool IsStatusBadgeVisible => !string.IsNullOrEmpty(StatusBadge);
@@ -273,7 +278,7 @@ public sealed partial class LibraryItemCardViewModel : ObservableObject
         // fully decoded.
         using var stream = new MemoryStream(content, writable: false);
         var decoded = Bitmap.DecodeToWidth(stream, CurrentImageWidth(displayScaling));
-        var renderSize = PreferredRenderSizeFor(decoded.PixelSize.Width, decoded.PixelSize.Height, displayScaling);
+        var renderSize = PreferredRenderSizeFor(decoded.PixelSize.Width, decoded.PixelSize.Height, 1d);
         // A second decode happens only when the first result differs from the preferred size
         // recomputed from its own pixels. Otherwise the first bitmap is returned unchanged.
         return decoded.PixelSize.Width == renderSize.Width && decoded.PixelSize.Height == renderSize.Height
