@@ -16,7 +16,7 @@ internal static class DynamicResourceBindingExt
         control.AttachedToLogicalTree += (_, _) =>
         {
             // A missing key or a non-brush resource leaves the property unchanged.
-            if (control.TryFindResource(resourceKey, out var value) &&
+            if (control.TryFindResource(resourceKey, control.ActualThemeVariant, out var value) &&
                 value is IBrush b)
                 control.SetValue(property, b);
         };
@@ -24,7 +24,7 @@ internal static class DynamicResourceBindingExt
         // would keep the old theme's colour.
         control.ActualThemeVariantChanged += (_, _) =>
         {
-            if (control.TryFindResource(resourceKey, out var value) &&
+            if (control.TryFindResource(resourceKey, control.ActualThemeVariant, out var value) &&
                 value is IBrush b)
                 control.SetValue(property, b);
         };
