@@ -33,6 +33,22 @@ public partial class ProvidersManagementCard : UserControl
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         AttachedToVisualTree += OnViewAttachedRegisterAppUseKeys;
+        AttachedToVisualTree += (_, _) => UpdateSubscription(true);
+        DetachedFromVisualTree += (_, _) => UpdateSubscription(false);
+    }
+
+    private ProvidersManagementViewModel? _subscribedViewModel;
+
+    private void UpdateSubscription(bool attached)
+    {
+        if (_subscribedViewModel is not null)
+            _subscribedViewModel.ConfigureRequested -= OnConfigureRequested;
+        _subscribedViewModel = null;
+        if (attached && DataContext is ProvidersManagementViewModel vm)
+        {
+            _subscribedViewModel = vm;
+            vm.ConfigureRequested += OnConfigureRequested;
+        }
     }
 
     private void OnViewAttachedRegisterAppUseKeys(object? sender, VisualTreeAttachmentEventArgs e)
@@ -50,23 +66,24 @@ public partial class ProvidersManagementCard : UserControl
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        if (DataContext is ProvidersManagementViewModel vm)
-        {
-            vm.ConfigureRequested += async (_, runtimeId) =>
-            {
-                // Resolve the runtimeId back to the catalog definition and
-                // do nothing when it doesn't match anything.
-                var definition = CloudProviderCatalog.Find(runtimeId);
-                if (definition is null) return;
-                var store = ServiceLocator.Resolve<IProviderCredentialStore>();
-                // Without a credential store the click does nothing.
-                if (store is null) return;
+        UpdateSubscription(this.IsAttachedToVisualTree());
+    }
 
-                // Awaiting the dialog first makes the refresh run only after it closes, so the
-                // list shows any credentials saved there.
-                await ProviderConfigDialog.ShowAsync(this, store, definition);
-                await vm.RefreshAsync();
-            };
-        }
+    private async void OnConfigureRequested(object? sender, string runtimeId)
+    {
+        var vm = _subscribedViewModel;
+        if (vm is null) return;
+        // Resolve the runtimeId back to the catalog definition and
+        // do nothing when it doesn't match anything.
+        var definition = CloudProviderCatalog.Find(runtimeId);
+        if (definition is null) return;
+        var store = ServiceLocator.Resolve<IProviderCredentialStore>();
+        // Without a credential store the click does nothing.
+        if (store is null) return;
+
+        // Awaiting the dialog first makes the refresh run only after it closes, so the
+        // list shows any credentials saved there.
+        await ProviderConfigDialog.ShowAsync(this, store, definition);
+        await vm.RefreshAsync();
     }
 }
