@@ -33,6 +33,8 @@ public sealed class EncryptedJsonVirtualFolderStore : IVirtualFolderStore
     /// same snapshot and lose each other's change.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
+    /// <summary>Error from the most recent read, or null when it succeeded. Guarded by the gate.</summary>
+    private Exception? _readError;
 
     public EncryptedJsonVirtualFolderStore(string filePath, IUserDataCipher cipher)
     {
@@ -318,6 +320,8 @@ public sealed class EncryptedJsonVirtualFolderStore : IVirtualFolderStore
         try
         {
             var data = await ReadAsync(ct).ConfigureAwait(false);
+            if (_readError is not null)
+                throw new InvalidOperationException("The folder store file could not be read; it was left unchanged.", _readError);
             changed = mutate(data);
             // The file is only rewritten when the delegate reports a change.
             if (changed) await WriteAsync(data, ct).ConfigureAwait(false);
@@ -331,6 +335,7 @@ public sealed class EncryptedJsonVirtualFolderStore : IVirtualFolderStore
 
     private async Task<VirtualFolderData> ReadAsync(CancellationToken ct)
     {
+        _readError = null;
         // A missing file means an empty store. It is first created by the first write.
         if (!File.Exists(_filePath)) return new VirtualFolderData();
         try
@@ -341,8 +346,9 @@ public sealed class EncryptedJsonVirtualFolderStore : IVirtualFolderStore
             var plain = _cipher.LooksEncrypted(bytes) ? _cipher.Decrypt(bytes) : bytes;
             return JsonSerializer.Deserialize<VirtualFolderData>(plain, Options) ?? new VirtualFolderData();
         }
-        catch
+        catch (Exception ex)
         {
+            _readError = ex;
             return new VirtualFolderData();
         }
     }
