@@ -65,6 +65,7 @@ public sealed class StreamingClipPlayer : IAudioClipPlayer
             _byteRate = Math.Max(1, _sampleRate * _blockAlign);
             Interlocked.Exchange(ref _positionBytes, 0);
         }
+        RaiseIsPlaying();
         PositionChanged?.Invoke(this, EventArgs.Empty);
     }
 
