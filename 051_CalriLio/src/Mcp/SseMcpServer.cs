@@ -111,9 +111,28 @@ public sealed class SseMcpProtocol
             // composing a URL themselves.
             await WriteEventAsync(writer, "endpoint", $"{_endpointPathBase}?sessionId={sessionId}", ct)
                 .ConfigureAwait(false);
-            await foreach (var msg in session.Outbound.Reader.ReadAllAsync(ct).ConfigureAwait(false))
+            var reader = session.Outbound.Reader;
+            while (true)
             {
-                await WriteEventAsync(writer, "message", msg, ct).ConfigureAwait(false);
+                using var beat = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                beat.CancelAfter(TimeSpan.FromSeconds(15));
+                bool more;
+                try
+                {
+                    more = await reader.WaitToReadAsync(beat.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                {
+                    // Idle: an SSE comment line makes a gone client surface as a write failure.
+                    await writer.WriteAsync(Encoding.UTF8.GetBytes(": keep-alive\n\n"), ct).ConfigureAwait(false);
+                    await writer.FlushAsync(ct).ConfigureAwait(false);
+                    continue;
+                }
+                if (!more) break;
+                while (reader.TryRead(out var msg))
+                {
+                    await WriteEventAsync(writer, "message", msg, ct).ConfigureAwait(false);
+                }
             }
         }
         finally
