@@ -41,10 +41,10 @@ namespace CalriLio.Mcp
                 try { request = JsonNode.Parse(line); }
                 catch (JsonException) { continue; } // discard malformed lines silently
 
-                if (request is null) continue;
+                if (request is not JsonObject) continue;
 
                 var idNode = request["id"];
-                var method = request["method"]?.GetValue<string>();
+                var method = request["method"] is JsonValue mv && mv.TryGetValue<string>(out var m) ? m : null;
                 var @params = request["params"] as JsonObject ?? new JsonObject();
 
                 // A message with no id is treated as a notification and never answered; a message
