@@ -55,6 +55,7 @@ namespace CalriLio.Sdk
         private SseMcpServer? _sse;
         private CancellationTokenSource? _cts;
         private AppUseMcpEndpointInfo? _current;
+        private string? _hostToken;
         private readonly object _gate = new();
         /// <summary>
         /// Ordinal comparison: bearer tokens match exactly, with no case or culture folding.
@@ -121,9 +122,10 @@ namespace CalriLio.Sdk
             {
                 if (_current is not null) return Task.FromResult(_current);
                 var hostToken = NewToken();
-                // The host token is admin and is never revoked by StopAsync, so it stays valid
-                // across a later restart unless revoked explicitly.
+                // The host token is admin and is revoked by StopAsync, so each start mints a
+                // fresh one.
                 _tokens[hostToken] = new AppUseTokenInfo(hostToken, AppUseTokenScope.Admin, "host-admin", DateTimeOffset.UtcNow);
+                _hostToken = hostToken;
                 var sse = new SseMcpServer(_server, new SseMcpServerOptions
                 {
                     Host = "127.0.0.1",
@@ -179,6 +181,8 @@ namespace CalriLio.Sdk
                 try { _cts?.Cancel(); } catch { }
                 try { _sse?.Dispose(); } catch { }
                 try { _cts?.Dispose(); } catch { }
+                if (_hostToken is not null) _tokens.Remove(_hostToken);
+                _hostToken = null;
                 _sse = null;
                 _cts = null;
                 _current = null;
