@@ -56,8 +56,8 @@ public sealed class AppUseHost : IAsyncDisposable
     public IAppUseObserver Observer => _observer;
 
     /// <summary>
-    /// Order is endpoint, optional spec validation, then hub registration; a failure after the
-    /// endpoint starts leaves it running unless caught above.
+    /// Order is endpoint, optional spec validation, then hub registration; a spec error or a
+    /// registration failure stops the endpoint before the exception propagates.
     /// </summary>
     public static async Task<AppUseHost> StartAsync(AppUseHostOptions options, CancellationToken ct = default)
     {
@@ -112,7 +112,16 @@ public sealed class AppUseHost : IAsyncDisposable
         });
         // Registration comes only after validation passes, so an app whose spec has errors and
         // ThrowOnSpecError set is never announced to the hub.
-        await registrar.RegisterAsync(info, ct).ConfigureAwait(false);
+        try
+        {
+            await registrar.RegisterAsync(info, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // The caller never receives a host to dispose, so close the serving endpoint here.
+            await endpoint.StopAsync().ConfigureAwait(false);
+            throw;
+        }
 
         // Coverage is served either way; with ObserveUserActions off the host exposes the null
         // observer rather than the endpoint's.
