@@ -6,6 +6,7 @@ using CalriLio.Abstractions;
 using CalriLio.Mcp;
 using CalriLio.Sdk;
 using CalriLio.Sdk.Audit;
+using CalriLio.Sdk.Consent;
 using CalriLio.Sdk.Recording;
 using CalriLio.Sdk.Tap;
 using GalteVex.V2.AppUse.Desktop;
@@ -82,6 +83,19 @@ public class AppUseHostTests
         await using var client = AppUseTestHost.Client(endpoint, endpoint.Token);
         var refused = await Assert.ThrowsAsync<HttpRequestException>(() => client.ListToolsAsync());
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_consent_request_whose_caller_gives_up_settles_as_a_timeout()
+    {
+        using var router = new LocalOrQueueConsentPromptRouter();
+        router.Subscribe();
+        using var cts = new CancellationTokenSource();
+        var asked = router.RequestAsync(new ConsentRequest("app.set_value", "apptest.x", "v", AppUseTokenScope.Admin, "test"), cts.Token);
+
+        cts.Cancel();
+
+        Assert.Equal(ConsentDecision.Timeout, await asked.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [AvaloniaFact]

@@ -171,9 +171,9 @@ public sealed class LocalOrQueueConsentPromptRouter : IConsentPromptRouter, IDis
 
     private async Task HardTimeoutAsync(string id, TaskCompletionSource<ConsentDecision> tcs, CancellationToken ct)
     {
-        // Cancelling the caller's token ends only this timer and leaves the request pending.
+        // Cancelling the caller's token ends the wait early and settles the request as Timeout.
         try { await Task.Delay(_hardTimeout, ct).ConfigureAwait(false); }
-        catch (OperationCanceledException) { return; }
+        catch (OperationCanceledException) { }
         // Only the path that removes the id sets the result, so a late timeout never overrides a
         // host answer.
         if (_pending.TryRemove(id, out _))
