@@ -36,7 +36,7 @@ public sealed class FileTokenKeyValueStore : ITokenKeyValueStore
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var values = await ReadAsync(ct).ConfigureAwait(false);
+            var values = await ReadAsync(ct, forWrite: true).ConfigureAwait(false);
             change(values);
             var bytes = JsonSerializer.SerializeToUtf8Bytes(values);
             await File.WriteAllBytesAsync(_path, _cipher?.Encrypt(bytes) ?? bytes, ct).ConfigureAwait(false);
@@ -44,8 +44,8 @@ public sealed class FileTokenKeyValueStore : ITokenKeyValueStore
         finally { _gate.Release(); }
     }
 
-    /// <summary>A missing or unreadable file reads as empty.</summary>
-    private async Task<Dictionary<string, string>> ReadAsync(CancellationToken ct)
+    /// <summary>A missing or unreadable file reads as empty; a write does not overwrite a file it could not read.</summary>
+    private async Task<Dictionary<string, string>> ReadAsync(CancellationToken ct, bool forWrite = false)
     {
         if (!File.Exists(_path)) return new();
         try
@@ -56,6 +56,7 @@ public sealed class FileTokenKeyValueStore : ITokenKeyValueStore
         }
         catch (Exception ex) when (ex is JsonException or IOException or System.Security.Cryptography.CryptographicException)
         {
+            if (forWrite && ex is IOException) throw;
             return new();
         }
     }
