@@ -190,11 +190,11 @@ public sealed class FileProvenanceRecorder : IFileProvenanceRecorder, IAsyncDisp
         {
             return AnnexFile.Load(AnnexPath(AppId));
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not (IOException or UnauthorizedAccessException))
         {
             _log.LogWarning(ex, "Annex for {AppId} unreadable; starting fresh", AppId);
-            // The fallback dictionary ignores case. An unreadable file gets overwritten by the
-            // next flush.
+            // The fallback dictionary ignores case. A file that could not be read is loaded again
+            // by the next record; unparseable content gets overwritten by the next flush.
             return new Dictionary<string, AnnexEntry>(StringComparer.OrdinalIgnoreCase);
         }
     }
