@@ -3,7 +3,7 @@ using GalteVex.V2.Retrieval;
 
 namespace GalteVex.V2.Library;
 
-/// <summary>Query-time aggregation over the cross-app knowledge index (LibraryUserClassifiers §7.4 Slice B).</summary>
+/// <summary>Query-time aggregation over the cross-app knowledge index.</summary>
 public sealed class CrossAppQueryService : ICrossAppQueryService
 {
     private readonly ICrossAppKnowledgeIndex _knowledge;

@@ -1,6 +1,6 @@
 namespace GalteVex.V2.Library;
 
-/// <summary>Reads primary; mirrors writes to secondary (legacy JSON during ALB-7).</summary>
+/// <summary>Reads primary; mirrors writes to secondary (legacy JSON).</summary>
 public sealed class DualWritePinStore : ILibraryPinStore
 {
     private readonly ILibraryPinStore _primary;

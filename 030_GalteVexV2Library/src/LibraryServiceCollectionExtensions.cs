@@ -8,7 +8,7 @@ namespace GalteVex.V2.Library;
 
 public static class LibraryServiceCollectionExtensions
 {
-    /// <summary>Shared user-data item registry (LibraryAppUnification ALB-4). Encrypted at rest when either the
+    /// <summary>Shared user-data item registry. Encrypted at rest when either the
     /// application cipher or the user-data security posture applies E2EE (ALIBRAPLUS-15-A3).</summary>
     public static IServiceCollection AddLibraryRegistry(this IServiceCollection services)
     {
@@ -26,7 +26,7 @@ public static class LibraryServiceCollectionExtensions
         return services;
     }
 
-    /// <summary>Shared user corpus + registry + presets (ALB-3 / ALB-4). Pin storage stays with each host service.</summary>
+    /// <summary>Shared user corpus + registry + presets. Pin storage stays with each host service.</summary>
     public static IServiceCollection AddUserLibrary(this IServiceCollection services)
     {
         // AddCrossAppQuery also calls AddLibraryRegistry; the TryAdd registrations make the repeat

@@ -6,7 +6,7 @@ namespace GalteVex.V2.Localization;
 /// Maps the host OS culture (Thread.CurrentThread.CurrentUICulture or
 /// CultureInfo.CurrentUICulture) to one of our SupportedLocales.
 ///
-/// Per N3: zh-TW/zh-HK/zh-MO → "zh-Hant" (Traditional). Does NOT collapse to
+/// zh-TW/zh-HK/zh-MO → "zh-Hant" (Traditional). Does NOT collapse to
 /// zh-Hans. Plain "zh-CN" / "zh" / "zh-Hans-*" → "zh-Hans".
 ///
 /// This matters for a formal-site audience: a user in Taiwan on a decision

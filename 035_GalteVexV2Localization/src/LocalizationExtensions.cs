@@ -4,7 +4,7 @@ namespace GalteVex.V2.Localization;
 
 /// <summary>
 /// Convenience extensions for subscribing to culture changes in ViewModels and
-/// widgets. Per N8: every widget with formatted text subscribes via this
+/// widgets. Every widget with formatted text subscribes via this
 /// extension; culture change triggers OnPropertyChanged for derived values.
 /// </summary>
 public static class LocalizationExtensions

@@ -374,7 +374,7 @@ public sealed class FileBackedRegistrationService : IRegistrationService
         }
     }
 
-    // ----- E-SIGN two-step email verification (Phase 6.8.3b) ----------
+    // ----- E-SIGN two-step email verification ----------
 
     public async Task<bool> RequestSigningOtpAsync(string email, CancellationToken ct = default)
     {
@@ -591,7 +591,7 @@ public sealed class FileBackedRegistrationService : IRegistrationService
         }
     }
 
-    // Free-pro: institutional verification (Phase 6.8.4) ---------------
+    // Free-pro: institutional verification ---------------
 
     public FreeProEligibility? FreeProEligibility => _freeProEligibility;
     public FreeProStatus?      FreeProStatus      => _freeProStatus;

@@ -45,7 +45,7 @@ public sealed class DocumentIndexer : IDocumentIndexer
         ChunkOptions? chunkOptions = null,
         IProgress<IndexingProgress>? progress = null,
         CancellationToken ct = default,
-        // BUG-72 (2026-07-10): optional context preamble prepended to every chunk's text
+        // Optional context preamble prepended to every chunk's text
         // before embedding (Anthropic Contextual Retrieval). Null/blank = unchanged behaviour.
         string? breadcrumb = null)
     {
@@ -109,7 +109,7 @@ public sealed class DocumentIndexer : IDocumentIndexer
                 throw new InvalidOperationException("No extractable text was found to index.");
             }
 
-            // BUG-65 Fix B: reuse exactly-matching persisted chunk embeddings when the doc/model/chunk
+            // Reuse exactly-matching persisted chunk embeddings when the doc/model/chunk
             // signature is unchanged. A count mismatch safely falls back to a full re-embed.
             IReadOnlyList<EmbeddedChunk>? reused = _reuseCache == null
                 ? null
@@ -204,7 +204,7 @@ public sealed class DocumentIndexer : IDocumentIndexer
     /// </summary>
     private async Task<(float[] Matrix, int Dims)> EmbedAsync(IReadOnlyList<RetrievalChunk> chunks, ModelKey model, string? breadcrumb, IProgress<IndexingProgress>? progress, CancellationToken ct)
     {
-        // BUG-72: embed the document-context-prefixed text (trimmed + cap-bounded) — the stored
+        // Embed the document-context-prefixed text (trimmed + cap-bounded) — the stored
         // chunk.Text stays raw, only the embedding input carries the preamble.
         var texts = chunks.Select(c => RetrievalBreadcrumb.Compose(breadcrumb, c.Text)).ToList();
         float[]? matrix = null;

@@ -8,8 +8,8 @@ using Microsoft.Extensions.Logging;
 namespace GalteVex.V2.Retrieval;
 
 /// <summary>
-/// BUG-65 Fix B — File-backed LRU embedding reuse cache, encrypted at rest via
-/// <see cref="IUserDataCipher"/> (BUG-73). Keyed (modelKey, docId, chunkSignature).
+/// File-backed LRU embedding reuse cache, encrypted at rest via
+/// <see cref="IUserDataCipher"/>. Keyed (modelKey, docId, chunkSignature).
 /// Entries live as files in the configured directory. LRU eviction is bounded by a hard
 /// 512 MB cap using last-write-time recency.
 ///
@@ -95,7 +95,7 @@ public sealed class FileEmbeddingReuseCache : IEmbeddingReuseCache
 
             var raw = await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false);
 
-            // BUG-73 (defense-in-depth): entries are written encrypted; plaintext (legacy cache) is
+            // Defense in depth: entries are written encrypted; plaintext (legacy cache) is
             // still accepted, and an undecryptable envelope is a clean cache MISS that gets re-embedded
             // and re-stored.
             var plain = _cipher.LooksEncrypted(raw) ? _cipher.Decrypt(raw) : raw;

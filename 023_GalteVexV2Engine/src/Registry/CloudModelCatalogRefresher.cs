@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace GalteVex.V2.Engine.Registry;
 
 /// <summary>
-/// Phase 3 — Cloud model catalog auto-refresh. For every cloud provider
+/// Cloud model catalog auto-refresh. For every cloud provider
 /// the user has configured, query the upstream <c>/models</c> endpoint
 /// (OpenAI-shape envelope
 /// — openai/openrouter/groq/mistral/deepseek/xai all return

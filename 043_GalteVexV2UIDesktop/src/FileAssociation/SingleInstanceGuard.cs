@@ -10,8 +10,8 @@ namespace GalteVex.V2.UI.Desktop.FileAssociation;
 
 /// <summary>
 /// Eine-Instanz-Modus für alle GalteVex-EXEs. Verhindert, dass der Explorer
-/// pro Datei-Doppelklick einen Prozess startet (Issue #706), und leitet die
-/// Datei an die laufende Instanz weiter (IPC via Named Pipe, #705).
+/// pro Datei-Doppelklick einen Prozess startet, und leitet die
+/// Datei an die laufende Instanz weiter (IPC via Named Pipe).
 ///
 /// Benutzung am frühen Startpunkt der UI.Desktop-App (vor BuildAvaloniaApp):
 /// <code>

@@ -3,7 +3,7 @@ using CalriLio.Abstractions;
 namespace CalriLio.Sdk.Audit;
 
 /// <summary>
-/// v0.15 (RPL-312): pairwise diff over two tamper-evident audit reads (ADR 0196 §9).
+/// v0.15: pairwise diff over two tamper-evident audit reads (ADR 0196 §9).
 /// </summary>
 /// <remarks>
 /// <para>
