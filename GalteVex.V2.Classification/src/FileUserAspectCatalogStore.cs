@@ -11,7 +11,7 @@ namespace GalteVex.V2.Classification;
 /// </summary>
 public sealed class FileUserAspectCatalogStore : IUserAspectCatalogStore {
 	sealed class StoreDto {
-		public int Version { get; set; } = 1;
+		public int Version { get; set; } = FileUserAspectCatalogStore.Version;
 		public List<DefinitionDto> Definitions { get; set; } = new();
 		public List<string> RejectedPromotions { get; set; } = new();
 	}

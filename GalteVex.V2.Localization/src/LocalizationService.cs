@@ -32,9 +32,8 @@ public sealed class LocalizationService : ILocalizationService
     {
         // The input is copied once, so a lazy sequence is enumerated a single time and later
         // changes to the source are not seen.
-        var rms = resourceManagers?.ToArray()
+        _resourceManagers = resourceManagers?.ToArray()
             ?? throw new ArgumentNullException(nameof(resourceManagers));
-        _resourceManagers = rms;
         if (_resourceManagers.Count == 0)
         {
             throw new ArgumentException("At least one ResourceManager required.", nameof(resourceManagers));

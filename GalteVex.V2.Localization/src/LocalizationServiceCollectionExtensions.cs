@@ -30,7 +30,7 @@ public static class LocalizationServiceCollectionExtensions
             var extra = additionalResourceManagers?.Invoke(sp) ?? Array.Empty<ResourceManager>();
             // Nulls from the factory are dropped, and Distinct removes repeated instances, so a
             // manager is never queried twice per lookup.
-            var combined = rms.Concat(extra.Where(rm => rm is not null)).Distinct().Cast<ResourceManager>().ToArray();
+            var combined = rms.Concat(extra.Where(rm => rm is not null)).Distinct().ToArray();
             return new LocalizationService(
                 combined,
                 locales,

@@ -5,12 +5,12 @@ namespace GalteVex.V2.Retrieval;
 /// and how much of the previous chunk to overlap with the next so a query
 /// straddling a boundary still finds its match.
 /// </summary>
-public sealed record ChunkOptions(int MaxChars = 1000, int OverlapChars = 150)
+public sealed record ChunkOptions(int MaxChars = TextChunker.DefaultMaxChars, int OverlapChars = TextChunker.DefaultOverlapChars)
 {
     public const int MinChars = 256;
     public const int MaxAllowedChars = 4000;
 
-    public static readonly ChunkOptions Default = new(1000, 150);
+    public static readonly ChunkOptions Default = new(TextChunker.DefaultMaxChars, TextChunker.DefaultOverlapChars);
 
     /// <summary>
     /// Clamps both values into safety bounds. Defensive against a host config
@@ -37,7 +37,7 @@ public sealed record ChunkOptions(int MaxChars = 1000, int OverlapChars = 150)
             var c = Clamped();
             // Built from clamped values, so option sets that clamp alike share a signature:
             // (10000, 150) gives "wb2-c4000-150".
-            return $"wb{2}-c{c.MaxChars}-{c.OverlapChars}";
+            return $"wb{TextChunker.Version}-c{c.MaxChars}-{c.OverlapChars}";
         }
     }
 }

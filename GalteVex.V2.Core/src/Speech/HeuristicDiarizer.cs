@@ -89,8 +89,7 @@ public sealed class HeuristicDiarizer : IDiarizer
     {
         // Streaming keeps its speaker state in fields across calls and reuses the
         // same gap/max-speaker logic as Label.
-        var turned = NextSpeaker(segment, _lastEndMs, _currentSpeaker);
-        _currentSpeaker = turned;
+        _currentSpeaker = NextSpeaker(segment, _lastEndMs, _currentSpeaker);
         _started = true;
         if (!IsEmpty(segment))
         {

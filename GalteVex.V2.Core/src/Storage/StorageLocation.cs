@@ -337,10 +337,9 @@ public static class StorageLocation
             : full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // Target root is GalteVex/v2 — match case-insensitively when the OS does.
         var suffix = Path.Combine("GalteVex", "v2");
-        var comparison = PathComparison;
         // The suffix test is on text, so a folder such as "MyGalteVex/v2" also counts as already
         // suffixed.
-        return normalized.EndsWith(suffix, comparison) ? normalized : Path.Combine(normalized, "GalteVex", "v2");
+        return normalized.EndsWith(suffix, PathComparison) ? normalized : Path.Combine(normalized, "GalteVex", "v2");
     }
 
     /// <summary>
@@ -360,8 +359,7 @@ public static class StorageLocation
             // Normalize traversal / trailing separator before compare.
             var fullA = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var fullB = Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            var comparison = PathComparison;
-            return string.Equals(fullA, fullB, comparison);
+            return string.Equals(fullA, fullB, PathComparison);
         }
         catch
         {

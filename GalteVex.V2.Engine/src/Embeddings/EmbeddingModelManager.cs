@@ -56,7 +56,7 @@ public sealed class EmbeddingModelManager
         // Server" and is not rethrown, except for cancellation.
         var discovery = _backends.OfType<IServerDiscoveryBackend>().FirstOrDefault();
         if (discovery is null) return null;
-        try { await ((IEngineBackend)discovery).StartAsync(ct).ConfigureAwait(false); }
+        try { await discovery.StartAsync(ct).ConfigureAwait(false); }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex) { _log.LogDebug(ex, "AI Server discovery probe threw during embedding-model resolution"); return null; }
         if (!discovery.IsAvailable) return null;
@@ -201,7 +201,7 @@ public sealed class EmbeddingModelManager
             catch (Exception ex) { _log.LogDebug(ex, "AI Server embedding-model install probe failed for {Key}", key); }
             if (onServer)
             {
-                await ((IEngineBackend)daemon).RemoveModelAsync(key, ct).ConfigureAwait(false);
+                await daemon.RemoveModelAsync(key, ct).ConfigureAwait(false);
                 return;
             }
         }

@@ -15,7 +15,7 @@ public sealed partial class GpuSafetySettingsViewModel : ObservableObject
 
     /// <summary>Thermal trip-points offered, in display order
     /// (off, 75, 80, 85 °C). Index 0 means trip protection disabled.</summary>
-    private static readonly int[] ThermalByIndex = [0, 75, 80, 85];
+    private static readonly int[] ThermalByIndex = [GpuThermal.OffC, GpuThermal.CoolC, GpuThermal.BalancedC, GpuThermal.PerformanceC];
 
     public GpuSafetySettingsViewModel(IGpuRuntimePolicy policy)
     {
@@ -25,7 +25,7 @@ public sealed partial class GpuSafetySettingsViewModel : ObservableObject
         _preventSleep = policy.PreventSleep;
         _thermalLimitIndex = IndexForLimit(policy.ThermalLimitC);
         // Stored usage modes outside 0 to 2 are pinned to the nearest end, e.g. 5 shows as mode 2.
-        _usageMode = Math.Clamp(policy.UsageMode, 0, 2);
+        _usageMode = Math.Clamp(policy.UsageMode, GpuThermal.UsageFull, GpuThermal.UsageQuiet);
     }
 
     private static int IndexForLimit(int celsius)
@@ -54,5 +54,5 @@ public sealed partial class GpuSafetySettingsViewModel : ObservableObject
     /// <summary>
     /// The clamp keeps the policy within 0 to 2 even when the property itself holds a larger value.
     /// </summary>
-    partial void OnUsageModeChanged(int value) => _policy.UsageMode = Math.Clamp(value, 0, 2);
+    partial void OnUsageModeChanged(int value) => _policy.UsageMode = Math.Clamp(value, GpuThermal.UsageFull, GpuThermal.UsageQuiet);
 }
