@@ -10,7 +10,7 @@ public sealed class AspectValueSuggester : IAspectValueSuggester
 {
     private static readonly StringComparer Cmp = StringComparer.OrdinalIgnoreCase;
     private readonly IReadOnlyList<IClassificationNeighborProvider> _providers;
-    private readonly SuggesterWeights _w;
+    private readonly SuggesterWeights _weights;
 
     // providers = the neighbor sources. Provider order is stable (collection injection order) and
     // weights are per-SOURCE, so the fused result is deterministic regardless of which provider
@@ -22,7 +22,7 @@ public sealed class AspectValueSuggester : IAspectValueSuggester
         // Copied once, so the provider order is fixed for this instance. Null means only the
         // document's values and the pool are scored.
         _providers = providers?.ToList() ?? new List<IClassificationNeighborProvider>();
-        _w = weights ?? SuggesterWeights.Default;
+        _weights = weights ?? SuggesterWeights.Default;
     }
 
     public async Task<IReadOnlyList<AspectSuggestion>> SuggestAsync(
@@ -72,15 +72,15 @@ public sealed class AspectValueSuggester : IAspectValueSuggester
             var current = ctx.Current?[aspect.Id];
             // 1) What the doc already has: high confidence, shown even if not in the pool.
             foreach (var v in current?.Values ?? Array.Empty<string>())
-                Add(v, _w.Ai, SuggestionSource.Ai);
+                Add(v, _weights.Ai, SuggestionSource.Ai);
             // 2) The aspect's configured pool choices, at the baseline Catalog weight.
             foreach (var v in aspect.Choices)
-                Add(v, _w.Catalog, SuggestionSource.Catalog);
+                Add(v, _weights.Catalog, SuggestionSource.Catalog);
 
             // 3) Every provider's vote for this aspect, scaled by ITS source coefficient (folder/user/content).
             if (votesByAspect.TryGetValue(aspect.Id, out var voted))
                 foreach (var vote in voted)
-                    Add(vote.Value, vote.Weight * _w.Coefficient(vote.Source), vote.Source);
+                    Add(vote.Value, vote.Weight * _weights.Coefficient(vote.Source), vote.Source);
 
             if (scores.Count == 0) continue;
 
@@ -112,17 +112,17 @@ public sealed class AspectValueSuggester : IAspectValueSuggester
         var best = ranked[0];
         // With the defaults, a pool-only value scores exactly 0.1 and is not pre-ticked. Any
         // positive vote on top, such as 0.1 + 0.05 = 0.15, qualifies.
-        if (best.Score <= _w.Catalog)   // nothing beats "most common pool choice" ⇒ no confident default
+        if (best.Score <= _weights.Catalog)   // nothing beats "most common pool choice" ⇒ no confident default
             return new List<string>();
         if (aspect.Kind == AspectKind.SingleSelect)
             return new List<string> { best.Value };
 
         // For example, a best score of 2.0 × 0.6 gives a cutoff of 1.2. At most MultiSelectMax
         // values at or above it are ticked, in rank order.
-        var cutoff = best.Score * _w.MultiSelectFraction;
-        return ranked.Where(r => r.Score >= cutoff && r.Score > _w.Catalog)
+        var cutoff = best.Score * _weights.MultiSelectFraction;
+        return ranked.Where(r => r.Score >= cutoff && r.Score > _weights.Catalog)
                      .Select(r => r.Value)
-                     .Take(_w.MultiSelectMax)
+                     .Take(_weights.MultiSelectMax)
                      .ToList();
     }
 }

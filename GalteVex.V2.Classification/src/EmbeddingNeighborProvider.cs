@@ -87,10 +87,10 @@ public sealed class EmbeddingNeighborProvider : IClassificationNeighborProvider
                 double w = (sim * _perNeighbor) + (a.IsUserAsserted ? _userBoost * sim : 0);
                 if (!tally.TryGetValue(a.AspectId, out var byPredicted))
                     tally[a.AspectId] = byPredicted = new Dictionary<string, double>(Cmp);
-                foreach (var id in a.Values)
+                foreach (var value in a.Values)
                 {
-                    if (string.IsNullOrWhiteSpace(id)) continue;
-                    byPredicted[id] = byPredicted.TryGetValue(id, out var existing) ? existing + w : w;
+                    if (string.IsNullOrWhiteSpace(value)) continue;
+                    byPredicted[value] = byPredicted.TryGetValue(value, out var existing) ? existing + w : w;
                 }
             }
         }

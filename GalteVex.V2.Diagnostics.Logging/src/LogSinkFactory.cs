@@ -26,12 +26,12 @@ public sealed class LogSinkFactory(ISharedStorage storage) : ILogSinkFactory
     {
         var dir = Path.Combine(_storage.Root, "logs");
         Directory.CreateDirectory(dir);
-        var out_ = Path.Combine(_storage.Root, $"diagnostics-{DateTime.UtcNow:yyyyMMddTHHmmssZ}.zip");
+        var zipPath = Path.Combine(_storage.Root, $"diagnostics-{DateTime.UtcNow:yyyyMMddTHHmmssZ}.zip");
         // Two exports in the same second share a name, and creating the zip throws if the file
         // exists.
-        if (File.Exists(out_)) File.Delete(out_);
+        if (File.Exists(zipPath)) File.Delete(zipPath);
         // The zip is written under Root, outside the logs folder, so it never contains itself.
-        using (var zip = ZipFile.Open(out_, ZipArchiveMode.Create))
+        using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
         {
             foreach (var file in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
             {
@@ -41,6 +41,6 @@ public sealed class LogSinkFactory(ISharedStorage storage) : ILogSinkFactory
                 src.CopyTo(dst);
             }
         }
-        return Task.FromResult(out_);
+        return Task.FromResult(zipPath);
     }
 }

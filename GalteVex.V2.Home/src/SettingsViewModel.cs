@@ -1000,10 +1000,10 @@ public partial class SettingsViewModel : ObservableObject
         if (ok)
         {
             // Persist the new opt-out state locally so reopening the dialog shows the right toggle.
-            var tier2 = _license?.Tier ?? LicenseTier.Free;
+            var tier = _license?.Tier ?? LicenseTier.Free;
             // A second sync pulls the changed marketing preference into the local token, so the
             // toggle shows it.
-            await _registration.SyncStatusAsync(tier2);
+            await _registration.SyncStatusAsync(tier);
         }
         RefreshRegistration();
     }
@@ -1024,8 +1024,8 @@ public partial class SettingsViewModel : ObservableObject
             _notify?.Notify("Already verified", "Your email is already verified — Sync now to refresh the local state.",
                 NotificationSeverity.Info);
             // Pull the fresh confirmed=true into the local token.
-            var tierA = _license?.Tier ?? LicenseTier.Free;
-            await _registration.SyncStatusAsync(tierA);
+            var tier = _license?.Tier ?? LicenseTier.Free;
+            await _registration.SyncStatusAsync(tier);
             RefreshRegistration();
             return;
         }
@@ -1068,8 +1068,8 @@ public partial class SettingsViewModel : ObservableObject
             ok ? NotificationSeverity.Success : NotificationSeverity.Warning);
         if (ok)
         {
-            var tier2 = _license?.Tier ?? LicenseTier.Free;
-            await _registration.SyncStatusAsync(tier2);
+            var tier = _license?.Tier ?? LicenseTier.Free;
+            await _registration.SyncStatusAsync(tier);
         }
         RefreshRegistration();
     }

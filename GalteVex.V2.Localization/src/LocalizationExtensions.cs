@@ -15,7 +15,7 @@ public static class LocalizationExtensions
     /// Caller is responsible for any thread marshalling needed by the UI
     /// toolkit (Avalonia: <c>Dispatcher.UIThread.Post(raise)</c>).
     /// </summary>
-    public static void NotifyOnCultureChange(this object _, Action raise)
+    public static void NotifyOnCultureChange(this object receiver, Action raise)
     {
         // The check runs before reading Tr.Current, so a null callback fails even while no service
         // is wired.
@@ -38,7 +38,7 @@ public static class LocalizationExtensions
                     Subscribers.Add(svc, receivers);
                     svc.CurrentCultureChanged += (_, __) => RaiseAll(receivers);
                 }
-                receivers.GetOrCreateValue(_ ?? Subscribers).Add(raise);
+                receivers.GetOrCreateValue(receiver ?? Subscribers).Add(raise);
             }
         }
     }

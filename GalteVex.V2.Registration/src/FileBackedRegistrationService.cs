@@ -269,7 +269,7 @@ public sealed class FileBackedRegistrationService : IRegistrationService
 
             var body = await resp.Content.ReadFromJsonAsync<StatusResponse>(WireJson, ct).ConfigureAwait(false)
                        ?? throw new InvalidOperationException("Empty status response");
-            var newToken2 = new RegistrationToken(
+            var newToken = new RegistrationToken(
                 InstallId:        body.Claims.InstallId,
                 AppId:            body.Claims.AppId,
                 RecordedTier:     body.Claims.CurrentRecordedTier,
@@ -288,16 +288,16 @@ public sealed class FileBackedRegistrationService : IRegistrationService
             var previousEmail = _token?.EmailRegistered;
             // Requires both emails to be non-empty. A first registration (no cached email) or a
             // cleared email never sets the flag. The comparison ignores case.
-            if (!string.IsNullOrEmpty(previousEmail) && !string.IsNullOrEmpty(newToken2.EmailRegistered)
-                && !string.Equals(previousEmail, newToken2.EmailRegistered, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(previousEmail) && !string.IsNullOrEmpty(newToken.EmailRegistered)
+                && !string.Equals(previousEmail, newToken.EmailRegistered, StringComparison.OrdinalIgnoreCase))
                 EmailRebindDetected = true;
             // The flag is computed from the old _token before this overwrite, so the order of
             // these two steps matters.
-            _token = newToken2;
+            _token = newToken;
             _selfHealAttempted = false;
             // The raw server token and the parsed claims are stored together, so a later cache
             // load restores the token without another call.
-            await _store.WriteTokenAsync(body.Token, newToken2, ct).ConfigureAwait(false);
+            await _store.WriteTokenAsync(body.Token, newToken, ct).ConfigureAwait(false);
             RaiseChanged();
             return new RegistrationSyncResult(true, _token, null);
         }

@@ -50,10 +50,10 @@ public sealed class EncryptedFileVectorIndexStore : IVectorIndexStore
         try
         {
             if (!File.Exists(path)) return null;
-            var part = await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false);
+            var packet = await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false);
             // Crash-safe migration: a pre-envelope plaintext packet still reads (not a miss), rewritten
             // encrypted on the next save.
-            var raw = _cipher.LooksEncrypted(part) ? _cipher.Decrypt(part) : part;
+            var raw = _cipher.LooksEncrypted(packet) ? _cipher.Decrypt(packet) : packet;
             var dto = JsonSerializer.Deserialize<IndexDto>(raw, Options);
             // A packet from another format version is a miss, not an error: the caller re-embeds
             // and the next save overwrites it.

@@ -139,12 +139,12 @@ public sealed class FileEmbeddingReuseCache : IEmbeddingReuseCache
             var dtos = entries.Select(e => new EmbeddedChunkDto(e.Index, e.Text, FloatBlob.ToBase64(e.Embedding))).ToArray();
 
             var plain = JsonSerializer.SerializeToUtf8Bytes(dtos, Options);
-            var sealedj = _cipher.Encrypt(plain);
+            var encrypted = _cipher.Encrypt(plain);
 
             // Writing to a temp file and then moving it over the target means a reader never sees
             // a half-written file.
             string tmp = path + ".tmp";
-            await using (var fs = File.Create(tmp)) await fs.WriteAsync(sealedj, ct).ConfigureAwait(false);
+            await using (var fs = File.Create(tmp)) await fs.WriteAsync(encrypted, ct).ConfigureAwait(false);
 
             File.Move(tmp, path, overwrite: true);
             // Runs while the gate is held, so two writers never prune at once.

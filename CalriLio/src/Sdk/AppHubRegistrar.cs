@@ -50,7 +50,7 @@ public sealed class RegistrationOptions
 /// </summary>
 public sealed class AppHubRegistrar : IAsyncDisposable
 {
-    private readonly RegistrationOptions _o;
+    private readonly RegistrationOptions _options;
     private readonly AppUsePaths _paths;
     /// <summary>
     /// The short timeout keeps a dead Hub from stalling registration or each heartbeat for long.
@@ -68,11 +68,11 @@ public sealed class AppHubRegistrar : IAsyncDisposable
 
     public AppHubRegistrar(RegistrationOptions options)
     {
-        _o = options ?? throw new ArgumentNullException(nameof(options));
-        ArgumentException.ThrowIfNullOrWhiteSpace(_o.AppId);
+        _options = options ?? throw new ArgumentNullException(nameof(options));
+        ArgumentException.ThrowIfNullOrWhiteSpace(_options.AppId);
         // Checked here so a credential without an audience fails at construction rather than on
         // the first register POST.
-        if (_o.AppCredential is not null && string.IsNullOrWhiteSpace(_o.HubAudience))
+        if (_options.AppCredential is not null && string.IsNullOrWhiteSpace(_options.HubAudience))
             throw new ArgumentException("RegistrationOptions.HubAudience must be set when AppCredential is supplied", nameof(options));
         _paths = options.SharedRoot ?? AppUsePaths.FromEnvironment();
     }
@@ -86,11 +86,11 @@ public sealed class AppHubRegistrar : IAsyncDisposable
     /// </summary>
     public void EnsureLaunchManifest()
     {
-        var manifest = _o.LaunchManifest ?? DefaultManifest();
+        var manifest = _options.LaunchManifest ?? DefaultManifest();
         if (manifest is null) return;
         try
         {
-            var file = _paths.AppManifestFile(_o.AppId);
+            var file = _paths.AppManifestFile(_options.AppId);
             // An existing manifest wins over both the supplied and the derived one; changing a
             // manifest means deleting the file first.
             if (File.Exists(file)) return; // already authored (install written or prior run)
@@ -106,11 +106,11 @@ public sealed class AppHubRegistrar : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(endpoint);
         EnsureLaunchManifest();
         var reg = new AppInstanceRegistration(
-            InstanceId, _o.AppId, _o.AppName, _o.AppVersion,
+            InstanceId, _options.AppId, _options.AppName, _options.AppVersion,
             endpoint.Url, endpoint.MessagesUrl, endpoint.Token,
             Environment.ProcessId,
             DateTimeOffset.UtcNow.ToString("O"),
-            _o.LaunchManifest ?? DefaultManifest());
+            _options.LaunchManifest ?? DefaultManifest());
 
         // The registration is published under the lock because the heartbeat timer reads it from a
         // pool thread.
@@ -120,8 +120,8 @@ public sealed class AppHubRegistrar : IAsyncDisposable
         // is created.
         await PostAsync(reg, ct).ConfigureAwait(false);
 
-        if (_o.HeartbeatInterval > TimeSpan.Zero)
-            _heartbeat = new Timer(_ => Beat(), null, _o.HeartbeatInterval, _o.HeartbeatInterval);
+        if (_options.HeartbeatInterval > TimeSpan.Zero)
+            _heartbeat = new Timer(_ => Beat(), null, _options.HeartbeatInterval, _options.HeartbeatInterval);
     }
 
     private void Beat()
@@ -155,12 +155,12 @@ public sealed class AppHubRegistrar : IAsyncDisposable
         if (string.IsNullOrEmpty(path)) return null;
         // Arguments after argv[0] are replayed as-is, so a relaunch reuses the flags of this run.
         var args = Environment.GetCommandLineArgs().Skip(1).ToList();
-        return new AppLaunchManifest(_o.AppId, _o.AppName, path, args);
+        return new AppLaunchManifest(_options.AppId, _options.AppName, path, args);
     }
 
     private void WriteInstance(AppInstanceRegistration reg)
     {
-        if (!_o.UseFile) return;
+        if (!_options.UseFile) return;
         try
         {
             Directory.CreateDirectory(_paths.Instances);
@@ -181,19 +181,19 @@ public sealed class AppHubRegistrar : IAsyncDisposable
 
     private async Task PostAsync(AppInstanceRegistration reg, CancellationToken ct)
     {
-        if (string.IsNullOrEmpty(_o.HubUrl)) return;
+        if (string.IsNullOrEmpty(_options.HubUrl)) return;
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, _o.HubUrl.TrimEnd('/') + "/register")
+            using var req = new HttpRequestMessage(HttpMethod.Post, _options.HubUrl.TrimEnd('/') + "/register")
             { Content = new StringContent(JsonSerializer.Serialize(reg, AppUsePaths.JsonOptions), System.Text.Encoding.UTF8, "application/json") };
 
             // App identity token, attached only when a credential is configured;
             // otherwise the register stays anonymous.
-            if (_o.AppCredential is not null && !string.IsNullOrWhiteSpace(_o.HubAudience))
+            if (_options.AppCredential is not null && !string.IsNullOrWhiteSpace(_options.HubAudience))
             {
                 // A token is fetched on every POST, including heartbeats, so expiry is left to the
                 // credential.
-                var appToken = await _o.AppCredential.GetAccessTokenAsync(_o.HubAudience, ct).ConfigureAwait(false);
+                var appToken = await _options.AppCredential.GetAccessTokenAsync(_options.HubAudience, ct).ConfigureAwait(false);
                 req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", appToken);
             }
 
@@ -210,8 +210,8 @@ public sealed class AppHubRegistrar : IAsyncDisposable
 
     private async Task DeleteRemoteAsync()
     {
-        if (string.IsNullOrEmpty(_o.HubUrl)) return;
-        try { await _http.DeleteAsync(_o.HubUrl.TrimEnd('/') + "/register/" + Uri.EscapeDataString(InstanceId)).ConfigureAwait(false); }
+        if (string.IsNullOrEmpty(_options.HubUrl)) return;
+        try { await _http.DeleteAsync(_options.HubUrl.TrimEnd('/') + "/register/" + Uri.EscapeDataString(InstanceId)).ConfigureAwait(false); }
         catch { }
     }
 

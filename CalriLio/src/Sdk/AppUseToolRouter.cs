@@ -229,9 +229,9 @@ public sealed class AppUseToolRouter : IAppUseObserver
             case "app.guide.get":
                 return _guides.TryGet(Str(args, "id") ?? string.Empty, out var guide) ? Ok(Serialize(Localize(guide))) : Error("unknown_guide");
             case "app.guide.run_step":
-                if (!_guides.TryGet(Str(args, "id") ?? string.Empty, out var g2)) return Error("unknown_guide");
+                if (!_guides.TryGet(Str(args, "id") ?? string.Empty, out var runGuide)) return Error("unknown_guide");
                 var stepArg = Str(args, "step");
-                var step = Int(args, "step") is { } i && i >= 0 && i < g2.Steps.Count ? g2.Steps[i] : g2.Steps.FirstOrDefault(s => s.Id == stepArg);
+                var step = Int(args, "step") is { } i && i >= 0 && i < runGuide.Steps.Count ? runGuide.Steps[i] : runGuide.Steps.FirstOrDefault(s => s.Id == stepArg);
                 if (step is null) return Error("unknown_step");
                 var ran = await _player.RunStepAsync(step, _surface, ct).ConfigureAwait(false);
                 return new McpCallResult(ran.Any(r => !r.Ok), Serialize(ran));

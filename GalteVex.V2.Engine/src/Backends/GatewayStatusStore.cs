@@ -22,12 +22,12 @@ public static class GatewayStatusStore
         WriteIndented = true,
     };
 
-    private static string Path_(ISharedStorage storage) => System.IO.Path.Combine(storage.Root, "gateway-status.json");
+    private static string StatusPath(ISharedStorage storage) => System.IO.Path.Combine(storage.Root, "gateway-status.json");
 
     /// <summary>Atomic write (temp file + replace), so a concurrent reader never sees a torn file.</summary>
     public static async Task WriteAsync(ISharedStorage storage, GatewayStatusSnapshot snapshot, CancellationToken ct = default)
     {
-        string path = Path_(storage), tmp = path + ".tmp";
+        string path = StatusPath(storage), tmp = path + ".tmp";
         // The stream is closed before the swap, since the temp file cannot be replaced or moved
         // while still open.
         await using (var fs = File.Create(tmp))
@@ -44,7 +44,7 @@ public static class GatewayStatusStore
     /// <summary>Null if the status file does not exist (or the file is unreadable/corrupt).</summary>
     public static GatewayStatusSnapshot? Read(ISharedStorage storage)
     {
-        string path = Path_(storage);
+        string path = StatusPath(storage);
         // Missing file is the normal no-status case, answered without raising an exception.
         if (!File.Exists(path)) return null;
         try

@@ -113,13 +113,13 @@ public sealed class DownloadManager
                                             FileAccess.Write, FileShare.None, 81920, useAsync: true);
         var buffer = new byte[81920];
         long received = existing;
-        var sw = DateTime.UtcNow;
+        var startedUtc = DateTime.UtcNow;
         int read;
         while ((read = await stream.ReadAsync(buffer, ct)) > 0)
         {
             await fs.WriteAsync(buffer.AsMemory(0, read), ct);
             received += read;
-            var elapsedSec = (DateTime.UtcNow - sw).TotalSeconds;
+            var elapsedSec = (DateTime.UtcNow - startedUtc).TotalSeconds;
             // The speed counts only bytes fetched in this session, so resumed bytes do not inflate
             // it. For example, 2 MB fetched in 4 s gives 500 KB/s.
             var bps = elapsedSec > 0 ? (received - existing) / elapsedSec : 0;

@@ -302,12 +302,12 @@ namespace GalteVex.V2.Engine.Hardware
                 {
                     // Ask the WMI probe first; ARM hosts without a reported NPU fall back to
                     // a Qualcomm heuristic because the architecture alone is informative.
-                    var (vendor, deviceId) = WindowsWmiProbe.DetectNpu(_log);
+                    var (vendor, name) = WindowsWmiProbe.DetectNpu(_log);
                     // A vendor reported by the probe takes precedence over the architecture
                     // heuristic.
                     if (vendor != NpuVendor.None)
                     {
-                        return (vendor, deviceId);
+                        return (vendor, name);
                     }
                     // arch was lower-cased in Detect, so "arm" matches "arm64" as well as "arm".
                     if (arch.Contains("arm"))

@@ -88,14 +88,14 @@ public sealed class HttpIssueService : IIssueService
 
         using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         var doc = await JsonDocument.ParseAsync(stream, cancellationToken: ct).ConfigureAwait(false);
-        var results = new IssueSubmissionResult(
+        var result = new IssueSubmissionResult(
             doc.RootElement.TryGetProperty("id", out var id) ? id.GetString() ?? "" : "",
             doc.RootElement.TryGetProperty("status", out var st) ? st.GetString() ?? "open" : "open",
             doc.RootElement.TryGetProperty("created_utc", out var cu) && cu.GetString() is { } s ? DateTimeOffset.Parse(s, CultureInfo.InvariantCulture) : DateTimeOffset.UtcNow);
 
         // A freshly-submitted issue lands with unread=1 server-side.
         SetUnreadCount(_unreadCount + 1);
-        return results;
+        return result;
     }
 
     public async Task<IssueListPage> ListMyIssuesAsync(string appId, CancellationToken ct = default)
@@ -148,8 +148,8 @@ public sealed class HttpIssueService : IIssueService
 
         using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         var doc = await JsonDocument.ParseAsync(stream, cancellationToken: ct).ConfigureAwait(false);
-        var cid = doc.RootElement.TryGetProperty("id", out var cId) ? cId.GetString() ?? "" : "";
-        return new IssueComment(cid, "user", null, body, DateTimeOffset.UtcNow, null);
+        var commentId = doc.RootElement.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
+        return new IssueComment(commentId, "user", null, body, DateTimeOffset.UtcNow, null);
     }
 
     public async Task<IssueAttachment> AddAttachmentAsync(
@@ -175,9 +175,9 @@ public sealed class HttpIssueService : IIssueService
 
         using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         var doc = await JsonDocument.ParseAsync(stream, cancellationToken: ct).ConfigureAwait(false);
-        var aid = doc.RootElement.TryGetProperty("id", out var aId) ? aId.GetString() ?? "" : "";
+        var attachmentId = doc.RootElement.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
         var r2 = doc.RootElement.TryGetProperty("r2_key", out var k) ? k.GetString() ?? "" : "";
-        return new IssueAttachment(aid, commentId, "user", filename, contentType, content.CanSeek ? content.Length : 0, r2, DateTimeOffset.UtcNow);
+        return new IssueAttachment(attachmentId, commentId, "user", filename, contentType, content.CanSeek ? content.Length : 0, r2, DateTimeOffset.UtcNow);
     }
 
     public async Task<Stream> DownloadAttachmentAsync(string issueId, string attachmentId, CancellationToken ct = default)

@@ -68,9 +68,9 @@ public sealed class JsonlEventBuffer
         if (File.Exists(path) && new FileInfo(path).Length >= MaxFileBytes)
         {
             // close current by renaming to a sealed chunk
-            string sealed1 = Path.Combine(_dir,
+            string sealedPath = Path.Combine(_dir,
                 $"events-{DateTime.UtcNow:yyyyMMddTHHmmssfff}.jsonl");
-            File.Move(path, sealed1);
+            File.Move(path, sealedPath);
         }
         return path;
     }

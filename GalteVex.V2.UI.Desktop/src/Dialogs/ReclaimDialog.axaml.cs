@@ -80,7 +80,7 @@ public partial class ReclaimDialog : Window
         };
         emailBox = new TextBox { Watermark = "you@example.com" };
         emailStatus = new TextBlock { Opacity = 0.8, FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        var cancel1 = new Button { Content = "Cancel", MinWidth = 100, Padding = new Avalonia.Thickness(16, 8) };
+        var emailCancelBtn = new Button { Content = "Cancel", MinWidth = 100, Padding = new Avalonia.Thickness(16, 8) };
         var sendBtn = new Button { Content = "Send code", MinWidth = 120, Padding = new Avalonia.Thickness(16, 8) };
         sendBtn.Classes.Add("Flat");
         sendBtn.Classes.Add("Accent");
@@ -92,13 +92,13 @@ public partial class ReclaimDialog : Window
                 new TextBlock { Text = "Email", FontWeight = Avalonia.Media.FontWeight.SemiBold },
                 emailBox, emailStatus,
                 new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-                    Children = { cancel1, sendBtn } },
+                    Children = { emailCancelBtn, sendBtn } },
             },
         };
 
         otpBox = new TextBox { Watermark = "000000", MaxLength = 6, FontFamily = new Avalonia.Media.FontFamily("Consolas,Menlo,monospace"), FontSize = 18, Width = 160, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
         otpStatus = new TextBlock { Opacity = 0.8, FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        var cancel2 = new Button { Content = "Cancel", MinWidth = 100, Padding = new Avalonia.Thickness(16, 8) };
+        var otpCancelBtn = new Button { Content = "Cancel", MinWidth = 100, Padding = new Avalonia.Thickness(16, 8) };
         var confirmBtn = new Button { Content = "Confirm", MinWidth = 120, Padding = new Avalonia.Thickness(16, 8) };
         confirmBtn.Classes.Add("Flat");
         confirmBtn.Classes.Add("Accent");
@@ -111,7 +111,7 @@ public partial class ReclaimDialog : Window
                 new TextBlock { Text = "Enter the 6-digit code we emailed you", FontWeight = Avalonia.Media.FontWeight.SemiBold },
                 otpBox, otpStatus,
                 new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-                    Children = { cancel2, confirmBtn } },
+                    Children = { otpCancelBtn, confirmBtn } },
             },
         };
 
@@ -135,8 +135,8 @@ public partial class ReclaimDialog : Window
 
         // Cancel sets false and then closes. The Closed continuation then finds the task already
         // done.
-        cancel1.Click += (_, _) => { tcs.TrySetResult(false); handle!.Close(); };
-        cancel2.Click += (_, _) => { tcs.TrySetResult(false); handle!.Close(); };
+        emailCancelBtn.Click += (_, _) => { tcs.TrySetResult(false); handle!.Close(); };
+        otpCancelBtn.Click += (_, _) => { tcs.TrySetResult(false); handle!.Close(); };
         sendBtn.Click += async (_, _) =>
         {
             var addr = (emailBox.Text ?? string.Empty).Trim();

@@ -36,7 +36,7 @@ public sealed class SingleInstanceGuard : IDisposable
     /// <summary>
     /// This is an Interlocked flag, 0 or 1, that is set on the first StartServer call.
     /// </summary>
-    private int _serverField;
+    private int _serverStarted;
 
     private SingleInstanceGuard(string appId, Mutex? mutex, bool ownsMutex)
     {
@@ -169,7 +169,7 @@ public sealed class SingleInstanceGuard : IDisposable
 
         // Only the first call starts the loop. Later calls return without replacing the callback
         // or the token source.
-        if (Interlocked.CompareExchange(ref _serverField, 1, 0) != 0)
+        if (Interlocked.CompareExchange(ref _serverStarted, 1, 0) != 0)
         {
             return;
         }

@@ -54,16 +54,16 @@ public sealed class JsonlAuditSink : IAppUseAuditSink, IDisposable
                 // PrevHash is stamped and ChainHash blanked before hashing, so the MAC covers the
                 // link to the previous record but never its own value; a verifier must blank
                 // ChainHash the same way.
-                var stably = entry with { PrevHash = _prevHash, ChainHash = string.Empty };
+                var stamped = entry with { PrevHash = _prevHash, ChainHash = string.Empty };
                 var canonical = JsonSerializer.Serialize(
-                    stably with { ChainHash = string.Empty }, CanonicalJson);
+                    stamped with { ChainHash = string.Empty }, CanonicalJson);
                 var chain = ComputeChainHash(_hmacKey, _prevHash, canonical);
-                var full = stably with { ChainHash = chain };
+                var full = stamped with { ChainHash = chain };
                 var line = JsonSerializer.Serialize(full, CanonicalJson) + "\n";
 
                 // Files are bucketed by the entry's own UTC date, not the current time, so a
                 // record stamped yesterday lands in yesterday's file.
-                var file = TodayFile(entry.At);
+                var file = DayFile(entry.At);
                 Directory.CreateDirectory(Path.GetDirectoryName(file)!);
                 await File.AppendAllTextAsync(file, line, Encoding.UTF8, ct).ConfigureAwait(false);
 
@@ -120,7 +120,7 @@ public sealed class JsonlAuditSink : IAppUseAuditSink, IDisposable
         for (int back = 0; back < maxDays; back++)
         {
             var probeDate = today.AddDays(-back);
-            var file = TodayFile(probeDate);
+            var file = DayFile(probeDate);
             if (!File.Exists(file)) continue;
             string? lastLine = null;
             using (var reader = new StreamReader(file))
@@ -153,7 +153,7 @@ public sealed class JsonlAuditSink : IAppUseAuditSink, IDisposable
         return null;
     }
 
-    private string TodayFile(DateTimeOffset at) =>
+    private string DayFile(DateTimeOffset at) =>
         Path.Combine(_rootDir, at.UtcDateTime.ToString("yyyy-MM-dd"), "audit.jsonl");
 
     public void Dispose() => _writeLock.Dispose();

@@ -27,8 +27,8 @@ public sealed class BoundedChannelTapStream : IAppUseTapStream
         lock (_gate)
         {
             // assign a monotonic sequence
-            var seqd = evt with { Sequence = _nextSeq++ };
-            _buffer.AddLast(seqd);
+            var sequenced = evt with { Sequence = _nextSeq++ };
+            _buffer.AddLast(sequenced);
             // Eviction drops the oldest events. Every eviction is counted so the next poll that
             // finds a gap can report it.
             while (_buffer.Count > _capacity)

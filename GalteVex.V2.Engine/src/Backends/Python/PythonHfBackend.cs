@@ -59,7 +59,7 @@ public sealed class PythonHfBackend : IEngineBackend
     public EngineStatus Status => _status;
     public event EventHandler<EngineStatusChangedEventArgs>? StatusChanged;
 
-    private void Set(EngineStatus s, string? msg = null)
+    private void SetStatus(EngineStatus s, string? msg = null)
     {
         _status = s;
         StatusChanged?.Invoke(this, new EngineStatusChangedEventArgs { Status = s, Message = msg });
@@ -70,20 +70,20 @@ public sealed class PythonHfBackend : IEngineBackend
     public Task StartAsync(IProgress<DownloadProgress>? progress, CancellationToken ct)
     {
         // Pure on-demand: we don't preload a model. Environments are created when the user picks a model.
-        Set(EngineStatus.Running, "Python HF backend ready (environments provisioned on demand).");
+        SetStatus(EngineStatus.Running, "Python HF backend ready (environments provisioned on demand).");
         return Task.CompletedTask;
     }
 
     public Task StopAsync(CancellationToken ct)
     {
         // Stopping only resets the reported status; no worker or environment is torn down here.
-        Set(EngineStatus.NotInstalled);
+        SetStatus(EngineStatus.NotInstalled);
         return Task.CompletedTask;
     }
 
     public async Task PullModelAsync(ModelKey key, IProgress<DownloadProgress>? progress, long? expectedTotalBytes, CancellationToken ct)
     {
-        Set(EngineStatus.PullingModel, $"Provisioning Python environment for {key}…");
+        SetStatus(EngineStatus.PullingModel, $"Provisioning Python environment for {key}…");
 
         var envName = EnsureEnvironmentSpec(key);
         await _envs.EnsureReadyAsync(envName, progress, ct).ConfigureAwait(false);
@@ -100,7 +100,7 @@ public sealed class PythonHfBackend : IEngineBackend
                 LogLine = "Python environment ready (per-pair models downloaded on first use).",
                 IsLogOnly = true,
             });
-            Set(EngineStatus.Running);
+            SetStatus(EngineStatus.Running);
 
             // Touch a marker file so IsModelInstalledAsync can find this as "installed" without
             // requiring an actual opus-mt-* directory yet.
@@ -114,7 +114,7 @@ public sealed class PythonHfBackend : IEngineBackend
             return;
         }
 
-        Set(EngineStatus.PullingModel, $"Downloading model files for {key}…");
+        SetStatus(EngineStatus.PullingModel, $"Downloading model files for {key}…");
         var repo = ResolveRepo(key);
         var cacheDir = ModelCacheDir(key);
         Directory.CreateDirectory(cacheDir);
@@ -138,7 +138,7 @@ public sealed class PythonHfBackend : IEngineBackend
             if (line.Stream == PythonOutputStream.Stdout)
                 _log.LogDebug("[py-hf:{repo}] {line}", repo, line.Text);
         }
-        Set(EngineStatus.Running);
+        SetStatus(EngineStatus.Running);
     }
 
     /// <summary>
