@@ -125,9 +125,7 @@ public abstract class GalteVexAppUseSurfaceBase : IAppUseSurface, IElementSource
             // "settings.theme" and "app.menu" are kept, while "home.title" and "settingsx.a" are
             // dropped.
             var active = Nav?.ActiveId;
-            // Registry values are Controls (they feed TryComputeBounds), so the casts to
-            // InputElement and Visual always succeed. Ordinal key order keeps snapshots stable
-            // between calls.
+            // Ordinal key order keeps snapshots stable between calls.
             var visible = Registry.Snapshot()
                 .Where(kv => active is null
                              || kv.Key.StartsWith(active + ".", StringComparison.Ordinal)
@@ -136,8 +134,8 @@ public abstract class GalteVexAppUseSurfaceBase : IAppUseSurface, IElementSource
                     kv.Key,
                     kv.Value.GetType().Name,
                     ReadValue(kv.Value),
-                    ((InputElement)kv.Value).IsEffectivelyEnabled,
-                    ((Visual)kv.Value).IsEffectivelyVisible,
+                    kv.Value.IsEffectivelyEnabled,
+                    kv.Value.IsEffectivelyVisible,
                     TryComputeBounds(kv.Value)))
                 .OrderBy(e => e.Key, StringComparer.Ordinal)
                 .ToList();

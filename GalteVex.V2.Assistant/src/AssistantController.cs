@@ -117,7 +117,7 @@ public sealed class AssistantController
         Application.Current?.ApplicationLifetime switch
         {
             IClassicDesktopStyleApplicationLifetime desktop =>
-                (desktop.Windows?.FirstOrDefault(w => w.IsActive) ?? desktop.MainWindow) as Visual,
+                desktop.Windows?.FirstOrDefault(w => w.IsActive) ?? desktop.MainWindow,
             ISingleViewApplicationLifetime { MainView: { } view } => TopLevel.GetTopLevel(view),
             _ => null,
         };

@@ -192,7 +192,6 @@ public sealed record AssistantPersona
             return null;
         }
 
-        var speed = 1.0;
         // A numeric speed is clamped, so 3.0 becomes 2.0 and 0.1 becomes 0.5; without one the
         // speed is 1.0.
         return new AssistantPersonaVoice(
@@ -201,7 +200,7 @@ public sealed record AssistantPersona
             Variant: Str(voice, "variant"),
             Speed: voice.TryGetProperty("speed", out var s) && s.TryGetDouble(out var d)
                 ? Math.Clamp(d, 0.5, 2.0)
-                : speed);
+                : 1.0);
     }
 
     /// <summary>

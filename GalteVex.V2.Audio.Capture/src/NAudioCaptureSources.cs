@@ -30,7 +30,7 @@ internal sealed class MicrophoneCaptureSource : IAudioCaptureSource
         var waveIn = new WaveInEvent
         {
             DeviceNumber = _deviceNumber,
-            WaveFormat = new WaveFormat(16000, 16, 1),
+            WaveFormat = new WaveFormat(AudioConverter.TargetSampleRate, 16, 1),
             BufferMilliseconds = 100
         };
         waveIn.DataAvailable += (_, e) => stream.Push(e.Buffer, 0, e.BytesRecorded);

@@ -38,7 +38,7 @@ public sealed class NAudioFileLoader : IAudioFileLoader
         using var reader = new NAudio.Wave.StreamMediaFoundationReader(input);
         // Media Foundation decodes the container and converts it to 16 kHz 16-bit mono in one
         // pass.
-        using var resampler = new NAudio.Wave.MediaFoundationResampler(reader, new NAudio.Wave.WaveFormat(16000, 16, 1)) { ResamplerQuality = 60 };
+        using var resampler = new NAudio.Wave.MediaFoundationResampler(reader, new NAudio.Wave.WaveFormat(AudioConverter.TargetSampleRate, 16, 1)) { ResamplerQuality = 60 };
         var output = new MemoryStream();
         var chunk = new byte[65536];
         int read;
@@ -50,6 +50,6 @@ public sealed class NAudioFileLoader : IAudioFileLoader
         // Rewound so the caller reads the decoded data from the start; the input stream is left to
         // the caller.
         output.Position = 0;
-        return new LoadedAudio(output, "pcm16", 16000, 1);
+        return new LoadedAudio(output, "pcm16", AudioConverter.TargetSampleRate, 1);
     }
 }

@@ -101,7 +101,7 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
         var desired = new SdlNative.SDL_AudioSpec
         {
             freq = freq,
-            format = 0x8010,
+            format = SdlNative.AUDIO_S16LSB,
             channels = channels,
             samples = 2048,
         };
@@ -113,7 +113,7 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
                 {
                     // The audio subsystem is initialised once per instance and never shut down
                     // here, even by Stop.
-                    if (SdlNative.SDL_InitSubSystem(0x00000010) != 0) // SDL_INIT_AUDIO
+                    if (SdlNative.SDL_InitSubSystem(SdlNative.SDL_INIT_AUDIO) != 0)
                         return false;
                     _audioInited = true;
                 }

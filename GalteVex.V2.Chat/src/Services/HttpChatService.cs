@@ -52,7 +52,7 @@ public sealed class HttpChatService : IChatService
         // Raised after every successful listing, even if nothing changed, so RefreshAsync always
         // prompts listeners to re-read UnreadCount.
         Changed?.Invoke(this, EventArgs.Empty);
-        return sessions ?? (IReadOnlyList<ChatSessionSummary>)Array.Empty<ChatSessionSummary>();
+        return sessions ?? Array.Empty<ChatSessionSummary>();
     }
 
     /// <inheritdoc />
