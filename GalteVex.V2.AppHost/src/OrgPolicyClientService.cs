@@ -190,14 +190,14 @@ public sealed class OrgPolicyClientService : IOrgPolicyClient, IDisposable
             int? sharingInviteMaxHours = null;
             if (root.TryGetProperty("policy", out var p) && p.ValueKind == JsonValueKind.Object)
             {
-                governanceMode = S(p, "governance_mode");
-                region = S(p, "region");
+                governanceMode = StringOrNull(p, "governance_mode");
+                region = StringOrNull(p, "region");
                 if (p.TryGetProperty("allowed_providers", out var ap) && ap.ValueKind == JsonValueKind.Array)
                     allowedProviders = ap.EnumerateArray()
                         .Where(x => x.ValueKind == JsonValueKind.String)
                         .Select(x => x.GetString()!).Where(x => x.Length > 0).ToArray();
-                sharingMode = S(p, "sharing_mode");
-                sharingMaxRole = S(p, "sharing_max_role");
+                sharingMode = StringOrNull(p, "sharing_mode");
+                sharingMaxRole = StringOrNull(p, "sharing_max_role");
                 if (p.TryGetProperty("sharing_allow_auto_invites", out var aai)
                     && aai.ValueKind is JsonValueKind.True or JsonValueKind.False)
                     sharingAllowAutoInvites = aai.ValueKind == JsonValueKind.True;
@@ -215,7 +215,7 @@ public sealed class OrgPolicyClientService : IOrgPolicyClient, IDisposable
             bool multiOrg = root.TryGetProperty("multi_org", out var mo) && mo.ValueKind == JsonValueKind.True;
 
             return new OrgClientPolicy(
-                orgId, S(root, "org_name"), S(root, "default_tier"), S(root, "member_tier"),
+                orgId, StringOrNull(root, "org_name"), StringOrNull(root, "default_tier"), StringOrNull(root, "member_tier"),
                 governanceMode, region, allowedProviders, multiOrg,
                 sharingMode, sharingAllowAutoInvites, sharingMaxRole,
                 sharingInviteMaxHours, sharingAllowedRelays, sharingAllowCalls);
@@ -226,7 +226,7 @@ public sealed class OrgPolicyClientService : IOrgPolicyClient, IDisposable
     /// <summary>
     /// Returns null for a missing or non-string property, which callers interpret as "not set".
     /// </summary>
-    internal static string? S(JsonElement el, string name)
+    internal static string? StringOrNull(JsonElement el, string name)
         => el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     private void OnTokenStateChanged(object? sender, EventArgs e)

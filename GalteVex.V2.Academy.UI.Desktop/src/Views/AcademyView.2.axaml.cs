@@ -13,7 +13,7 @@ namespace GalteVex.V2.Academy.UI.Desktop.Views;
 
 public partial class AcademyView : UserControl
 {
-    private const MaterialIconKind LessonIconKind = (MaterialIconKind)5326;
+    private const MaterialIconKind LessonIconKind = MaterialIconKind.PlayCircleOutline;
 
     /// <summary>
     /// Paths are relative to each item, so every item must expose Profile.
@@ -118,6 +118,6 @@ public partial class AcademyView : UserControl
     private static Control BuildRecommendedItem(IServiceProvider services) => LessonItemTemplate.Build(null)!;
     private static Panel? BuildFocusAreaItemsPanel(IServiceProvider services) => TagsPanelTemplate.Build();
     private static Control BuildFocusAreaItem(IServiceProvider services) => TagItemTemplate.Build(null)!;
-    private static Control BuildCourseItem(IServiceProvider services) => CreateModuleItem();
-    private static Control CreateUnitItem() => (Control)XamlClosure_1.Build_8(null!);
+    private static Control BuildCourseItem(IServiceProvider services) => CreateCourseItem();
+    private static Control CreateUnitItem() => (Control)UnitItemBuilder.BuildUnitItem(null!);
 }

@@ -17,7 +17,7 @@ public partial class AcademyView : UserControl
     /// All bindings are by property name on the module's DataContext. A misspelt name gives an
     /// empty value, not an error.
     /// </summary>
-    private static Control CreateModuleItem()
+    private static Control CreateCourseItem()
     {
         var finishedIcon = new MaterialIcon
         {

@@ -16,12 +16,12 @@ namespace GalteVex.V2.Academy.UI.Desktop.Views;
 
 public partial class AcademyView : UserControl
 {
-    private partial class XamlClosure_1
+    private partial class UnitItemBuilder
     {
-        private const MaterialIconKind CompletedLessonIcon = (MaterialIconKind)1690;
-        private const MaterialIconKind OpenLessonIcon = (MaterialIconKind)1064;
+        private const MaterialIconKind CompletedLessonIcon = MaterialIconKind.CheckCircle;
+        private const MaterialIconKind OpenLessonIcon = MaterialIconKind.BookOpenPageVariantOutline;
 
-        public static object Build_8(IServiceProvider c)
+        public static object BuildUnitItem(IServiceProvider services)
         {
             var root = new StackPanel
             {
@@ -77,7 +77,7 @@ public partial class AcademyView : UserControl
             var lessons = new ItemsControl
             {
                 Margin = new Thickness(8, 4, 0, 0),
-                ItemTemplate = new FuncDataTemplate<object>((item, scope) => (Control)Build_9(c))
+                ItemTemplate = new FuncDataTemplate<object>((item, scope) => (Control)BuildUnitLessonItem(services))
             };
             lessons.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Lessons"));
             root.Children.Add(lessons);
@@ -85,7 +85,7 @@ public partial class AcademyView : UserControl
             return root;
         }
 
-        public static object Build_9(IServiceProvider c)
+        public static object BuildUnitLessonItem(IServiceProvider services)
         {
             var button = new Button
             {

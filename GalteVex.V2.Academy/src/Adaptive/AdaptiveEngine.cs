@@ -123,8 +123,8 @@ public sealed class AdaptiveEngine
         var (course, unit, lesson) = resolved.Value;
         // Picks the highest order strictly below this lesson; the first lesson in a unit yields
         // null.
-        var why = unit.Lessons.OrderBy(l => l.Order)
+        var previous = unit.Lessons.OrderBy(l => l.Order)
                       .TakeWhile(l => l.Order < lesson.Order).LastOrDefault();
-        return (AcademyLevels.Foundation, why is null ? null : AcademyCurriculum.QualifiedLessonId(course, unit, why));
+        return (AcademyLevels.Foundation, previous is null ? null : AcademyCurriculum.QualifiedLessonId(course, unit, previous));
     }
 }

@@ -29,7 +29,7 @@ public sealed partial class ChatClient
     }
 
     /// <summary>Reads the reply body; an empty reply is an <see cref="AIChatException"/> without a status.</summary>
-    private static async Task<string> ReadStreamAsync(HttpResponseMessage response, CancellationToken ct)
+    private static async Task<string> ReadBodyAsync(HttpResponseMessage response, CancellationToken ct)
     {
         var json = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         return string.IsNullOrWhiteSpace(json) ? throw new AIChatException("AI Rapid returned an empty reply.", null) : json;

@@ -52,7 +52,7 @@ public sealed partial class ChatClient : IChatClient
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var response = await SendAsync(request, ct);
         await EnsureSuccessAsync(response, ct);
-        var json = await ReadStreamAsync(response, ct);
+        var json = await ReadBodyAsync(response, ct);
         // A JSON null body leaves frame null, giving (null, 0); the service maps null sessions to
         // an empty list.
         var frame = JsonSerializer.Deserialize<ChatSessionsFrame>(json, _jsonOptions);
@@ -72,7 +72,7 @@ public sealed partial class ChatClient : IChatClient
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var response = await SendAsync(request, ct);
         await EnsureSuccessAsync(response, ct);
-        var json = await ReadStreamAsync(response, ct);
+        var json = await ReadBodyAsync(response, ct);
         // A literal JSON null deserializes to null and becomes an AIChatException with no status
         // code.
         return Map(JsonSerializer.Deserialize<ChatSessionDto>(json, _jsonOptions)
@@ -87,7 +87,7 @@ public sealed partial class ChatClient : IChatClient
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var response = await SendAsync(request, ct);
         await EnsureSuccessAsync(response, ct);
-        var json = await ReadStreamAsync(response, ct);
+        var json = await ReadBodyAsync(response, ct);
         var dto = JsonSerializer.Deserialize<ChatSessionDto>(json, _jsonOptions)
             ?? throw new AIChatException("AI Rapid returned no chat room.", null);
         // A missing messages array is treated as an empty room.
@@ -107,7 +107,7 @@ public sealed partial class ChatClient : IChatClient
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var response = await SendAsync(request, ct);
         await EnsureSuccessAsync(response, ct);
-        var json = await ReadStreamAsync(response, ct);
+        var json = await ReadBodyAsync(response, ct);
         return ToMessage(JsonSerializer.Deserialize<ChatMessageDto>(json, _jsonOptions)
             ?? throw new AIChatException("AI Rapid returned no chat message.", null));
     }
@@ -130,7 +130,7 @@ public sealed partial class ChatClient : IChatClient
         httpRequest.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var response = await SendAsync(httpRequest, ct);
         await EnsureSuccessAsync(response, ct);
-        var json = await ReadStreamAsync(response, ct);
+        var json = await ReadBodyAsync(response, ct);
         return ToMessage(JsonSerializer.Deserialize<ChatMessageDto>(json, _jsonOptions)
             ?? throw new AIChatException("AI Rapid returned no chat message.", null));
     }
