@@ -1,7 +1,7 @@
 namespace GalteVex.V2.Library;
 
 /// <summary>
-/// <c>ICrossAppQueryService</c> (V2 bucket 7): one call resolves filtered item hits for a
+/// <c>ICrossAppQueryService</c>: one call resolves filtered item hits for a
 /// cross-app query.
 /// </summary>
 public interface ICrossAppQueryService

@@ -4,7 +4,7 @@ using GalteVex.V2.VirtualFolders;
 namespace GalteVex.V2.Library;
 
 /// <summary>What kind of thing a library item is. Documents are the mature kind; the rest are
-/// message-level because that is where the product is pointed (architecture-plan 7.13).</summary>
+/// message-level because that is where the product is pointed.</summary>
 public enum MediaKind
 {
     Document,
@@ -14,7 +14,7 @@ public enum MediaKind
 }
 
 /// <summary>
-/// Registry row for a library item. The first durable-item id (3.14): the durable row that pins,
+/// Registry row for a library item. The first durable-item id: the durable row that pins,
 /// folders, classifications and indexes key on, so a document being re-chunked, re-embedded or
 /// re-canonicalized never changes an identity the user placed or an assistant pinned.
 /// </summary>
@@ -29,7 +29,7 @@ public sealed class RegistryEntry
     public MediaKind MediaKind { get; set; }
     /// <summary>Every RAG document id this item owns. Chunk ids are separate and never counted.</summary>
     public List<string> CanonicalDocIds { get; set; } = [];
-    /// <summary>appId -> rank. A pinned item surfaces for a specific assistant (buckets 4,5,6),
+    /// <summary>appId -> rank. A pinned item surfaces for a specific assistant,
     /// unlike a pinned folder which is folder-scoped. Rank orders the per-turn pinned set.</summary>
     public Dictionary<string, int> Pins { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
@@ -40,11 +40,11 @@ public sealed class RegistryEntry
 }
 
 /// <summary>
-/// The durable-item registry (3.14). The authoritative mapping from a stable durable id to the
+/// The durable-item registry. The authoritative mapping from a stable durable id to the
 /// RAG document ids it owns. Consumers never touch this directly — they hold a durable id and
 /// resolve through here, which is exactly what makes re-chunking / re-canonicalization invisible
 /// to them. Normally driven by the registry plugin that owns the durable-id contract
-/// (architecture V2 23.7 case 12); <see cref="IUserLibrary"/> registers implicitly on demand.
+/// <see cref="IUserLibrary"/> registers implicitly on demand.
 /// </summary>
 public interface ILibraryItemRegistry
 {
@@ -64,12 +64,12 @@ public interface ILibraryItemRegistry
     /// Ensures a durable identity for a canonical document id, minting one if needed (one doc = one
     /// item until absorption says otherwise, 23.16) and adding the id to its set.
     /// <paramref name="durableIdHint"/> is honored when minting so a caller holding a plugin-assigned
-    /// durable id (bucket 8, roadmap 7.14) lands on that id.
+    /// durable id lands on that id.
     /// </summary>
     Task<RegistryEntry> EnsureAsync(string canonicalDocId, MediaKind kind, string? durableIdHint = null,
         CancellationToken ct = default);
 
-    /// <summary>Pins or unpins an item for an assistant, with rank when pinning (bucket 5).</summary>
+    /// <summary>Pins or unpins an item for an assistant, with rank when pinning.</summary>
     Task SetPinAsync(string itemId, string appId, bool pinned, int rank = 0, CancellationToken ct = default);
 
     /// <summary>
@@ -86,7 +86,7 @@ public interface ILibraryItemRegistry
 /// <summary>
 /// The serialized-json-at-storage-root seam for registry persistence, exactly matching
 /// <c>IVirtualFolderAnchorStore</c>: the registry is the authority, and the anchored StoragePackage
-/// primitive fills this seam in with no other change (architecture V2 7.13, as the folder anchor did).
+/// primitive fills this seam in with no other change (as the folder anchor did).
 /// </summary>
 public interface ILibraryPinStore
 {
@@ -103,7 +103,7 @@ public interface ILibraryPinStore
 }
 
 /// <summary>
-/// <c>IUserLibrary</c> — the kernel's user-library service (V2 3.14, 23.16). The read/coordination
+/// <c>IUserLibrary</c> — the kernel's user-library service. The read/coordination
 /// surface over the registry, the virtual-folder store and the classification index: which items
 /// exist, what each one is called across apps, and how placement resolves. Pin operations write the
 /// registry's per-item pin ranks; no Library instance holds the authoritative pin document.

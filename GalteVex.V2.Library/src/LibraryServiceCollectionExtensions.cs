@@ -9,7 +9,7 @@ namespace GalteVex.V2.Library;
 public static class LibraryServiceCollectionExtensions
 {
     /// <summary>Shared user-data item registry. Encrypted at rest when either the
-    /// application cipher or the user-data security posture applies E2EE (ALIBRAPLUS-15-A3).</summary>
+    /// application cipher or the user-data security posture applies E2EE.</summary>
     public static IServiceCollection AddLibraryRegistry(this IServiceCollection services)
     {
         // TryAdd keeps a cipher registered earlier, so a host can supply its own.

@@ -4,11 +4,11 @@ namespace GalteVex.V2.Library;
 
 /// <summary>
 /// Applies a <see cref="RetrievalFilter"/> to one item's classification aspect values and, when
-/// present, its pinned status (V2 7.16). The include semantics are the contract's: within one
+/// present, its pinned status. The include semantics are the contract's: within one
 /// aspect a condition is an OR over its listed values, across aspects it is an AND, exclude
 /// removes regardless, confirmed-only requires at least one trusted value.
 ///
-/// Pure and UI-free so the apps any assistant asks (buckets 6–7) can share one definition of
+/// Pure and UI-free so the apps any assistant asks can share one definition of
 /// "matches" instead of each re-implementing facet logic. An empty filter passes everything — the
 /// default-open rule that keeps a never-classified item visible to non-placed intents.
 /// </summary>

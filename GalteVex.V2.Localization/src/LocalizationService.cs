@@ -161,7 +161,7 @@ public sealed class LocalizationService : ILocalizationService
         _current = resolved;
 
         // Set thread culture so that any direct CultureInfo-relative calls elsewhere
-        // pick up the new culture. N2 item 4: feed the new culture into current UI
+        // pick up the new culture. Feed the new culture into current UI
         // culture as well. Avalonia binding will re-evaluate bound strings when
         // notified.
         CultureInfo.DefaultThreadCurrentCulture = resolved;

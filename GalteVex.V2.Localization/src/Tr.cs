@@ -3,7 +3,7 @@ using System;
 namespace GalteVex.V2.Localization;
 
 /// <summary>
-/// Service locator pattern (per N8). Injecting the localizer
+/// Service locator pattern. Injecting the localizer
 /// into every ViewModel for 403 call sites is impractical; the static accessor
 /// is exposed but throws clearly if the service hasn't been initialized via
 /// <see cref="Initialize"/> at app startup, or via

@@ -20,7 +20,7 @@ public sealed class DocumentIndexer : IDocumentIndexer
     private readonly IIndexingLock? _indexingLock;
     private readonly ILogger<DocumentIndexer>? _log;
 
-    // `indexingLock` added 2026-07-23 (CRG-194 fix B) for cross-process single-flight: optional, default null
+    // `indexingLock` is for cross-process single-flight: optional, default null
     // so the existing constructor callers (tests, desktop, web) still compile; production hosts pass
     // FileIndexingLock at the composition root. Named-args only so the trailing log position is unchanged.
     public DocumentIndexer(IEmbeddingsService embeddings, IVectorIndexStore store,
@@ -57,8 +57,8 @@ public sealed class DocumentIndexer : IDocumentIndexer
         string chunkSignature = opts.Signature;
         string modelStr = embeddingModel.ToString();
         // Embedding-reuse key folds in a hash of the preamble so a breadcrumb change re-embeds even on
-        // an identical chunk signature (2026-07-15 codex review finding 1).
-        // 2026-07-23 (CRG-195 fix a): mirror the VectorIndex CRG-188 fix — the raw breadcrumb can be
+        // an identical chunk signature.
+        // As in the VectorIndex, the raw breadcrumb can be
         // hundreds of folder names, so fold it to a fixed-length hash (keeps the on-disk cache filename
         // short) while the stored cache.Breadcrumb stays raw.
         string reuseSig = string.IsNullOrEmpty(breadcrumb)
@@ -73,15 +73,15 @@ public sealed class DocumentIndexer : IDocumentIndexer
             return cached;
         }
 
-        // Single-flight (2026-07-23, CRG-194 fix B): several processes indexing the same document at once
-        // would otherwise each re-extract, re-chunk and re-embed it (9.5 s in the CRG-193 incident) for a
+        // Single-flight: several processes indexing the same document at once
+        // would otherwise each re-extract, re-chunk and re-embed it for a
         // result one of them writes anyway. Serialise the build on a per-(doc, model, chunking) fingerprint;
         // NullIndexingLock (the default) returns immediately, so single-process callers are unaffected.
-        // Single-flight (2026-07-23, CRG-194 fix B; lease scope widened per the CRG-194 codex review): this
+        // Single-flight: this
         // lease has to cover ALL of the build, not just the SaveAsync. EmbedAsync can itself long-poll the
-        // web host's admission gate (CRG-190 defer/resume — a MaxConcurrentWorkflows:1 tenant parks until
+        // web host's admission gate (defer/resume — a MaxConcurrentWorkflows:1 tenant parks until
         // the front gate drains), so a lease released before the embedding call would still leave the
-        // 3-process "embedded then raced to save" CRG-194 storm in place for the LLM-served path, which is
+        // 3-process "embedded then raced to save" storm in place for the LLM-served path, which is
         // what web routes. The re-check after acquiring catches a just-built index; the inner save-check
         // stays as belt-and-braces.
         var buildLease = _indexingLock == null

@@ -13,7 +13,7 @@ namespace GalteVex.V2.Retrieval;
 /// Entries live as files in the configured directory. LRU eviction is bounded by a hard
 /// 512 MB cap using last-write-time recency.
 ///
-/// Concurrency (2026-06-15, code review): every disk access (read/write/prune/clear/size) is
+/// Concurrency: every disk access (read/write/prune/clear/size) is
 /// serialised behind a single async gate — matching <see cref="FileVectorIndexStore"/> — so a
 /// concurrent clear can never nuke the temp file an in-flight Put is about to move into place, and
 /// two writers can't interleave their prune. The synchronous L1 cache (per-process) is bounded by a
@@ -47,7 +47,7 @@ public sealed class FileEmbeddingReuseCache : IEmbeddingReuseCache
     private readonly SemaphoreSlim _io = new(1, 1);
 
     // Per-process in-memory MRU list.
-    // 2026-07-10 (codex review): guarded by `_l1Lock`; also bounded by a total-chunks guard.
+    // Guarded by `_l1Lock`; also bounded by a total-chunks guard.
     private readonly object _l1Lock = new();
     private readonly LinkedList<(string Key, IReadOnlyList<EmbeddedChunk> Entries)> _l1 = new();
 
@@ -203,7 +203,7 @@ public sealed class FileEmbeddingReuseCache : IEmbeddingReuseCache
         }
     }
 
-    /// <summary>LRU prune (LAST-03): last-write-time recency, 512 MB cap.</summary>
+    /// <summary>LRU prune: last-write-time recency, 512 MB cap.</summary>
     private void PruneLocked()
     {
         try
@@ -248,7 +248,7 @@ public sealed class FileEmbeddingReuseCache : IEmbeddingReuseCache
 
     /// <summary>Inserts/replaces an L1 entry, then evicts LRU entries until the total-chunks guard holds
     /// (2026-06-15 — the previous unbounded <c>Add</c> grew with every distinct document × model × chunking
-    /// signature for the life of the process; 2026-07-10: lock-protected, LAST-09).</summary>
+    /// signature for the life of the process; it is lock-protected).</summary>
     private void PutL1(string key, IReadOnlyList<EmbeddedChunk> entries)
     {
         // Skipped before taking the lock, which also means an oversized list never pushes out

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace CalriLio.Abstractions.Admin;
 
 /// <summary>
-/// One peer's outcome from a rolling knowledge-migration pass (Item 3). Status is a short
+/// One peer's outcome from a rolling knowledge-migration pass. Status is a short
 /// human-readable reason — e.g. "Migrated", "ImportSkipped: No local export snapshot.",
 /// "Declared: ...", "Failed: ...". Best-effort, never fatal — finalize skips and is retryable.
 /// </summary>
@@ -24,7 +24,7 @@ public sealed record AutoFinalizeResultDto(
     IReadOnlyList<AutoFinalizePeerOutcomeDto> Peers);
 
 /// <summary>
-/// Item 5 (D4): read-only cluster status of this hub. Profile detail API uses this
+/// Read-only cluster status of this hub. Profile detail API uses this
 /// when run from a mounted cluster to surface the peer certificate subject and expiry, entra tenant, etc.
 /// </summary>
 /// <remarks>
@@ -46,7 +46,7 @@ public sealed record ClusterStatusDto(
     string? KeyStoreBackend);
 
 /// <summary>
-/// Item 4 (D3) follow-up / B2 item 6 (D4): after staging a member-credential revocation list and
+/// After staging a member-credential revocation list and
 /// pushing it (<see cref="CalriLio.Abstractions.Client.Cluster.IClusterRevocationPushSender"/>),
 /// the founder/backup admin commits the rotation: fsync the <c>.staging.*</c> files, atomic renames,
 /// clear the write flag, then friendly tombstone <c>LocalPeerCertThumbprint</c> (see
@@ -62,7 +62,7 @@ public sealed record CommitRotationResultDto(
     int PushFailures);
 
 /// <summary>
-/// Item 3 (D2) follow-up: read-only audit-chain verification result surfaced over the
+/// Read-only audit-chain verification result surfaced over the
 /// admin API. A non-tamper-evident audit log is an integrity gap acknowledged on the cluster
 /// roadmap's start-next list — this exposes the <c>AuditChainVerifier</c>
 /// result so an operator can assert "no one has tampered with the log".

@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 
 namespace GalteVex.V2.IssueTracking.ViewModels;
 
-/// <summary>Nutzer-Mailbox: Liste eigener Issues + Detail-Ansicht (V5.13).</summary>
+/// <summary>Nutzer-Mailbox: Liste eigener Issues + Detail-Ansicht.</summary>
 public partial class IssueInboxViewModel : ObservableObject, IDisposable
 {
     private readonly IIssueService _service;

@@ -94,6 +94,6 @@ public sealed partial class ShellPage : ObservableObject
     /// <summary>Fallback URL opened when a sibling cannot be launched (its family frontend).</summary>
     public string? SiblingFallbackUrl { get; init; }
 
-    /// <summary>Non-empty for an OPEN-IN-ANOTHER-TAB entry (EXT-009, Web/PWA goals §2a): selecting it calls shell.openExternal(url) and never navigates in-shell.</summary>
+    /// <summary>Non-empty for an OPEN-IN-ANOTHER-TAB entry: selecting it calls shell.openExternal(url) and never navigates in-shell.</summary>
     public string? ExternalUrl { get; init; }
 }
