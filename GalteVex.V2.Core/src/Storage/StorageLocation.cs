@@ -245,12 +245,13 @@ public static class StorageLocation
     {
         try
         {
-            var drive = Path.GetPathRoot(Path.GetFullPath(path));
+            var full = Path.GetFullPath(path);
+            var drive = Path.GetPathRoot(full);
             if (string.IsNullOrEmpty(drive))
             {
                 return -1L;
             }
-            var info = FindVolume(Path.GetFullPath(path)) ?? new DriveInfo(drive);
+            var info = FindVolume(full) ?? new DriveInfo(drive);
             return info.IsReady ? info.AvailableFreeSpace : -1L;
         }
         catch

@@ -78,10 +78,11 @@ public sealed class FileInstalledModelIndex : IInstalledModelIndex
     private DateTime _lastWatcherEventUtc = DateTime.MinValue;
 
     /// <summary>
-    /// Volatile because ReadFromDisk sets it from watcher threads as well as callers, and
-    /// MutateAsync reads it right after its own ReadFromDisk under the cross-process lock.
+    /// Set when the file on disk could not be read or has a newer schema, so MutateAsync does not
+    /// overwrite it. Volatile because ReadFromDisk sets it from watcher threads as well as callers,
+    /// and MutateAsync reads it right after its own ReadFromDisk under the cross-process lock.
     /// </summary>
-    private volatile bool _newerSchemaOnDisk;
+    private volatile bool _writeBlocked;
 
     /// <summary>Fires when the on-disk file changes via this process or another.</summary>
     public event EventHandler? Changed;
@@ -268,7 +269,7 @@ public sealed class FileInstalledModelIndex : IInstalledModelIndex
         var map = ReadFromDisk();
         // Checked after ReadFromDisk because that call is what sets the flag for the file just
         // read.
-        if (_newerSchemaOnDisk)
+        if (_writeBlocked)
         {
             _log.LogWarning("Installed-index: on-disk file is unreadable or its schema is newer than this build; skipping write");
             return;
@@ -305,12 +306,12 @@ public sealed class FileInstalledModelIndex : IInstalledModelIndex
             {
                 if (!File.Exists(filePath))
                 {
-                    _newerSchemaOnDisk = false;
+                    _writeBlocked = false;
                     return new Dictionary<string, InstalledModelEntry>(StringComparer.Ordinal);
                 }
                 var json = File.ReadAllText(filePath);
                 var parsed = JsonSerializer.Deserialize<IndexFile>(json, JsonOpts);
-                // A file with no "models" key reads as empty but leaves _newerSchemaOnDisk at its
+                // A file with no "models" key reads as empty but leaves _writeBlocked at its
                 // previous value.
                 if (parsed?.Models is null) return new Dictionary<string, InstalledModelEntry>(StringComparer.Ordinal);
 
@@ -319,13 +320,13 @@ public sealed class FileInstalledModelIndex : IInstalledModelIndex
                     // Old builds must not rewrite a newer installed.json. Treat the file as
                     // empty for reads so aisctl can still report availability, and flag it so
                     // MutateAsync skips the write instead of erasing newer install entries.
-                    _newerSchemaOnDisk = true;
+                    _writeBlocked = true;
                     _log.LogWarning("Installed-index: schema version {Found} exceeds writer max {Max} at {Path}; treating as empty for read but blocking subsequent writes (data is preserved on disk).",
                         parsed.Version, SchemaVersion, filePath);
                     return new Dictionary<string, InstalledModelEntry>(StringComparer.Ordinal);
                 }
 
-                _newerSchemaOnDisk = false;
+                _writeBlocked = false;
                 var map = new Dictionary<string, InstalledModelEntry>(StringComparer.Ordinal);
                 foreach (var (k, row) in parsed.Models)
                 {
@@ -350,11 +351,11 @@ public sealed class FileInstalledModelIndex : IInstalledModelIndex
             catch (Exception ex)
             {
                 _log.LogDebug(ex, "Installed-index: read failed");
-                _newerSchemaOnDisk = true;
+                _writeBlocked = true;
                 return new Dictionary<string, InstalledModelEntry>(StringComparer.Ordinal);
             }
         }
-        _newerSchemaOnDisk = true;
+        _writeBlocked = true;
         return new Dictionary<string, InstalledModelEntry>(StringComparer.Ordinal);
     }
 
