@@ -96,13 +96,14 @@ public partial class IssueDetailViewModel : ObservableObject
     /// <summary>Public — row objects lazy-load the preview from here.</summary>
     public async Task<Bitmap?> LoadPreviewAsync(IssueAttachment a)
     {
-        // Nothing to preview after Clear or before a successful load.
-        if (_loadedIssueId is null) return null;
+        // Nothing to preview after Clear. The rows ask while ApplyDetail adds them, before the
+        // load keeps its id, so the issue shown (the Header) names the attachment's issue.
+        if (Header is null) return null;
         if (a.ContentType?.StartsWith("image/", StringComparison.OrdinalIgnoreCase) != true)
             return null;
         try
         {
-            await using var stream = await _service.DownloadAttachmentAsync(_loadedIssueId, a.Id);
+            await using var stream = await _service.DownloadAttachmentAsync(Header.Id, a.Id);
             using var ms = new MemoryStream();
             await stream.CopyToAsync(ms);
             // Rewind the buffered copy so decoding starts at the first byte rather than at the

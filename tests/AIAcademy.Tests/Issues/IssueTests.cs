@@ -47,6 +47,8 @@ public class IssueTests
         sp.GetRequiredService<ILogger<IssueTests>>().LogWarning("Lesson player stopped at step 3");
         var file = Path.Combine(sp.GetRequiredService<ISharedStorage>().Root, "steps.txt");
         File.WriteAllText(file, "1. open the lesson");
+        var png = Path.Combine(sp.GetRequiredService<ISharedStorage>().Root, "screen.png");
+        File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
 
         // What the shell does with 001's Labs prefill: a fresh report view model, filled once.
         var report = sp.GetRequiredService<IssueReportViewModel>();
@@ -55,6 +57,7 @@ public class IssueTests
         report.ClientContextJson = JsonSerializer.Serialize(new Dictionary<string, string> { ["release_channel"] = "labs", ["mission_id"] = "lesson-player" });
         report.SelectedCategory = report.Categories.Single(c => c.Value == IssueCategory.Bug);
         report.AddAttachmentFromFile(file);
+        report.AddAttachmentFromFile(png);
         report.AttachLogs = true;
         IssueSubmissionResult? submitted = null;
         report.Submitted += (_, r) => submitted = r;
@@ -65,7 +68,7 @@ public class IssueTests
         var inbox = sp.GetRequiredService<IssueInboxViewModel>();
         await inbox.LoadAsync();
         var row = Assert.Single(inbox.Items);
-        Assert.Equal((submitted.Id, "bug", 2), (row.Id, row.Category, row.AttachmentCount));
+        Assert.Equal((submitted.Id, "bug", 3), (row.Id, row.Category, row.AttachmentCount));
         inbox.Selected = row;
         var detail = inbox.DetailVm;
         Assert.True(await AppComposition.EventuallyAsync(() => detail.HasIssue));
@@ -99,6 +102,8 @@ public class IssueTests
         Assert.True(await AppComposition.EventuallyAsync(() => shell.UnreadIssueCount == 0 && !inbox.IsLoading));
         Assert.True(await AppComposition.EventuallyAsync(() => window.GetVisualDescendants().OfType<IssueDetailView>().Single()
             .GetVisualDescendants().OfType<MarkdownView>().Any(m => m.Markdown == "Thanks, we can reproduce it.")));
+        // The attached image's row shows its preview.
+        Assert.True(await AppComposition.EventuallyAsync(() => detail.Attachments.Single(a => a.IsImage).Preview is not null));
         // The server sends neither date: the view writes none back into the issue, and neither the expected nor the completed row shows.
         Assert.Equal<DateTimeOffset?[]>([null, null], [detail.Header!.ExpectedCompleteUtc, detail.Header.ActualCompleteUtc]);
         Assert.DoesNotContain(window.GetVisualDescendants().OfType<IssueDetailView>().Single().GetVisualDescendants().OfType<TextBlock>(),
