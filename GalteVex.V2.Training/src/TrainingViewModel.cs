@@ -222,9 +222,11 @@ public sealed partial class TrainingViewModel : ObservableObject
         {
             var setup = new AssistantCharacterSetup(_assistant.Store);
             // Progress<T> captures the current synchronization context, so reports raised during
-            // the install update these bound properties on that context.
+            // the install update these bound properties on that context. They are posted, so one
+            // can arrive after the run has set its final status; once the run has ended it is ignored.
             var progress = new Progress<AssistantSetupProgress>(p =>
             {
+                if (!SetupRunning) return;
                 SetupProgress = p.Fraction;
                 SetupStatus = p.Message;
             });

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using GalteVex.V2.Assistant;
@@ -108,6 +109,26 @@ public class TrainingRuleTests
             (Form.Name, Form.Age) = saved;
             return Task.FromResult(true);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task A_setup_whose_download_holds_no_characters_ends_saying_it_failed()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        await using var sp = await TrainingHost.StartAsync(standIns);
+        var vm = sp.ViewModel();
+        // The command downloads through the setup's one shared client; for this run its handler sends to the stand-in.
+        var shared = typeof(AssistantCharacterSetup).GetField("SharedHttp", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var handler = typeof(HttpMessageInvoker).GetField("_handler", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var internet = handler.GetValue(shared);
+        handler.SetValue(shared, new TrainingJobTests.Codeload(standIns));
+        try { await vm.SetUpCharactersCommand.ExecuteAsync(null); }
+        finally { handler.SetValue(shared, internet); }
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("Setup failed: The download didn't contain any character folders (agent.js + map.png).", vm.SetupStatus);
+        Assert.Empty(sp.GetRequiredService<AssistantController>().Store.Characters);
     }
 
     [AvaloniaFact]
