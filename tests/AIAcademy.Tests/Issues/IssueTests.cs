@@ -48,7 +48,7 @@ public class IssueTests
         var file = Path.Combine(sp.GetRequiredService<ISharedStorage>().Root, "steps.txt");
         File.WriteAllText(file, "1. open the lesson");
         var png = Path.Combine(sp.GetRequiredService<ISharedStorage>().Root, "screen.png");
-        File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+        File.WriteAllBytes(png, Training.TrainingJobTests.BlankMapPng);
 
         // What the shell does with 001's Labs prefill: a fresh report view model, filled once.
         var report = sp.GetRequiredService<IssueReportViewModel>();
