@@ -56,6 +56,8 @@ public class LocalizationAndSchedulerTests
         var order = new List<string>();
         var gate = new TaskCompletionSource();
         scheduler.SetUserPaused(true);
+        // The dispatcher may be mid-pass from before the pause; enqueue once it has seen the pause.
+        Assert.True(await AppComposition.EventuallyAsync(() => scheduler.IsThrottled));
         var blocker = scheduler.EnqueueAsync(_ => gate.Task, WorkPriority.Normal, "blocker");
         var low = scheduler.EnqueueAsync(_ => { lock (order) order.Add("low"); return Task.CompletedTask; }, WorkPriority.Low);
         var normal = scheduler.EnqueueAsync(_ => { lock (order) order.Add("normal"); return Task.CompletedTask; });
