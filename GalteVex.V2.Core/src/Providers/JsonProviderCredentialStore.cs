@@ -201,12 +201,10 @@ namespace GalteVex.V2.Core.Providers
                 {
                     var bytes = Convert.FromBase64String(v);
                     // Only bytes that carry the protector's marker and decrypt here are treated as
-                    // ciphertext; anything else is returned as the UTF-8 text of the decoded
-                    // bytes.
+                    // ciphertext; anything else is an older plaintext entry and is returned as stored.
                     if (UserDataProtector.LooksProtected(bytes) && UserDataProtector.TryUnprotect(bytes, out var plain))
                         return System.Text.Encoding.UTF8.GetString(plain);
-                    // Not protected: hand back the decoded bytes as text.
-                    return System.Text.Encoding.UTF8.GetString(bytes);
+                    return v;
                 }
                 catch { return v; }
             }

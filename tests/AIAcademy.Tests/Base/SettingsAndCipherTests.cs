@@ -48,6 +48,18 @@ public class SettingsAndCipherTests
     }
 
     [Fact]
+    public async Task An_older_plaintext_provider_key_loads_as_written_even_when_it_reads_as_base64()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(root, "credentials"));
+        await File.WriteAllTextAsync(Path.Combine(root, "credentials", "providers.json"), """{"cloud-openai":{"apiKey":"test"}}""");
+
+        var stored = await new JsonProviderCredentialStore(new SharedStorage(root, root)).GetAsync("cloud-openai");
+
+        Assert.Equal("test", stored!.ApiKey);
+    }
+
+    [Fact]
     public void Cipher_round_trips_and_another_machine_cannot_read()
     {
         var mine = new UserDataCipherAdapter(new FixedMachine("machine-one"));
