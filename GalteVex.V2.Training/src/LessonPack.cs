@@ -50,6 +50,10 @@ public sealed class LessonPack
     {
         foreach (var lesson in lessons)
         {
+            // Declared children first: included lessons come already resolved by their own load.
+            if (lesson.Children.Count > 0)
+                ResolveIncludes(lesson.Children, assembly, visited);
+
             if (!string.IsNullOrEmpty(lesson.Include))
             {
                 // A fresh visited copy per branch: a shared module referenced twice is legal.
@@ -62,9 +66,6 @@ public sealed class LessonPack
                 // Included lessons go after any children the lesson already declares.
                 lesson.Children.AddRange(sub.Lessons);
             }
-
-            if (lesson.Children.Count > 0)
-                ResolveIncludes(lesson.Children, assembly, visited);
         }
     }
 

@@ -111,6 +111,27 @@ public class TrainingRuleTests
         }
     }
 
+    private sealed class Packs(Dictionary<string, string> json) : Assembly
+    {
+        public override Stream? GetManifestResourceStream(string name)
+            => json.TryGetValue(name, out var text) ? new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text)) : null;
+    }
+
+    [Fact]
+    public void A_module_included_by_an_included_lesson_is_loaded_once()
+    {
+        var packs = new Packs(new()
+        {
+            ["top"] = """{"lessons":[{"id":"course","include":"module"}]}""",
+            ["module"] = """{"lessons":[{"id":"unit","include":"leaf"}]}""",
+            ["leaf"] = """{"lessons":[{"id":"leaf"}]}""",
+        });
+
+        var unit = Assert.Single(Assert.Single(LessonPack.LoadEmbedded(packs, "top").Lessons).Children);
+
+        Assert.Equal("leaf", Assert.Single(unit.Children).Id);
+    }
+
     [AvaloniaFact]
     public async Task A_setup_whose_download_holds_no_characters_ends_saying_it_failed()
     {
