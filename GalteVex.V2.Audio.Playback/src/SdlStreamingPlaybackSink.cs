@@ -12,6 +12,8 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
     private readonly OsDefaultAudioPlaybackSink _fallback = new();
     private readonly object _gate = new();
     private uint _device;
+    // Counts device opens: SDL hands a closed device's id to the next one opened.
+    private int _opens;
     private bool _audioInited;
 
     public async Task PlayAsync(IAsyncEnumerable<byte[]> wavStream, CancellationToken ct = default)
@@ -29,6 +31,7 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
         WavFormatInfo info = default;
         bool haveInfo = false;
         int bytesPerSecond = 0;
+        int opened = 0;
 
         await using var chunks = wavStream.GetAsyncEnumerator(ct);
         while (await chunks.MoveNextAsync().ConfigureAwait(false))
@@ -44,7 +47,7 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
                 // a header may span chunks.
                 if (WavStreamParser.TryParseHeader(buffered.ToArray(), out info))
                 {
-                    if (!TryOpenDevice(info, out bytesPerSecond))
+                    if (!TryOpenDevice(info, out bytesPerSecond, out opened))
                     {
                         // The fallback gets the bytes read so far (the header with them), then the
                         // rest of the same stream.
@@ -55,14 +58,14 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
                     // Whatever followed the header in the buffered bytes is the first PCM; the
                     // header itself is never queued.
                     var firstPcm = buffered.GetRange(info.DataOffset, buffered.Count - info.DataOffset).ToArray();
-                    await QueueAsync(firstPcm, bytesPerSecond, ct).ConfigureAwait(false);
+                    await QueueAsync(opened, firstPcm, bytesPerSecond, ct).ConfigureAwait(false);
                     buffered.Clear();
                     buffered.TrimExcess();
                 }
                 continue;
             }
 
-            await QueueAsync(chunk, bytesPerSecond, ct).ConfigureAwait(false);
+            await QueueAsync(opened, chunk, bytesPerSecond, ct).ConfigureAwait(false);
         }
     }
 
@@ -89,7 +92,7 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
 
     public void Dispose() => Stop();
 
-    private bool TryOpenDevice(WavFormatInfo info, out int bytesPerSecond)
+    private bool TryOpenDevice(WavFormatInfo info, out int bytesPerSecond, out int opened)
     {
         // SDL_AUDIO_S16 = 0x8010 (bit 15 SIGNED | 16 bits/sample), little-endian native.
         byte channels = (byte)(info.Channels > 0 ? info.Channels : 1);
@@ -97,6 +100,7 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
         // The device is always opened as 16-bit signed samples, so each sample frame takes two
         // bytes per channel.
         bytesPerSecond = freq * channels * 2;
+        opened = 0;
 
         var desired = new SdlNative.SDL_AudioSpec
         {
@@ -121,6 +125,7 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
                 if (dev == 0)
                     return false;
                 _device = dev;
+                opened = ++_opens;
                 SdlNative.SDL_PauseAudioDevice(dev, 0);
                 return true;
             }
@@ -131,7 +136,7 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
         }
     }
 
-    private async Task QueueAsync(byte[] pcm, int bytesPerSecond, CancellationToken ct)
+    private async Task QueueAsync(int opened, byte[] pcm, int bytesPerSecond, CancellationToken ct)
     {
         // Limit queued audio to ~2 s so generation backpressure still works.
         uint cap = (uint)Math.Max(bytesPerSecond * 2, 65536);
@@ -142,10 +147,10 @@ public sealed class SdlStreamingPlaybackSink : IAudioPlaybackSink, IDisposable
             uint dev;
             lock (_gate)
             {
-                dev = _device;
+                dev = _opens == opened ? _device : 0;
             }
-            // A Stop from another thread zeroes the device, and the pending chunk is then dropped
-            // without error.
+            // A Stop from another thread zeroes the device, and a later PlayAsync opens another; the
+            // pending chunk is then dropped without error.
             if (dev == 0)
                 return;
 

@@ -1,5 +1,6 @@
 using AIAcademy.App;
 using GalteVex.V2.AppServer.Client;
+using GalteVex.V2.Audio.Capture;
 using GalteVex.V2.Audio.Playback;
 using GalteVex.V2.Voice;
 using GalteVex.V2.VoiceGeneration.Core;
@@ -29,5 +30,34 @@ public class SoundCardTests
         Assert.Equal((22050, 1, 16), (info.SampleRate, info.Channels, info.BitsPerSample));
         Assert.True(await VoiceHost.ReachedSoundCardAsync(wav[info.DataOffset..]));
         sink.Stop();
+    }
+
+    [Fact]
+    public async Task A_second_play_keeps_the_first_streams_later_chunks_off_its_device()
+    {
+        using var sink = new SdlStreamingPlaybackSink();
+        var firstGoesOn = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var secondGoesOn = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        static byte[] Pcm(byte b) => Enumerable.Repeat(b, 4410).ToArray();
+        async IAsyncEnumerable<byte[]> First()
+        {
+            yield return [.. WavAudio.Header(22050, 1, 16, 0), .. Pcm(0x11)];
+            await firstGoesOn.Task;
+            yield return Pcm(0x22);
+            secondGoesOn.SetResult();
+        }
+        async IAsyncEnumerable<byte[]> Second()
+        {
+            yield return [.. WavAudio.Header(22050, 1, 16, 0), .. Pcm(0x33)];
+            firstGoesOn.SetResult();
+            await secondGoesOn.Task;
+            yield return Pcm(0x44);
+        }
+
+        var first = sink.PlayAsync(First());
+        await sink.PlayAsync(Second());
+        await first;
+
+        Assert.True(await VoiceHost.ReachedSoundCardAsync([.. Pcm(0x33), .. Pcm(0x44)]));
     }
 }
