@@ -46,6 +46,9 @@ namespace GalteVex.V2.Library
                 // Clamped at zero so a creation time later than utcNow (clock skew) never yields a
                 // negative age; 36 hours before utcNow gives 1.5.
                 var age = Math.Max(0d, (utcNow - entry.CreatedUtc).TotalDays);
+                // The durable id maps to the alias list too, so a folder member held by durable id
+                // finds its item; an alias of the same spelling (set below or by another entry) wins.
+                aliasesOf.TryAdd(entry.DurableId, entry.CanonicalDocIds);
                 foreach (var alias in entry.CanonicalDocIds)
                 {
                     if (string.IsNullOrEmpty(alias)) continue;

@@ -124,7 +124,8 @@ public class LibraryRuleTests
         await registry.EnsureAsync("hash-v1", MediaKind.Document, "item-1");
         await registry.EnsureAsync("hash-v2", MediaKind.Document, "item-1");
         await sp.GetRequiredService<IUserLibrary>().SetPinAsync("hash-v2", MediaKind.Document, AppId, true);
-        await folders.AddItemsAsync((await folders.CreateFolderAsync("Kept")).Id, ["hash-v1"]);
+        await registry.EnsureAsync("photo-v1", MediaKind.Image, "item-2");
+        await folders.AddItemsAsync((await folders.CreateFolderAsync("Kept")).Id, ["hash-v1", "item-2"]);
         await store.UpsertAsync(Classified("hash-v1", ("type", "Financial", true)));
 
         var index = await FacetIndex.BuildAsync(registry, folders, store, AppId, DateTimeOffset.UtcNow.AddDays(2));
@@ -132,6 +133,7 @@ public class LibraryRuleTests
 
         Assert.Equal((true, true, 1), (signals.Pinned, signals.InUserFolder, signals.ConfirmedAspectCount));
         Assert.True(signals.AgeDays >= 2);
+        Assert.True(index.SignalsFor("photo-v1").InUserFolder);
         Assert.Equal(0.5f + 0.15f + 0.05f + 0.02f, HybridRanker.Score(0.5f, signals).Total, 4);
         Assert.Equal(0.5f, HybridRanker.Score(0.5f, index.SignalsFor("unknown")).Total);
     }
