@@ -74,16 +74,15 @@ public sealed class CrossAppKnowledgeIndex : ICrossAppKnowledgeIndex
         CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(documentId) || !Directory.Exists(Root)) return null;
-        // Looks up the record by its file stem in each participating app and returns the first
+        // Looks up the record by its file name in each participating app and returns the first
         // non-private match whose stored id equals the requested id case-insensitively.
-        string stem = FileClassificationStore.FileStem(documentId) + ".stud";
 
         foreach (string appDir in Directory.EnumerateDirectories(Root))
         {
             ct.ThrowIfCancellationRequested();
             string app = Path.GetFileName(appDir);
             if (!Participates(app)) continue;
-            string file = Path.Combine(appDir, ClassificationsFolder, stem);
+            string file = await FileClassificationStore.PathForAsync(Path.Combine(appDir, ClassificationsFolder), documentId, ct).ConfigureAwait(false);
             if (!File.Exists(file)) continue;
 
             var dc = await FileClassificationStore.ReadAsync(file, ct).ConfigureAwait(false);

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using GalteVex.V2.Core.Security;
 
@@ -5,7 +7,7 @@ namespace GalteVex.V2.Classification;
 
 /// <summary>
 /// One <c>.stud</c> file per document. The file name uses the first 16
-/// characters of the document id.
+/// characters of the document id and a hash of the whole id.
 /// </summary>
 public sealed class FileClassificationStore : IClassificationStore {
 	internal static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) {
@@ -26,7 +28,7 @@ public sealed class FileClassificationStore : IClassificationStore {
 		// temp-file swap.
 		await _gate.WaitAsync(ct).ConfigureAwait(false);
 		try {
-			return await ReadAsync(PathFor(documentId), ct).ConfigureAwait(false);
+			return await ReadAsync(await PathForAsync(_dir, documentId, ct).ConfigureAwait(false), ct).ConfigureAwait(false);
 		} finally {
 			_gate.Release();
 		}
@@ -37,7 +39,7 @@ public sealed class FileClassificationStore : IClassificationStore {
 		try {
 			Directory.CreateDirectory(_dir);
 			byte[] bytes = UserDataProtector.Protect(JsonSerializer.SerializeToUtf8Bytes(classification, JsonOptions), _machineId);
-			string path = PathFor(classification.DocumentId);
+			string path = await PathForAsync(_dir, classification.DocumentId, ct).ConfigureAwait(false);
 			string tmp = path + ".tmp";
 			await using (FileStream fs = File.Create(tmp))
 				await fs.WriteAsync(bytes, ct).ConfigureAwait(false);
@@ -56,7 +58,7 @@ public sealed class FileClassificationStore : IClassificationStore {
 		bool changed = false;
 		await _gate.WaitAsync(ct).ConfigureAwait(false);
 		try {
-			string path = PathFor(documentId);
+			string path = await PathForAsync(_dir, documentId, ct).ConfigureAwait(false);
 			if (File.Exists(path)) {
 				// A failed delete is swallowed and leaves changed false, so no Changed notice is
 				// raised for it.
@@ -100,12 +102,20 @@ public sealed class FileClassificationStore : IClassificationStore {
 	}
 
 	/// <summary>
-	/// Ids sharing their first 16 characters map to the same file, so one overwrites the other.
+	/// Ids of 16 characters or more take their first 16 characters and a hash of the whole id
+	/// (case-insensitive, as ids are), so ids sharing their first 16 characters keep files of their own.
 	/// Shorter ids are used whole, for example "abc" gives "abc.stud".
 	/// </summary>
 	public static string FileStem(string documentId)
-		=> documentId.Length >= 16 ? documentId[..16] : documentId;
+		=> documentId.Length >= 16 ? documentId[..16] + "-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(documentId.ToUpperInvariant()))) : documentId;
 
-	private string PathFor(string documentId)
-		=> Path.Combine(_dir, FileStem(documentId) + ".stud");
+	/// <summary>
+	/// The document's file in <paramref name="dir"/>. A file written under the first 16 characters
+	/// alone, before the hash was added, is kept in use while it holds this id and no hashed file exists.
+	/// </summary>
+	internal static async Task<string> PathForAsync(string dir, string documentId, CancellationToken ct) {
+		string path = Path.Combine(dir, FileStem(documentId) + ".stud");
+		string old = Path.Combine(dir, documentId[..Math.Min(16, documentId.Length)] + ".stud");
+		return !File.Exists(path) && string.Equals((await ReadAsync(old, ct).ConfigureAwait(false))?.DocumentId, documentId, StringComparison.OrdinalIgnoreCase) ? old : path;
+	}
 }

@@ -115,6 +115,19 @@ public class LibraryRuleTests
     }
 
     [Fact]
+    public async Task Two_titles_sharing_their_first_16_characters_keep_their_own_classifications()
+    {
+        await using var sp = Build(AppComposition.TempRoot());
+        var store = sp.GetRequiredService<IClassificationStore>();
+        await store.UpsertAsync(Classified("Meeting notes 2024 January", ("type", "Work", false)));
+        await store.UpsertAsync(Classified("Meeting notes 2024 February", ("type", "Financial", false)));
+
+        Assert.Equal(["Work"], (await store.GetAsync("Meeting notes 2024 January"))!["type"]!.Values);
+        Assert.Equal(2, (await store.ListAsync()).Count);
+        Assert.NotNull(await sp.GetRequiredService<ICrossAppKnowledgeIndex>().GetAsync("Meeting notes 2024 January"));
+    }
+
+    [Fact]
     public async Task Ranking_signals_reach_every_alias_of_an_item_and_boost_its_score()
     {
         await using var sp = Build(AppComposition.TempRoot());
