@@ -516,8 +516,10 @@ public sealed class VoiceCallService : IVoiceCallService, IAsyncDisposable
     {
         SetState(VoiceCallState.InCall);
         // Transcription starts only once media is connected and always uses
-        // CancellationToken.None, so it runs until CleanupAsync stops it.
-        await _stt.StartAsync(_localCaptureBuffer, CancellationToken.None).ConfigureAwait(false);
+        // CancellationToken.None, so it runs until CleanupAsync stops it. A failed start is caught
+        // here, so it cannot escape the async void state handler; the call goes on without captions.
+        try { await _stt.StartAsync(_localCaptureBuffer, CancellationToken.None).ConfigureAwait(false); }
+        catch (Exception ex) { _log.LogWarning(ex, "Live transcription failed to start; the call goes on without captions."); }
     }
 
     // ------------------------------------------------------------------

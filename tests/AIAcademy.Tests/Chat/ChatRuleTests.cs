@@ -110,6 +110,32 @@ public class ChatRuleTests
     }
 
     [Fact]
+    public async Task A_call_whose_captions_fail_to_start_goes_on_and_ends()
+    {
+        var (server, standIns) = await StandInServers.StartAsync();
+        await using var _ = server;
+        var a = await ChatHost.InstallAsync(standIns);
+        var b = await ChatHost.InstallAsync(standIns);
+        var room = await a.GetRequiredService<IChatService>().GetOrCreateActiveSessionAsync();
+        var (voiceA, voiceB) = (ChatHost.CallServiceWith(a, new FailingTranscription()), b.GetRequiredService<IVoiceCallService>());
+        await using var listenB = b.GetRequiredService<IChatService>().Connect(room.Id);
+        await ChatHost.NextAsync<EventArgs>(f => listenB.RoomUpdated += (_, e) => f(e));
+        voiceB.Listen(listenB);
+        var incoming = ChatHost.NextAsync<IncomingCallEvent>(f => voiceB.IncomingCall += (_, e) => f(e));
+        var aInCall = ChatHost.NextAsync<VoiceCallState>(f => voiceA.CallStateChanged += (_, s) => { if (s == VoiceCallState.InCall) f(s); });
+        await using var callA = a.GetRequiredService<IChatService>().Connect(room.Id);
+        await ChatHost.NextAsync<EventArgs>(f => callA.RoomUpdated += (_, e) => f(e));
+
+        await voiceA.BeginCallAsync(room.Id, callA);
+        await incoming;
+        await voiceB.AcceptIncomingAsync();
+        await aInCall;
+        await voiceA.EndCurrentAsync();
+
+        Assert.Equal(VoiceCallState.Idle, voiceA.State);
+    }
+
+    [Fact]
     public async Task The_Whisper_model_is_fetched_once_into_the_shared_voice_folder()
     {
         var (server, standIns) = await StandInServers.StartAsync();
@@ -127,6 +153,14 @@ public class ChatRuleTests
         Assert.Equal(Path.Combine(sp.GetRequiredService<ISharedStorage>().Root, "voice", "whisper", "ggml-base.en.bin"), path);
         Assert.Equal(ModelHost.Body, await File.ReadAllBytesAsync(path));
         Assert.Equal(1, model.Requests);
+    }
+
+    /// <summary>A transcription engine that cannot start (its model is missing).</summary>
+    private sealed class FailingTranscription : ILiveTranscriptionService
+    {
+        public event EventHandler<LocalTranscriptChunk>? ChunkProduced { add { } remove { } }
+        public Task StartAsync(Stream audio, CancellationToken ct) => Task.FromException(new FileNotFoundException("ggml-base.en.bin"));
+        public Task StopAsync() => Task.CompletedTask;
     }
 
     /// <summary>The model host: serves a small body for the model file.</summary>
