@@ -400,7 +400,8 @@ public sealed class VoiceCallService : IVoiceCallService, IAsyncDisposable
         }
         try
         {
-            _pc?.addIceCandidate(new RTCIceCandidateInit { candidate = candidate });
+            // The peer sends its candidate's toJSON() text, so it is parsed back into the init it serialises.
+            _pc?.addIceCandidate(JsonSerializer.Deserialize<RTCIceCandidateInit>(candidate)!);
         }
         catch (Exception ex) { _log.LogDebug(ex, "addIceCandidate failed"); }
     }
