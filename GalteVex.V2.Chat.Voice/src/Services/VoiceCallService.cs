@@ -529,9 +529,10 @@ public sealed class VoiceCallService : IVoiceCallService, IAsyncDisposable
 
     private void OnLocalRawSample(SIPSorceryMedia.Abstractions.AudioSamplingRatesEnum samplingRate, uint durationMs, short[] samples)
     {
-        // Mirror raw PCM into a separate buffer the STT pump reads.
+        // Mirror raw PCM into a separate buffer the STT pump reads; the write holds the buffer's
+        // lock, which the pump also takes, so it never reads a write half done.
         var bytes = MemoryMarshal.AsBytes(samples.AsSpan()).ToArray();
-        _localCaptureBuffer.Write(bytes, 0, bytes.Length);
+        lock (_localCaptureBuffer) _localCaptureBuffer.Write(bytes, 0, bytes.Length);
         // Also keep the full call for the persisted voice-note artefact.
         _recordingBuffer.Write(bytes, 0, bytes.Length);
     }

@@ -70,12 +70,15 @@ public sealed class WhisperLiveTranscriptionService(
 
     /// <summary>
     /// The bytes written since <paramref name="consumed"/>. The call keeps writing a memory stream at its
-    /// end, so that one is read by offset and never repositioned; any other stream is read onwards.
+    /// end from its capture thread, holding the stream's lock, so that one is read by offset under the
+    /// same lock and never repositioned; any other stream is read onwards.
     /// </summary>
     private static async Task<byte[]> TakeNewAsync(Stream audio, long consumed, CancellationToken ct)
     {
-        if (audio is MemoryStream memory && memory.TryGetBuffer(out var written))
-            return written.Count > consumed ? written.AsSpan((int)consumed, (int)(written.Count - consumed) & ~1).ToArray() : [];
+        if (audio is MemoryStream memory)
+            lock (memory)
+                if (memory.TryGetBuffer(out var written))
+                    return written.Count > consumed ? written.AsSpan((int)consumed, (int)(written.Count - consumed) & ~1).ToArray() : [];
         var buffer = new byte[SampleRate * 2 * (int)Window.TotalSeconds];
         var read = await audio.ReadAsync(buffer, ct).ConfigureAwait(false);
         return buffer[..(read & ~1)];
