@@ -3,5 +3,5 @@ namespace SIPSorcery.Net;
 
 public sealed class RTCIceCandidate(string candidate)
 {
-    public string toJSON() => candidate;
+    public string toJSON() => System.Text.Json.JsonSerializer.Serialize(new RTCIceCandidateInit { candidate = candidate });
 }
