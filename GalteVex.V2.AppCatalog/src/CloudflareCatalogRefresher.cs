@@ -111,8 +111,8 @@ public sealed class CloudflareCatalogRefresher : ICatalogRefresher
                 _log.LogInformation("Refresh of {Source} returned HTTP {Status}.", source, (int)resp.StatusCode);
                 return new CatalogRefreshResult { Outcome = CatalogRefreshOutcome.Failed, Reason = $"http-{(int)resp.StatusCode}" };
             }
-            // This read takes no token, so the timeout does not cover the body download.
-            body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
+            // The linked token also bounds the body download, so a stalled body times out too.
+            body = await resp.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {

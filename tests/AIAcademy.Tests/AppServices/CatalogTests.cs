@@ -1,5 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using AIAcademy.App;
 using GalteVex.V2.AppCatalog;
+using GalteVex.V2.Core.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using StandIn.Servers;
 
@@ -31,6 +34,25 @@ public class CatalogTests
         Assert.Equal("9NOTEPAD", entry.AppId);
         Assert.Equal("Vendor.AINotepad_abc", entry.LaunchPlatforms!.Windows!.PackageFamilyName);
         Assert.Equal("https://example.org/notepad", entry.LinkUrls!["default"]);
+    }
+
+    [Fact]
+    public async Task A_catalog_body_that_stalls_after_the_headers_times_out()
+    {
+        using var sp = AppComposition.Compose(AppComposition.Configuration(new Uri("http://127.0.0.1:9/")), AppComposition.TempRoot());
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var refresher = new CloudflareCatalogRefresher(new HttpClient(), sp.GetRequiredService<ISharedStorage>(), new CatalogRefresherOptions
+        {
+            AppId = AIAcademyComposition.AppId, BaseUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}", Timeout = TimeSpan.FromSeconds(1),
+        });
+
+        var run = refresher.RefreshAsync();
+        // The headers come at once; the body never does.
+        using var connection = await listener.AcceptTcpClientAsync();
+        await connection.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n{"u8.ToArray());
+
+        Assert.Equal(CatalogRefreshOutcome.NoNetwork, (await run.WaitAsync(TimeSpan.FromSeconds(10))).Outcome);
     }
 
     [Fact]
