@@ -52,10 +52,18 @@ public sealed class JsonlEventBuffer
         finally { _gate.Release(); }
     }
 
-    public async Task DeleteAsync(string file, CancellationToken ct)
+    /// <summary>Drop the first <paramref name="readLines"/> lines the drainer read; the file goes once nothing follows them.</summary>
+    public async Task DeleteAsync(string file, int readLines, CancellationToken ct)
     {
         await _gate.WaitAsync(ct);
-        try { if (File.Exists(file)) File.Delete(file); }
+        try
+        {
+            if (!File.Exists(file)) return;
+            // Lines appended while the drainer was sending stay spooled for the next flush.
+            var appended = (await File.ReadAllLinesAsync(file, ct)).Skip(readLines).ToArray();
+            if (appended.Length == 0) File.Delete(file);
+            else await File.WriteAllLinesAsync(file, appended, ct);
+        }
         finally { _gate.Release(); }
     }
 

@@ -120,7 +120,7 @@ public sealed class CloudflareTelemetryClient : ITelemetryClient
                     // block the queue.
                     if (lines.Length == 0)
                     {
-                        await _buffer.DeleteAsync(file, ct);
+                        await _buffer.DeleteAsync(file, lines.Length, ct);
                         continue;
                     }
 
@@ -138,7 +138,7 @@ public sealed class CloudflareTelemetryClient : ITelemetryClient
 
                     if (workerEvents.Count == 0)
                     {
-                        await _buffer.DeleteAsync(file, ct);
+                        await _buffer.DeleteAsync(file, lines.Length, ct);
                         continue;
                     }
 
@@ -153,9 +153,9 @@ public sealed class CloudflareTelemetryClient : ITelemetryClient
                     var response = await _http.SendAsync(req, ct);
                     if (response.IsSuccessStatusCode)
                     {
-                        // The file is deleted only after a success status, so a failed send is
-                        // repeated in full.
-                        await _buffer.DeleteAsync(file, ct);
+                        // The sent lines are dropped only after a success status, so a failed send
+                        // is repeated in full; lines appended meanwhile stay for the next flush.
+                        await _buffer.DeleteAsync(file, lines.Length, ct);
                         _nextRetryUtc = DateTime.MinValue;
                         continue;
                     }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using AIAcademy.App;
@@ -56,6 +57,33 @@ public class TelemetryTests
         Assert.True(await AppComposition.EventuallyAsync(async () => (await ReceivedAsync(standIns, "events")).Length > 0));
         Assert.Equal("model.used", Assert.Single(await ReceivedAsync(standIns, "events")).GetProperty("eventName").GetString());
         Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(Directory.GetFiles(spool, "*.jsonl").Length == 0)));
+    }
+
+    private sealed class Handler(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => answer(request);
+    }
+
+    [Fact]
+    public async Task An_event_tracked_while_its_spool_file_is_being_sent_goes_out_next()
+    {
+        var sent = new List<string>();
+        ServiceProvider? sp = null;
+        using var _ = sp = AppComposition.Compose(AppComposition.Configuration(new Uri("http://127.0.0.1:9/")), AppComposition.TempRoot(),
+            s => s.AddHttpClient<CloudflareTelemetryClient>().ConfigurePrimaryHttpMessageHandler(() => new Handler(async request =>
+            {
+                var names = (await request.Content!.ReadFromJsonAsync<JsonElement[]>())!.Select(e => e.GetProperty("eventName").GetString()!).ToList();
+                lock (sent) sent.AddRange(names);
+                // The day's spool file is still being posted when the next event is appended to it.
+                if (names.Contains("lesson.opened")) await sp!.GetRequiredService<ITelemetryClient>().TrackAsync("model.used");
+                return new HttpResponseMessage(HttpStatusCode.OK);
+            })));
+        await sp.GetRequiredService<ITelemetryConsentService>().SetConsentAsync(telemetry: true, errorReporting: false);
+
+        await sp.GetRequiredService<ITelemetryClient>().TrackAsync("lesson.opened");
+
+        Assert.True(await AppComposition.EventuallyAsync(() => { lock (sent) return sent.Contains("model.used"); }));
+        Assert.Equal(["lesson.opened", "model.used"], sent);
     }
 
     [Fact]
