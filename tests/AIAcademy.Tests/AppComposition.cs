@@ -75,6 +75,12 @@ internal static class AppComposition
         return sp.ComposeShellPages();
     }
 
+    /// <summary>An HTTP handler that answers each request with the given function.</summary>
+    public sealed class Handler(Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => answer(request, ct);
+    }
+
     public static string TempRoot() => Directory.CreateTempSubdirectory("aiacademy-").FullName;
 
     /// <summary>Polls until <paramref name="check"/> holds or ten seconds pass.</summary>

@@ -59,18 +59,13 @@ public class TelemetryTests
         Assert.True(await AppComposition.EventuallyAsync(() => Task.FromResult(Directory.GetFiles(spool, "*.jsonl").Length == 0)));
     }
 
-    private sealed class Handler(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => answer(request);
-    }
-
     [Fact]
     public async Task An_event_tracked_while_its_spool_file_is_being_sent_goes_out_next()
     {
         var sent = new List<string>();
         ServiceProvider? sp = null;
         using var _ = sp = AppComposition.Compose(AppComposition.Configuration(new Uri("http://127.0.0.1:9/")), AppComposition.TempRoot(),
-            s => s.AddHttpClient<CloudflareTelemetryClient>().ConfigurePrimaryHttpMessageHandler(() => new Handler(async request =>
+            s => s.AddHttpClient<CloudflareTelemetryClient>().ConfigurePrimaryHttpMessageHandler(() => new AppComposition.Handler(async (request, _) =>
             {
                 var names = (await request.Content!.ReadFromJsonAsync<JsonElement[]>())!.Select(e => e.GetProperty("eventName").GetString()!).ToList();
                 lock (sent) sent.AddRange(names);

@@ -7,13 +7,8 @@ namespace AIAcademy.Tests.Base;
 
 public class LabsGateTests
 {
-    private sealed class Handler(Func<CancellationToken, Task<HttpResponseMessage>> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => answer(ct);
-    }
-
     private static LabsReleaseGate Gate(Func<CancellationToken, Task<HttpResponseMessage>> answer, double timeoutSeconds = 8)
-        => new(new HttpClient(new Handler(answer)), AIAcademyLabsRelease.Options with { VerificationTimeout = TimeSpan.FromSeconds(timeoutSeconds) });
+        => new(new HttpClient(new AppComposition.Handler((_, ct) => answer(ct))), AIAcademyLabsRelease.Options with { VerificationTimeout = TimeSpan.FromSeconds(timeoutSeconds) });
 
     private static HttpResponseMessage Reply(string json) => new(HttpStatusCode.OK) { Content = new StringContent(json) };
 
@@ -21,7 +16,7 @@ public class LabsGateTests
     public async Task Real_current_time_is_past_expiry()
     {
         var services = new ServiceCollection().AddGalteVexLabs(AIAcademyLabsRelease.Options);
-        services.AddHttpClient("LabsReleaseGate").ConfigurePrimaryHttpMessageHandler(() => new Handler(_ =>
+        services.AddHttpClient("LabsReleaseGate").ConfigurePrimaryHttpMessageHandler(() => new AppComposition.Handler((_, _) =>
             Task.FromResult(Reply($$"""{"server_utc":"{{DateTimeOffset.UtcNow:O}}","nonce":"{{Guid.NewGuid():N}}"}"""))));
         var gate = services.BuildServiceProvider().GetRequiredService<ILabsReleaseGate>();
 
